@@ -1,0 +1,26 @@
+namespace DaldeLia.Core.Display;
+
+public enum CallShade
+{
+    Known = 0,
+    Decoded = 1,
+    Uncertain = 2,
+    Hidden = 3,
+}
+
+public static class RtlStartA1
+{
+    /// <summary>
+    /// Given in kHz: 144050 kHz is 144.05 MHz, inside the 2 m band.
+    /// </summary>
+    public const double CenterKHz = 144050;
+    public const string Band = "2 m";
+}
+
+public enum WheelZone
+{
+    Bandwidth = 0,
+    Span = 1,
+    Tx = 2,
+    Trx = 3,
+}

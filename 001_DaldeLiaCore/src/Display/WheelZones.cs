@@ -1,0 +1,20 @@
+namespace DaldeLia.Core.Display;
+
+/// <summary>GR-7.8.26: зоны колеса мыши: TX, RX+TX, спан, полоса.</summary>
+public enum WheelZone { Tx, Trx, Span, Bandwidth }
+
+/// <summary>Выбор зоны колеса: полоса ТЧ (Bandwidth), водопад и
+/// спектроскоп (Span); иначе при split — Tx, вне split на шкале — Trx, вне шкалы — Span.</summary>
+public static class WheelZones
+{
+    /// <summary>
+    /// The order sets priority: the bandwidth bar wins over the waterfall and scope, and both win
+    /// over split.
+    /// </summary>
+    public static WheelZone Zone(bool split, bool inBandwidthBar, bool inWaterfall, bool inScope, bool inScale)
+        => inBandwidthBar ? WheelZone.Bandwidth
+         : inWaterfall || inScope ? WheelZone.Span
+         : split ? WheelZone.Tx           // split: колесо двигает TX
+         : !inScale ? WheelZone.Span
+         : WheelZone.Trx;                 // вне split: колесо на шкале двигает RX
+}

@@ -1,0 +1,18 @@
+namespace DaldeLia.Core.Spots;
+
+/// <summary>
+/// Uncertain is zero, so a default value counts as uncertain.
+/// </summary>
+public enum CallQuality
+{
+    Uncertain = 0,
+    Normal = 1,
+    Sure = 2,
+}
+
+public enum GlueKind
+{
+    None = 0,
+    StripOnly = 1,
+    Both = 2,
+}
