@@ -1,6 +1,4 @@
 using System.Text;
-using DaldeLia.Core.Decode;
-using DaldeLia.Core.DSP;
 using DaldeLia.Core.Spots;
 
 namespace DaldeLia.Core.Display;

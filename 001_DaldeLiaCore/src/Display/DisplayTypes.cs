@@ -16,11 +16,3 @@ public static class RtlStartA1
     public const double CenterKHz = 144050;
     public const string Band = "2 m";
 }
-
-public enum WheelZone
-{
-    Bandwidth = 0,
-    Span = 1,
-    Tx = 2,
-    Trx = 3,
-}

@@ -252,11 +252,11 @@ public static class StyleA1
     }
 
     // every key with a lamp above the tile
-    public static readonly IReadOnlySet<string> LampKeys = new HashSet<string>
+    public static readonly HashSet<string> LampKeys = new HashSet<string>
     { "AGC", "NB", "CLICK", "REC", "PROP", "SPLIT", "DX", "SCOPE", "TX", "LIST", "TXT", "CALLS", "CONLY", "N1MM" };
     /// <summary>
     /// HasLamp consults only LampKeys, so a key in neither set is treated as having no lamp.
     /// </summary>
-    public static readonly IReadOnlySet<string> NoLampKeys = new HashSet<string>
+    public static readonly HashSet<string> NoLampKeys = new HashSet<string>
     { "DEC", "VFO", "STOP", "BAND", "SRC", "KHZ", "SPKR" };
 }

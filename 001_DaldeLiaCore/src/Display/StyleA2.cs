@@ -111,9 +111,9 @@ public static class StyleA2
         StyleA1.ColX(10, s, tw, ww) + sw + (int)Math.Round(4 * s);
 
     /// <summary>Tiles with a lamp (ON is lit).</summary>
-    public static IReadOnlySet<string> LampKeys => StyleA1.LampKeys;
+    public static HashSet<string> LampKeys => StyleA1.LampKeys;
     /// <summary>Tiles without a lamp.</summary>
-    public static IReadOnlySet<string> NoLampKeys => StyleA1.NoLampKeys;
+    public static HashSet<string> NoLampKeys => StyleA1.NoLampKeys;
 
     /// <summary>Returns whether the tile shows a lamp.</summary>
     public static bool HasLamp(string key) => LampKeys.Contains(key);

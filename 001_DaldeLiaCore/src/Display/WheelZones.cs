@@ -1,7 +1,7 @@
 namespace DaldeLia.Core.Display;
 
 /// <summary>GR-7.8.26: зоны колеса мыши: TX, RX+TX, спан, полоса.</summary>
-public enum WheelZone { Tx, Trx, Span, Bandwidth }
+public enum WheelZone { Tx = 2, Trx = 3, Span = 1, Bandwidth = 0 }
 
 /// <summary>Выбор зоны колеса: полоса ТЧ (Bandwidth), водопад и
 /// спектроскоп (Span); иначе при split — Tx, вне split на шкале — Trx, вне шкалы — Span.</summary>

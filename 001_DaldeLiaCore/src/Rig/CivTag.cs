@@ -1,5 +1,4 @@
 using DaldeLia.Core.Diagnostics;
-using DaldeLia.Core.Hardware;
 
 namespace DaldeLia.Core.Rig;
 

@@ -165,7 +165,7 @@ public static class KnownCalls
     private static readonly Dictionary<string, string> _variant = new(StringComparer.Ordinal);
 
     /// <summary>Kennzahlen der 100 meistgesuchten DXCC-Gebiete.</summary>
-    public static readonly IReadOnlySet<int> MostWanted100 = new HashSet<int>
+    public static readonly HashSet<int> MostWanted100 = new HashSet<int>
     {
     344, 123, 138, 217, 131, 199, 506, 17, 505, 174, 280, 253, 153, 384, 240,
     16, 133, 276, 512, 204, 111, 235, 20, 171, 161, 182, 124, 10, 201, 177,

@@ -1,0 +1,110 @@
+// APIs newer than Mono 6.8's class library that the code calls, mapped onto what Mono has.
+// Compiled into every assembly of the build (internal), so no caller changes.
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Net;
+using System.Text;
+
+namespace System
+{
+    internal enum GCKind { Any, Ephemeral, FullBlocking, Background }
+
+    internal readonly struct GCMemoryInfo
+    {
+        public long Index => GC.CollectionCount(0);
+        public ReadOnlySpan<TimeSpan> PauseDurations => default;
+    }
+}
+
+namespace System.Numerics
+{
+    internal static class BitOperations
+    {
+        public static int LeadingZeroCount(uint v) { int n = 0; while (n < 32 && (v & 0x80000000u) == 0) { v <<= 1; n++; } return n; }
+        public static int Log2(uint v) => 31 - LeadingZeroCount(v | 1);
+        public static int PopCount(uint v) { int n = 0; while (v != 0) { v &= v - 1; n++; } return n; }
+        public static int PopCount(ulong v) { int n = 0; while (v != 0) { v &= v - 1; n++; } return n; }
+        public static int TrailingZeroCount(uint v) { if (v == 0) return 32; int n = 0; while ((v & 1) == 0) { v >>= 1; n++; } return n; }
+    }
+}
+
+internal static class MonoShims
+{
+    extension(char)
+    {
+        public static bool IsAsciiDigit(char c) => c >= '0' && c <= '9';
+        public static bool IsAsciiLetterUpper(char c) => c >= 'A' && c <= 'Z';
+        public static bool IsAsciiLetter(char c) => (c | 0x20) >= 'a' && (c | 0x20) <= 'z';
+        public static bool IsAsciiLetterOrDigit(char c) => char.IsAsciiLetter(c) || char.IsAsciiDigit(c);
+    }
+
+    extension(Encoding)
+    {
+        public static Encoding Latin1 => Encoding.GetEncoding(28591);
+    }
+
+    extension(File)
+    {
+        public static void Move(string from, string to, bool overwrite)
+        {
+            if (overwrite && File.Exists(to)) File.Delete(to);
+            File.Move(from, to);
+        }
+    }
+
+    extension(OperatingSystem)
+    {
+        public static bool IsWindows() => Environment.OSVersion.Platform == PlatformID.Win32NT;
+        public static bool IsLinux() => Environment.OSVersion.Platform == PlatformID.Unix;
+    }
+
+    extension(GC)
+    {
+        public static GCMemoryInfo GetGCMemoryInfo(GCKind kind) => default;
+        public static TimeSpan GetTotalPauseDuration() => TimeSpan.Zero;
+    }
+
+    extension(Environment)
+    {
+        public static long TickCount64 => Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
+        public static int ProcessId => Process.GetCurrentProcess().Id;
+    }
+
+    extension(Enum)
+    {
+        public static T[] GetValues<T>() where T : struct, Enum => (T[])Enum.GetValues(typeof(T));
+    }
+
+    extension(CompressionLevel)
+    {
+        public static CompressionLevel SmallestSize => CompressionLevel.Optimal;
+    }
+
+    extension(HttpContent c)
+    {
+        public Task<byte[]> ReadAsByteArrayAsync(CancellationToken ct) => c.ReadAsByteArrayAsync();
+        public Task<Stream> ReadAsStreamAsync(CancellationToken ct) => c.ReadAsStreamAsync();
+        public Task<string> ReadAsStringAsync(CancellationToken ct) => c.ReadAsStringAsync();
+    }
+
+    extension(HttpRequestException e)
+    {
+        /// <summary>Mono's exception carries no status: every failure reads as a network error.</summary>
+        public HttpStatusCode? StatusCode => null;
+    }
+
+    extension(Process p)
+    {
+        public void Kill(bool entireProcessTree) => p.Kill();
+    }
+
+    extension(StringBuilder sb)
+    {
+        public IEnumerable<ReadOnlyMemory<char>> GetChunks() { yield return sb.ToString().AsMemory(); }
+    }
+
+    extension(ref HashCode hc)
+    {
+        public void AddBytes(ReadOnlySpan<byte> bytes) { foreach (byte b in bytes) hc.Add(b); }
+    }
+}
