@@ -20,6 +20,8 @@ public sealed class PropOptions
     public ManMadeNoise Noise { get; set; } = ManMadeNoise.Rural;
     public int StepDeg { get; set; } = 15;
     public string? EngineLauncher { get; set; }
+    /// <summary>Adresse der SSN-Reihe (essn.json); Vorgabe <see cref="SsnProvider.Url"/>.</summary>
+    public string SsnUrl { get; set; } = SsnProvider.Url;
 
     public TimeSpan EngineTimeout { get; set; } = TimeSpan.FromMinutes(20);
     public string UserAgent { get; set; } = "RENRERA-Skimmer (+https://www.station-skimmer.example)";

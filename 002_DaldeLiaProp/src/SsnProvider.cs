@@ -85,7 +85,7 @@ public sealed class SsnProvider
     /// <summary>Letzten (aktuellsten) Eintrag aus der 24-h-Reihe ziehen.</summary>
     private async Task<(double ssn, DateTime dataUtc)> FetchAsync(CancellationToken ct)
     {
-        using var rq = new HttpRequestMessage(HttpMethod.Get, Url);
+        using var rq = new HttpRequestMessage(HttpMethod.Get, opt.SsnUrl);
         rq.Headers.UserAgent.ParseAdd(opt.UserAgent);
         using var rs = await http.SendAsync(rq, ct).ConfigureAwait(opt.ContinueOnCapturedContext);
         rs.EnsureSuccessStatusCode();
