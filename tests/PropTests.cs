@@ -6,7 +6,7 @@ namespace DaldeLia.Tests;
 public class PropTests
 {
     /// <summary>The engine stand-in that tests/run builds from stubs/iturhfprop.</summary>
-    static string StandInEngine()
+    internal static string StandInEngine()
     {
         for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
         {
