@@ -215,9 +215,9 @@ namespace DaldeLia.App
         }
 
         // ---------- the app feeds spots and marking (no knowledge about spot tables) ----------
-        // src: DaldeLia's callsign sorting (bool: RTTY, bool: CQ); expiryMin: ZB window
-        public void SetSpots(IReadOnlyList<(string Call, double Snr, DateTime Received, bool Rtty, bool CallsCq)> src,
-                             double expiryMin, IReadOnlySet<string>? rttyCalls = null)
+        // src: DaldeLia's call list (frequency in Hz, last report, CQ, secure); expiryMin: ZB window
+        public void SetSpots(IReadOnlyList<(string Call, double Hz, DateTime LastUtc, bool Cq, bool Secure)> src,
+                             double expiryMin, HashSet<string>? rttyCalls = null)
         {
             if (IsDisposed) return;
             _spotExpiryMin = expiryMin;

@@ -24,7 +24,7 @@ public static class PropSpots
             if (bandIdx < 0) continue;
             // Drops the spot when the locate callback returns null for the call.
             if (locate(call) is not var (lat, lon)) continue;
-            list.Add(new PropSpot(call, freq, last, cq, lat, lon, bandIdx, IsOwn: false));
+            list.Add(new PropSpot(call, freq, last, cq, lat, lon, bandIdx));
         }
         return list;
     }
@@ -236,7 +236,7 @@ public static class PropContinents
     {
         var layout = PropMap.MakeLayout(w, h, azi);
         // Evaluates at the given view instead of the layout default.
-        layout.Z = z; layout.Mx = mx; layout.My = my;
+        layout = layout with { Z = z, Mx = mx, My = my };
         int total = 0, inCnt = 0, finiteCnt = 0;
         double minSx = double.PositiveInfinity, maxSx = double.NegativeInfinity,
                minSy = double.PositiveInfinity, maxSy = double.NegativeInfinity;

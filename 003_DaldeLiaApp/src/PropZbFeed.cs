@@ -16,7 +16,7 @@ public sealed class PropZbFeed
     /// </summary>
     IReadOnlyList<(string, double, DateTime, bool, bool)> _snap = Array.Empty<(string, double, DateTime, bool, bool)>();
     double _expiry = 10;
-    IReadOnlySet<string>? _rtty;
+    HashSet<string>? _rtty;
 
     public int NoLocation { get; private set; }
     public int Pending { get; private set; }
@@ -41,7 +41,7 @@ public sealed class PropZbFeed
     /// </summary>
     public void Detach() => _loc.Located -= _onLocated;
 
-    public void SetSnapshot(IReadOnlyList<(string, double, DateTime, bool, bool)> snap, double expiryMin, IReadOnlySet<string>? rttyCalls = null)
+    public void SetSnapshot(IReadOnlyList<(string, double, DateTime, bool, bool)> snap, double expiryMin, HashSet<string>? rttyCalls = null)
     {
         lock (_lk)
         {
@@ -62,7 +62,7 @@ public sealed class PropZbFeed
     {
         IReadOnlyList<(string, double, DateTime, bool, bool)> snap;
         double expiry;
-        IReadOnlySet<string>? rtty;
+        HashSet<string>? rtty;
         lock (_lk)
         {
             snap = _snap;
@@ -92,9 +92,7 @@ public sealed class PropZbFeed
             {
                 if (rtty.Contains(spots[i].Call))
                 {
-                    var s = spots[i];
-                    s.Rtty = true;
-                    spots[i] = s;
+                    spots[i] = spots[i] with { Rtty = true };
                 }
             }
         }
