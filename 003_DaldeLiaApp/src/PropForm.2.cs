@@ -328,7 +328,9 @@ namespace DaldeLia.App
             SyncPropTiles();
         }
         void IMapStation.SwitchToZbCloseHours() => SwitchToZbCloseHours();
-        (double Lat, double Lon)? IMapStation.SpotPlace(string call) => SpotPlace(call);
+        (double, double)? IMapStation.SpotPlace(string call) => SpotPlace(call);
+        void IMapStation.ShowLookupRbn(string call, (double, double)? place) => ShowLookupRbn(call, place);
+        void ILookupMap.ShowLookupRbn(string call, (double La, double Lo)? place) => ShowLookupRbn(call, place);
 
         void EndLookupZb()
         {

@@ -9,8 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using DaldeLia.Core.Diagnostics;
-using DaldeLia.Core.Radio;
-using DaldeLia.Core.Settings;
 using DaldeLia.Core.Spots;
 
 namespace DaldeLia.App;
@@ -62,7 +60,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         // Refreshing only runs while a call list is shown and the RBN view is on; CallRbnTick
         // stops the timer under the same conditions.
         if (_callRbn != null && st.Rbn) _callRbnTimer.Start(); else _callRbnTimer.Stop();
-        if (_rbnOn != st.Rbn) SetView(st.Rbn, autoRbn: true);
+        if (_rbnOn != st.Rbn) SetView(st.Rbn, fetchOwn: true);
         _z = st.Z; _mx = st.Mx; _my = st.My;
         // An index from a stored state that is outside the current band list is ignored, and the
         // current band stays.
@@ -278,7 +276,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
 
     internal void TestSetView(bool rbn)
     {
-        SetView(rbn, autoRbn: true);
+        SetView(rbn, fetchOwn: true);
     }
 
     internal bool RbnRunning => _rbn.Running;

@@ -111,7 +111,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         var cut15 = DateTime.UtcNow.AddMinutes(-15);
         // A one-off call lookup is filtered here to the selected band and the last 15 minutes and
         // sorted strongest first, because SourceStatus reports element 0 as the best SNR.
-        var src = _callRbn?.Spots
+        var src = (IEnumerable<RbnSpot>?)_callRbn?.Spots
             .Where(x => x.Band == _band.SelectedIndex && x.Utc >= cut15).OrderByDescending(x => x.SnrDb)
             ?? _rbnStore.Snapshot(_band.SelectedIndex, DateTime.UtcNow);
         foreach (var s in src)
@@ -194,7 +194,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         PropMap.Target(_ctl.Lat, _ctl.Lon, t.Lat, t.Lon, out double sp, out double lp, out double sk, out double lk);
         // The second argument selects the long path, matching the SP and LP lines below.
         double scs = _ctl.ValueAt(b, false, false, t.Lat, t.Lon), lcs = _ctl.ValueAt(b, true, false, t.Lat, t.Lon);
-        string head = t.Call.Length > 0 ? t.Call + "\n" : "";
+        string head = t.Name.Length > 0 ? t.Name + "\n" : "";
         string h1 = $"Target {Math.Abs(t.Lat).ToString("0.0", De)}° {(t.Lat >= 0 ? "N" : "S")} {Math.Abs(t.Lon).ToString("0.0", De)}° {(t.Lon >= 0 ? "O" : "W")} · {PropZb.BandName(b)}";
         string h2 = $"\nSP {sp.ToString("0", De)}° · {sk.ToString("#,0", De)} km · BCR {Pct(scs)}";
         string h3 = $"\nLP {lp.ToString("0", De)}° · {lk.ToString("#,0", De)} km · BCR {Pct(lcs)}";
@@ -257,7 +257,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         // A call lookup takes precedence over the RBN feed and the map counts.
         if (_callRbn is { } cr) // one-off lookup by call: its own sentence
         {
-            if (cr.Fetching) return $"RBN {cr.Call}: fetching spots of the last {15.0:0} min …";
+            if (cr.Loading) return $"RBN {cr.Call}: fetching spots of the last {15.0:0} min …";
             if (cr.Error != null) { warn = true; return $"RBN {cr.Call}: not loaded ({cr.Error})"; }
             var lsC = RbnPoints(out int noLocC, out int byCtyC);
             string hdrC = $"RBN {cr.Call}: {lsC.Count} skimmers ({band}, {15.0:0} min, {cr.Spots.Count(x => x.Utc >= DateTime.UtcNow.AddMinutes(-15))} spots all bands, refresh every 30 s)"

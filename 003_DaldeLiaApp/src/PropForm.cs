@@ -6,11 +6,7 @@ using System.Linq;
 using System.Drawing;
 using System.Windows.Forms;
 using DaldeLia.Core;
-using DaldeLia.Core.Config;
 using DaldeLia.Core.Diagnostics;
-using DaldeLia.Core.Model;
-using DaldeLia.Core.Prop;
-using DaldeLia.Core.Rbn;
 
 /// <summary>Propagation window: band control bar over the world/azimuthal map.</summary>
 internal sealed partial class PropForm : Form, IMapStation, ILookupMap
@@ -62,7 +58,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
     private bool _lookupShown;
     public Func<Keys, Control, bool>? SpeechKey;
     public Func<bool>? SpeechOn;
-    private Seen? _seen;
+    private Seen _seen;
     /// <summary>Fixed texts of the status-bar hints.</summary>
     internal const string HintLeft = "Left-click a spot: its RBN spots (15 min), yellow frame in the list";
     internal const string HintRight = "Right-click a spot: callsign window, yellow frame in the list";
@@ -74,7 +70,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
     private int _ownHistGen;
     private int? _lookupBand;
     private (string Call, double Lat, double Lon)? _mark;
-    private (string Call, List<RbnSpot> Spots, string Flag, bool Mine)? _callRbn;
+    private (string Call, List<RbnSpot> Spots, string? Error, bool Loading)? _callRbn;
     private int _callRbnGen;
     private string? _markPending;
     private bool _callRbnRefreshing;
@@ -82,7 +78,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
     private string[]? _statusLines;
     private bool _statusWarn;
     private bool _titleRtty;
-    private readonly Dictionary<string, Func<string>> _leftA12;
+    private readonly Dictionary<string, Func<string?>> _leftA12;
     private readonly Dictionary<string, DateTime> _flashA12;
     private readonly System.Windows.Forms.Timer _tickA12;
     private string? _noteA12;
@@ -162,27 +158,27 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         // Rows are at least 23 design px high but never lower than the combo box, so all bar
         // controls line up.
         int rowH = Math.Max(S(23), _band.PreferredHeight);
-        _band.Width = Tw("160 m", 28);
+        _band.Width = TextWidth("160 m", 28);
         CheckBox[] mode = [_sp, _lp];
-        foreach (CheckBox b in mode) { b.Width = Math.Max(S(34), Tw("LP", 14)); b.Height = rowH; }
+        foreach (CheckBox b in mode) { b.Width = Math.Max(S(34), TextWidth("LP", 14)); b.Height = rowH; }
         CheckBox[] view = [_viewZb, _viewRbn];
-        foreach (CheckBox v in view) { v.Width = Math.Max(S(30), Tw(v.Text, 10)); v.Height = rowH; }
-        _clearRbn.Width = Tw("Clear spots", 14); _clearRbn.Height = rowH;
-        _legendBtn.Size = new Size(Math.Max(S(20), Tw("?", 10)), Math.Max(S(20), Tw("?", 10)));
+        foreach (CheckBox v in view) { v.Width = Math.Max(S(30), TextWidth(v.Text, 10)); v.Height = rowH; }
+        _clearRbn.Width = TextWidth("Clear spots", 14); _clearRbn.Height = rowH;
+        _legendBtn.Size = new Size(Math.Max(S(20), TextWidth("?", 10)), Math.Max(S(20), TextWidth("?", 10)));
         if (_viewGroup != null) _viewGroup.Margin = Padding.Empty;
         _proj.AutoSize = false;
         // The width fits the longer of both captions, since ProjText swaps them with the
         // projection.
-        _proj.Width = Math.Max(Tw("World map", 16), Tw("Azimuthal", 16)); _proj.Height = rowH;
+        _proj.Width = Math.Max(TextWidth("World map", 16), TextWidth("Azimuthal", 16)); _proj.Height = rowH;
         _world.AutoSize = false;
-        _world.Width = Tw("World", 16); _world.Height = rowH;
-        _autoBtn.Width = Math.Max(S(34), Tw("Auto", 12)); _autoBtn.Height = rowH;
-        _hoursBtn.AutoSize = false; _hoursBtn.Width = Tw("Hours …", 16); _hoursBtn.Height = rowH;
-        _dest.Width = Tw("Select target", 26);
+        _world.Width = TextWidth("World", 16); _world.Height = rowH;
+        _autoBtn.Width = Math.Max(S(34), TextWidth("Auto", 12)); _autoBtn.Height = rowH;
+        _hoursBtn.AutoSize = false; _hoursBtn.Width = TextWidth("Hours …", 16); _hoursBtn.Height = rowH;
+        _dest.Width = TextWidth("Select target", 26);
         // The drop-down is at least as wide as the box and widens to the longest item.
-        _dest.DropDownWidth = Math.Max(_dest.Width, (from object o in _dest.Items select Tw(o.ToString() ?? "", 30)).Max());
-        _pwr.Width = Tw("1500", 26); _gain.Width = Tw("-10,0", 26);
-        _noise.Width = PropZb.NoiseText.Max(t => Tw(t, 28));
+        _dest.DropDownWidth = Math.Max(_dest.Width, (from object o in _dest.Items select TextWidth(o.ToString() ?? "", 30)).Max());
+        _pwr.Width = TextWidth("1500", 26); _gain.Width = TextWidth("-10,0", 26);
+        _noise.Width = PropZb.NoiseText.Max(t => TextWidth(t, 28));
     }
 
     private FlowLayoutPanel Group(params Control[] cs)
@@ -224,8 +220,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         var v = PropMap.MakeLayout(_map.ClientSize.Width, _map.ClientSize.Height, _azi);
         // At the default view the plain layout is returned untouched.
         if (_z == 1 && _mx == 0 && _my == 0) return v;
-        v.Z = _z; v.Mx = _mx; v.My = _my;
-        return v;
+        return v with { Z = _z, Mx = _mx, My = _my };
     }
 
     private void ResetZoom()

@@ -6,7 +6,7 @@ namespace DaldeLia.App;
 internal sealed class PropHoursForm : Form
 {
     private readonly PropController _ctl;
-    private readonly Func<(decimal power, decimal gainDbi, string cable)> _station;
+    private readonly Func<(decimal power, decimal gainDbi, string noise)> _station;
     private readonly Panel _grid = new GridPanel { Dock = DockStyle.Fill };
     private readonly Label _status = new() { Dock = DockStyle.Bottom };
     private readonly System.Windows.Forms.Timer _clock = new() { Interval = 60000 };
@@ -17,7 +17,7 @@ internal sealed class PropHoursForm : Form
     private Font? _bold;
 
     public PropHoursForm(PropController ctl, bool lp, (double Lat, double Lon, string Name)? target,
-        Func<(decimal power, decimal gainDbi, string cable)> station)
+        Func<(decimal power, decimal gainDbi, string noise)> station)
     {
         _ctl = ctl;
         _lp = lp;
@@ -122,12 +122,12 @@ internal sealed class PropHoursForm : Form
         var st = _st;
         // The station is read on every status refresh, so current settings are shown without
         // rebuilding the form.
-        var (power, gain, cable) = _station();
+        var (power, gain, noise) = _station();
         var line = st is null ? "preparing …"
             : st.Error is not null ? "Error: " + st.Error
             : st.Done < 24 ? $"{st.Done}/24 hours computed" + (st.Running ? " – computing (low priority) …" : " …")
             : "all 24 hours computed";
-        _status.Text = $"{(_lp ? "Long path (LP)" : "Short path (SP)")} · {power.ToString("0", De)} W, {gain.ToString("0.#", De)} dBi, {cable} · {line}";
+        _status.Text = $"{(_lp ? "Long path (LP)" : "Short path (SP)")} · {power.ToString("0", De)} W, {gain.ToString("0.#", De)} dBi, {noise} · {line}";
         _status.ForeColor = st?.Error is null ? SystemColors.ControlText : Color.FromArgb(176, 0, 0);
     }
 
