@@ -69,7 +69,7 @@ public sealed class Patt3Ch
             }
 
             // The whole line is dropped if any character lies outside A-Z, 0-9, @, #, / or ?.
-            if (!Key(pat.AsSpan(), out var k))
+            if (!Key(pat, out var k))
             {
                 continue;
             }
@@ -104,7 +104,7 @@ public sealed class Patt3Ch
         }
         // This fits because the base is at most MaxLen characters.
         Span<char> p = stackalloc char[MaxLen];
-        var n = PatternOf(b, p);
+        var n = PatternOf(b.ToArray(), p);
         return new string(p[..n]);
     }
 
@@ -152,7 +152,7 @@ public sealed class Patt3Ch
     private static bool IsSuffix(ReadOnlySpan<char> p)
     {
         // A lone digit is a suffix.
-        if (p.Length == 1 && char.IsDigit(p[0]))
+        if (p.Length == 1 && char.IsDigit(p.ToArray()[0]))
         {
             return true;               // /4, /1
         }
@@ -166,7 +166,7 @@ public sealed class Patt3Ch
         return false;
     }
 
-    private static int PatternOf(ReadOnlySpan<char> c, Span<char> dst)
+    private static int PatternOf(char[] c, Span<char> dst)
     {
         // the first two to four characters (the prefix) stay literal
         var fixDigits = 3;
@@ -196,7 +196,7 @@ public sealed class Patt3Ch
         return c.Length;
     }
 
-    private static bool PrefixMatch(ReadOnlySpan<char> call, string prefix)
+    private static bool PrefixMatch(string call, string prefix)
     {
         // A call shorter than the prefix never matches. @ matches any letter, # any digit, and
         // every other character must match exactly.
@@ -217,7 +217,7 @@ public sealed class Patt3Ch
     }
 
     /// <summary>6 bits per character ( 0 = none, 1-26 A-Z, 27-36 0-9, 37 @, 38 #, 39 /, 40 ?), 20 characters = 120 bits.</summary>
-    private static bool Key(ReadOnlySpan<char> s, out (ulong, ulong) key)
+    private static bool Key(string s, out (ulong, ulong) key)
     {
         key = default;
         if (s.Length == 0 || s.Length > MaxLen)

@@ -6,8 +6,9 @@ namespace DaldeLia.Core.Spots;
 public enum CallQuality
 {
     Uncertain = 0,
-    Normal = 1,
-    Sure = 2,
+    Suspect = 1,
+    Normal = 2,
+    Sure = 3,
 }
 
 public enum GlueKind
