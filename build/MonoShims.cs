@@ -87,6 +87,16 @@ internal static class MonoShims
         public Task<string> ReadAsStringAsync(CancellationToken ct) => c.ReadAsStringAsync();
     }
 
+    extension(HttpClient h)
+    {
+        public async Task<string> GetStringAsync(string url, CancellationToken ct)
+        {
+            using var r = await h.GetAsync(url, ct).ConfigureAwait(false);
+            r.EnsureSuccessStatusCode();
+            return await r.Content.ReadAsStringAsync().ConfigureAwait(false);
+        }
+    }
+
     extension(HttpRequestException e)
     {
         /// <summary>Mono's exception carries no status: every failure reads as a network error.</summary>
