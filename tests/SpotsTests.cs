@@ -45,6 +45,48 @@ public class SpotsTests
         Assert.True(text.Contains("17 dB  28 WPM  CQ"), text);
     }
 
+    [Fact]
+    public void UpGluedToAnAnnouncedDxpeditionCallIsCorrectedFromTheCalendar()
+    {
+        var r = new UpCallResolver(null)
+        {
+            Synchronous = true,
+            UtcNow = () => new DateTime(2026, 12, 5, 10, 0, 0, DateTimeKind.Utc),
+            FetchAdxo = _ => Task.FromResult("<table><tr class=\"adxoitem\"><td class=\"date\">2026 Dec01</td><td class=\"date\">2026 Dec15</td>"
+                + "<td class=\"cty\">Austral Is</td><td class=\"call\"><span class=\"call\">TX5EU</span></td><td class=\"qsl\">M0OXO</td></tr></table>"),
+            FetchCluster = _ => Task.FromResult(""),
+        };
+        Assert.Equal("TX5EU", r.Resolve("TX5EUUP", 14025000));
+        Assert.Null(r.Resolve("VK9XYUP", 14025000));
+    }
+
+    [Fact]
+    public void UpGluedToACallSpottedNearbyOnTheClusterIsCorrected()
+    {
+        var r = new UpCallResolver(null)
+        {
+            Synchronous = true,
+            UtcNow = () => new DateTime(2026, 12, 1, 12, 40, 0, DateTimeKind.Utc),
+            FetchAdxo = _ => Task.FromResult(""),
+            FetchCluster = _ => Task.FromResult("DL1ABC^14024.0^3Y0K^up 2^1230 2026-12-01^^^AF^20M^Bouvet^24\n"
+                + "G3XYZ^7010.0^VP8PJ^^1235 2026-12-01^^^SA^40M^Falkland Is^141\n"),
+        };
+        Assert.Equal("3Y0K", r.Resolve("3Y0KUP", 14024200));
+        // Spotted, but on another band: no correction.
+        Assert.Null(r.Resolve("VP8PJUP", 14024200));
+    }
+
+    [Fact]
+    public void EightyMetreDxOverAnAllDaylightPathIsHeldBack()
+    {
+        UnlikelyPath.MyLocator = "JO31";
+        var noonPath = new DateTime(2026, 6, 21, 16, 0, 0, DateTimeKind.Utc);
+        Assert.False(UnlikelyPath.Allow("W1ABC", noonPath, "80 m"));
+        Assert.True(UnlikelyPath.Allow("W1ABC", noonPath, "20 m"));
+        Assert.True(UnlikelyPath.Allow("W1ABC", new DateTime(2026, 12, 21, 4, 0, 0, DateTimeKind.Utc), "80 m"));
+        UnlikelyPath.MyLocator = null;
+    }
+
     private static string ReadUntil(NetworkStream s, string marker)
     {
         var sb = new StringBuilder();
