@@ -38,7 +38,7 @@ public static class ThrottleDiag
         var sb = new System.Text.StringBuilder(s.Length + 4);
         for (int i = 0; i < s.Length; i++)
         {
-            if (i > 0 && char.IsUpper(s[i]) && !char.IsDigit(s[i - 1])) sb.Append('_');
+            if (i > 0 && char.IsUpper(s[i])) sb.Append('_');
             sb.Append(char.ToLowerInvariant(s[i]));
         }
         return sb.ToString();

@@ -29,7 +29,7 @@ public static class CallFilter
         if (string.IsNullOrEmpty(call)) return null;
         var c = call.Trim().ToUpperInvariant();
         if (User().Contains(c)) return "List";
-        if (Locator.IsMatch(c)) return "Locator";
+        if (c.Length is 4 or 6 && Locator.IsMatch(c)) return "Locator";
         if (Shipped().Contains(c)) return "Beacon";
         return null;
     }
