@@ -1,3 +1,5 @@
+using DaldeLia.Core.Decoding;
+
 namespace DaldeLia.Core.Display;
 
 /// <summary>

@@ -113,7 +113,7 @@ public sealed class WaterfallHistory
         int w = Vector<float>.Count;
         // Vector-wide chunks come first, and the scalar loop below finishes the remainder.
         for (; i <= n - w; i += w)
-            Vector.Max(new Vector<float>(src.Slice(i, w)), new Vector<float>(acc.Slice(i, w))).CopyTo(acc.Slice(i, w));
+            Vector.Max(new Vector<float>(rel, i), new Vector<float>(_acc, i)).CopyTo(_acc, i);
         for (; i < n; i++) if (src[i] > acc[i]) acc[i] = src[i];
     }
 

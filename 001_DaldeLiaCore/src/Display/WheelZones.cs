@@ -1,9 +1,9 @@
 namespace DaldeLia.Core.Display;
 
 /// <summary>GR-7.8.26: зоны колеса мыши: TX, RX+TX, спан, полоса.</summary>
-public enum WheelZone { Tx = 2, Trx = 3, Span = 1, Bandwidth = 0 }
+public enum WheelZone { Tx = 2, Trx = 3, Span = 1, Bandwidth = 0, Waterfall = 4 }
 
-/// <summary>Выбор зоны колеса: полоса ТЧ (Bandwidth), водопад и
+/// <summary>Выбор зоны колеса: полоса ТЧ (Bandwidth), водопад (Waterfall),
 /// спектроскоп (Span); иначе при split — Tx, вне split на шкале — Trx, вне шкалы — Span.</summary>
 public static class WheelZones
 {
@@ -13,7 +13,8 @@ public static class WheelZones
     /// </summary>
     public static WheelZone Zone(bool split, bool inBandwidthBar, bool inWaterfall, bool inScope, bool inScale)
         => inBandwidthBar ? WheelZone.Bandwidth
-         : inWaterfall || inScope ? WheelZone.Span
+         : inWaterfall ? WheelZone.Waterfall
+         : inScope ? WheelZone.Span
          : split ? WheelZone.Tx           // split: колесо двигает TX
          : !inScale ? WheelZone.Span
          : WheelZone.Trx;                 // вне split: колесо на шкале двигает RX

@@ -55,7 +55,7 @@ public static class WindowGeometry
     }
 
     /// <summary>Fläche mit dem größten Schnitt; ohne Schnitt die mit dem kleinsten Abstand vom Frame-Mittelpunkt.</summary>
-    public static (int, int, int, int) AreaOf(GeoRect r, (int, int, int, int)[] areas)
+    public static (int X, int Y, int W, int H) AreaOf(GeoRect r, (int, int, int, int)[] areas)
     {
         var best = areas[0];
         long bestOv = -1;
