@@ -107,4 +107,9 @@ internal static class MonoShims
     {
         public void AddBytes(ReadOnlySpan<byte> bytes) { foreach (byte b in bytes) hc.Add(b); }
     }
+
+    extension(System.Numerics.Vector)
+    {
+        public static T Sum<T>(System.Numerics.Vector<T> v) where T : struct => System.Numerics.Vector.Dot(v, System.Numerics.Vector<T>.One);
+    }
 }

@@ -126,7 +126,7 @@ public sealed class RttyChannel
             if (_next - L + 1 < 0) { _next += _d1; continue; }
 
             int off = (int)((_next - L + 1) % ringLen);                 // chunk never wraps
-            Dot4(fr, fi, new ReadOnlySpan<float>(re, off, L), new ReadOnlySpan<float>(im, off, L), out float accR, out float accI);
+            Dot4(fr, fi, new Span<float>(re, off, L), new Span<float>(im, off, L), out float accR, out float accI);
             double mr = accR * _rotR - accI * _rotI, mi = accR * _rotI + accI * _rotR;
             // the incremental rotation drifts in amplitude, so it is renormalised now and then
             double nr = _rotR * _stepR - _rotI * _stepI; _rotI = _rotR * _stepI + _rotI * _stepR; _rotR = nr;
@@ -148,7 +148,7 @@ public sealed class RttyChannel
     }
 
     // Complex dot product of the taps with a stretch of the input, vectorised where the hardware allows.
-    static void Dot4(ReadOnlySpan<float> hr, ReadOnlySpan<float> hi, ReadOnlySpan<float> xr, ReadOnlySpan<float> xi, out float yr, out float yi)
+    static void Dot4(Span<float> hr, Span<float> hi, Span<float> xr, Span<float> xi, out float yr, out float yi)
     {
         int L = hr.Length;
         int i = 0;

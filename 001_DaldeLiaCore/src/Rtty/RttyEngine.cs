@@ -129,13 +129,14 @@ public sealed class RttyEngine
         try
         {
             int n = iq.Length / 2;
+            var iqs = System.Runtime.InteropServices.MemoryMarshal.CreateSpan(ref System.Runtime.InteropServices.MemoryMarshal.GetReference(iq), iq.Length);
             int done = 0;
             while (done < n)
             {
                 int blk = Math.Min(n - done, 8192);
                 for (int i = 0; i < blk; i++)
                 {
-                    float cr = iq[2 * (done + i)], ci = iq[2 * (done + i) + 1];
+                    float cr = iqs[2 * (done + i)], ci = iqs[2 * (done + i) + 1];
                     int slot = (int)(_written % RingLen);
                     _re[slot] = cr; _im[slot] = ci;
                     // The first _maxTaps slots are copied again past the ring's end, so a read of
