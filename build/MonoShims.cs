@@ -112,4 +112,14 @@ internal static class MonoShims
     {
         public static T Sum<T>(System.Numerics.Vector<T> v) where T : struct => System.Numerics.Vector.Dot(v, System.Numerics.Vector<T>.One);
     }
+
+    extension(Convert)
+    {
+        public static string ToHexString(byte[] b) => BitConverter.ToString(b).Replace("-", "");
+    }
+
+    extension(System.Security.Cryptography.SHA256)
+    {
+        public static byte[] HashData(Stream s) { using var h = System.Security.Cryptography.SHA256.Create(); return h.ComputeHash(s); }
+    }
 }

@@ -135,7 +135,7 @@ namespace DaldeLia.Core.Host
         public void ApplyDecoderSetting()
         {
             var kind = StoredUi.IsClassic(Settings.CwDecoder)
-                ? CwDecoderKind.Classic : CwDecoderKind.DaldeLia;
+                ? CwDecoderKind.Classic : CwDecoderKind.Viterbi;
             // DecoderKind is static and therefore shared process-wide. The running engine is told
             // only on an actual change.
             bool changed = ChannelDecoder.DecoderKind != kind;
