@@ -117,4 +117,19 @@ internal static class MonoShims
     {
         public void AddBytes(ReadOnlySpan<byte> bytes) { foreach (byte b in bytes) hc.Add(b); }
     }
+
+    extension(System.Numerics.Vector)
+    {
+        public static T Sum<T>(System.Numerics.Vector<T> v) where T : struct => System.Numerics.Vector.Dot(v, System.Numerics.Vector<T>.One);
+    }
+
+    extension(Convert)
+    {
+        public static string ToHexString(byte[] b) => BitConverter.ToString(b).Replace("-", "");
+    }
+
+    extension(System.Security.Cryptography.SHA256)
+    {
+        public static byte[] HashData(Stream s) { using var h = System.Security.Cryptography.SHA256.Create(); return h.ComputeHash(s); }
+    }
 }
