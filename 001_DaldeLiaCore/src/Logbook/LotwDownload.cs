@@ -12,7 +12,7 @@ namespace DaldeLia.Core.Logbook;
 /// The pure core (<see cref="Parse"/>, <see cref="Assign"/>, day-check, URL) works without a server;
 /// <see cref="FetchAsync"/> reads the report over the injected <see cref="HttpClient"/>.
 /// </summary>
-public sealed class LotwDownload
+public sealed class LotwDownload : IDisposable
 {
     /// <summary>Window for confirmation matching: ±30 min on QSO begin.</summary>
     public static readonly TimeSpan Match = TimeSpan.FromMinutes(30);
@@ -26,6 +26,13 @@ public sealed class LotwDownload
     public int Requests { get; private set; }
 
     public LotwDownload(HttpClient http) => _http = http;
+
+    private readonly CancellationTokenSource _stop = new();
+
+    /// <summary>Cancels a running <see cref="RunAsync"/> (program exit).</summary>
+    public void CancelPending() => _stop.Cancel();
+
+    public void Dispose() => _stop.Dispose();
 
     public sealed record Fetch(bool Ok, string Message, List<Dictionary<string, string>> Records, string? LastQsl);
 
@@ -168,7 +175,8 @@ public sealed class LotwDownload
     public async Task<Outcome> RunAsync(LogDb db, QslAccess a, DateTime nowUtc, CancellationToken ct = default)
     {
         string? since = db.Meta(MetaSince);
-        var fetch = await FetchAsync(a, since, ct).ConfigureAwait(false);
+        using var run = CancellationTokenSource.CreateLinkedTokenSource(ct, _stop.Token);
+        var fetch = await FetchAsync(a, since, run.Token).ConfigureAwait(false);
         // The day is stored before the result is checked, so a failed fetch also uses up today's
         // attempt and Due stays false until the next UTC date.
         db.SetMetaValue(MetaDay, nowUtc.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));

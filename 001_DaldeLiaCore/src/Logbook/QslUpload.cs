@@ -5,6 +5,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.RegularExpressions;
 using DaldeLia.Core.Diagnostics;
+using DaldeLia.Core.Rig;
 
 namespace DaldeLia.Core.Logbook;
 
@@ -13,7 +14,7 @@ namespace DaldeLia.Core.Logbook;
 /// realtime, eQSL.cc, QRZ.com, HamQTH. HttpClient is passed in; errors are
 /// reported as text, the upload must never knock anything over.
 /// </summary>
-public sealed class QslUpload
+public sealed class QslUpload : IDisposable
 {
     private readonly HttpClient _http;
 
@@ -56,6 +57,9 @@ public sealed class QslUpload
         _http = http;
         ClubLogRest = new ClubLogRest(http);
     }
+
+    /// <summary>Holds nothing of its own: the HttpClient belongs to the caller.</summary>
+    public void Dispose() { }
 
     /// <summary>
     /// User agent so the services know which program delivers.
@@ -279,12 +283,9 @@ public sealed class QslUpload
                 RedirectStandardOutput = true,
                 CreateNoWindow = true,
             };
-            // ArgumentList passes each item as a separate argument, so a station location
+            // Each item is quoted as a separate argument, so a station location
             // containing spaces reaches TQSL as one value.
-            foreach (var arg in TqslArgs(a.LotwLocation.Trim(), adi))
-            {
-                psi.ArgumentList.Add(arg);
-            }
+            psi.Arguments = ProcessArgs.Join(TqslArgs(a.LotwLocation.Trim(), adi));
             using var proc = Process.Start(psi) ?? throw new InvalidOperationException("TQSL does not start");
             // Both pipes are drained before waiting for exit, so TQSL cannot block on a full
             // output buffer while this method waits for it to finish.

@@ -6,7 +6,7 @@ namespace DaldeLia.Core.Rig;
 /// DXLab Commander connection via TCP (Default 127.0.0.1:52002) — VFO A only, without Split;
 /// TCP session shared with <see cref="RigctldConnection"/> via <see cref="TcpRigConnection"/>.
 /// </summary>
-public sealed class DxLabConnection : TcpRigConnection
+public sealed class DxLabConnection : TcpRigConnection, IRigConnection
 {
     /// <summary>
     /// Culture used to format the frequency sent in SetFrequency; defaults to the current culture.
@@ -49,11 +49,11 @@ public sealed class DxLabConnection : TcpRigConnection
             ? mode.Trim() : null;
     }
 
-    /// <summary>Set the CW mode (fire and forget); <see cref="RigCwMode.None"/> leaves the mode as is.</summary>
+    /// <summary>Set the CW mode (fire and forget); <see cref="RigCwMode.Unchanged"/> leaves the mode as is.</summary>
     public override bool SetMode(RigCwMode mode)
     {
         // Always true, because the mode change is not confirmed.
-        if (mode != RigCwMode.None) Send(DxLabProtocol.SetMode(mode));
+        if (mode != RigCwMode.Unchanged) Send(DxLabProtocol.SetMode(mode));
         return true;
     }
 }

@@ -198,9 +198,9 @@ public sealed class ParagonConnection : IRigConnection, IDisposable
                 // Missing replies of the regular poll are logged once until
                 // the Paragon answers again; forced queries always log.
                 if (mustLog != null)
-                    L($"{mustLog}: 5C → {(n == 0 ? "no reply" : $"only {n} of 30 bytes: {ParagonProtocol.Hex(b[..n])}")} (timeout {(timeoutMs > 0 ? timeoutMs : ReadTimeoutMs)} ms)");
+                    L($"{mustLog}: 5C → {(n == 0 ? "no reply" : $"only {n} of 30 bytes: {CivTagProtocol.Hex(b[..n])}")} (timeout {(timeoutMs > 0 ? timeoutMs : ReadTimeoutMs)} ms)");
                 else if (!_noAnswerLogged)
-                    L(n == 0 ? "5C → no reply (continue at the normal interval)" : $"5C → only {n} of 30 bytes (discarded): {ParagonProtocol.Hex(b[..n])}");
+                    L(n == 0 ? "5C → no reply (continue at the normal interval)" : $"5C → only {n} of 30 bytes (discarded): {CivTagProtocol.Hex(b[..n])}");
                 // This is also set by forced queries, so the next regular poll stays silent until
                 // a good block logs "answers again".
                 _noAnswerLogged = true;
@@ -209,7 +209,7 @@ public sealed class ParagonConnection : IRigConnection, IDisposable
             var s = ParagonStatus.Parse(b);
             if (s == null)
             {
-                L("5C → block discarded (digits invalid): " + ParagonProtocol.Hex(b));
+                L("5C → block discarded (digits invalid): " + CivTagProtocol.Hex(b));
                 return null;
             }
             // Plausibility: a "frequency" below 100 kHz out of a block with
@@ -217,7 +217,7 @@ public sealed class ParagonConnection : IRigConnection, IDisposable
             // passed on.
             if (s.FrequencyHz < 100_000)
             {
-                L($"5C → block discarded (implausible {s.FrequencyHz / 1000.0:0.00} kHz): {ParagonProtocol.Hex(b)}");
+                L($"5C → block discarded (implausible {s.FrequencyHz / 1000.0:0.00} kHz): {CivTagProtocol.Hex(b)}");
                 return null;
             }
             _lastFailed = false;
@@ -225,8 +225,8 @@ public sealed class ParagonConnection : IRigConnection, IDisposable
             var d = s.Describe();
             // A forced log also records the block, so the next regular poll does not repeat an
             // identical answer.
-            if (mustLog != null) { L($"{mustLog}: 5C → {d} [{ParagonProtocol.Hex(b)}]"); _lastLoggedBlock = d; }
-            else if (d != _lastLoggedBlock) { L($"5C → {d} [{ParagonProtocol.Hex(b)}]"); _lastLoggedBlock = d; }
+            if (mustLog != null) { L($"{mustLog}: 5C → {d} [{CivTagProtocol.Hex(b)}]"); _lastLoggedBlock = d; }
+            else if (d != _lastLoggedBlock) { L($"5C → {d} [{CivTagProtocol.Hex(b)}]"); _lastLoggedBlock = d; }
             _last = s;
             _lastAt = Now;
             LastAnswerUtc = DateTime.UtcNow;
@@ -381,7 +381,7 @@ public sealed class ParagonConnection : IRigConnection, IDisposable
             Tunes++;
             var extra = tag != null ? " + TAG " + tag : clear ? " + clear TAG (band change)" : "";
             // The frequency is target (100s rounding).
-            L($"Tune {target / 1000.0:0.0} kHz{extra}: sending {ParagonProtocol.Keys(keys)} [{ParagonProtocol.Hex(keys)}], per key {Math.Max(KeyGapMs, 300)} ms");
+            L($"Tune {target / 1000.0:0.0} kHz{extra}: sending {ParagonProtocol.Keys(keys)} [{CivTagProtocol.Hex(keys)}], per key {Math.Max(KeyGapMs, 300)} ms");
             SendKeys(keys, true);
             if (tag != null) TagWrites++;
             if (clear) Clears++;
@@ -566,7 +566,7 @@ public sealed class ParagonConnection : IRigConnection, IDisposable
         {
             if (!ReadyForKeys("TX frequency")) { SplitError = "TX frequency: Paragon is not responding"; return false; }
             long tx = ParagonProtocol.Round100(hz);
-            L($"TX frequency (VFO B) {tx / 1000.0:0.0} kHz: sending {ParagonProtocol.Keys(burst)} [{ParagonProtocol.Hex(burst)}]");
+            L($"TX frequency (VFO B) {tx / 1000.0:0.0} kHz: sending {ParagonProtocol.Keys(burst)} [{CivTagProtocol.Hex(burst)}]");
             SendKeys(burst, false);
             var check = QueryTwice("Check VFO A");
             if (check == null || check.Vfo != 'A')
@@ -655,7 +655,7 @@ public sealed class ParagonConnection : IRigConnection, IDisposable
         try
         {
             if (!ReadyForKeys("Clear TAG")) return;
-            L($"{why}: send {ParagonProtocol.Keys(keys)} [{ParagonProtocol.Hex(keys)}]");
+            L($"{why}: send {ParagonProtocol.Keys(keys)} [{CivTagProtocol.Hex(keys)}]");
             SendKeys(keys, true);
             Clears++;
         }

@@ -181,7 +181,7 @@ public static class ParagonProtocol
         string? best = null;
         // Empty parts are dropped and the rest trimmed. Only upper-case letters count, so callers
         // pass upper-cased text.
-        foreach (var part in call.Split('/', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var part in call.Split('/').Select(p => p.Trim()).Where(p => p.Length > 0))
         {
             bool hasLetter = false, hasDigit = false;
             foreach (var ch in part)

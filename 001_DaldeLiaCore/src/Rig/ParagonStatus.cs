@@ -12,7 +12,7 @@ public sealed record ParagonStatus(
     long FrequencyHz, RigOpMode Mode, string ModeName, int FilterHz, char Vfo, bool Split,
     byte[] Raw)
 {
-    public static ParagonStatus? Parse(ReadOnlySpan<byte> b)
+    public static ParagonStatus? Parse(byte[] b)
     {
         // Any other length, such as a partial read, yields null rather than a misaligned decode.
         if (b.Length != 30) return null;

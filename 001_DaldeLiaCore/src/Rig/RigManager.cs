@@ -213,22 +213,22 @@ public sealed class RigManager : IDisposable
             CreateNoWindow = true,
             WorkingDirectory = Path.GetDirectoryName(path) ?? "",
         };
-        // ArgumentList quotes each item on its own. Invariant culture keeps numbers free of group
+        // ProcessArgs quotes each item on its own. Invariant culture keeps numbers free of group
         // separators.
-        foreach (var a in new[]
+        var args = new List<string>
         {
             "-m", s.RigctldModel.ToString(CultureInfo.InvariantCulture),
             "-r", s.RigctldComPort.Trim(),
             "-s", s.RigctldBaud.ToString(CultureInfo.InvariantCulture),
             "-t", s.RigctldPort.ToString(CultureInfo.InvariantCulture),
-        })
-            psi.ArgumentList.Add(a);
+        };
         // Serial parameters + timing (settings if set, otherwise
         // model-dependent defaults – see CatTiming).
         string? conf = CatTiming.SetConf(s.RigctldStopBits, s.RigctldHandshake, s.RigctldDtr, s.RigctldRts,
             CatTiming.RigctldTiming(s.RigctldTimeout, s.RigctldRetry, s.RigctldPostWriteDelay, s.RigctldModel));
         // -C is passed only when CatTiming returns a value.
-        if (conf != null) { psi.ArgumentList.Add("-C"); psi.ArgumentList.Add(conf); }
+        if (conf != null) { args.Add("-C"); args.Add(conf); }
+        psi.Arguments = ProcessArgs.Join(args);
         return psi;
     }
 

@@ -21,7 +21,7 @@ public static class RigModeNames
             "PKT-U" or "USB-D" or "PKTUSB" or "DATA-U" => RigOpMode.USB,
             "PKT-L" or "LSB-D" or "DATA-L" or "PKTLSB" => RigOpMode.LSB,
             "PKTFM" or "DATA-FM" => RigOpMode.FM,
-            _ => s.StartsWith("RPRT", StringComparison.Ordinal) ? RigOpMode.Unknown : RigOpMode.Other,
+            _ => s.StartsWith("RPRT", StringComparison.Ordinal) ? RigOpMode.Unknown : RigOpMode.Data,
         };
     }
 }

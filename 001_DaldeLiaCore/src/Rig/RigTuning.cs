@@ -9,12 +9,12 @@ public static class RigTuning
 {
     /// <summary>Signal → TRX frequency for the <b>tune move</b> to a CW station.</summary>
     public static long SignalToTrx(double signalHz, CwDisplayConvention conv, double pitchHz, bool cwReverse)
-        => (long)Math.Round(conv == CwDisplayConvention.Vfo ? signalHz
+        => (long)Math.Round(conv == CwDisplayConvention.Traeger ? signalHz
             : (cwReverse ? signalHz + pitchHz : signalHz - pitchHz));
 
     /// <summary>TRX frequency (rig readout) → Signal (display).</summary>
     public static double TrxToSignal(double trxHz, CwDisplayConvention conv, double pitchHz, bool cwReverse)
-        => conv == CwDisplayConvention.Vfo ? trxHz
+        => conv == CwDisplayConvention.Traeger ? trxHz
             : (cwReverse ? trxHz - pitchHz : trxHz + pitchHz);
 
     /// <summary>Audio offset (waterfall/Decoder) → Signal frequency, given the TRX tuning and the convention.</summary>

@@ -5,7 +5,7 @@ namespace DaldeLia.Core.Rig;
 /// <summary>
 /// <c>rigctld</c> via TCP (default port 4532).
 /// </summary>
-public sealed class RigctldConnection : TcpRigConnection
+public sealed class RigctldConnection : TcpRigConnection, IRigConnection
 {
     /// <summary>
     /// Last frequency from a successful poll; passed to the tag as the previous frequency on the
@@ -108,7 +108,7 @@ public sealed class RigctldConnection : TcpRigConnection
     public override bool SetMode(RigCwMode mode)
     {
         // Nothing is sent, so None always reports success.
-        if (mode == RigCwMode.None) return true; // no CW TX → leave the mode as is
+        if (mode == RigCwMode.Unchanged) return true; // no CW TX → leave the mode as is
         Send(RigctldProtocol.SetMode(mode));
         var line = Line();
         return line != null && RigctldProtocol.TryParseReport(line, out var code) && code == 0;
@@ -180,7 +180,7 @@ public sealed class RigctldConnection : TcpRigConnection
         var reply = SplitCmd(CivTagProtocol.SendRaw(CivSplit.Frame(cmd)), what);
         var (kind, _, rprt) = CivTagProtocol.Parse(reply);
         if (kind == CivTagProtocol.Kind.Ok) return true;
-        SplitError = kind == CivTagProtocol.Kind.None
+        SplitError = kind == CivTagProtocol.Kind.NoAnswer
             ? $"{what}: no reply from the Paragon (even after a retry)"
             : kind == CivTagProtocol.Kind.Rejected
                 ? $"{what}: Paragon rejected (FA)"
@@ -258,7 +258,7 @@ public sealed class RigctldConnection : TcpRigConnection
         var reply = SplitCmd(CivTagProtocol.SendRaw(cmd), what);
         var (kind, _, rprt) = CivTagProtocol.Parse(reply);
         if (kind == CivTagProtocol.Kind.Ok) return true;
-        SplitError = kind == CivTagProtocol.Kind.None
+        SplitError = kind == CivTagProtocol.Kind.NoAnswer
             ? $"{what}: no reply from the Paragon (even after a retry)"
             : kind == CivTagProtocol.Kind.Rejected
                 ? $"{what}: Paragon rejected (FA)" + (on ? " – same mode on VFO A and B? TX active?" : "")
@@ -286,7 +286,7 @@ public sealed class RigctldConnection : TcpRigConnection
             activeAfter = 'A';
         }
         // The mode is set before it is read back, so the copy to VFO B carries the requested mode.
-        if (setMode != RigCwMode.None && !SetMode(setMode))
+        if (setMode != RigCwMode.Unchanged && !SetMode(setMode))
         {
             SplitError = $"Split on: mode {setMode} on VFO A not set";
             return false;
@@ -320,7 +320,7 @@ public sealed class RigctldConnection : TcpRigConnection
             if (!ok)
                 err = kind == CivTagProtocol.Kind.Rejected
                     ? $"Split on: mode {set0} on VFO B: Paragon rejected (FA)"
-                    : kind == CivTagProtocol.Kind.None
+                    : kind == CivTagProtocol.Kind.NoAnswer
                         ? $"Split on: mode {set0} on VFO B: no reply from the Paragon"
                         : $"Split on: mode {set0} on VFO B: reply “{(mc ?? "").Trim()}“";
         }
