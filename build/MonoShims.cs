@@ -85,6 +85,7 @@ internal static class MonoShims
         public Task<byte[]> ReadAsByteArrayAsync(CancellationToken ct) => c.ReadAsByteArrayAsync();
         public Task<Stream> ReadAsStreamAsync(CancellationToken ct) => c.ReadAsStreamAsync();
         public Task<string> ReadAsStringAsync(CancellationToken ct) => c.ReadAsStringAsync();
+        public Task CopyToAsync(Stream stream, CancellationToken ct) => c.CopyToAsync(stream);
     }
 
     extension(HttpRequestException e)
@@ -96,6 +97,10 @@ internal static class MonoShims
     extension(Process p)
     {
         public void Kill(bool entireProcessTree) => p.Kill();
+        public async Task WaitForExitAsync(CancellationToken ct = default)
+        {
+            while (!p.HasExited) await Task.Delay(20, ct).ConfigureAwait(false);
+        }
     }
 
     extension(StringBuilder sb)
