@@ -8,12 +8,10 @@ using DaldeLia.Core.Audio;
 using DaldeLia.Core.Decoding;
 using DaldeLia.Core.Diagnostics;
 using DaldeLia.Core.Display;
-using DaldeLia.Core.Driver;
 using DaldeLia.Core.Host;
 using DaldeLia.Core.Rig;
 using DaldeLia.Core.Sources;
 using DaldeLia.Core.Spots;
-using DaldeLia.Core.Telnet;
 
 namespace DaldeLia.App;
 

@@ -14,7 +14,6 @@ namespace DaldeLia.App
 {
     public sealed partial class MainForm : Form
     {
-        private WaterfallProcessor _wf { get; }
 
         private void ShowUncleanNotice()
         {

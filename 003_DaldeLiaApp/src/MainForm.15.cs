@@ -3,27 +3,18 @@ using System.IO.Ports;
 using System.Linq;
 using System.Net.Http.Headers;
 using System.Runtime.InteropServices;
-using AudioCaptureDevice = DaldeLia.Core.Audio.AudioCaptureDevice;
 using DaldeLia.Core.Audio;
-using DaldeLia.Core.Census;
-using DaldeLia.Core.Cw;
-using DaldeLia.Core.DeviceTest;
 using DaldeLia.Core.Diagnostics;
 using DaldeLia.Core.Display;
 using DaldeLia.Core.Host;
-using DaldeLia.Core.Instance;
-using DaldeLia.Core.PotaSota;
 using DaldeLia.Core.Rig;
-using DaldeLia.Core.Rbn;
 using DaldeLia.Core.Sdr;
 using DaldeLia.Core.Lookup;
 using DaldeLia.Core.Logbook;
 using DaldeLia.Core.Rtty;
 using DaldeLia.Core.Spots;
-using DaldeLia.Core.Update;
 using DaldeLia.Prop;
 using NAudio.Wave;
-using SdrRateDevice = DaldeLia.Core.Audio.AudioCaptureDevice;
 
 namespace DaldeLia.App;
 

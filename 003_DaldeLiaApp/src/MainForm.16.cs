@@ -6,19 +6,13 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Windows.Forms;
-using DaldeLia.Core.Cat;
 using DaldeLia.Core.Diagnostics;
 using DaldeLia.Core.Display;
-using DaldeLia.Core.DxCluster;
-using DaldeLia.Core.Geo;
 using DaldeLia.Core.Host;
 using DaldeLia.Core.Logbook;
 using DaldeLia.Core.Lookup;
-using DaldeLia.Core.Radio;
-using DaldeLia.Core.Scp;
 using DaldeLia.Core.Sources;
 using DaldeLia.Core.Spots;
-using DaldeLia.App.Properties;
 
 namespace DaldeLia.App;
 

@@ -5,7 +5,6 @@ using System.Text;
 using DaldeLia.Prop;
 using DaldeLia.Core.Diagnostics;
 using DaldeLia.Core.Display;
-using DaldeLia.Core.Hardware;
 using DaldeLia.Core.Host;
 
 namespace DaldeLia.App;

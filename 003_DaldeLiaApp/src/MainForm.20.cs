@@ -7,24 +7,12 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using DaldeLia.Core.Cat;
-using DaldeLia.Core.Clock;
 using DaldeLia.Core.Dsp;
 using DaldeLia.Core.Diagnostics;
 using DaldeLia.Core.Display;
-using DaldeLia.Core.Grid;
-using DaldeLia.Core.Group;
 using DaldeLia.Core.Host;
 using DaldeLia.Core.Lookup;
-using DaldeLia.Core.Prop;
-using DaldeLia.Core.Qso;
-using DaldeLia.Core.Source;
-using DaldeLia.Core.Logging;
-using DaldeLia.Core.Macros;
-using DaldeLia.Core.Telnet;
-using DaldeLia.Core.Tx;
 
-using DaldeLia.Resources;
 
 namespace DaldeLia.App;
 #pragma warning disable IDE1006

@@ -27,7 +27,6 @@ public sealed partial class MainForm : Form
     private static readonly Color StartRunBack = Color.FromArgb(200, 230, 201);
     private static readonly Color StartRunFore = Color.FromArgb(27, 94, 32);
 
-    private WaterfallProcessor _wf { get; }
 
     private MeterBlockA2 BuildMeterBlockA2()
     {

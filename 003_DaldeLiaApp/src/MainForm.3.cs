@@ -165,7 +165,7 @@ public sealed partial class MainForm : Form
     /// </summary>
     private Dictionary<string, string> _callStatus = new(StringComparer.OrdinalIgnoreCase);
     private StatusStrip _status = new();
-    private Dictionary<ToolStripStatusLabel, (string, string)> _stText = new();
+    private Dictionary<ToolStripStatusLabel, (string Full, string Shown)> _stText = new();
     private ToolTip _tip = new();
     private DateTime _bandHzSaved = DateTime.MinValue;
     private CatJumpGate _viewGate = new();
@@ -187,7 +187,7 @@ public sealed partial class MainForm : Form
     private long _blankSeen = -1;
     private DateTime _blankUntil = DateTime.MinValue;
     private GcPauseSampler _gcSampler = new();
-    private Queue<(DateTime, long)> _nonCwHist = new();
+    private Queue<(DateTime T, long Removed)> _nonCwHist = new();
     private SignalMeter _meter = new() { Visible = false };
     private Stopwatch _meterClock = Stopwatch.StartNew();
     private double _meterDbfs = double.NaN;

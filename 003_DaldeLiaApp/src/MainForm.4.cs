@@ -1,11 +1,8 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using DaldeLia.Core.Decode;
 using DaldeLia.Core.Host;
-using DaldeLia.Core.Log;
 using DaldeLia.Core.Sdr;
-using DaldeLia.Core.Spot;
 
 namespace DaldeLia.App;
 

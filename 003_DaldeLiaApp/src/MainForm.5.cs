@@ -7,12 +7,10 @@ using System.Linq;
 using System.Runtime;
 using System.Windows.Forms;
 using DaldeLia.Core.Audio;
-using DaldeLia.Core.Buckmaster;
 using DaldeLia.Core.Decoding;
 using DaldeLia.Core.Diagnostics;
 using DaldeLia.Core.Display;
 using DaldeLia.Core.Host;
-using DaldeLia.Core.ImportExport;
 using DaldeLia.Core.Rig;
 using DaldeLia.Core.Sdr;
 

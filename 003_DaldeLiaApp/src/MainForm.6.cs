@@ -6,22 +6,12 @@ using System.Windows.Forms;
 using NAudio.Wave;
 using DaldeLia.Core.Decoding;
 using DaldeLia.Core.Display;
-using DaldeLia.Core.Skimming;
 using DaldeLia.Core.Sources;
-using DaldeLia.App.MainSwf;
-using DaldeLia.Core.Cluster;
 using DaldeLia.Core.Host;
-using DaldeLia.Core.Processing;
-using DaldeLia.Core.Ops;
-using DaldeLia.Core.Platform;
-using DaldeLia.Core.Rex;
 using DaldeLia.Core.Rig;
 using DaldeLia.Core.Sdr;
-using DaldeLia.Core.Sounding;
 using DaldeLia.Core.Diagnostics;
 using DaldeLia.Core.Spots;
-using DaldeLia.Core.Grid;
-using DaldeLia.Core.Text;
 using DaldeLia.Core.Rtty;
 
 namespace DaldeLia.App

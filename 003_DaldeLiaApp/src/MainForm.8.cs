@@ -7,10 +7,8 @@ using DaldeLia.Core.Decoding;
 using DaldeLia.Core.Diagnostics;
 using DaldeLia.Core.Display;
 using DaldeLia.Core.Host;
-using DaldeLia.Core.N1mm;
 using DaldeLia.Core.Sdr;
 using DaldeLia.Core.Spots;
-using DaldeLia.Core.Util;
 
 namespace DaldeLia.App;
 

@@ -4,20 +4,10 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
 using DaldeLia.Core.Audio;
-using DaldeLia.Core.Cat;
-using DaldeLia.Core.Decode;
-using DaldeLia.Core.Decode.Cw;
-using DaldeLia.Core.Decode.Rtty;
 using DaldeLia.Core.Display;
-using DaldeLia.Core.Dtd;
 using DaldeLia.Core.Host;
 using DaldeLia.Core.Rig;
-using DaldeLia.Core.Rx;
-using DaldeLia.Core.Rx.SdrIq;
-using DaldeLia.Core.Pipeline;
 using DaldeLia.Core.Spots;
-using DaldeLia.Core.Alerts;
-using DaldeLia.Core.Log;
 using System.Linq;
 
 namespace DaldeLia.App;
@@ -359,7 +349,7 @@ public sealed partial class MainForm : Form
     private void StartDxSplit()
     {
         // Precondition: _upSel is set.
-        var (call, freqHz, offHz) = _upSel!.Value;
+        var (freqHz, call, offHz) = _upSel!.Value;
         RigController? rc = _rig.Controller;
         string? why = rc == null ? "Split: no TRX control selected (Setup → Transceiver …)"
             : !rc.Connected ? "Split not possible: TRX disconnected"

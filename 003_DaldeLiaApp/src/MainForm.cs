@@ -37,100 +37,53 @@ public sealed partial class MainForm : Form
 
     private static string AppVersion() => "1.0";
 
-    private readonly SkimmerView _view;
-    private readonly BandScopeView _scope;
-    private readonly Panel _hiddenCombos;      // Source/Device/Channel: bedient über das Menü
-    private readonly CheckBox _chkMonitor;
-    private readonly CwMonitor _monitor;
-    private readonly CheckBox _chkClicks;
-    private readonly Splitter _scopeSplit;     // Trennlinie Wasserfall / Bandscope
-    private readonly DisplayTextStore _store = new(xMax: 0.45);
-    private readonly CallList _callList = new();
     private CallListForm? _callForm;
-    private readonly Stopwatch _storeClock = new();
     private int _frameNo;
-    private readonly Dictionary<int, DataGridViewRow> _rows = new();
-    private readonly Dictionary<int, long> _textCleared = new();
-    private DateTime _clipUntil;
     private double _clipShown;
-    private string? _srcStatus;
-    private DateTime _srcStatusUntil;
     private bool _srcStatusTrx;
     private bool? _lastRigConnected;
     private long? _tuneTarget;
-    private readonly DataGridView _grid;
-    private readonly ListBox _spotList;
-    private readonly TabControl _tabs;
-    private readonly SplitContainer _split;
-    private readonly Dictionary<string, string> _callStatus = new();
     private int _tick;
 
     // Statusleiste des Hauptfensters:
-    private readonly StatusStrip _status;
-    private readonly ToolStripStatusLabel _stLevel, _stTx, _stClip, _stTrx, _stSpots, _stRec,
-        _stInfo, _stRender, _stLoad, _stScp;
-    private readonly Dictionary<ToolStripStatusLabel, (string txt, string tip)> _stText = new();
-    private readonly System.Windows.Forms.Timer _uiTimer;
 
-    private readonly ToolStripMenuItem _miTextOne, _miTextCol, _miBar, _miCollapse, _miRecord, _miStats;
     private ToolStripMenuItem? _miToneMode;
     private ToolStripMenuItem? _miSpkrSettings;
-    private readonly ToolTip _tip;
-    private string? _toneModeShown;
 
     /// <summary>Mindestbreite des Fensters mit dem aktuellen Menü (erst im Formular messbar).</summary>
     private int _menuMinW;
 
-    private readonly Panel _ctlPanel;
-    private readonly FlowLayoutPanel _row1L, _row1R, _row2L, _row2R;
-    private readonly Panel _row1, _row2;
-    private Control[]? _sdrItems;
     private Control? _khzPair;
 
     private bool _regionSync;
     private bool _bandFromTrx;                 // Band folgt dem TRX → kein SetBand-Rückruf
 
     private BandSync? _bandSync;
-    private DateTime _bandHzSaved;
 
-    private readonly CatJumpGate _viewGate;
     private bool _trxOutside;
 
-    private readonly SdrCenterFollow _centerFollow = new();
 
-    private readonly WheelTuner _wheel = new(TimeSpan.FromMilliseconds(250));
-    private readonly Stopwatch _wheelClock = new();
     private (long target, long center, long current, long span) _guardLogged;
     private DateTime _guardLogAt;
 
     private DaldeLia.Core.Display.DisplayRow? _selRow;   // Decoder-Signal, auf das getunt wurde
     private DaldeLia.Core.Display.DisplayRow? _trxRow;   // Signal, dem der TRX folgt
     internal const double TrxHysteresisHz = 25.0;
-    private double _selHz;
     private bool _centerProgrammatic;
     private bool _syncingAuto;
 
     private readonly AppSettings _settings;
     private readonly SkimmerHost _host;
-    /// <summary>
-    /// This is a concurrent queue, so actions can be enqueued from any thread without locking.
-    /// </summary>
-    private readonly ConcurrentQueue<Action> _uiActions = new();
-    /// <summary>Letzte von Hand gewählte Textfarbe.</summary>
-    private Color _manualColor;
     private int? _safeRate;
     /// <summary>Diagnosefenster (Menü) – null, solange es geschlossen ist.</summary>
     private DiagnosticsForm? _diagForm;
-    private DateTime _nextDiagLog;
 
     // ------------------------------------------------------------------
     // Quelle
     // ------------------------------------------------------------------
-    private Task? _sourceTask;
     private long _sourceGeneration;
     private bool _sourceStopping;
     private bool _sourceStarting;
-    private string? _sourceName;
     private bool _sdrMode;
     private bool _closeApproved;
     private bool _recShown;
@@ -138,26 +91,20 @@ public sealed partial class MainForm : Form
     private bool _gotFrame;
     private Stopwatch? _waitStart;
 
-    private readonly TickerFeed _tickerFeed = new();
     private (long hz, DateTime since)? _pendingTune;
     private ContextMenuStrip? _ctx;                          // Rechtsklickmenü der Spotliste
     private ICallLookup? _lookup;
     private bool _kHooked;
 
     internal const string ToneMutedText = "Tone muted: TX detected";
-    private bool _srcSwitch;
     private bool _spanSync;
     private bool _closingMain;
     private const int DockedCallListWidth = 300;
     private bool _placingCallForm;
 
-    private readonly Dictionary<string, double?> _dxKm;
-    private string? _dxKmLoc;
-    private (double, string, int)? _upSel;
-    private (long, string, DateTime, bool)? _dxSplit;
+    private (double FreqHz, string Call, int OffHz)? _upSel;
+    private (long, string Call, DateTime, bool)? _dxSplit;
     private bool _splitSync;
-    private string? _lastSplitStatus;
-    private string? _dxStartStatus;
     /// <summary>
     /// The field is volatile, so a write on one thread is seen by reads on another without a lock.
     /// </summary>
@@ -167,53 +114,18 @@ public sealed partial class MainForm : Form
     private (double, string)? _lastStation;
     private (string, long)? _dx;
     private double _dxSpanBefore;
-    private readonly RstWatch _rst;
     private const double DxChannelHz = 250.0;
-    private long _blankSeen;
-    private DateTime _blankUntil;
     private string? _shownSaveProblem;
-    private readonly GcPauseSampler _gcSampler;
 
     // ------------------------------------------------------------------
     // Bedienelemente
     // ------------------------------------------------------------------
-    private readonly ComboBox _cbSource, _cbDevice, _cbChannel, _cbBand, _cbRate, _cbRf, _cbIf;
-    private readonly ToolStripMenuItem _miSwap;
-    private readonly ToolStripMenuItem _miBandAuto;
     private ToolStripMenuItem? _miRtl;
     private ToolStripMenuItem? _miRsp;
     private ToolStripMenuItem? _miSdrCal;
-    private readonly ToolStripMenuItem _miPalGreen, _miPalClassic;
-    private readonly ComboBox _cbSpan;
-    private readonly NumericUpDown _numCenter, _numHold;
-    private readonly Button _btnRefresh, _btnStart;
-    private readonly ToolStripMenuItem _miFile;
-    private readonly TrackBar _tbGain;
-    private readonly Label _lblGain;
-    private readonly ComboBox _cbSens;
-    private readonly ComboBox _cbDecoder;
-    private readonly TrackBar _tbVol;
-    private readonly Label _lblVol;
 
-    private readonly IqOutput _iqOut;
 
-    private readonly ComboBox _cbRegion;
-    private readonly CheckBox _chkCalls;
 
-    private readonly CheckBox _chkScope;
-    private readonly CheckBox _chkBlanker, _chkTx;
-    private readonly ComboBox _cbRange;
-    private readonly CheckBox _chkTable;
-    private readonly CheckBox _chkSplit, _chkDx;
-    private readonly CheckBox _chkDecClicks;
-    private readonly MenuStrip _menu;
-    private readonly TrxTextLine _trxLine;
-    private readonly Panel _topBox;
-    private readonly Panel _sliders;
-    private readonly TrackBar _tbRx;
-    private readonly Label _lblRx;
-    private readonly TrackBar _tbSnr;
-    private readonly Label _lblSnr;
 
     /// <summary>
     /// Tooltip text; the range and step it names (−10 … +15 dB, 1 dB) have to stay in step with the
@@ -225,9 +137,6 @@ public sealed partial class MainForm : Form
         "−10 dB = no threshold (as until v0.7.3.13). Existing channels remain.\n" +
         "The callsign list is not filtered by this.";
 
-    private readonly TrackBar _tbDec;
-    private int _decPosA12;
-    private readonly Label _lblDec;
     /// <summary>
     /// Tooltip text; the range it names (10 … 400, MAX above) has to stay in step with the Dec.
     /// slider.
@@ -237,45 +146,29 @@ public sealed partial class MainForm : Form
         "MAX (top) = the throttle controls the load automatically (as before, at most 400). Default 100.\n" +
         "Below MAX the throttle is off: hard upper limit, the operator is responsible for the load.\n" +
         "Dragging down closes surplus channels immediately (weakest first).";
-    private readonly CheckBox _chkRec;
-    private readonly CheckBox _chkAgc;
-    private readonly CheckBox _chkOnlyCalls;
-    private readonly TextBox _txtCenterRo;
-    private readonly System.Windows.Forms.Timer _rxApply;
     private Control? _recAgcPair;
-    private int _sliderColW;
     private bool _layingTop;
-    private RxKind _rxKind;
     private bool _rxSync;
-    private int _rxPending;
     private const int SliderColumns = 4;
 
     private bool _dockMoving;                // eigenes Bewegen der Fenster (keine Endlosschleife)
     private bool _dockReady;
     private bool _mainMoveLoop;
 
-    private readonly QsoDraft _qso;
     private QsoForm? _qsoForm;
     private LookupChain? _qsoChain;
     private string? _qsoOff;
     private bool _placingQso;
-    private readonly ToolStripMenuItem _miQso;
     private bool _qsoClosingByCode;
-    internal Func<IWin32Window, bool>? QsoAskDiscard;
     private System.Windows.Forms.Timer? _qsoPendTimer;
     private ParagonTagRequest? _tagHooked;
     private PropForm? _propForm;
-    private readonly System.Windows.Forms.Timer _propSpotTimer;
-    private readonly System.Windows.Forms.Timer _propBandTimer;
     private QrzLookup? _mapQrz;
     private PropQrzLocator? _propQrz;
     internal const int RttySdrIqRate = 196078;
-    private readonly GlobeButton _btnGlobe;
     internal Action<string>? PropLookupOverride;
     private string? _mapMarkCall;
     private LookupResultForm? _lookupForm;
-    private readonly CheckBox _chkTxt;
-    private readonly CheckBox _chkF10;
     private ToolStripControlHost? _hostTxt;
     private ToolStripControlHost? _hostF10;
     private ToolStripMenuItem? _miF10Ref;
@@ -284,7 +177,6 @@ public sealed partial class MainForm : Form
     private LotwService? _lotw;                                  // QSL / LoTW (null = aus)
     private QrzConfirmService? _qrzGreen;
     private int _qrzGreenKey = -1;
-    private readonly System.Windows.Forms.Timer _qrzGreenTimer = new();
     private bool _lotwRefreshQueued, _qrzRefreshQueued;
     private QrzConfirmService.Mode _qrzGreenShown = QrzConfirmService.Mode.Off;
     /// <summary>
@@ -297,15 +189,12 @@ public sealed partial class MainForm : Form
 
     internal const int SoftrockIndex = 4;
     private ToolStripMenuItem _miSoftrock = null!;
-    internal Func<List<(int number, string name)>>? SoftrockDevicesProvider;
-    internal Func<int, List<int>>? SoftrockRatesProvider;
     internal Action<string>? SoftrockMessageOverride;   // null = MessageBox.Show
 
     private int _softrockBad;
     private bool _softrockWarned;
 
     private UpCallResolver? _upFix;
-    private readonly ToolStripMenuItem _miLogbook = null!;
     private LogDb? _logDb;
     private string? _logDbProblem;
     private QslUpload? _qsl;
@@ -313,14 +202,9 @@ public sealed partial class MainForm : Form
     private System.Net.Http.HttpClient? _qslHttp;
     private LogbookForm? _logForm;
     private System.Windows.Forms.Timer? _trxFollow;
-    private readonly List<Task> _uploads = new();
     private PropController? _propBg;
-    private readonly System.Windows.Forms.Timer _propBgDelay;
 
-    private readonly StartTrxSync _startTrx = new();
-    private readonly CheckBox _chkAB;
     internal bool TestAbForce;
-    internal char? TestAbVfo;
     private SpeechOutput? _speech;
     private string? _speechCall;
     private bool _speechErrorShown;
@@ -330,7 +214,6 @@ public sealed partial class MainForm : Form
     /// </summary>
     private const int WM_SYSKEYUP = 0x0105;
     private const int VK_F10 = 0x79;
-    private readonly CheckBox _chkN1mm;
     private const string N1mmTip =
         "N1MM+: N1MM+ mode on/off (lights up green = on).\n" +
         "On: UDP to N1MM+ and Telnet spot server on, TRX control disconnected (rigctld stopped, COM port free for N1MM+).\n" +
@@ -339,17 +222,11 @@ public sealed partial class MainForm : Form
         "From v0.9.9.0: On starts N1MM+ if it is not running (Setup → 4a2). Gray = settings do not match N1MM+ (click explains).";
     private bool _n1mmRestoring;
     private N1mmSpectrumSender? _n1mmSpec;
-    private string? _n1mmSpecKey;
     private WaterfallProcessor? _n1mmSpecWf;
-    private List<N1mmCheck.Problem>? _n1mmProblems;
     private bool _n1mmClickBusy;
-    private readonly System.Windows.Forms.Timer _tipSweep;
-    private readonly System.Windows.Forms.Timer _n1mmWatchTimer;
     private N1mmWatch? _n1mmWatch;
     internal const string N1mmCategory = "4a2 N1MM+ mode (N1MM+ button)";
     internal const string N1mmCategoryShown = "N1MM+ mode";
-    private readonly System.Windows.Forms.Timer _n1mmFastTimer;
-    private readonly N1mmExitWatch _n1mmExit;
     private N1mmRestoreSteps? _n1mmSteps;
     private Process? _n1mmProc;
     /// <summary>
@@ -357,8 +234,6 @@ public sealed partial class MainForm : Form
     /// read on another.
     /// </summary>
     private volatile bool _n1mmProcExited;
-    private readonly CheckBox _chkDecoder;
-    private readonly GcMinute _gcMinute = new();
     internal const string DecoderTip =
         "Decoder: shows the active decoder – click switches between Viterbi (default) and Classic.\n" +
         "Takes effect immediately, including for running signals (the word in progress is finished, the text remains).\n" +
@@ -368,15 +243,6 @@ public sealed partial class MainForm : Form
     // ------------------------------------------------------------------
     // Bedienfeld
     // ------------------------------------------------------------------
-    private readonly Panel _panel95;
-    private readonly FlowLayoutPanel _carry95;
-    private readonly Panel _khzHost;
-    private readonly Dictionary<string, PanelTile> _tiles;
-    private readonly Dictionary<string, Control> _tileTarget;
-    private readonly ToolStripLabel _miLive;
-    private readonly ToolStripMenuItem _miStart95;
-    private readonly Label[] _sHead;
-    private readonly Label[] _sVal;
     private ControlPanel0995.Geometry _geo95;
     private Font? _capFont95;
     private Font? _subFont95;
@@ -587,37 +453,23 @@ public sealed partial class MainForm : Form
 
     private const int SafeRate = 55_556;
 
-    private readonly Queue<(DateTime at, long frames)> _nonCwHist = new();
-    private readonly SignalMeter _meter = new();
-    private readonly Stopwatch _meterClock = new();
     private double _meterLastSec;
-    private double _meterDbfs;
-    private double _meterDbfsAvg;
-    private double _meterSnr;
     private int _meterFrames;
-    private readonly ToolStripMenuItem _miMeter;
-    private readonly LabelButton _btnMeterCal;
     internal LabelButton TestBtnMeterCal => _btnMeterCal;
     private SMeterCalForm? _calForm;
     private DaldeLia.Core.Display.SMeterAutoCal? _autoCal;
     private Color _autoCalInfoColor = SystemColors.ControlText;
-    private readonly SplitRxBandwidth _splitBw;
 
-    private readonly WheelTuner _txWheel = new(TimeSpan.FromMilliseconds(250));
     private Bitmap? _spkOn, _spkOff;
-    private readonly ToolStripMenuItem _miOnlyCalls;
     private bool _onlyCalls;
     private bool _switchingOnlyCalls;
     private FormWindowState _stateBeforeOnly;
-    private readonly List<Form> _hiddenByOnlyCalls = new();
     private bool _row2Layout;
 
     private ThrottleDiagLogger? _throttleDiag;
 
     internal double TestPanelScale = 1.0;
 
-    private readonly Dictionary<(string family, FontStyle style, int max), Font> _sliderFit = new();
-    private float _minFitPt95;
 
     internal string[]? TestOnA1;
     internal bool? TestRecordingA1;
@@ -626,12 +478,8 @@ public sealed partial class MainForm : Form
     internal long? TestSplitTickMsA6;
 
     private ContextMenuStrip? _testMenu95;
-    private readonly ToolStripMenuItem _miFontMinus99;
-    private readonly ToolStripMenuItem _miFontPlus99;
-    private readonly ToolStripLabel _lblFont99;
     private Font? _menuFont99;
     private Font? _menuBaseFont99;
-    private readonly GivenReports _given99;
     private ContextMenuStrip? _soundMenuA13;
     private ToolStripDropDown? _centerInputA15;
     private ContextMenuStrip? _centerMenuA15;
@@ -640,5 +488,4 @@ public sealed partial class MainForm : Form
     private List<(Form, Rectangle)>? _expandSnap;
     private bool _expandBusy;
     private MeterBlockA2? _block;
-    private readonly StudioFaderA2[] _faders;
 }
