@@ -46,7 +46,7 @@ public sealed partial class MainForm : Form
             ShowSplitAsk();
         }
         SetDxBox(false);
-        SetStatus($"DXpedition off ({why}) – split off", 5, warn: true);
+        SetStatus($"DXpedition off ({why}) – split off", 5, trx: true);
     }
 
     private void OnDxWord(DisplayRow row, string word, double now)
@@ -90,7 +90,7 @@ public sealed partial class MainForm : Form
         var manualEntry = _callList.Entries.FirstOrDefault(x => x.Call == call);
         if (r == null && manualEntry == null)                  // weder Zeile noch Listeneintrag da
         {
-            SetStatus($"{call} is no longer in the list", 5, warn: false);
+            SetStatus($"{call} is no longer in the list", 5, trx: false);
             return;
         }
         // The row's frequency wins. The list entry is only used when no row is given.
@@ -102,7 +102,7 @@ public sealed partial class MainForm : Form
         string nc = CallsignParser.CleanManual(asked);
         if (nc.Length == 0)
         {
-            SetStatus("No letters/digits entered – nothing changed", 6, warn: false);
+            SetStatus("No letters/digits entered – nothing changed", 6, trx: false);
             return;
         }
         var block = CallFilter.BlockReason(nc);
@@ -112,7 +112,7 @@ public sealed partial class MainForm : Form
             // calls are refused here.
             if (block != "List")
             {
-                SetStatus($"“{nc}” not applied ({(block == "Locator" ? "Locator" : "fest gesperrt")})", 6, warn: false);
+                SetStatus($"“{nc}” not applied ({(block == "Locator" ? "Locator" : "fest gesperrt")})", 6, trx: false);
                 MessageBox.Show(this, block == "Locator"
                         ? $"“{nc}” is a grid locator and is never entered as a callsign."
                         : $"“{nc}” is permanently blocked in the program (illegal beacon) and is never entered.",
@@ -124,19 +124,19 @@ public sealed partial class MainForm : Form
                     "Remove it from the block list and enter it?", "Correct callsign",
                     MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) != DialogResult.Yes)
             {
-                SetStatus($"“{nc}” not applied (block list)", 6, warn: false);
+                SetStatus($"“{nc}” not applied (block list)", 6, trx: false);
                 return;
             }
             if (CallFilter.RemoveFromUserList(nc) is { } rmErr)
             {
-                SetStatus($"Block list not changed: {rmErr}", 8, warn: false);
+                SetStatus($"Block list not changed: {rmErr}", 8, trx: false);
                 return;
             }
             // Removing the name from the user list does not clear the built-in list, so check
             // again before entering it.
             if (CallFilter.IsBlocked(nc))                      // auf der ausgelieferten Liste → bleibt gesperrt
             {
-                SetStatus($"“{nc}” is still blocked – please check blacklist.txt by hand", 8, warn: false);
+                SetStatus($"“{nc}” is still blocked – please check blacklist.txt by hand", 8, trx: false);
                 return;
             }
         }
@@ -156,17 +156,17 @@ public sealed partial class MainForm : Form
             // Null means the entry disappeared while the dialog was open.
             if (_callList.CorrectEntry(call, nc) == null)
             {
-                SetStatus($"{call} is no longer in the list", 5, warn: false);
+                SetStatus($"{call} is no longer in the list", 5, trx: false);
                 return;
             }
             _view.RowsChanged();
             var mle = _callForm;
             if (mle != null && !mle.IsDisposed)
             {
-                mle.RefreshList();
+                mle.RefreshList(true);
                 mle.SelectCall(nc);
             }
-            SetStatus($"{call} → {nc} corrected (list entry, set, no spot){note}", note.Length > 0 ? 10 : 6, warn: false);
+            SetStatus($"{call} → {nc} corrected (list entry, set, no spot){note}", note.Length > 0 ? 10 : 6, trx: false);
             return;
         }
         // Capture the Up name before FixCall renames the row. The row's previous call is tried
@@ -194,10 +194,10 @@ public sealed partial class MainForm : Form
         var cf = _callForm;
         if (cf != null && !cf.IsDisposed)
         {
-            cf.RefreshList();
+            cf.RefreshList(true);
             cf.SelectCall(nc);
         }
-        SetStatus($"{call} → {nc} corrected (set, no spot){note}", note.Length > 0 ? 10 : 6, warn: false);
+        SetStatus($"{call} → {nc} corrected (set, no spot){note}", note.Length > 0 ? 10 : 6, trx: false);
     }
 
     /// <summary>Läuft die Korrektur auf der angelegten Station (TRX-Mitte) und liegt kein anderer
@@ -286,7 +286,7 @@ public sealed partial class MainForm : Form
         {
             _shownSaveProblem = AppSettings.SaveProblem;
             if (_shownSaveProblem is { } msg)
-                SetStatus(msg, 30, warn: false);
+                SetStatus(msg, 30, trx: false);
         }
         FitStatus(false);
         UpdateAb0981();
@@ -316,7 +316,7 @@ public sealed partial class MainForm : Form
             {
                 _lastSplitStatus = rig.SplitStatus;
                 if (rig.SplitStatus.Length > 0)
-                    SetStatus(rig.SplitStatus, 8, warn: true);
+                    SetStatus(rig.SplitStatus, 8, trx: true);
             }
             _txHoldNow = _wf != null && _view.TxActive;
             // ??= hooks the delegate only once. It reads _txHoldNow, which is refreshed every

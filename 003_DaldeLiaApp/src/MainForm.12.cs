@@ -96,7 +96,7 @@ public sealed partial class MainForm : Form
         var tone = EffToneMode();
         // In these modes the monitor bandwidth is never touched, and the normal bandwidth is not
         // persisted.
-        if (tone is ToneMode.Split063 or ToneMode.Pitch)
+        if (tone is not (ToneMode.CW or ToneMode.CWR or ToneMode.USB or ToneMode.LSB))
         {
             _splitBw.SetSplit(on);
             return;

@@ -298,7 +298,7 @@ public sealed partial class MainForm : Form
     private void SetupQso()
     {
         _miQso.Click += (_, _) => { if (_qsoForm is { IsDisposed: false, Visible: true }) CloseQsoForm(); else ShowQsoForm(); };
-        _view.CallDoubleClicked += (r, call) => OpenQso(call, QsoSource.MainView, r.FrequencyHz);
+        _view.CallDoubleClicked += (r, call) => OpenQso(call, QsoSource.Skimmer, r.FrequencyHz);
         Move += (_, _) => PlaceDockedQso();
         SizeChanged += (_, _) => PlaceDockedQso();
         Shown += (_, _) => { if (_settings.QsoFormShown) ShowQsoForm(); };
@@ -307,9 +307,9 @@ public sealed partial class MainForm : Form
     /// The call-list window's double clicks start a QSO here.
     private void HookQso(CallListForm cf)
     {
-        cf.EntryDoubleClicked += e => OpenQso(e.Call, QsoSource.CallList, e.FrequencyHz, e.IsRtty ? "RTTY" : "CW");
+        cf.EntryDoubleClicked += e => OpenQso(e.Call, QsoSource.List, e.FrequencyHz, e.IsRtty ? "RTTY" : "CW");
         // An empty-area double click opens the form for a typed call, with no engine frequency.
-        cf.EmptyDoubleClicked += () => OpenQso("", QsoSource.TextBox, null);
+        cf.EmptyDoubleClicked += () => OpenQso("", QsoSource.Input, null);
     }
 
     /// Rebuilds the lookup chain from the credentials.
@@ -340,14 +340,14 @@ public sealed partial class MainForm : Form
         {
             var (hz, pending, pend) = QsoDraft.PickTrx(trx, _pendingTune, DateTime.UtcNow);
             until = pend;
-            return (hz, pending ? QsoSource.TrxPending : QsoSource.Transceiver);
+            return (hz, pending ? QsoSource.TrxTarget : QsoSource.Rig);
         }
         if (engineHz is { } e && SignalRf(e) is { } rf && rf > 0)
         {
-            return (rf, QsoSource.Marker);
+            return (rf, QsoSource.Channel);
         }
 
-        return (null, QsoSource.None);
+        return (null, QsoSource.Empty);
     }
 
     /// Opens/focuses the QSO form and starts a QSO with the frequency and mode at the time of the click.
@@ -386,7 +386,7 @@ public sealed partial class MainForm : Form
         // The generation ties the later lookup to this draft; a newer draft makes a late result
         // stale.
         var gen = _qso.Begin(call, src, click, freq, freqSrc, mode);
-        if (freqSrc == QsoSource.TrxPending && freq is { } pendHz)
+        if (freqSrc == QsoSource.TrxTarget && freq is { } pendHz)
         {
             _qso.SetFreqPending(pendHz, until, false);
             StartQsoPending();
@@ -415,7 +415,7 @@ public sealed partial class MainForm : Form
             _qsoForm?.ShowDraft(null, false);
             return;
         }
-        _qsoForm?.ShowDraft($"Callsign {_qso.Call}, start {_qso[QsoField.Day].Text} UTC", true);
+        _qsoForm?.ShowDraft($"Callsign {_qso.Call}, start {_qso[QsoField.StartUtc].Text} UTC", true);
         StartQsoLookup(_qso.Generation, _qso.Call);
     }
 
@@ -486,7 +486,7 @@ public sealed partial class MainForm : Form
         // No engine frequency here, so the next draft gets the transceiver frequency or none.
         var (freq, src) = QsoFreq(null, out var until);
         _qso.BeginEmpty(freq, src);
-        if (src == QsoSource.TrxPending && freq is { } pendHz)
+        if (src == QsoSource.TrxTarget && freq is { } pendHz)
         {
             _qso.SetFreqPending(pendHz, until, false);
             StartQsoPending();

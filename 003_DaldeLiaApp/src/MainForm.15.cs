@@ -21,8 +21,8 @@ namespace DaldeLia.App;
 public sealed partial class MainForm : Form
 {
     /// <summary>Test hook: opens the QSO form for a callsign (CW).</summary>
-    internal void TestOpenQso(string call) => OpenQso(call, QsoSource.ZbHover, null, "CW");
-    internal void TestOpenQso(string call, string mode) => OpenQso(call, QsoSource.ZbHover, null, mode);
+    internal void TestOpenQso(string call) => OpenQso(call, QsoSource.Skimmer, null, "CW");
+    internal void TestOpenQso(string call, string mode) => OpenQso(call, QsoSource.Skimmer, null, mode);
 
     /// <summary>Test hook: shows the QSO form.</summary>
     internal void TestShowQso() => ShowQsoForm();
@@ -166,13 +166,13 @@ public sealed partial class MainForm : Form
         _qsoPendTimer?.Stop();
         if (r == QsoDraft.PendingState.Confirmed)
         {
-            string txt = "QSO form: frequency confirmed by the TRX (" + _qso[QsoField.Frequency].Text + " kHz)";
+            string txt = "QSO form: frequency confirmed by the TRX (" + _qso[QsoField.Freq].Text + " kHz)";
             _qsoForm?.ShowDraft(txt, false);
             ZbLog.Info("QSO", txt);
         }
-        else if (r == QsoDraft.PendingState.Unconfirmed)
+        else if (r == QsoDraft.PendingState.Expired)
         {
-            string txt = "Frequency not confirmed by the TRX – " + _qso[QsoField.Frequency].Text +
+            string txt = "Frequency not confirmed by the TRX – " + _qso[QsoField.Freq].Text +
                          " kHz is the tune target, please check";
             _qsoForm?.ShowDraft(txt, false);
             SetStatus(txt, 10, false);
@@ -195,7 +195,7 @@ public sealed partial class MainForm : Form
         if (tuneHz is not { } hz) { return; }
         // A polled frequency is marked pending and waits for the TRX to confirm it through the 250
         // ms timer. Any other source is taken as is.
-        if (src == QsoSource.TrxPolled) { _qso.SetFreqPending(hz, atUtc, confirmed: true); StartQsoPending(); }
+        if (src == QsoSource.TrxTarget) { _qso.SetFreqPending(hz, atUtc); StartQsoPending(); }
         else { _qso.SetFreqFromTrx(hz); }
         string txt = $"QSO form: frequency {QsoDraft.FormatKHz(hz)} kHz ({QsoDraft.SourceText(src)})";
         _qsoForm?.ShowDraft(txt, true);
@@ -455,7 +455,7 @@ public sealed partial class MainForm : Form
             if (_settings.CenterFromBand && !_settings.BandManualCenterKHz.ContainsKey(_settings.Band))
             {
                 _settings.SdrCenterKHz = BandPlan.DesiredCenterKHz(
-                    BandPlan.Find(_settings.Band), BandPlan.CenterRateHz(_settings.Source, RttySdrIqRate, rtty: true),
+                    BandPlan.Find(_settings.Band), BandPlan.CenterRateHz(_settings.Source, RttySdrIqRate, rsp1Wide: true),
                     _settings.BandManualCenterKHz);
             }
         }

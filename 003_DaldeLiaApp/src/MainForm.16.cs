@@ -55,7 +55,7 @@ public sealed partial class MainForm
         _callList.UpdateRtty("DL5NO", bot + 0.64 * span, 9, false, false, "", now); // RTTY-Dupe
         _view.RowsChanged();
         var cf = new CallListForm(_callList, hz => _view.FormatFreq(hz),
-          _callList.ExpiryMinutes, e => CallColor(e));
+          _callList.ExpiryMinutes, e => CallColor(e, false));
         cf.ManualColor = _manualColor;   // v0.8.0: ab Start die gemerkte Modusfarben-Farbe
         Console.WriteLine("v09 List: " + string.Join(" ", _callList.Entries.Select(e => $"{e.Call}/{e.Mode}/{e.Quality}"))
           + $" | Globe visible {_btnGlobe.Visible}, enabled {_btnGlobe.Enabled}, {_btnGlobe.Width}x{_btnGlobe.Height}");
@@ -198,7 +198,7 @@ public sealed partial class MainForm
         {
             ZbLog.Info("LoTW", _lotw!.Status);
             _view.LotwChanged();
-            if (_callForm is CallListForm cf && !cf.IsDisposed) cf.RefreshList(resetScroll: true);
+            if (_callForm is CallListForm cf && !cf.IsDisposed) cf.RefreshList(true);
             _qsoForm?.ApplyCallColors();
         });
         BuildV094();
@@ -309,8 +309,8 @@ public sealed partial class MainForm
         if (_qrzGreen is null) return;
         ZbLog.Info(_qrzGreen.IsQrz ? "QRZ green" : "HamQTH check", _qrzGreen.Status);
         // Failures stay in the status bar for 20 s, other states for 8 s.
-        if (state is QrzConfirmService.Mode.NoAccess or QrzConfirmService.Mode.Active or QrzConfirmService.Mode.Failed)
-            SetStatus(_qrzGreen.Status, state == QrzConfirmService.Mode.Failed ? 20 : 8);
+        if (state is QrzConfirmService.Mode.NoSubscription or QrzConfirmService.Mode.Active or QrzConfirmService.Mode.Stopped)
+            SetStatus(_qrzGreen.Status, state == QrzConfirmService.Mode.Stopped ? 20 : 8);
     }
 
     /// <summary>Die jüngsten Rufe der Liste zur Bestätigungsabfrage geben</summary>
@@ -318,7 +318,7 @@ public sealed partial class MainForm
     {
         var svc = _qrzGreen;
         // No requests in states where the service cannot answer.
-        if (svc is null || svc.State is QrzConfirmService.Mode.Off or QrzConfirmService.Mode.NoAccess or QrzConfirmService.Mode.Failed) return;
+        if (svc is null || svc.State is QrzConfirmService.Mode.Off or QrzConfirmService.Mode.NoSubscription or QrzConfirmService.Mode.Stopped) return;
         // The newest 200 calls by last heard time; calls shorter than 3 characters are skipped.
         foreach (var e in _callList.Entries.OrderByDescending(x => x.LastUtc).Take(200))
         {
@@ -372,7 +372,7 @@ public sealed partial class MainForm
     }
 
     private bool IsListedInDatabase(string call)
-        => _qrzGreen is { State: QrzConfirmService.Mode.Active or QrzConfirmService.Mode.Failed } svc && svc.IsConfirmed(call);
+        => _qrzGreen is { State: QrzConfirmService.Mode.Active or QrzConfirmService.Mode.Stopped } svc && svc.IsConfirmed(call);
 
     private string CallDatabase => AppSettings.EffectiveDatabase(_settings.CallDatabase, _settings.LookupService);
 
@@ -525,7 +525,7 @@ public sealed partial class MainForm
         // the dialog.
         if (r.Warning is null) { _softrockBad = 0; return; }
         SetStatus(r.Warning, 30);
-        if (r.Verdict is IqVerdict.Mono or IqVerdict.Unbalanced)
+        if (r.Verdict is IqVerdict.SameSignal or IqVerdict.OneChannelSilent)
         {
             // The dialog appears at most once per source.
             if (++_softrockBad >= 2 && !_softrockWarned)

@@ -23,16 +23,16 @@ namespace DaldeLia.App
         private void N1mmAutoStart()
         {
             var r = N1mmLauncher.Ensure(_settings, System.IO.File.Exists, N1mmPathCandidates,
-                null, p => N1mmLauncher.Start(p, minimized: true));
+                null, p => N1mmLauncher.Start(p));
             // The message can span lines. The log gets it flattened to one line, and the status
             // line below shows only the first line.
             ZbLog.Info("N1MM+", r.Message.Replace("\n", " "));
             switch (r.Outcome)
             {
-                case N1mmLauncher.Outcome.Launched:
+                case N1mmLauncher.Outcome.Started:
                     SetStatus("N1MM+ is being started (" + Path.GetFileName(r.Path) + ")", 10.0, false); break;
-                case N1mmLauncher.Outcome.Missing:
-                case N1mmLauncher.Outcome.Declined:
+                case N1mmLauncher.Outcome.NotFound:
+                case N1mmLauncher.Outcome.Failed:
                     SetStatus(r.Message.Split('\n')[0], 20.0, false);
                     MessageBox.Show(r.Message, "Start N1MM+", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     break;
@@ -237,11 +237,11 @@ namespace DaldeLia.App
             bool? mainVisible = proc is null || exited ? null : N1mmWindows.MainVisible(proc.Id);
             switch (_n1mmExit.Tick(_settings.N1mmMode, mainVisible, exited, DateTime.UtcNow))
             {
-                case N1mmExitWatch.Step.WindowClosed:
+                case N1mmExitWatch.Step.ShowWait:
                     ZbLog.Info("N1MM+", "N1MM+ main window closed – wait notice shown, RENRERA is restored when N1MM+ has ended");
                     BeginN1mmRestoreUi();
                     break;
-                case N1mmExitWatch.Step.StillRunning:
+                case N1mmExitWatch.Step.Cancel:
                     ZbLog.Info("N1MM+", "N1MM+ still running (window back or 20 s) – wait notice ended, N1MM+ mode stays on");
                     // N1MM+ came back instead of ending, so the wait state is cleared and the
                     // N1MM+ view is shown again.
@@ -250,7 +250,7 @@ namespace DaldeLia.App
                     ShowN1mm();
                     SyncTiles95();
                     break;
-                case N1mmExitWatch.Step.Exited:
+                case N1mmExitWatch.Step.Restore:
                     N1mmLeaveStepwise();
                     break;
             }

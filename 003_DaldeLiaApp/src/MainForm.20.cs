@@ -243,8 +243,8 @@ public sealed partial class MainForm : Form
 
     // True for a call confirmed by an active QRZ.COM lookup.
     bool QrzGreenA15(string c)
-        => _qrzGreen is { IsQrz: true, State: QrzConfirmService.Mode.Working or
-            QrzConfirmService.Mode.Verified } qs && qs.IsConfirmed(c);
+        => _qrzGreen is { IsQrz: true, State: QrzConfirmService.Mode.Active or
+            QrzConfirmService.Mode.Stopped } qs && qs.IsConfirmed(c);
 
     // KHZ tile: ▾ opens the recent centers, the center control opens the kHz input.
     void SetupKhzTileA15()

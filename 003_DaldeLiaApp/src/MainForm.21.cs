@@ -84,7 +84,7 @@ public sealed partial class MainForm : Form
     private string FaderUnitA2(int i) => i switch
     {
         0 or 2 => "dB", // Tone, SNR
-        1 => CurrentRxKind == RxKind.SoundCard ? "" : "dB",
+        1 => CurrentRxKind == RxKind.Sound ? "" : "dB",
         _ => "",
     };
 
@@ -481,7 +481,7 @@ public sealed partial class MainForm : Form
     /// <summary>Tune-knob: in SSB the wheel moves the upper edge of the passband, otherwise it steps the monitor bandwidth.</summary>
     private void OnToneWheel(int n)
     {
-        bool ssb = EffToneMode() is ToneMode.SSB or ToneMode.SSBR;
+        bool ssb = EffToneMode() is ToneMode.USB or ToneMode.LSB;
         if (ssb)
         {
             // 100 Hz per wheel notch. The upper edge stays at least 1000 Hz above the lower one

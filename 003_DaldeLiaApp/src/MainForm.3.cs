@@ -902,7 +902,7 @@ public sealed partial class MainForm : Form
         // in the SSB modes the high-cut frequency.
         _view.MonitorBwWheel += n =>
         {
-            if (EffToneMode() is ToneMode.Usb or ToneMode.Lsb) // SSB: adjust the *high-cut* frequency
+            if (EffToneMode() is ToneMode.USB or ToneMode.LSB) // SSB: adjust the *high-cut* frequency
             {
                 int lo = _settings.SsbLowHz;
                 // The high cut moves in 100 Hz steps per notch and stays between 1000 Hz above the

@@ -438,7 +438,7 @@ public sealed partial class MainForm : Form
     {
         1 => ChannelSelect.Left,
         2 => ChannelSelect.Right,
-        _ => ChannelSelect.Both,
+        _ => ChannelSelect.Mix,
     };
 
     private void UpdateGainLabel() => _lblGain.Text = $"{_tbGain.Value} dB";

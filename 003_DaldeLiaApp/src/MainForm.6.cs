@@ -61,7 +61,7 @@ namespace DaldeLia.App
       try { state = forceTooOld ? SdrPlayApiState.TooOld : SdrPlayAssistant.Probe(); offered = Rsp1UsbScan.Present(); }
       catch (Exception ex) { ZbLog.Ignored("SdrPlay.Probe", ex); return true; }
       if (!SdrPlayAssistant.ShouldShow(state, offered.Count > 0, RspSelected, atStartup,
-        _settings.SdrPlayHintDismissed)) return state == SdrPlayApiState.Ok;
+        _settings.SdrPlayHintDismissed)) return state == SdrPlayApiState.Installed;
       using (SdrPlayAssistantDialog d = new SdrPlayAssistantDialog(state, offered, detail,
         _settings.SdrPlayHintDismissed))
       {
@@ -186,7 +186,7 @@ namespace DaldeLia.App
 
     private CwDisplayConvention Convention
     {
-      get { return _settings.CwDisplay == "Bfo" ? CwDisplayConvention.Bfo : CwDisplayConvention.Rig; }
+      get { return _settings.CwDisplay == "Bfo" ? CwDisplayConvention.Bfo : CwDisplayConvention.Traeger; }
     }
     /// Mirroring as on the rig (mode CW-R toggles it via the rig itself).
     private bool EffReverse
@@ -196,7 +196,7 @@ namespace DaldeLia.App
         RigController r = _rig.Controller;
         // Rig mode CW-R inverts the stored reverse setting; every other mode and no rig use it as
         // it is.
-        return r != null && r.Mode == RigOpMode.CwR ? !_settings.CwReverse : _settings.CwReverse;
+        return r != null && r.Mode == RigOpMode.CWR ? !_settings.CwReverse : _settings.CwReverse;
       }
     }
 
@@ -206,21 +206,21 @@ namespace DaldeLia.App
     {
       switch (mode)
       {
-        case RigOpMode.Usb:
+        case RigOpMode.USB:
         {
           // Example: TRX 14,200,000 Hz, SsbLowHz 300 and SsbHighHz 2700 give a range of
           // 14,200,300–14,202,700 with the marker at 14,201,500.
           double lo = trx + _settings.SsbLowHz, hi = trx + _settings.SsbHighHz;
           return ((lo + hi) / 2, lo, hi);
         }
-        case RigOpMode.Lsb:
+        case RigOpMode.LSB:
         {
           // Mirrored below the TRX: the same numbers give 14,197,300–14,199,700.
           double lo = trx - _settings.SsbHighHz, hi = trx - _settings.SsbLowHz;
           return ((lo + hi) / 2, lo, hi);
         }
-        case RigOpMode.Am:
-        case RigOpMode.Fm:
+        case RigOpMode.AM:
+        case RigOpMode.FM:
           return (trx, double.NaN, double.NaN);
         default:
           return (RigTuning.TrxToSignal(trx, Convention, _settings.CwPitchHz, EffReverse), double.NaN, double.NaN);
@@ -317,9 +317,9 @@ namespace DaldeLia.App
         // Any value other than "CW" or "CWR" means Off.
         switch (_settings.RigSetMode)
         {
-          case "CW": return RigCwMode.Cw;
-          case "CWR": return RigCwMode.CwR;
-          default: return RigCwMode.Off;
+          case "CW": return RigCwMode.CW;
+          case "CWR": return RigCwMode.CWR;
+          default: return RigCwMode.Unchanged;
         }
       }
     }
@@ -486,10 +486,10 @@ namespace DaldeLia.App
       if (rig == null || !rig.Connected) return ToneMode.CW;
       switch (rig.Mode)
       {
-        case RigOpMode.Usb: return ToneMode.USB;
-        case RigOpMode.Lsb: return ToneMode.LSB;
-        case RigOpMode.Cw:
-        case RigOpMode.CwR: return EffReverse ? ToneMode.CWR : ToneMode.CW;
+        case RigOpMode.USB: return ToneMode.USB;
+        case RigOpMode.LSB: return ToneMode.LSB;
+        case RigOpMode.CW:
+        case RigOpMode.CWR: return EffReverse ? ToneMode.CWR : ToneMode.CW;
         default: return ToneMode.CW;       // AM/FM: tone only with explicit USB/LSB setting
       }
     }
@@ -527,7 +527,7 @@ namespace DaldeLia.App
         if (!double.IsNaN(plo) && !double.IsNaN(phi))
         {
           RigController rig2 = _rig.Controller;
-          hz = (rig2 != null && rig2.Mode == RigOpMode.Lsb) ? phi + _settings.SsbLowHz : (plo - _settings.SsbLowHz);
+          hz = (rig2 != null && rig2.Mode == RigOpMode.LSB) ? phi + _settings.SsbLowHz : (plo - _settings.SsbLowHz);
         }
       }
       _monitor.Mode = mode;
@@ -652,7 +652,7 @@ namespace DaldeLia.App
     {
       ApplyTextView();
       _view.Palette = DaldeLia.Core.Host.StoredUi.IsClassic(_settings.Palette)
-        ? WaterfallPalette.Classic : WaterfallPalette.New;
+        ? WaterfallPalette.Classic : WaterfallPalette.Green;
       _scope.SetPalette(SkimmerView.BuildPalette(_view.Palette));
       _view.RangeDb = _settings.RangeDb;
       _scope.RangeDb = _settings.RangeDb;

@@ -125,7 +125,7 @@ public sealed partial class MainForm : Form {
                   _callList.SetManual(r, DateTime.UtcNow); // pinned = operator decision
                   RememberManual(call); _view.Flash(r.Key, "PINNED"); SetStatus($"{call} pinned (right-click → Pin = release)", 6); }
             _view.RowsChanged();
-            if (_callForm is { IsDisposed: false }) _callForm.RefreshList();
+            if (_callForm is { IsDisposed: false }) _callForm.RefreshList(true);
         };
         var fix = new ToolStripMenuItem($"Correct …");
         fix.Click += (_, _) => CorrectCall(r, call);
@@ -188,7 +188,7 @@ public sealed partial class MainForm : Form {
                 // logged.
                 BeginInvoke(() => {
                     if (IsDisposed) return;
-                    if (_store.ReapplyK(sht) > 0) { _view.RowsChanged(); if (_callForm is { IsDisposed: false }) _callForm.RefreshList(); }
+                    if (_store.ReapplyK(sht) > 0) { _view.RowsChanged(); if (_callForm is { IsDisposed: false }) _callForm.RefreshList(true); }
                 });
             } catch (InvalidOperationException ex) { ZbLog.Ignored("MainForm.Catch3", ex); }
         };
@@ -235,7 +235,7 @@ public sealed partial class MainForm : Form {
             SetStatus($"“{call}” is not recognized as a callsign – not added to the watch list", 6);
         }
         _view.RowsChanged();
-        if (_callForm is { IsDisposed: false }) _callForm.RefreshList();
+        if (_callForm is { IsDisposed: false }) _callForm.RefreshList(true);
         if (nowMarked) PropMarked(call);
         else if (was && _propForm is { IsDisposed: false }) PushPropSpots();
     }
@@ -253,7 +253,7 @@ public sealed partial class MainForm : Form {
     private void ClearCallList() {
         int n = _callList.ClearListAndColumn(_store);
         _view.RowsChanged();
-        if (_callForm is { IsDisposed: false }) _callForm.RefreshList();
+        if (_callForm is { IsDisposed: false }) _callForm.RefreshList(true);
         SetStatus($"Call list cleared ({n}) – spots and log remain", 6);
     }
 
@@ -291,7 +291,7 @@ public sealed partial class MainForm : Form {
         _host.ForgetCall(call);   // the next copy reads as new again
         if (_propForm is { IsDisposed: false }) PushPropSpots();
         _view.RowsChanged();
-        if (_callForm is { IsDisposed: false }) _callForm.RefreshList();
+        if (_callForm is { IsDisposed: false }) _callForm.RefreshList(true);
         SetStatus($"{call} deleted – will reappear only after a new confirmation", 6);
     }
 

@@ -94,11 +94,11 @@ public sealed partial class MainForm : Form
                     // has returned rather than inside it.
                     BeginInvoke(new Action(() => OnSourceFailed(e.Text)));
                     break;
-                case HostEventKind.RecStateChanged:
+                case HostEventKind.RecordingStopped:
                     UpdateRecButton();
                     SetStatus(e.Text, 20);
                     break;
-                case HostEventKind.TelnetStart:
+                case HostEventKind.TelnetStartStop:
                     // Start only when nothing runs and stop only when something runs, so a
                     // repeated telnet START or STOP does nothing.
                     if (e.Flag && _worker == null) ToggleLive();

@@ -214,8 +214,8 @@ public sealed partial class MainForm
         // container has no active child or reports itself.
         while (c is not null)
         {
-            if (c is PropertyGrid) return Core.Speech.FocusKind.Setup;     // Setup: never consume
-            if (c is DataGridView) return Core.Speech.FocusKind.LogTable;
+            if (c is PropertyGrid) return Core.Speech.FocusKind.PropertyGrid;     // Setup: never consume
+            if (c is DataGridView) return Core.Speech.FocusKind.Grid;
             if (c is ComboBox) return Core.Speech.FocusKind.ComboBox;
             if (c is TextBoxBase) return Core.Speech.FocusKind.TextBox;
             // Focus is often on an inner container; descend to active child
@@ -279,7 +279,7 @@ public sealed partial class MainForm
             _speechErrorShown = true;
             SetStatus("Speech output: Windows speech (SAPI) is not available – " + _speech.Error, 10, false);
         }
-        if (a == Core.Speech.SpeechAction.Mute)
+        if (a == Core.Speech.SpeechAction.ToggleMute)
         {
             // F10: toggle mute (announcement audible when switching ON, too).
             ZbLog.Info("Speech", _speech.Muted ? "F10: on" : "F10: mute");
@@ -318,9 +318,9 @@ public sealed partial class MainForm
         bool con = c?.Connected == true;
         switch (a)
         {
-            case Core.Speech.SpeechAction.Frequency:
+            case Core.Speech.SpeechAction.FreqFull:
                 return Core.Speech.SpeechText.FrequencyFull(con ? c!.FrequencyHz : null, FreqDisplay.TenHz);
-            case Core.Speech.SpeechAction.FrequencyShort:
+            case Core.Speech.SpeechAction.FreqShort:
                 return Core.Speech.SpeechText.FrequencyShort(con ? c!.FrequencyHz : null, FreqDisplay.TenHz);
             case Core.Speech.SpeechAction.Mode:
                 return con ? Core.Speech.SpeechText.Mode(c!.Mode)
@@ -341,7 +341,7 @@ public sealed partial class MainForm
                     Cty.LocatorToLatLon(_settings.MyLocator),
                     ent is null ? null : (ent.Lat, ent.Lon));
             }
-            case Core.Speech.SpeechAction.Time:
+            case Core.Speech.SpeechAction.UtcTime:
                 return Core.Speech.SpeechText.UtcTime(DateTime.UtcNow);
             default:
                 return Core.Speech.SpeechUtterance.One(" ");

@@ -11,4 +11,5 @@ public enum HostEventKind
     TelnetStartStop,
     TelnetLoFreq,
     TelnetStatus,
+    UdpSpot,
 }
