@@ -328,7 +328,7 @@ namespace DaldeLia.App
             }
             SetStatus(msg, 10);
             // Every end is logged; successful fits with their parameters.
-            ZbLog.Info("S-Metre", msg + (c.Ok && SMeterCalibration.Fit(c.Points) is { } f ? $" – S9 at {-f.B / f.C:F1} dBFS, Lead {f.C:F2}" : ""));
+            ZbLog.Info("S-Metre", msg + (c.Ok && SMeterCalibration.Fit(c.Points) is { } f ? $" – S9 at {-f.Offset / f.Slope:F1} dBFS, Lead {f.Slope:F2}" : ""));
         }
 
         private void UpdateMeterBand()

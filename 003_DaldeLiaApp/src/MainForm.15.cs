@@ -518,7 +518,7 @@ public sealed partial class MainForm : Form
         // At most 200 events are taken per tick so one tick's UI work stays bounded, and the rest
         // wait for the next tick. The count is tested before TryGetRttyEvent, so an event is never
         // dequeued and then dropped.
-        while (n++ < 200 && _host.TryGetRttyEvent(ref ev))
+        while (n++ < 200 && _host.TryGetRttyEvent(out ev))
         {
             // ev.MarkHz is relative to the RTTY worker's center – shifted onto the ZB list's center.
             CallEntry? e = _callList.UpdateRtty(ev.Call, ev.MarkHz + off, ev.SnrDb, ev.Confirmed, ev.Cq, ev.CqWord,

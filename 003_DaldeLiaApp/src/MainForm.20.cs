@@ -148,7 +148,7 @@ public sealed partial class MainForm : Form
     internal void RenderWindowA1(long recTick)
     {
         RenderReportDemo99();
-        RenderPanel0999(forceOn: true, withReport: true);
+        RenderPanel0999(running: true, rec: true);
         // The test state is set before SyncTiles95 so the tiles pick it up.
         TestOnA1 = new[] { "TX", "DX", "TXT", "AGC" };
         TestRecordingA1 = true;
@@ -214,7 +214,7 @@ public sealed partial class MainForm : Form
             // final value of i.
             var idx = i;
             var e = new ToolStripMenuItem(SoundMenuA13.Entries[i].Label)
-                { Tag = SoundMenuA13.Entries[i].Kind + " " + SoundMenuA13.Entries[i].Name };
+                { Tag = SoundMenuA13.Entries[i].Target + " " + SoundMenuA13.Entries[i].Args };
             e.Click += (_, _) =>
             {
                 var note = SoundMenuA13.Launch(idx);
@@ -376,7 +376,7 @@ public sealed partial class MainForm : Form
         {
             // An entry outside the current source's range is disabled; a null range disables all
             // entries.
-            var ok = range is { } r && c >= r.Min && c <= r.Max && SdrSelected && !SoftrockSelected;
+            var ok = range is { } r && c >= r.Low && c <= r.High && SdrSelected && !SoftrockSelected;
             var it = new ToolStripMenuItem(CenterHistory.Format(c)) {
                 Checked = Math.Abs(c - _settings.SdrCenterKHz) < 0.05,
                 Enabled = ok, ForeColor = ok ? StudioBar.Text : StudioBar.Sub, Tag = c };

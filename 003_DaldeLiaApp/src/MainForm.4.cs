@@ -18,7 +18,7 @@ public sealed partial class MainForm : Form
         {
             // A label never seen before gets "\0" as its last shown text, so any text it has, even
             // an empty one, counts as a change on the first pass.
-            var cur = _stText.GetValueOrDefault(l, ("", "\0")).Shown;      // zuletzt angezeigter Text – daran prüfen
+            var cur = _stText.GetValueOrDefault(l, (Full: "", Shown: "\0")).Shown;      // zuletzt angezeigter Text – daran prüfen
             // The text differs from what was last shown, so it was set from outside. Store it as
             // the new full text and force a relayout.
             if (l.Text != cur) { _stText[l] = (l.Text ?? "", l.Text ?? ""); force = true; }
@@ -82,38 +82,38 @@ public sealed partial class MainForm : Form
         var miDevice = ComboMenu("Device", _cbDevice);                          // v0.4.8
         var miCh = ComboMenu("Channel", _cbChannel);
         var miReload = new ToolStripMenuItem("Reload audio devices");   // v0.4.3: vorher nur beim Programmstart
-        miReload.Click += async (_, _) => await LoadAudioDevicesAsync(true);
+        miReload.Click += (_, _) => LoadDevices();
         var miRate = ComboMenu("Bandwidth (BW)", _cbRate);
         var miRf = ComboMenu("RF attenuation", _cbRf);
         var miIf = ComboMenu("IF gain", _cbIf);
         var miCal = _miSdrCal = new ToolStripMenuItem("Frequency calibration (ADC clock) …");     // v0.8.6
-        miCal.Click += async (_, _) => await SdrCalibrateAsync();
+        miCal.Click += (_, _) => ShowSdrCalDialog();
         var miRtl = _miRtl = new ToolStripMenuItem("RTL-SDR: mixer, ppm, gain …");
-        miRtl.Click += async (_, _) => await ConfigurePanelAsync(SdrService.OpenRtlPanel);          // v0.4.9: Direct Sampling, PPM, Gain, Bias-T
+        miRtl.Click += (_, _) => ShowRtlDialog();          // v0.4.9: Direct Sampling, PPM, Gain, Bias-T
         var miRsp = _miRsp = new ToolStripMenuItem("RSP1(x): LNA, ZF, AGC, Notch, Bias-T …");
-        miRsp.Click += async (_, _) => await ConfigurePanelAsync(SdrService.OpenMirisPanel);         // v0.4.9
+        miRsp.Click += (_, _) => ShowRsp1Dialog();         // v0.4.9
         var miSoftrock = _miSoftrock = new ToolStripMenuItem("Softrock: device, LO, rate, I/Q balance …");     // v0.6.0
         miSoftrock.ToolTipText = "Capture device, fixed LO frequency (kHz), sample rate, swap I/Q, image balance (amplitude/phase), DC offset.";
-        miSoftrock.Click += async (_, _) => await ConfigurePanelAsync(ConfigureSoftrock);
+        miSoftrock.Click += (_, _) => ShowSoftrockDialog();
         var miApi = new ToolStripMenuItem("Check SDRplay API …");                       // v0.4.9
-        miApi.Click += async (_, _) => await ConfigurePanelAsync(ConfigureSdrplayApi);
+        miApi.Click += (_, _) => CheckSdrPlay(false, null, false);
         mRx.DropDownItems.AddRange(new ToolStripItem[]
         {
             miDevice, miCh, miReload, miRate, miRf, miIf, _miSwap, miCal,       // v0.8.6: ADC-Kalibrierung
             miRtl, miRsp, miApi, miSoftrock, new ToolStripSeparator(), _miBandAuto
         });
-        mRx.DropDownOpening += async (_, _) =>
+        mRx.DropDownOpening += (_, _) =>
         {
             // Tag remembers which device the options were filled for, so they are refilled only
             // when the source now maps to another device.
-            if (_cbDevice.Tag is not string t || t != SdrServiceFactory.Device(_cbSource))
+            if (_cbDevice.Tag is not string t || t != _settings.Source)
             {
                 // Tag is set before the await, so opening the menu again while the fill runs does
                 // not start a second fill.
-                _cbDevice.Tag = SdrServiceFactory.Device(_cbSource);
-                await FillSdrOptionsAsync(false);                          // v0.4.7: beim Öffnen abgleichen (trotz Anlauf-Laden)
+                _cbDevice.Tag = _settings.Source;
+                LoadDevices();                          // v0.4.7: beim Öffnen abgleichen (trotz Anlauf-Laden)
             }
-            UpdateSdrOptionButtons();                                       // v0.4.9: RTL/RSP-Menüpunkte je nach Gerät ein/aus
+            UpdateSourcePanels();                                       // v0.4.9: RTL/RSP-Menüpunkte je nach Gerät ein/aus
             // This runs after the fill, since filling can change which combo boxes are enabled.
             SyncReceiverItems();
         };
@@ -127,11 +127,11 @@ public sealed partial class MainForm : Form
             miIf.Enabled = _cbIf.Enabled;
         }
         SyncReceiverItems();
-        _cbSource.SelectedIndexChanged += async (_, _) =>   // das Gerät liegt jetzt hier im Menü
+        _cbSource.SelectedIndexChanged += (_, _) =>   // das Gerät liegt jetzt hier im Menü
         {
             // When the source is changed by code (_syncingSource), the device list and options are
             // not reloaded.
-            if (!_syncingSource) { await LoadAudioDevicesAsync(true); await FillSdrOptionsAsync(false); }
+            if (!_srcSwitch) LoadDevices();
         };
 
         var mGain = new ToolStripMenuItem("Input");
@@ -141,20 +141,11 @@ public sealed partial class MainForm : Form
         mGain.DropDownItems.Add(new ToolStripControlHost(gainRow) { AutoSize = true });
         // Slider to dB: (Value − 40) / 2. A Value of 40 gives 0 dB and 0 gives −20 dB. The formula
         // must stay the same as in the ValueChanged handler.
-        void ShowGain() => _lblGain.Text = " " + BandScan.FormattedGain(((double)_tbGain.Value - 40.0) / 2.0);
+        void ShowGain() => UpdateGainLabel();
         ShowGain();
-        _tbGain.ValueChanged += (_, _) =>
-        {
-            var db = ((double)_tbGain.Value - 40.0) / 2.0;
-            _lblGain.Text = " " + BandScan.FormattedGain(db);
-            // v0.5.3: im bordeigenen Modus (RTL EARLY/STANDARD) die Regelung an den Regler koppeln – sofort beim
-            // Schieben wirksam; der Scheibenregler bleibt als Anzeige des Ist-Standes eingeklinkt [ressourcenkonform]
-            if (MiriIsExclusive && !_syncingSource && _settings.MiriAfGr == 0)   // RTL bzw. RSPdx / RSPdx-R2
-            { _excGrDb = db; _exclusive?.ApplyRegulation(_cbRf.SelectedIndex, GainSettingIndex(), _excGrDb); }
-        };
         mGain.ToolTipText = "Decoder input level (−40 … 0 dB); no effect when playing back an I/Q file.";
 
-        root.DropDownOpening += (_, _) => UpdateMenuChecks();     // geteilter Handler der Geräteleiste
+        root.DropDownOpening += (_, _) => UpdateSourcePanels();     // geteilter Handler der Geräteleiste
         var miDecClicks = new ToolStripMenuItem("Key-click filter in the decoder")
         {
             CheckOnClick = true, Checked = _chkDecClicks.Checked,
@@ -175,7 +166,7 @@ public sealed partial class MainForm : Form
         var miCouple = new ToolStripMenuItem("Follow the transceiver") { CheckOnClick = true, Checked = _settings.TrxFollowBand,
             ToolTipText = "Band chosen here → TRX via CAT to the VFO frequency last used there (otherwise the CW segment). Off: the TRX is never changed. The skimmer always follows a band change on the TRX.\nOn: if the TRX goes into the CW segment outside the received range, the SDR center follows (v0.5.6)." };
         // Each toggle saves settings.json at once.
-        miCouple.CheckedChanged += (_, _) => { _settings.TrxFollowBand = miCouple.Checked; _settings.Save(); UpdateTuneButton(); };
+        miCouple.CheckedChanged += (_, _) => { _settings.TrxFollowBand = miCouple.Checked; _settings.Save(); SyncTiles95(); };
         var miMode = new ToolStripMenuItem("Read mode via CAT") { CheckOnClick = true, Checked = _settings.RigReadMode,
             ToolTipText = "CW/CWR: pitch offset, USB/LSB: passband as a bar, AM/FM: no offset" };
         miMode.CheckedChanged += (_, _) => { _settings.RigReadMode = miMode.Checked; _settings.Save(); UpdateModeButton(); if (!miMode.Checked) MonitorFrequency(); };
@@ -189,7 +180,7 @@ public sealed partial class MainForm : Form
         {
             ToolTipText = "Reset display and operation to factory defaults (with confirmation).\nDevice, TRX connection, callsign, grid, and Telnet are kept. The current settings.json is backed up first."
         };
-        miDefaults.Click += (_, _) => FactoryReset();
+        miDefaults.Click += (_, _) => ResetToFactory();
         root.DropDownItems.AddRange(new ToolStripItem[]
         {
             mRx, mGain, new ToolStripSeparator()

@@ -217,7 +217,7 @@ public sealed partial class MainForm : Form
         miDiag.Click += (_, _) => OpenDiagnostics();
 
         _menu.Items.AddRange(new ToolStripItem[] { miFile, miView, BuildSettingsMenu(), BuildSetupMenu(), miHelp,
-            _miCollapse, _miStart95 });
+            _miCollapse, _miStart95, _miLive });
         BuildFontButtons99();
         BuildTopToggles(miF10);
         _carry95.Controls.AddRange(new Control[] { _btnStart, _chkTxt, _chkF10 });

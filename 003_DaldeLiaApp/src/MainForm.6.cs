@@ -512,7 +512,7 @@ namespace DaldeLia.App
       if (!_monitor.Running) return;
       ToneMode mode = EffToneMode();
       var ssb = CwToneDsp.SsbRange(_settings.SsbLowHz, _settings.SsbHighHz);
-      int lo = ssb.lo, hi = ssb.hi;
+      int lo = ssb.Lo, hi = ssb.Hi;
       double mhz = _view.TrxLineHz;
       bool live = !double.IsNaN(mhz) && _view.IsShown(mhz);
       // When the TRX frequency is off screen, the monitor uses the selected row if it is still
@@ -540,7 +540,7 @@ namespace DaldeLia.App
       // mirrored CW-R reception included), not the nominal setting. In WIDE
       // mode the marked band equals the nominal one.
       var lohi = CwToneDsp.RfOffsets(mode, _monitor.BandwidthHz, lo, hi, _monitor.PitchHz);
-      double blo = lohi.lo, bhi = lohi.hi;
+      double blo = lohi.Min, bhi = lohi.Max;
       bool wide = mode == ToneMode.USB || mode == ToneMode.LSB;
       // SSB marks the full set width (hi - lo). Plain CW gets no mode label.
       _view.SetMonitorBand(hz + blo, hz + bhi, wide ? (hi - lo) : _monitor.BandwidthHz, mode == ToneMode.CW ? null : ToneModeText(mode));
@@ -615,7 +615,7 @@ namespace DaldeLia.App
       if (!pb && d > 100) label += $" ({hz - trx:+0;-0} Hz)";
       // The call comes only from a decodable RTTY entry within 90 Hz of the channel.
       CallEntry e = _callList.Entries.FirstOrDefault(x => x.IsRtty
-        && x.Quality > EntryQuality.NotDecodable && Math.Abs(x.FrequencyHz - hz) <= 90);
+        && x.Quality > CallQuality.Uncertain && Math.Abs(x.FrequencyHz - hz) <= 90);
       if (e != null) label += "  " + e.Call;
       string strip = RttyTextView.VisibleText(ch.Text);
       // The content key is built from the channel id, e.g. channel 3 gives -1000003.
@@ -632,11 +632,11 @@ namespace DaldeLia.App
       bool[] repairAcs = null;
       foreach (var rg in best.GreyRanges)
       {
-        int a = rg.start;
+        int a = rg.Item1;
         // The grey range is clamped to the committed text. Its positions are mapped to visible
         // indices, and a repair mark also greys the character after it. repairAcs stays null when
         // no range covers any character.
-        for (int p = Math.Max(0, a); p < a + rg.len && p < committed.Length; p++)
+        for (int p = Math.Max(0, a); p < a + rg.Item2 && p < committed.Length; p++)
         {
           if (repairAcs == null) repairAcs = new bool[txt.Length];
           int v = MorseTable.VisibleIndex(committed, p);

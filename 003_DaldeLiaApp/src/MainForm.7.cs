@@ -214,10 +214,10 @@ public sealed partial class MainForm : Form {
     /// <summary>Marked + blacklist behind the lookup window's buttons — the
     /// SAME code as the main-window right-click menu (ToggleMarked, AddToBlacklist).</summary>
     private LookupResultForm.CallActions LookupActions(string call) => new(
-        Marked: () => MarkedCalls.Contains(call),
-        ToggleMarked: () => ToggleMarked(call),
+        IsMarked: () => MarkedCalls.Contains(call),
+        ToggleMark: () => ToggleMarked(call),
         Delete: () => DeleteCall(call),
-        Blacklist: () => AddToBlacklist(call));
+        Block: () => AddToBlacklist(call));
 
     private void ToggleMarked(string call) {
         if (MarkedCalls.Path == null) EnableMarked();

@@ -251,7 +251,7 @@ public sealed partial class MainForm : Form
         else
         {
             WaterfallFrame f = default;
-            while (n++ < 64 && wf.TryGetFrame(ref f))
+            while (n++ < 64 && wf.TryGetFrame(out f))
             {
                 MeterFrame(wf, f);
                 if (scope) _scope.AddSpectrum(f);
@@ -273,7 +273,7 @@ public sealed partial class MainForm : Form
         // Order: manual call, decoded call, else the last word in the committed text that parses
         // as a callsign.
         string? call = r.ManualCall ?? r.Call ?? r.Committed.Split(' ', StringSplitOptions.RemoveEmptyEntries)
-            .Reverse().FirstOrDefault(CallsignParser.IsCallsign);
+            .AsEnumerable().Reverse().FirstOrDefault(CallsignParser.IsCallsign);
         double? sig = SignalRf(r.FrequencyHz);
         // Hz to kHz with one decimal: 14,025,340 Hz gives 140,253.4, which rounds to 140,253,
         // giving 14,025.3 kHz; Math.Round rounds midpoints to even.
@@ -286,7 +286,7 @@ public sealed partial class MainForm : Form
     {
         if (r.ManualCall != null) return true;
         CallEntry? e = _callList.EntryFor(r);
-        return e != null && e.Quality >= CheckQuality.Possible && !e.Displaced;
+        return e != null && e.Quality >= CallQuality.Normal && !e.Displaced;
     }
 
     /// <summary>The station marker follows the call — click in the panoramic display or entry click in the call list.</summary>

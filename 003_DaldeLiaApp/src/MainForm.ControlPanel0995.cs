@@ -282,7 +282,7 @@ public sealed partial class MainForm
                 TextRenderer.MeasureText(b, _sliderValFont95).Width);
 
         _geo95 = ControlPanel0995.Compute(S, maxCap, faceH, subSz, maxSliderCap,
-                                          rows: 4, smallRowH: smH);
+                                          sliderCount: 4, twoLineH: smH);
         foreach (var t in _tiles.Values)   // every fit-tested tile shares the floor
         {
             t.MinPt = _minFitPt95;

@@ -485,7 +485,7 @@ public sealed partial class MainForm : Form
     private ContextMenuStrip? _centerMenuA15;
     internal TextBox? TestCenterBoxA15;
     internal string? TestLastStatusA15;
-    private List<(Form, Rectangle)>? _expandSnap;
+    private List<(Form Form, Rectangle Bounds)>? _expandSnap;
     private bool _expandBusy;
     private MeterBlockA2? _block;
 }

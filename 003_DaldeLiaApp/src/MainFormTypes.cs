@@ -40,14 +40,12 @@ internal sealed class SpotItem
     public override string ToString() => Text;
 }
 
-/// <summary>Sorts the decoder table by frequency (column "Freq"), lowest first.</summary>
+/// <summary>Sorts the decoder table by frequency (row Tag), lowest first.</summary>
 internal sealed class RowComparer : IComparer
 {
     public int Compare(object? x, object? y)
     {
-        static double F(object? o) => o is DataGridViewRow r && r.DataGridView?.Columns["Freq"] is { } c
-            && double.TryParse(Convert.ToString(r.Cells[c.Index].Value, System.Globalization.CultureInfo.InvariantCulture),
-                System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double v) ? v : double.MaxValue;
+        static double F(object? o) => o is DataGridViewRow { Tag: double hz } ? hz : double.MaxValue;
         return F(x).CompareTo(F(y));
     }
 }
@@ -220,5 +218,16 @@ internal static class FriendCalls
         else lines.RemoveAll(l => string.Equals(l.Split('#')[0].Trim(), call, StringComparison.OrdinalIgnoreCase));
         File.WriteAllLines(path, lines);
         return added;
+    }
+}
+
+internal static class CallListFormSize
+{
+    /// <summary>Lets the call list reach down to the bottom of its screen's working area, so it shows as many rows as fit.</summary>
+    public static void AutoSizeHeight(this CallListForm f)
+    {
+        var work = Screen.FromControl(f).WorkingArea;
+        int h = Math.Max(f.MinimumSize.Height, work.Bottom - Math.Max(work.Top, f.Top));
+        if (f.Height != h) f.Height = h;
     }
 }
