@@ -181,7 +181,7 @@ public sealed partial class MainForm : Form
     /// <summary>
     /// Deferred so the layout runs after the DPI change has been processed.
     /// </summary>
-    private void OnDpiChangedLayout(object? s, DpiChangedEventArgs a) => BeginInvoke(new Action(ApplyBarLayout));
+    private void OnDpiChangedLayout(object? s, EventArgs a) => BeginInvoke(new Action(ApplyBarLayout));
     private void OnKey(object? s, KeyEventArgs e) { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; CommitCenterEdit(); } } // Enter in the center-box: one tuning commit
     private void OnCenterMouseDown(object? s, MouseEventArgs e) { if (e.Button == MouseButtons.Right) ResetCenterToAuto(); }
     private void OnCenterHandleCreated(object? s, EventArgs a) => SuppressWindowsTextMenu(_numCenter);

@@ -385,7 +385,10 @@ public sealed partial class MainForm : Form
         // Queued so the SDRplay check runs after the window is visible.
         Shown += (_, _) => BeginInvoke(new Action(() => CheckSdrPlay(true, null, false)));
         // Deferred so the layout runs after WinForms has rescaled the controls for the new DPI.
-        DpiChanged += (_, _) => BeginInvoke(new Action(ApplyBarLayout));
+        // Form.DpiChanged exists from .NET Framework 4.7 on (not in Mono), so it is hooked by reflection.
+        if (typeof(Form).GetEvent("DpiChanged") is { } dpiChanged)
+            dpiChanged.AddEventHandler(this, Delegate.CreateDelegate(dpiChanged.EventHandlerType!, this,
+                typeof(MainForm).GetMethod(nameof(OnDpiChangedLayout), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!));
 
         var uiEls = new Control[]
         {
