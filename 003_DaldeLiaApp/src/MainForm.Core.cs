@@ -346,8 +346,11 @@ public sealed partial class MainForm
         }
         else
         {
-            string result = _host.StartRecording();
-            SetStatus(result, 10);
+            try { SetStatus("I/Q recording: " + Path.GetFileName(_host.StartRecording()), 10); }
+            catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException)
+            {
+                SetStatus(ex.Message, 15);
+            }
         }
         UpdateRecButton();
     }
