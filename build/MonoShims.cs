@@ -70,6 +70,16 @@ internal static class MonoShims
         public static int ProcessId => Process.GetCurrentProcess().Id;
     }
 
+    extension(nint)
+    {
+        public static nint Zero => IntPtr.Zero;
+    }
+
+    extension(Array)
+    {
+        public static void Clear(Array a) => Array.Clear(a, 0, a.Length);
+    }
+
     extension(Enum)
     {
         public static T[] GetValues<T>() where T : struct, Enum => (T[])Enum.GetValues(typeof(T));

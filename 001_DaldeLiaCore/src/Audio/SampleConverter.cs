@@ -9,7 +9,7 @@ public static class SampleConverter
     /// Returns one float per frame and ignores a trailing partial frame. With more than two
     /// channels only the first two are read.
     /// </summary>
-    public static float[] ToMono(ReadOnlySpan<byte> data, int bitsPerSample, int channels, bool isFloat,
+    public static float[] ToMono(Span<byte> data, int bitsPerSample, int channels, bool isFloat,
                                  ChannelSelect select = ChannelSelect.Mix)
     {
         int bytesPerSample = bitsPerSample / 8;
@@ -30,7 +30,7 @@ public static class SampleConverter
         return mono;
     }
 
-    public static float ReadSample(ReadOnlySpan<byte> d, int i, int bits, bool isFloat) => bits switch
+    public static float ReadSample(Span<byte> d, int i, int bits, bool isFloat) => bits switch
     {
         8 => (d[i] - 128) / 128f,
         16 => (short)(d[i] | d[i + 1] << 8) / 32768f,

@@ -26,7 +26,7 @@ namespace DaldeLia.Core.Decoding
         double WordThreshold { get; set; }
         string PendingWord { get; }
         /// <summary>Visible text and monotonic total in one snapshot.</summary>
-        (string Visible, long Total) TextWithTotal { get; }
+        (string Text, long Total) TextWithTotal { get; }
         bool Visible { get; set; }
         bool CarrierPresent { get; set; }
         event System.Action<string, double, bool> WordEvaluated;
@@ -57,7 +57,7 @@ namespace DaldeLia.Core.Decoding
         /// <summary>Reprime that may also replace the text; by default the same as
         /// Reprime.</summary>
         void Reprime(System.ReadOnlySpan<float> histRe, System.ReadOnlySpan<float> histIm,
-                     bool replaceText) => Reprime(histRe, histIm);
+                     bool correct) => Reprime(histRe, histIm);
         /// <summary>True by default.</summary>
         bool Corrected => true;
         /// <summary>Offsets of neighbouring signals; ignored by default.</summary>

@@ -640,7 +640,7 @@ public sealed class SkimmerEngine
     }
 
     /// <summary>Interleaved I/Q input with DC removal.</summary>
-    public void ProcessComplex(ReadOnlySpan<float> interleavedIq)
+    public void ProcessComplex(Span<float> interleavedIq)
     {
         if (!IsComplex) throw new InvalidOperationException("Engine expects real data (Process).");
         lock (_lock)

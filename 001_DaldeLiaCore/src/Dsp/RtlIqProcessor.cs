@@ -102,7 +102,7 @@ public sealed class RtlIqProcessor
     private float _peak;
     private int _clip, _cnt;
 
-    public void Push(ReadOnlySpan<byte> raw)       // interleaved unsigned 8-bit I/Q
+    public void Push(Span<byte> raw)       // interleaved unsigned 8-bit I/Q
     {
         int pairs = raw.Length / 2;
         for (int base_ = 0; base_ < pairs;)

@@ -3,11 +3,11 @@ namespace DaldeLia.Core.Sources;
 /// <summary>
 /// The span is valid only during the call; bytes must be copied to be kept.
 /// </summary>
-public delegate void RtlDataHandler(System.ReadOnlySpan<byte> data);
+public delegate void RtlDataHandler(System.Span<byte> data);
 
 public interface IRtlDevice
 {
-    (string Name, string Serial) Open(uint inputRate, int ppmInteger, int gainTenthDb, uint hwFreqHz);
+    (string Name, string GainText) Open(uint inputRate, int ppmInteger, int gainTenthDb, uint hwFreqHz);
     void SetFrequency(uint hwFreqHz);
     int ReadAsync(RtlDataHandler data);
     void Cancel();

@@ -54,7 +54,7 @@ public sealed class NativeRtlDevice : IRtlDevice
     /// label. Every failure surfaces as an IOException with a user-facing message. A handle opened
     /// here is closed again if any later step fails.
     /// </summary>
-    public (string deviceName, string gainText) Open(
+    public (string Name, string GainText) Open(
         uint inputRate, int ppmInteger, int gainTenthDb, uint hwFreqHz)
     {
         string name = "RTL-SDR";
@@ -188,7 +188,7 @@ public sealed class NativeRtlDevice : IRtlDevice
             // The span points into the library's buffer and is valid only during this call, so the
             // sink must copy whatever it keeps.
             if (buf != nint.Zero)
-                _sink?.Invoke(new ReadOnlySpan<byte>((void*)buf, (int)len));
+                _sink?.Invoke(new Span<byte>((void*)buf, (int)len));
         };
         // Blocks until Cancel or a stream failure, then returns the library's result code. A
         // buffer count of zero selects the library's default count.

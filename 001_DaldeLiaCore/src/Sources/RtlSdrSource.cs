@@ -149,7 +149,7 @@ public sealed class RtlSdrSource : ISampleSource
         }
     }
 
-    private void OnData(ReadOnlySpan<byte> data)
+    private void OnData(Span<byte> data)
     {
         if (!_run) return;
         // Processing errors become status messages, so no exception escapes into the native read

@@ -26,7 +26,7 @@ public sealed class SoftrockIqProcessor
 
     /// <summary>S16LE-Stereo «LRLR…» (LEFT = I, RIGHT = Q) → normierte kompensierte IQ-Paare.
     /// <paramref name="clip"/>: Anteil der Abtastungen an der 16-Bit-Grenze (Übersteuerung des Empfängers).</summary>
-    public int ProcessPcm16(ReadOnlySpan<byte> pcm, float[] iq, out float peak, out float clip)
+    public int ProcessPcm16(Span<byte> pcm, float[] iq, out float peak, out float clip)
     {
         int n = Math.Min(pcm.Length / 4, iq.Length / 2);
         int mx = 0, over = 0;
@@ -50,7 +50,7 @@ public sealed class SoftrockIqProcessor
 
     /// <summary>Float-L/R im –1..+1-Bereich → IQ-Paare wie ProcessPcm16 (normiert, kompensiert), ohne
     /// Pegel- und Clip-Schätzung.</summary>
-    public int ProcessFloat(ReadOnlySpan<float> lr, float[] iq)
+    public int ProcessFloat(Span<float> lr, float[] iq)
     {
         int n = Math.Min(lr.Length / 2, iq.Length / 2);
         var o = _o;

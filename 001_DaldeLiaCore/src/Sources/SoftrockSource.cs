@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.InteropServices;
+using NAudio;
 using NAudio.Wave;
 using DaldeLia.Core.Sdr;
 
@@ -193,7 +194,7 @@ public sealed class SoftrockSource : ISampleSource, IDisposable
         if (!OperatingSystem.IsWindows()) { return false; }
         var f = new WaveFormatEx { wFormatTag = WAVE_FORMAT_PCM, nChannels = 2, nSamplesPerSec = rate,
             wBitsPerSample = 16, nBlockAlign = 4, nAvgBytesPerSec = rate * 4 };
-        return waveInOpen(IntPtr.Zero, device, ref f, IntPtr.Zero, IntPtr.Zero, WAVE_FORMAT_QUERY) == 0;
+        return waveInOpen(IntPtr.Zero, (IntPtr)device, ref f, IntPtr.Zero, IntPtr.Zero, WAVE_FORMAT_QUERY) == 0;
     }
 
     [StructLayout(LayoutKind.Sequential, Pack = 2)]
