@@ -107,4 +107,23 @@ internal static class MonoShims
     {
         public void AddBytes(ReadOnlySpan<byte> bytes) { foreach (byte b in bytes) hc.Add(b); }
     }
+#if WINFORMS_SHIMS
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<System.Windows.Forms.TextBox, string> Placeholders = new();
+
+    /// <summary>Mono's TextBox has no placeholder: the text is kept with the box.</summary>
+    extension(System.Windows.Forms.TextBox tb)
+    {
+        public string PlaceholderText
+        {
+            get => Placeholders.TryGetValue(tb, out var s) ? s : "";
+            set { Placeholders.Remove(tb); Placeholders.Add(tb, value ?? ""); }
+        }
+    }
+
+    /// <summary>Mono's WinForms does not scale by DPI: logical units are device units.</summary>
+    extension(System.Windows.Forms.Control c)
+    {
+        public int LogicalToDeviceUnits(int value) => value;
+    }
+#endif
 }

@@ -200,7 +200,7 @@ internal sealed class AwardTableForm : Form
                     cell.Value = st == Core.Logbook.LogStats.CellState.Confirmed ? "✓"
                                : st == Core.Logbook.LogStats.CellState.Worked ? "○" : "";
                     // colors: confirmed green, worked yellow
-                    if (st != Core.Logbook.LogStats.CellState.Empty)
+                    if (st != Core.Logbook.LogStats.CellState.None)
                         cell.Style.BackColor = st == Core.Logbook.LogStats.CellState.Confirmed
                                                ? LogbookForm.Green : LogbookForm.Yellow;
                     // Cells without an entry for this band and mode name keep no tooltip.

@@ -142,7 +142,7 @@ static class HamlibModels
     }
 
     // How a rig number should read: "<Mfg> <Model> (<n>)" once the list is in hand.
-    public static string Display(int n, List<Rig> list)
+    public static string Display(int n, List<Rig>? list = null)
     {
         // A null list or an unknown number shows just the number.
         var r = list?.FirstOrDefault(x => x.Number == n);

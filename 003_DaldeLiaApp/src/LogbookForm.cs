@@ -303,12 +303,12 @@ namespace DaldeLia.App {
     internal static Color? RowColor(LogQso q, View v) {
       // Only the Uploaded state counts; Pending, Error and Confirmed on a service do not make a
       // row yellow.
-      bool uploadedSomewhere = QslNames.All.Any(s => q.Upload(s).State == UploadState.Uploaded);
+      bool uploadedSomewhere = QslNames.All.Any(s => q.Upload(s).State == UploadState.Ok);
       return v switch {
         // Confirmed (LoTW or paper QSL) = green, uploaded to any service = yellow.
         View.All => QslAdif.Confirmed(q) ? Green : uploadedSomewhere ? Yellow : null,
         // Uploaded to LoTW, not yet confirmed = yellow.
-        View.LotwOpen => q.Upload(QslService.Lotw).State == UploadState.Uploaded ? Yellow : null,
+        View.LotwOpen => q.Upload(QslService.Lotw).State == UploadState.Ok ? Yellow : null,
         // Paper QSL sent = yellow.
         _ => q.F("QSL_SENT").Trim().ToUpperInvariant() == "Y" ? Yellow : null,
       };
@@ -418,14 +418,14 @@ namespace DaldeLia.App {
           var upCell = row.Cells["up" + QslNames.Key(s)];
           upCell.Style.ForeColor = up.State switch {
             UploadState.Confirmed => Color.FromArgb(0, 120, 0),
-            UploadState.Uploaded => Color.FromArgb(150, 95, 0),
+            UploadState.Ok => Color.FromArgb(150, 95, 0),
             UploadState.Error => Color.FromArgb(190, 0, 0),
-            UploadState.Pending => Color.FromArgb(180, 110, 0),
+            UploadState.Requested => Color.FromArgb(180, 110, 0),
             _ => Color.Gray,
           };
           // An open QSO with no server message gets a fixed text. Every other case shows the
           // state, the time and the message.
-          upCell.ToolTipText = up.State == UploadState.Open && up.Message.Length == 0
+          upCell.ToolTipText = up.State == UploadState.Never && up.Message.Length == 0
             ? "open – not yet uploaded"
             : $"{QslNames.StateText(up.State)} {up.Utc:yyyy-MM-dd HH:mm} UTC – {up.Message}";
         }
@@ -592,7 +592,7 @@ namespace DaldeLia.App {
     private void Import() {
       string path = PickOpen();
       if (path == null) return;
-      var r = _db.ImportAdif(path);
+      (int Imported, int Duplicates, int Invalid) r = _db.ImportAdif(path);
       // The file is rewritten only when something was imported. Its message is appended to the
       // import summary instead of showing a box of its own.
       var sync = r.Imported > 0 ? SyncAdi("Import", Array.Empty<string>(), quiet: true) : null;
@@ -605,7 +605,7 @@ namespace DaldeLia.App {
     private void UploadSelected(QslService s) {
       var sel = Selected();
       if (sel.Count == 0) return;
-      string why = QslUpload.NotReady(s, _access(), manual: false);
+      string why = QslUpload.NotReady(s, _access(), false);
       if (why != null) {
         Info(why, "Logbook – Upload");
         return;
@@ -626,11 +626,11 @@ namespace DaldeLia.App {
     /// uploaded or failed) go to the service, independent of the current
     /// view.</summary>
     private void UploadOpen(QslService s) {
-      string why = QslUpload.NotReady(s, _access(), manual: false);
+      string why = QslUpload.NotReady(s, _access(), false);
       if (why != null) { Info(why, "Logbook – " + QslNames.Name(s) + " upload"); return; }
       // Taken from _all, not _rows: neither the filter nor the view narrows this upload. Open and
       // Error both count as open; Uploaded, Pending and Confirmed are left out.
-      var ids = _all.Where(q => q.Upload(s).State is UploadState.Open or UploadState.Error)
+      var ids = _all.Where(q => q.Upload(s).State is UploadState.Never or UploadState.Error)
         .Select(q => q.Id).ToList();
       if (ids.Count == 0) {
         Info("No open QSOs for " + QslNames.Name(s) + " – all are sent or confirmed.",

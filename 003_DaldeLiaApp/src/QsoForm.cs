@@ -18,11 +18,11 @@ internal sealed class QsoForm : Form
     private static readonly (QsoField Field, string Label, int Width)[] Rows =
     {
         (QsoField.Call, "Callsign", 170), (QsoField.Dxcc, "DXCC", 170),
-        (QsoField.Start, "Start UTC", 150), (QsoField.End, "End UTC", 150),
-        (QsoField.FreqKhz, "Frequency kHz", 90), (QsoField.Band, "Band", 90),
+        (QsoField.StartUtc, "Start UTC", 150), (QsoField.EndUtc, "End UTC", 150),
+        (QsoField.Freq, "Frequency kHz", 90), (QsoField.Band, "Band", 90),
         (QsoField.Mode, "Mode", 90), (QsoField.RstSent, "RST sent", 90), (QsoField.RstRcvd, "RST received", 90),
-        (QsoField.Name, "Name", 170), (QsoField.Qth, "QTH", 170), (QsoField.Extra, "DOK", 70),
-        (QsoField.Locator, "Locator", 80), (QsoField.Note, "Note", 240),
+        (QsoField.Name, "Name", 170), (QsoField.Qth, "QTH", 170), (QsoField.Dok, "DOK", 70),
+        (QsoField.Locator, "Locator", 80), (QsoField.Comment, "Note", 240),
     };
     internal const int WideW = 170, ShortW = 90;
     internal const int DxccW = 170;                // DXCC list width
@@ -111,6 +111,170 @@ internal sealed class QsoForm : Form
     }
 
     private readonly LotwSquare _lotwSquare;
+
+    // Builds the field grid from Rows (caption, field, source line underneath), the upload ticks,
+    // the button bar and the state line, and joins every control to its handler.
+    public QsoForm(QsoDraft draft)
+    {
+        _d = draft;
+        Text = "RENRERA-Skimmer – QSO";
+        Icon = AppIcon.Get();
+        Font = new Font("Segoe UI", 9F);
+        FormBorderStyle = FormBorderStyle.SizableToolWindow;
+        StartPosition = FormStartPosition.Manual;
+        ShowInTaskbar = false;
+        KeyPreview = true;
+        _tip = new ToolTip { ShowAlways = true };
+
+        _grid = new TableLayoutPanel { ColumnCount = 3, AutoSize = true, Dock = DockStyle.Top, Padding = new Padding(6, 6, 6, 0) };
+        int cell = 0;
+        foreach (var (f, label, width) in Rows)
+        {
+            var col = new FlowLayoutPanel
+            {
+                FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true,
+                Margin = new Padding(0, 0, 10, 4)
+            };
+            var caption = new Label { Text = label, AutoSize = true, Margin = new Padding(3, 0, 3, 0) };
+            Control field;
+            if (f == QsoField.Call)
+            {
+                var tb = new TextBox { Width = width, CharacterCasing = CharacterCasing.Upper, Name = "call" };
+                NoMenu(tb);
+                tb.Leave += CallLeave;
+                tb.KeyDown += CallKeyDown;
+                tb.MouseUp += CallMouseUp;
+                tb.TextChanged += CallTextChanged;
+                tb.TextChanged += CallGlobeUpdate;
+                tb.MouseDoubleClick += (_, e) => BoxHistory(tb, e);
+                _box[f] = tb;
+                _src[f] = SrcLabel();
+                _lotwSquare = new LotwSquare { Size = new Size(14, 14), Margin = new Padding(2, 5, 2, 0) };
+                _globe = new GlobeButton { Size = new Size(20, 20), Margin = new Padding(2, 2, 2, 0), Enabled = false };
+                _globe.Click += GlobeClick;
+                _qrzLabel = new Label
+                {
+                    Text = "QRZ.com", AutoSize = true, ForeColor = GlobeBlue, Cursor = Cursors.Hand,
+                    Font = new Font(Font, FontStyle.Underline), Margin = new Padding(2, 5, 3, 0)
+                };
+                _qrzLabel.Click += QrzLabelClick;
+                var line = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = Padding.Empty };
+                line.Controls.AddRange(new Control[] { tb, _lotwSquare, _globe, _qrzLabel });
+                field = line;
+                col.Controls.AddRange(new Control[] { caption, field, _src[f] });
+            }
+            else if (f == QsoField.Dxcc)
+            {
+                _dxcc = new ComboBox { Width = DxccW, DropDownStyle = ComboBoxStyle.DropDown, MaxDropDownItems = 20 };
+                _dxcc.Enter += DxccEnter;
+                _dxcc.SelectionChangeCommitted += DxccPicked;
+                _dxcc.Leave += DxccLeave;
+                _dxcc.KeyDown += DxccKeyDown;
+                _dxcc.DropDown += DxccDropDown;
+                _dxcc.DropDownClosed += DxccDropDownClosed;
+                _dxccSrc = SrcLabel();
+                col.Controls.AddRange(new Control[] { caption, _dxcc, _dxccSrc });
+            }
+            else if (f == QsoField.Mode)
+            {
+                _mode = new ComboBox { Width = width, DropDownStyle = ComboBoxStyle.DropDownList };
+                _mode.Items.AddRange(QsoDraft.Modes);
+                _mode.SelectedIndexChanged += ModeChanged;
+                _src[f] = SrcLabel();
+                col.Controls.AddRange(new Control[] { caption, _mode, _src[f] });
+            }
+            else if (f == QsoField.Dok)
+            {
+                // DOK or US state: the caption follows the call (ShowDraft).
+                _extraLabel = caption;
+                _extra = new TextBox { Width = width, CharacterCasing = CharacterCasing.Upper };
+                _extra.TextChanged += ExtraTextChanged;
+                _extraSrc = SrcLabel();
+                col.Controls.AddRange(new Control[] { _extraLabel, _extra, _extraSrc });
+            }
+            else
+            {
+                var tb = new TextBox { Width = width };
+                if (f is QsoField.StartUtc or QsoField.EndUtc)
+                {
+                    NoMenu(tb);
+                    tb.MouseUp += (_, e) => TimeMouseUp(f, e);
+                    tb.Leave += (_, _) => BoxLeave(f);
+                    if (f == QsoField.EndUtc) tb.PlaceholderText = EndPlaceholder;
+                }
+                else if (f == QsoField.Freq)
+                {
+                    tb.Leave += (_, _) => BoxLeave(f);
+                    tb.MouseDoubleClick += FreqDoubleClick;
+                    _tip.SetToolTip(tb, "Double-click: take the frequency from the transceiver again");
+                }
+                else if (f is QsoField.Name or QsoField.Qth)
+                    tb.TextChanged += (_, _) => TitleBoxChanged(tb, f);
+                else
+                    tb.TextChanged += (_, _) => BoxChanged(tb, f);
+                _box[f] = tb;
+                _src[f] = SrcLabel();
+                col.Controls.AddRange(new Control[] { caption, tb, _src[f] });
+            }
+            _grid.Controls.Add(col, cell % _grid.ColumnCount, cell / _grid.ColumnCount);
+            cell++;
+        }
+
+        // Upload ticks, one per service.
+        var up = new FlowLayoutPanel
+        {
+            Name = "uploading", Dock = DockStyle.Top, AutoSize = true, WrapContents = true,
+            Padding = new Padding(6, 2, 6, 0)
+        };
+        up.Controls.Add(new Label { Text = "Upload when saving:", AutoSize = true, Margin = new Padding(3, 6, 3, 0) });
+        foreach (QslService s in QslNames.All)
+        {
+            var box = new CheckBox { Text = QslNames.Name(s), AutoSize = true };
+            box.CheckedChanged += UploadCheckChanged;
+            _up[s] = box;
+            up.Controls.Add(box);
+        }
+        _upHint = new Label { AutoSize = true, ForeColor = Color.FromArgb(90, 90, 90), MaximumSize = new Size(UpW, 0), Margin = new Padding(3, 6, 3, 0) };
+        up.Controls.Add(_upHint);
+
+        // Buttons.
+        _btnSave = new Button { Text = "Save", AutoSize = true };
+        _btnDrop = new Button { Text = "Discard", AutoSize = true };
+        _btnDock = new Button { Text = "Dock", AutoSize = true };
+        _btnLog = new Button { Text = "Logbook …", AutoSize = true, Name = "logbook" };
+        _btnSave.Click += SaveClick;
+        _btnDrop.Click += DiscardClick;
+        _btnDock.Click += DockClick;
+        _btnLog.Click += LogbookClick;
+        _tip.SetToolTip(_btnSave, "Save the QSO to the logbook (Ctrl+S)");
+        _tip.SetToolTip(_btnDrop, "Discard the QSO");
+        _tip.SetToolTip(_btnLog, "Open the logbook");
+        var bar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = false, Padding = new Padding(6, 4, 6, 2) };
+        bar.Controls.AddRange(new Control[] { _btnSave, _btnDrop, _btnDock, _btnLog });
+
+        _state = new Label
+        {
+            Dock = DockStyle.Fill, AutoSize = false, Padding = new Padding(9, 4, 6, 4),
+            ForeColor = Color.FromArgb(60, 60, 60)
+        };
+
+        Controls.Add(_state);
+        Controls.Add(bar);
+        Controls.Add(up);
+        Controls.Add(_grid);
+        KeyDown += FormKeyDown;
+        Resize += (_, _) => FitState();
+        FormClosed += (_, _) => _tip.Dispose();
+
+        Docked = false;
+        FillDxccList();
+        ShowDraft(IdleText);
+        var gridSize = _grid.GetPreferredSize(Size.Empty);
+        int w = Math.Max(gridSize.Width, BarWidth(bar));
+        ClientSize = new Size(w, gridSize.Height + up.GetPreferredSize(new Size(w, 0)).Height
+            + bar.GetPreferredSize(Size.Empty).Height + _state.Height);
+        MinimumSize = new Size(Width - w + BarWidth(bar), Height - _state.Height + this.LogicalToDeviceUnits(34));
+    }
 
     internal (Color Back, Color Fore) TestCallColors =>
         (_box[QsoField.Call].BackColor, _box[QsoField.Call].ForeColor);
@@ -225,7 +389,7 @@ internal sealed class QsoForm : Form
         return c.Text;
     }
 
-    internal int TestFieldWidth(QsoField f) => (f == QsoField.Mode ? _mode : _box[f]).Width;
+    internal int TestFieldWidth(QsoField f) => (f == QsoField.Mode ? (Control)_mode : _box[f]).Width;
 
     // X position relative to the form.
     internal int TestFieldLeft(QsoField f)
@@ -240,7 +404,7 @@ internal sealed class QsoForm : Form
     {
         QsoField.Mode => _mode,
         QsoField.Dxcc => _dxcc,
-        QsoField.Extra or QsoField.State => _extra,
+        QsoField.Dok or QsoField.State => _extra,
         _ => _box[f]
     };
 
@@ -276,8 +440,8 @@ internal sealed class QsoForm : Form
     internal bool TestGlobeEnabled => _globe.Enabled;
     internal void TestClickGlobe() => InvokeOnClick(_globe, EventArgs.Empty);
     internal bool TestStateShown => _state.Parent != null && _state.Visible;
-    internal string TestEndPlaceholder => _box[QsoField.End].PlaceholderText;
-    internal TextBox TestEndBox => _box[QsoField.End];
+    internal string TestEndPlaceholder => _box[QsoField.EndUtc].PlaceholderText;
+    internal TextBox TestEndBox => _box[QsoField.EndUtc];
     internal int TestColumnCount => _grid?.ColumnCount ?? 0;
 
     // A call is typed in the box but not yet confirmed.
@@ -335,7 +499,7 @@ internal sealed class QsoForm : Form
         // At most six lines tall, e.g. with a 15 px font: 90 px plus padding plus 4.
         int target = Math.Min(sz.Height, line * 6) + _state.Padding.Vertical + 4;
         // At least 34 px at 96 DPI
-        target = Math.Max(target, LogicalToDeviceUnits(34));
+        target = Math.Max(target, this.LogicalToDeviceUnits(34));
         if (_state.Height != target) _state.Height = target;
     }
 
@@ -414,7 +578,7 @@ internal sealed class QsoForm : Form
         tb.BackColor = Color.FromArgb(255, 220, 220);
         // Every field other than FreqKhz gets the time message. CommitAll commits only frequency,
         // start and end.
-        Problem?.Invoke(f == QsoField.FreqKhz
+        Problem?.Invoke(f == QsoField.Freq
             ? "QSO form: frequency is not readable (kHz, e.g. 7025.3)"
             : "QSO form: time is not readable (UTC, e.g. 2026-11-10 22:53:00)");
     }
@@ -437,9 +601,9 @@ internal sealed class QsoForm : Form
     public void CommitAll()
     {
         ConfirmCall();
-        Commit(QsoField.FreqKhz);
-        Commit(QsoField.Start);
-        Commit(QsoField.End);
+        Commit(QsoField.Freq);
+        Commit(QsoField.StartUtc);
+        Commit(QsoField.EndUtc);
     }
 
     private void ShowSource(QsoField f)
@@ -528,7 +692,7 @@ internal sealed class QsoForm : Form
 
     internal string TestSourceText(QsoField f) =>
         f is QsoField.Dxcc ? _dxccSrc.Text
-            : f is QsoField.Extra or QsoField.State ? _extraSrc.Text : _src[f].Text;
+            : f is QsoField.Dok or QsoField.State ? _extraSrc.Text : _src[f].Text;
 
     internal void TestClickDiscard() => _btnDrop.PerformClick();
 
@@ -574,7 +738,7 @@ internal sealed class QsoForm : Form
         {
             foreach (var (f, _, _) in Rows)
             {
-                if (f is QsoField.Extra or QsoField.Dxcc) continue;
+                if (f is QsoField.Dok or QsoField.Dxcc) continue;
                 if (f == QsoField.Mode)
                 {
                     var md = _d[f];
@@ -591,7 +755,7 @@ internal sealed class QsoForm : Form
                 // Only fields whose enum value is at or below FreqKhz keep their text while
                 // focused; every later field is always rewritten from the draft. Force overrides
                 // this, so the draft value wins even in the focused box.
-                if (force || !tb.Focused || (int)f > (int)QsoField.FreqKhz)
+                if (force || !tb.Focused || (int)f > (int)QsoField.Freq)
                 {
                     if (tb.Text != _d[f].Text) tb.Text = _d[f].Text;
                     tb.BackColor = SystemColors.Window;
@@ -634,7 +798,7 @@ internal sealed class QsoForm : Form
             _extraLabel.Visible = _extra.Visible = kind != QsoExtraKind.None;
             if (kind != QsoExtraKind.None)
             {
-                var f = kind == QsoExtraKind.Dok ? QsoField.Extra : QsoField.State;
+                var f = kind == QsoExtraKind.Dok ? QsoField.Dok : QsoField.State;
                 if (!_extra.Focused || force)
                 {
                     if (_extra.Text != _d[f].Text) _extra.Text = _d[f].Text;
@@ -778,7 +942,7 @@ internal sealed class QsoForm : Form
     private void ExtraTextChanged(object? sender, EventArgs e)
     {
         if (_filling || !_d.Active || _extraKind == QsoExtraKind.None) return;
-        var f = _extraKind == QsoExtraKind.Dok ? QsoField.Extra : QsoField.State;
+        var f = _extraKind == QsoExtraKind.Dok ? QsoField.Dok : QsoField.State;
         // A state is uppercased before it reaches the draft; a DOK is passed on as typed.
         _d.SetByHand(f, _extraKind == QsoExtraKind.State ? _extra.Text.ToUpperInvariant() : _extra.Text);
     }
