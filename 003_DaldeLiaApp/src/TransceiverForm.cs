@@ -485,7 +485,7 @@ internal sealed class TransceiverForm : Form
             if (got < buf.Length) return got == 0 ? $"{port}: no reply to '\\' (Paragon off? cable?)" : $"{port}: only {got} of 30 bytes";
             var status = ParagonStatus.Parse(buf);
             return status is null
-                ? $"{port}: reply unreadable ({ParagonProtocol.Hex(buf)})"
+                ? $"{port}: reply unreadable ({CivTagProtocol.Hex(buf)})"
                 : $"{port}: Paragon answers – {status.Describe()}, AUX {(status.TagActive ? "TAG (bit 0 set)" : "not TAG")}";
         }
         catch (IOException ex) { return $"{port}: {ex.Message}"; }
