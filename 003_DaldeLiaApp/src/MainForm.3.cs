@@ -165,7 +165,7 @@ public sealed partial class MainForm : Form
     /// </summary>
     private Dictionary<string, string> _callStatus = new(StringComparer.OrdinalIgnoreCase);
     private StatusStrip _status = new();
-    private Dictionary<ToolStripStatusLabel, (string, string)> _stText = new();
+    private Dictionary<ToolStripStatusLabel, (string Full, string Shown)> _stText = new();
     private ToolTip _tip = new();
     private DateTime _bandHzSaved = DateTime.MinValue;
     private CatJumpGate _viewGate = new();
@@ -187,7 +187,7 @@ public sealed partial class MainForm : Form
     private long _blankSeen = -1;
     private DateTime _blankUntil = DateTime.MinValue;
     private GcPauseSampler _gcSampler = new();
-    private Queue<(DateTime, long)> _nonCwHist = new();
+    private Queue<(DateTime T, long Removed)> _nonCwHist = new();
     private SignalMeter _meter = new() { Visible = false };
     private Stopwatch _meterClock = Stopwatch.StartNew();
     private double _meterDbfs = double.NaN;
@@ -385,7 +385,10 @@ public sealed partial class MainForm : Form
         // Queued so the SDRplay check runs after the window is visible.
         Shown += (_, _) => BeginInvoke(new Action(() => CheckSdrPlay(true, null, false)));
         // Deferred so the layout runs after WinForms has rescaled the controls for the new DPI.
-        DpiChanged += (_, _) => BeginInvoke(new Action(ApplyBarLayout));
+        // Form.DpiChanged exists from .NET Framework 4.7 on (not in Mono), so it is hooked by reflection.
+        if (typeof(Form).GetEvent("DpiChanged") is { } dpiChanged)
+            dpiChanged.AddEventHandler(this, Delegate.CreateDelegate(dpiChanged.EventHandlerType!, this,
+                typeof(MainForm).GetMethod(nameof(OnDpiChangedLayout), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!));
 
         var uiEls = new Control[]
         {
@@ -902,7 +905,7 @@ public sealed partial class MainForm : Form
         // in the SSB modes the high-cut frequency.
         _view.MonitorBwWheel += n =>
         {
-            if (EffToneMode() is ToneMode.Usb or ToneMode.Lsb) // SSB: adjust the *high-cut* frequency
+            if (EffToneMode() is ToneMode.USB or ToneMode.LSB) // SSB: adjust the *high-cut* frequency
             {
                 int lo = _settings.SsbLowHz;
                 // The high cut moves in 100 Hz steps per notch and stays between 1000 Hz above the

@@ -7,12 +7,10 @@ using System.Linq;
 using System.Runtime;
 using System.Windows.Forms;
 using DaldeLia.Core.Audio;
-using DaldeLia.Core.Buckmaster;
 using DaldeLia.Core.Decoding;
 using DaldeLia.Core.Diagnostics;
 using DaldeLia.Core.Display;
 using DaldeLia.Core.Host;
-using DaldeLia.Core.ImportExport;
 using DaldeLia.Core.Rig;
 using DaldeLia.Core.Sdr;
 
@@ -219,7 +217,7 @@ public sealed partial class MainForm : Form
         miDiag.Click += (_, _) => OpenDiagnostics();
 
         _menu.Items.AddRange(new ToolStripItem[] { miFile, miView, BuildSettingsMenu(), BuildSetupMenu(), miHelp,
-            _miCollapse, _miStart95 });
+            _miCollapse, _miStart95, _miLive });
         BuildFontButtons99();
         BuildTopToggles(miF10);
         _carry95.Controls.AddRange(new Control[] { _btnStart, _chkTxt, _chkF10 });
@@ -440,7 +438,7 @@ public sealed partial class MainForm : Form
     {
         1 => ChannelSelect.Left,
         2 => ChannelSelect.Right,
-        _ => ChannelSelect.Both,
+        _ => ChannelSelect.Mix,
     };
 
     private void UpdateGainLabel() => _lblGain.Text = $"{_tbGain.Value} dB";

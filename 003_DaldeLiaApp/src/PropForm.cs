@@ -150,7 +150,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
     private static Label Lbl(string t) => new() { Text = t, AutoSize = true, Anchor = AnchorStyles.Left, Margin = new Padding(2, 0, 0, 0) };
 
     private void ProjText() => _proj.Text = _azi ? "World map" : "Azimuthal";
-    private int S(int v) => LogicalToDeviceUnits(v);        // design px scaled to this monitor's DPI
+    private int S(int v) => this.LogicalToDeviceUnits(v);        // design px scaled to this monitor's DPI
 
     /// <summary>DPI-dependent sizes of the bar controls.</summary>
     private void ApplySizes()
