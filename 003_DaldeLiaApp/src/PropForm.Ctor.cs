@@ -36,6 +36,7 @@ internal sealed partial class PropForm
         _grayline = true;
         _spotExpiryMin = 10;
         _lastPowerW = 100;
+        ResetZoom();
 
         // Band, path, view and station controls: they hold the state the studio bar shows and switches.
         _band = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
