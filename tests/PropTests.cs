@@ -66,4 +66,16 @@ public class PropTests
         var other = new PropResult { Time = res.Time with { Hour = 1 }, Lat = 1, Lon = 2, StepDeg = 15, PowerW = 5, Noise = ManMadeNoise.Quiet };
         Assert.Null(PropCache.Load(path, PropCache.HeaderKey(other, 3, true, false)));
     }
+
+    [Fact]
+    public void ShippedLandFileShadesLandOnTheMap()
+    {
+        var land = DaldeLia.App.PropLand.Load(Path.Combine(AppContext.BaseDirectory, "ne_110m_land.geojson"));
+        Assert.Equal(1, land.Frac(48.6, 11.8));      // Bavaria
+        Assert.Equal(0, land.Frac(40, -30));         // North Atlantic
+        Assert.Equal(1, land.Frac(-80, 100));        // Antarctica
+        var img = DaldeLia.App.PropMap.Render(null, 5, false, false, 200, 100, 48.6, 11.8, new DateTime(2026, 6, 21, 12, 0, 0, DateTimeKind.Utc), land, grayline: false);
+        Assert.True(img.Coast.Count > 50);
+        Assert.NotEqual(img.Px[50 * 200 + 107], img.Px[38 * 200 + 67]);   // Central Africa vs. western Atlantic
+    }
 }
