@@ -78,4 +78,37 @@ public class PropTests
         Assert.True(img.Coast.Count > 50);
         Assert.NotEqual(img.Px[50 * 200 + 107], img.Px[38 * 200 + 67]);   // Central Africa vs. western Atlantic
     }
+
+    [Fact]
+    public async Task SsnComesFromTheServerThenFromTheCacheAndStaysWhenTheServerIsGone()
+    {
+        string repo = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(StandInEngine())!, "..", "..", ".."));
+        int port = new Random().Next(20000, 60000);
+        var server = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
+            $"\"{Path.Combine(repo, "stubs", "ssn", "ssn_server.py")}\" \"{Path.Combine(repo, "stubs", "ssn", "essn.json")}\" {port}")
+            { UseShellExecute = false, RedirectStandardError = true })!;
+        try
+        {
+            var opt = new PropOptions { DataRoot = Path.Combine(Path.GetTempPath(), "ssn-" + Guid.NewGuid().ToString("N")), SsnUrl = $"http://127.0.0.1:{port}/api/essn.json" };
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+            var ssn = new SsnProvider(opt, null, http);
+            SsnInfo live = null!;
+            for (int i = 0; i < 50; i++)            // until the server listens
+            {
+                live = await ssn.GetAsync(CancellationToken.None, forceRefresh: true);
+                if (live.Source == SsnSource.Live) break;
+                await Task.Delay(100);
+            }
+            Assert.Equal(SsnSource.Live, live.Source);
+            Assert.Equal(119.7, live.Ssn);          // the newest entry
+            Assert.Equal(SsnSource.Cache, (await ssn.GetAsync(CancellationToken.None)).Source);
+
+            server.Kill(); server.WaitForExit();
+            var offline = await ssn.GetAsync(CancellationToken.None, forceRefresh: true);
+            Assert.Equal(SsnSource.Cache, offline.Source);
+            Assert.Equal(119.7, offline.Ssn);
+            Assert.StartsWith("KC2G offline", offline.Note);
+        }
+        finally { if (!server.HasExited) server.Kill(); }
+    }
 }
