@@ -108,6 +108,17 @@ internal static class MonoShims
         }
     }
 
+    extension(System.Net.Sockets.TcpClient c)
+    {
+        /// <summary>Cancelling closes the socket, which ends the pending connect.</summary>
+        public async Task ConnectAsync(string host, int port, CancellationToken ct)
+        {
+            using (ct.Register(c.Close))
+                try { await c.ConnectAsync(host, port).ConfigureAwait(false); }
+                catch (Exception) when (ct.IsCancellationRequested) { throw new OperationCanceledException(ct); }
+        }
+    }
+
     extension(HttpRequestException e)
     {
         /// <summary>Mono's exception carries no status: every failure reads as a network error.</summary>

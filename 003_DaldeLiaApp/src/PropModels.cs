@@ -275,7 +275,7 @@ public static class PropContinents
 }
 
 /// <summary>A spot is secure when its call is marked, is in the master database, or its
-/// quality is at least Cq.</summary>
+/// quality is Sure.</summary>
 public static class PropSecure
 {
     /// <summary>
@@ -283,5 +283,5 @@ public static class PropSecure
     /// </summary>
     public static bool IsSecure(string? call, CallQuality quality, ScpDatabase? master)
         => !string.IsNullOrEmpty(call)
-        && (CallList.IsMarked(call) || master?.Contains(call) == true || quality >= CallQuality.Cq);
+        && (CallList.IsMarked(call) || master?.Contains(call) == true || quality >= CallQuality.Sure);
 }
