@@ -101,7 +101,8 @@ public static class EngineProcess
             }
         }
         p.WaitForExit();
-        if (p.ExitCode != 0 || !File.Exists(outPath))
+        // ITURHFProp ends with RTN_MAINOK (1000; 232 where exit codes are one byte).
+        if (p.ExitCode is not (0 or 1000 or 1000 & 0xFF) || !File.Exists(outPath))
         {
             string tail;
             lock (outText) tail = outText.ToString().Trim();

@@ -159,5 +159,5 @@ int main(int argc, char **argv) {
         }
     }
     fclose(fo);
-    return 0;
+    return 1000;                                  /* RTN_MAINOK, as the engine ends */
 }
