@@ -117,6 +117,8 @@ public sealed class PropController
         _land = land ?? LoadLand(cfg.GeoJsonPath);
         _ssn = new SsnProvider(_opt, _log, cfg.SsnHttp);
         _fc = new PropForecaster(_opt, _log);
+        if (cfg.Background)                                       // precomputation: every engine run at low priority
+            _fc.EngineOverride = (exe, inP, outP, prio, ct) => EngineProcess.RunAsync(exe, inP, outP, false, _opt, _log, ct);
         _sweep = new PropHourSweep(_opt, _log);
     }
 
