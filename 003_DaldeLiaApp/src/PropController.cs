@@ -69,7 +69,8 @@ public sealed class PropController
     private readonly PropControllerConfig _cfg;
     private readonly PropOptions _opt;
     private readonly Action<string> _log;
-    private readonly PropLand? _land;
+    private PropLand? _land;
+    private bool _landTried;
     private readonly SsnProvider _ssn;
     private readonly PropForecaster _fc;
     private readonly PropHourSweep _sweep;
@@ -101,7 +102,7 @@ public sealed class PropController
     public event Action<PropMapImage>? ImageReady;
     public event Action? ForecastChanged;
 
-    /// <param name="land">Land shading for the map; null loads <see cref="PropControllerConfig.GeoJsonPath"/> when it exists.</param>
+    /// <param name="land">Land shading for the map; null loads <see cref="PropControllerConfig.GeoJsonPath"/> (when it exists) with the first image.</param>
     public PropController(PropControllerConfig cfg, PropLand? land, Action<string>? log)
     {
         _cfg = cfg;
@@ -114,7 +115,7 @@ public sealed class PropController
             EngineLauncher = string.IsNullOrWhiteSpace(cfg.EngineLauncher) ? null : cfg.EngineLauncher,
             SsnUrl = cfg.SsnUrl, ContinueOnCapturedContext = true,
         };
-        _land = land ?? LoadLand(cfg.GeoJsonPath);
+        _land = land;
         _ssn = new SsnProvider(_opt, _log, cfg.SsnHttp);
         _fc = new PropForecaster(_opt, _log);
         if (cfg.Background)                                       // precomputation: every engine run at low priority
@@ -395,6 +396,7 @@ public sealed class PropController
     private void Render()
     {
         if (_vw < 20 || _vh < 20 || ImageReady == null) return;
+        if (_land == null && !_landTried) { _landTried = true; _land = LoadLand(_cfg.GeoJsonPath); }
         int gen = Volatile.Read(ref _viewGen);
         var m = _map;
         var rel = m?.Rel[_band, _lpView ? 1 : 0];
