@@ -1,5 +1,6 @@
 using System.Net.Sockets;
 using System.Text;
+using DaldeLia.Core.Decoding;
 using DaldeLia.Core.Spots;
 using Xunit;
 
@@ -7,6 +8,27 @@ namespace DaldeLia.Tests;
 
 public class SpotsTests
 {
+    [Fact]
+    public void ACallReadAfterCqDeIsSpottedOnceAndABlockedOneNever()
+    {
+        var old = ScpDatabase.Current;
+        ScpDatabase.Current = ScpDatabase.FromCalls(new[] { "DL1ABC", "ZZ8BLK" });
+        try
+        {
+            Assert.Null(CallFilter.AddToUserList("ZZ8BLK"));
+            var engine = new SpotEngine { OwnCall = "DL0TST" };
+            var utc = new DateTime(2026, 12, 1, 12, 0, 0, DateTimeKind.Utc);
+            string text = "CQ CQ DE DL1ABC DL1ABC K CQ DE ZZ8BLK ZZ8BLK K ";
+            var snap = new ChannelSnapshot(1, 700, 28, 17, false, text, text.Length, 0.9, true, Mode: "CW");
+            var spots = engine.Process(new[] { snap }, c => 14_025_000 + c.FrequencyHz - 700, utc);
+            spots.AddRange(engine.Process(new[] { snap }, c => 14_025_000.0, utc.AddSeconds(5)));
+            var s = Assert.Single(spots);
+            Assert.Equal("DL1ABC", s.Call);
+            Assert.Equal(14025.0, s.FrequencyKHz);
+        }
+        finally { ScpDatabase.Current = old; CallFilter.RemoveFromUserList("ZZ8BLK"); }
+    }
+
     [Fact]
     public void UserBlockListBlocksWithReasonListUntilRemoved()
     {
