@@ -109,6 +109,40 @@ public class SpotsTests
         UnlikelyPath.MyLocator = null;
     }
 
+    [Fact]
+    public void TelnetWrongPasswordEndsTheSessionAndALocalQsyCommandIsPassedOn()
+    {
+        using var server = new TelnetSpotServer(0, true, "DL0TST-#") { Password = "geheim" };
+        double qsy = 0;
+        server.QsyRequested += khz => qsy = khz;
+        server.Start();
+        using (var bad = new TcpClient("127.0.0.1", server.BoundPort) { ReceiveTimeout = 5000 })
+        {
+            var s = bad.GetStream();
+            ReadUntil(s, "callsign: ");
+            Send(s, "K1TST\r\n");
+            ReadUntil(s, "password: ");
+            Send(s, "falsch\r\n");
+            Assert.True(ReadUntil(s, "\u0000").Contains("Login failed: wrong password."));
+        }
+        using var ok = new TcpClient("127.0.0.1", server.BoundPort) { ReceiveTimeout = 5000 };
+        var t = ok.GetStream();
+        ReadUntil(t, "callsign: ");
+        Send(t, "K1TST\r\n");
+        ReadUntil(t, "password: ");
+        Send(t, "geheim\r\n");
+        ReadUntil(t, "DaldeLia >");
+        Send(t, "skimmer/qsy 14025,5\r\n");
+        ReadUntil(t, "DaldeLia >");
+        Assert.Equal(14025.5, qsy);
+    }
+
+    private static void Send(NetworkStream s, string text)
+    {
+        var b = Encoding.ASCII.GetBytes(text);
+        s.Write(b, 0, b.Length);
+    }
+
     private static string ReadUntil(NetworkStream s, string marker)
     {
         var sb = new StringBuilder();
