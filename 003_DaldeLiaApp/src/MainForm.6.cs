@@ -6,22 +6,12 @@ using System.Windows.Forms;
 using NAudio.Wave;
 using DaldeLia.Core.Decoding;
 using DaldeLia.Core.Display;
-using DaldeLia.Core.Skimming;
 using DaldeLia.Core.Sources;
-using DaldeLia.App.MainSwf;
-using DaldeLia.Core.Cluster;
 using DaldeLia.Core.Host;
-using DaldeLia.Core.Processing;
-using DaldeLia.Core.Ops;
-using DaldeLia.Core.Platform;
-using DaldeLia.Core.Rex;
 using DaldeLia.Core.Rig;
 using DaldeLia.Core.Sdr;
-using DaldeLia.Core.Sounding;
 using DaldeLia.Core.Diagnostics;
 using DaldeLia.Core.Spots;
-using DaldeLia.Core.Grid;
-using DaldeLia.Core.Text;
 using DaldeLia.Core.Rtty;
 
 namespace DaldeLia.App
@@ -71,7 +61,7 @@ namespace DaldeLia.App
       try { state = forceTooOld ? SdrPlayApiState.TooOld : SdrPlayAssistant.Probe(); offered = Rsp1UsbScan.Present(); }
       catch (Exception ex) { ZbLog.Ignored("SdrPlay.Probe", ex); return true; }
       if (!SdrPlayAssistant.ShouldShow(state, offered.Count > 0, RspSelected, atStartup,
-        _settings.SdrPlayHintDismissed)) return state == SdrPlayApiState.Ok;
+        _settings.SdrPlayHintDismissed)) return state == SdrPlayApiState.Installed;
       using (SdrPlayAssistantDialog d = new SdrPlayAssistantDialog(state, offered, detail,
         _settings.SdrPlayHintDismissed))
       {
@@ -196,7 +186,7 @@ namespace DaldeLia.App
 
     private CwDisplayConvention Convention
     {
-      get { return _settings.CwDisplay == "Bfo" ? CwDisplayConvention.Bfo : CwDisplayConvention.Rig; }
+      get { return _settings.CwDisplay == "Bfo" ? CwDisplayConvention.Bfo : CwDisplayConvention.Traeger; }
     }
     /// Mirroring as on the rig (mode CW-R toggles it via the rig itself).
     private bool EffReverse
@@ -206,7 +196,7 @@ namespace DaldeLia.App
         RigController r = _rig.Controller;
         // Rig mode CW-R inverts the stored reverse setting; every other mode and no rig use it as
         // it is.
-        return r != null && r.Mode == RigOpMode.CwR ? !_settings.CwReverse : _settings.CwReverse;
+        return r != null && r.Mode == RigOpMode.CWR ? !_settings.CwReverse : _settings.CwReverse;
       }
     }
 
@@ -216,21 +206,21 @@ namespace DaldeLia.App
     {
       switch (mode)
       {
-        case RigOpMode.Usb:
+        case RigOpMode.USB:
         {
           // Example: TRX 14,200,000 Hz, SsbLowHz 300 and SsbHighHz 2700 give a range of
           // 14,200,300–14,202,700 with the marker at 14,201,500.
           double lo = trx + _settings.SsbLowHz, hi = trx + _settings.SsbHighHz;
           return ((lo + hi) / 2, lo, hi);
         }
-        case RigOpMode.Lsb:
+        case RigOpMode.LSB:
         {
           // Mirrored below the TRX: the same numbers give 14,197,300–14,199,700.
           double lo = trx - _settings.SsbHighHz, hi = trx - _settings.SsbLowHz;
           return ((lo + hi) / 2, lo, hi);
         }
-        case RigOpMode.Am:
-        case RigOpMode.Fm:
+        case RigOpMode.AM:
+        case RigOpMode.FM:
           return (trx, double.NaN, double.NaN);
         default:
           return (RigTuning.TrxToSignal(trx, Convention, _settings.CwPitchHz, EffReverse), double.NaN, double.NaN);
@@ -327,9 +317,9 @@ namespace DaldeLia.App
         // Any value other than "CW" or "CWR" means Off.
         switch (_settings.RigSetMode)
         {
-          case "CW": return RigCwMode.Cw;
-          case "CWR": return RigCwMode.CwR;
-          default: return RigCwMode.Off;
+          case "CW": return RigCwMode.CW;
+          case "CWR": return RigCwMode.CWR;
+          default: return RigCwMode.Unchanged;
         }
       }
     }
@@ -496,10 +486,10 @@ namespace DaldeLia.App
       if (rig == null || !rig.Connected) return ToneMode.CW;
       switch (rig.Mode)
       {
-        case RigOpMode.Usb: return ToneMode.USB;
-        case RigOpMode.Lsb: return ToneMode.LSB;
-        case RigOpMode.Cw:
-        case RigOpMode.CwR: return EffReverse ? ToneMode.CWR : ToneMode.CW;
+        case RigOpMode.USB: return ToneMode.USB;
+        case RigOpMode.LSB: return ToneMode.LSB;
+        case RigOpMode.CW:
+        case RigOpMode.CWR: return EffReverse ? ToneMode.CWR : ToneMode.CW;
         default: return ToneMode.CW;       // AM/FM: tone only with explicit USB/LSB setting
       }
     }
@@ -522,7 +512,7 @@ namespace DaldeLia.App
       if (!_monitor.Running) return;
       ToneMode mode = EffToneMode();
       var ssb = CwToneDsp.SsbRange(_settings.SsbLowHz, _settings.SsbHighHz);
-      int lo = ssb.lo, hi = ssb.hi;
+      int lo = ssb.Lo, hi = ssb.Hi;
       double mhz = _view.TrxLineHz;
       bool live = !double.IsNaN(mhz) && _view.IsShown(mhz);
       // When the TRX frequency is off screen, the monitor uses the selected row if it is still
@@ -537,7 +527,7 @@ namespace DaldeLia.App
         if (!double.IsNaN(plo) && !double.IsNaN(phi))
         {
           RigController rig2 = _rig.Controller;
-          hz = (rig2 != null && rig2.Mode == RigOpMode.Lsb) ? phi + _settings.SsbLowHz : (plo - _settings.SsbLowHz);
+          hz = (rig2 != null && rig2.Mode == RigOpMode.LSB) ? phi + _settings.SsbLowHz : (plo - _settings.SsbLowHz);
         }
       }
       _monitor.Mode = mode;
@@ -550,7 +540,7 @@ namespace DaldeLia.App
       // mirrored CW-R reception included), not the nominal setting. In WIDE
       // mode the marked band equals the nominal one.
       var lohi = CwToneDsp.RfOffsets(mode, _monitor.BandwidthHz, lo, hi, _monitor.PitchHz);
-      double blo = lohi.lo, bhi = lohi.hi;
+      double blo = lohi.Min, bhi = lohi.Max;
       bool wide = mode == ToneMode.USB || mode == ToneMode.LSB;
       // SSB marks the full set width (hi - lo). Plain CW gets no mode label.
       _view.SetMonitorBand(hz + blo, hz + bhi, wide ? (hi - lo) : _monitor.BandwidthHz, mode == ToneMode.CW ? null : ToneModeText(mode));
@@ -625,7 +615,7 @@ namespace DaldeLia.App
       if (!pb && d > 100) label += $" ({hz - trx:+0;-0} Hz)";
       // The call comes only from a decodable RTTY entry within 90 Hz of the channel.
       CallEntry e = _callList.Entries.FirstOrDefault(x => x.IsRtty
-        && x.Quality > EntryQuality.NotDecodable && Math.Abs(x.FrequencyHz - hz) <= 90);
+        && x.Quality > CallQuality.Uncertain && Math.Abs(x.FrequencyHz - hz) <= 90);
       if (e != null) label += "  " + e.Call;
       string strip = RttyTextView.VisibleText(ch.Text);
       // The content key is built from the channel id, e.g. channel 3 gives -1000003.
@@ -642,11 +632,11 @@ namespace DaldeLia.App
       bool[] repairAcs = null;
       foreach (var rg in best.GreyRanges)
       {
-        int a = rg.start;
+        int a = rg.Item1;
         // The grey range is clamped to the committed text. Its positions are mapped to visible
         // indices, and a repair mark also greys the character after it. repairAcs stays null when
         // no range covers any character.
-        for (int p = Math.Max(0, a); p < a + rg.len && p < committed.Length; p++)
+        for (int p = Math.Max(0, a); p < a + rg.Item2 && p < committed.Length; p++)
         {
           if (repairAcs == null) repairAcs = new bool[txt.Length];
           int v = MorseTable.VisibleIndex(committed, p);
@@ -662,7 +652,7 @@ namespace DaldeLia.App
     {
       ApplyTextView();
       _view.Palette = DaldeLia.Core.Host.StoredUi.IsClassic(_settings.Palette)
-        ? WaterfallPalette.Classic : WaterfallPalette.New;
+        ? WaterfallPalette.Classic : WaterfallPalette.Green;
       _scope.SetPalette(SkimmerView.BuildPalette(_view.Palette));
       _view.RangeDb = _settings.RangeDb;
       _scope.RangeDb = _settings.RangeDb;
