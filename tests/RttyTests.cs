@@ -36,7 +36,7 @@ public class RttyTests
     }
 
     [Fact]
-    public void EngineFindsAToneAndDecodesItsText()
+    public void EngineFindsAToneDecodesItsTextAndConfirmsTheCall()
     {
         const double rate = 12000;
         var eng = new RttyEngine(rate);
@@ -48,5 +48,8 @@ public class RttyTests
         var ch = snaps[0];
         Assert.InRange(ch.FrequencyHz, 1470, 1530);
         Assert.True(ch.Text.Contains("CQ DE DL1ABC DL1ABC K"), ch.Text);
+        var events = new List<RttyCallEvent>();
+        eng.DrainEvents(events);
+        Assert.True(events.Any(e => e.Call == "DL1ABC" && e.Confirmed && e.Cq), string.Join(" ", events.Select(e => e.Call)));
     }
 }
