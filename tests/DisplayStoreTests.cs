@@ -34,6 +34,16 @@ public class DisplayStoreTests
     }
 
     [Fact]
+    public void AHiddenLaneShowsItsEarlierTextOnceVisible()
+    {
+        var store = new DisplayTextStore();
+        store.Update(new[] { new ChannelSnapshot(4, 800, 20, 10, true, "", 9, 0.5, false) }, 1);
+        Assert.Equal("", store.Rows[0].Committed);
+        store.Update(new[] { Snap(4, 800, "RST 5NN ") with { TextTotal = 9, Text = "RST 5NN T" } }, 2);
+        Assert.Equal("RST 5NN T", store.Rows[0].Committed);
+    }
+
+    [Fact]
     public void AnEndedLaneIsKeptForHoldSecThenRemoved()
     {
         var store = new DisplayTextStore { HoldSec = 5 };

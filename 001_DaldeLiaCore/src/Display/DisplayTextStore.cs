@@ -127,6 +127,8 @@ public sealed class DisplayTextStore
             r._channelStart = r._tape.Length;
             r._lastTotal = start;
         }
+        // A lane with nothing on the tape yet (hidden until now) takes all text it is shown.
+        if (r._tape.Length == r._channelStart) r._lastTotal = Math.Min(r._lastTotal, start);
         // Text the decoder corrected in place: rewrite the tape from the first difference.
         long from = Math.Max(start, Math.Max(r._lastTotal - (r._tape.Length - r._channelStart), 0));
         for (long p = from; p < r._lastTotal; p++)
@@ -190,7 +192,7 @@ public sealed class DisplayTextStore
             int e = i;
             while (e < t.Length && t[e] != ' ') e++;
             if (e >= t.Length) break;
-            string w = t.ToString(i, e - i).ToUpperInvariant();
+            string w = MorseTable.Visible(t.ToString(i, e - i)).ToUpperInvariant();
             if (s.WordQuality != null && s.WordQuality.TryGetValue(w, out var q) && q < 0.5) r._grey.Add((i, e - i));
             Word(r, w, s, now);
             i = e;
