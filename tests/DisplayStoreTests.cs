@@ -24,6 +24,21 @@ public class DisplayStoreTests
     }
 
     [Fact]
+    public void CallListTakesTheConfirmedCallsOfTheRows()
+    {
+        var store = new DisplayTextStore();
+        var list = new CallList();
+        var t0 = new DateTime(2026, 12, 1, 12, 0, 0, DateTimeKind.Utc);
+        var snaps = new[] { Snap(1, 600, "CQ CQ DE DL1ABC DL1ABC K "), Snap(2, 900, "TU 5NN 73 DE OK2XQ ") };
+        store.Update(snaps, 100);
+        list.Update(store.Rows, t0, 100);
+        var e = Assert.Single(list.Entries);
+        Assert.Equal("DL1ABC", e.Call);
+        Assert.True(e.Cq);
+        Assert.Equal(600, e.FrequencyHz);
+    }
+
+    [Fact]
     public void OneReadOfAnUnknownCallIsNoCallYet()
     {
         var store = new DisplayTextStore();
