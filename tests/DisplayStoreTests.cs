@@ -56,6 +56,9 @@ public class DisplayStoreTests
         Assert.Equal("", store.Rows[0].Committed);
         store.Update(new[] { Snap(4, 800, "RST 5NN ") with { TextTotal = 9, Text = "RST 5NN T" } }, 2);
         Assert.Equal("RST 5NN T", store.Rows[0].Committed);
+        store.Update(new[] { new ChannelSnapshot(4, 800, 20, 10, false, "", 14, 0.5, false) }, 3);
+        store.Update(new[] { Snap(4, 800, " TU 73 GL ") with { TextTotal = 17 } }, 4);
+        Assert.Equal("RST 5NN TU 73 GL ", store.Rows[0].Committed);
     }
 
     [Fact]

@@ -118,17 +118,18 @@ public sealed class DisplayTextStore
         r.MeasureValid = s.MeasureFresh; r.KeyDown = s.KeyDown; r.Shown = s.Visible;
         r._qMap = s.WordQuality; r._cqMap = s.CharQuality; r._qChan = s.Confidence;
         string text = s.Text ?? "";
-        long start = s.TextTotal - text.Length;
+        // A hidden channel reports its total without text: what it decoded meanwhile comes with
+        // its text once it is shown.
+        long total = text.Length == 0 ? Math.Min(s.TextTotal, r._lastTotal) : s.TextTotal;
+        long start = total - text.Length;
         // The decoder started over (new stream): its text follows after a gap.
-        if (s.TextTotal < r._lastTotal)
+        if (total < r._lastTotal)
         {
             r._seg++;
             if (r._tape.Length > 0 && r._tape[r._tape.Length - 1] != ' ') r._tape.Append(' ');
             r._channelStart = r._tape.Length;
             r._lastTotal = start;
         }
-        // A lane with nothing on the tape yet (hidden until now) takes all text it is shown.
-        if (r._tape.Length == r._channelStart) r._lastTotal = Math.Min(r._lastTotal, start);
         // Text the decoder corrected in place: rewrite the tape from the first difference.
         long from = Math.Max(start, Math.Max(r._lastTotal - (r._tape.Length - r._channelStart), 0));
         for (long p = from; p < r._lastTotal; p++)
@@ -142,12 +143,14 @@ public sealed class DisplayTextStore
             r._grey.RemoveAll(g => g.a + g.b > ti);
             break;
         }
-        bool grew = s.TextTotal > r._lastTotal;
+        bool grew = total > r._lastTotal;
         if (grew)
         {
             long a = Math.Max(r._lastTotal, start);
-            r._tape.Append(text, (int)(a - start), (int)(s.TextTotal - a));
-            r._lastTotal = s.TextTotal;
+            // Text lost between two windows leaves a word gap.
+            if (a > r._lastTotal && r._tape.Length > r._channelStart && r._tape[r._tape.Length - 1] != ' ') r._tape.Append(' ');
+            r._tape.Append(text, (int)(a - start), (int)(total - a));
+            r._lastTotal = total;
         }
         if (grew || s.KeyDown || s.Pending != r.Pending) r.LastActivitySec = now;
         r.Pending = s.Pending ?? "";
