@@ -24,6 +24,21 @@ public class DisplayStoreTests
     }
 
     [Fact]
+    public void CallListTakesTheConfirmedCallsOfTheRows()
+    {
+        var store = new DisplayTextStore();
+        var list = new CallList();
+        var t0 = new DateTime(2026, 12, 1, 12, 0, 0, DateTimeKind.Utc);
+        var snaps = new[] { Snap(1, 600, "CQ CQ DE DL1ABC DL1ABC K "), Snap(2, 900, "TU 5NN 73 DE OK2XQ ") };
+        store.Update(snaps, 100);
+        list.Update(store.Rows, t0, 100);
+        var e = Assert.Single(list.Entries);
+        Assert.Equal("DL1ABC", e.Call);
+        Assert.True(e.Cq);
+        Assert.Equal(600, e.FrequencyHz);
+    }
+
+    [Fact]
     public void OneReadOfAnUnknownCallIsNoCallYet()
     {
         var store = new DisplayTextStore();
@@ -31,6 +46,19 @@ public class DisplayStoreTests
         Assert.Null(store.Rows[0].Call);
         store.Update(new[] { Snap(1, 500, "TU 5NN OK2XQ OK2XQ ") }, 2);
         Assert.Equal("OK2XQ", store.Rows[0].Call);
+    }
+
+    [Fact]
+    public void AHiddenLaneShowsItsEarlierTextOnceVisible()
+    {
+        var store = new DisplayTextStore();
+        store.Update(new[] { new ChannelSnapshot(4, 800, 20, 10, true, "", 9, 0.5, false) }, 1);
+        Assert.Equal("", store.Rows[0].Committed);
+        store.Update(new[] { Snap(4, 800, "RST 5NN ") with { TextTotal = 9, Text = "RST 5NN T" } }, 2);
+        Assert.Equal("RST 5NN T", store.Rows[0].Committed);
+        store.Update(new[] { new ChannelSnapshot(4, 800, 20, 10, false, "", 14, 0.5, false) }, 3);
+        store.Update(new[] { Snap(4, 800, " TU 73 GL ") with { TextTotal = 17 } }, 4);
+        Assert.Equal("RST 5NN TU 73 GL ", store.Rows[0].Committed);
     }
 
     [Fact]
