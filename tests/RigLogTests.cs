@@ -10,7 +10,7 @@ namespace DaldeLia.Tests;
 
 public class RigLogTests
 {
-    private static string TempProfile()
+    internal static string TempProfile()
     {
         var dir = Path.Combine(Path.GetTempPath(), "riglog-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
@@ -113,28 +113,5 @@ public class RigLogTests
         var ok = other.Query().Single(x => x.Call == "OK1XY");
         Assert.Equal(("80m", new DateTime(2026, 12, 2, 8, 0, 0, DateTimeKind.Utc)), (ok.Band, ok.StartUtc));
         Assert.Equal((0, 2, 0), other.ImportAdif(file));
-    }
-
-    private static string Stub(string name)
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-            if (File.Exists(Path.Combine(d.FullName, "stubs", name))) return Path.Combine(d.FullName, "stubs", name);
-        throw new FileNotFoundException(name);
-    }
-
-    [Fact]
-    public async Task LotwUploadHandsTheQsoToTqslWithItsStationLocation()
-    {
-        var profile = TempProfile();
-        Environment.SetEnvironmentVariable("TQSL_STUB_LEDGER", Path.Combine(profile, "lotw.txt"));
-        using var db = LogDb.Open(Path.Combine(profile, LogDb.FileName));
-        long id = db.Insert(LogQso.FromFields(new Dictionary<string, string>
-            { ["CALL"] = "JA1XYZ", ["QSO_DATE"] = "20261203", ["TIME_ON"] = "2210", ["BAND"] = "15m", ["MODE"] = "CW" }), "test");
-        var access = new QslAccess { LotwOn = true, TqslPath = Stub("tqsl"), LotwLocation = "Home QTH" };
-        using var http = new HttpClient();
-        var r = await new QslUpload(http).RunAsync(db, id, QslService.Lotw, access);
-        Assert.True(r!.Ok, r.Message);
-        Assert.Equal(UploadState.Ok, db.GetUpload(id, QslService.Lotw).State);
-        Assert.True(File.ReadAllText(Path.Combine(profile, "lotw.txt")).Contains("JA1XYZ|20261203|2210|15M|CW"));
     }
 }
