@@ -5,13 +5,6 @@ namespace DaldeLia.Tests;
 
 public class RigLogQslTests
 {
-    private static string Stub(string name)
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-            if (File.Exists(Path.Combine(d.FullName, "stubs", name))) return Path.Combine(d.FullName, "stubs", name);
-        throw new FileNotFoundException(name);
-    }
-
     [Fact]
     public async Task LotwUploadHandsTheQsoToTqslWithItsStationLocation()
     {
@@ -20,7 +13,7 @@ public class RigLogQslTests
         using var db = LogDb.Open(Path.Combine(profile, LogDb.FileName));
         long id = db.Insert(LogQso.FromFields(new Dictionary<string, string>
             { ["CALL"] = "JA1XYZ", ["QSO_DATE"] = "20261203", ["TIME_ON"] = "2210", ["BAND"] = "15m", ["MODE"] = "CW" }), "test");
-        var access = new QslAccess { LotwOn = true, TqslPath = Stub("tqsl"), LotwLocation = "Home QTH" };
+        var access = new QslAccess { LotwOn = true, TqslPath = RigLogTests.Stub("tqsl"), LotwLocation = "Home QTH" };
         using var http = new HttpClient();
         var r = await new QslUpload(http).RunAsync(db, id, QslService.Lotw, access);
         Assert.True(r!.Ok, r.Message);

@@ -67,6 +67,48 @@ public class RigLogTests
         finally { rigctld.Kill(); }
     }
 
+    internal static string Stub(string name)
+    {
+        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+            if (File.Exists(Path.Combine(d.FullName, "stubs", name))) return Path.Combine(d.FullName, "stubs", name);
+        throw new FileNotFoundException(name);
+    }
+
+    [Fact]
+    public void RigControllerTunesAndReadsDxLabCommander()
+    {
+        int port = FreePort();
+        using var commander = Process.Start(new ProcessStartInfo("python3", $"\"{Stub("dxlab-commander.py")}\" {port} 14025.000 USB") { UseShellExecute = false })!;
+        try
+        {
+            Rigctl(port); // waits until the port answers
+            using var rc = new RigController(() => new DxLabConnection("127.0.0.1", port), "DXLab") { ReadMode = true, PollMs = 50 };
+            Assert.True(SpinWait.SpinUntil(() => rc.Connected, 5000), rc.Status);
+            rc.RequestTune(7_012_500, RigCwMode.CW);
+            Assert.True(SpinWait.SpinUntil(() => rc.FrequencyHz == 7_012_500 && rc.Mode == RigOpMode.CW, 5000),
+                $"{rc.Status} mode={rc.Mode}");
+        }
+        finally { commander.Kill(); }
+    }
+
+    [Fact]
+    public void RigControllerFollowsN1mmRadioInfo()
+    {
+        int port = FreePort();
+        using var listener = new N1mmRadioListener(port);
+        using var rc = new RigController(() => new N1mmRadioConnection(listener), N1mmRadioConnection.BackendName) { ReadMode = true, PollMs = 50 };
+        using var udp = new UdpClient();
+        var xml = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><RadioInfo><StationName>SHACK2</StationName><RadioNr>1</RadioNr>"
+            + "<Freq>702550</Freq><TXFreq>702750</TXFreq><Mode>CW</Mode><IsSplit>True</IsSplit><ActiveRadioNr>1</ActiveRadioNr></RadioInfo>");
+        bool seen = SpinWait.SpinUntil(() =>
+        {
+            udp.Send(xml, xml.Length, new IPEndPoint(IPAddress.Loopback, port));
+            Thread.Sleep(50);
+            return rc.FrequencyHz == 7_025_500 && rc.Mode == RigOpMode.CW && rc.SplitOn && rc.TxFrequencyHz == 7_027_500;
+        }, 8000);
+        Assert.True(seen, $"{rc.Status} mode={rc.Mode} split={rc.SplitOn} tx={rc.TxFrequencyHz}");
+    }
+
     [Fact]
     public void SavedQsoLandsInAdifAndDatabase()
     {
