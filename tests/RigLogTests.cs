@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using DaldeLia.Core.Logbook;
+using DaldeLia.Core.Lookup;
 using DaldeLia.Core.Rig;
 using Xunit;
 
@@ -107,6 +108,36 @@ public class RigLogTests
             return rc.FrequencyHz == 7_025_500 && rc.Mode == RigOpMode.CW && rc.SplitOn && rc.TxFrequencyHz == 7_027_500;
         }, 8000);
         Assert.True(seen, $"{rc.Status} mode={rc.Mode} split={rc.SplitOn} tx={rc.TxFrequencyHz}");
+    }
+
+    /// <summary>Sends the service's requests to the stand-in on this machine.</summary>
+    private sealed class ToLocal(int port) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct)
+        {
+            r.RequestUri = new UriBuilder(r.RequestUri!) { Scheme = "http", Host = "127.0.0.1", Port = port }.Uri;
+            return base.SendAsync(r, ct);
+        }
+    }
+
+    [Fact]
+    public async Task QrzLookupLogsInAndReadsTheStation()
+    {
+        int port = FreePort();
+        var table = Path.Combine(TempProfile(), "stations.tsv");
+        File.WriteAllText(table, "call\tfname\tname\taddr2\tgrid\tdxcc\tland\tcqzone\nDL1ABC\tHans\tMeier\tBerlin\tJO62qm\t230\tGermany\t14\n");
+        using var qrz = Process.Start(new ProcessStartInfo("python3",
+            $"\"{Stub("qrz-xml.py")}\" {port} dl9xx \"pass word\" \"{table}\"") { UseShellExecute = false })!;
+        try
+        {
+            Rigctl(port); // waits until the port answers
+            using var look = new QrzLookup("dl9xx", "pass word", new ToLocal(port));
+            var r = await look.LookupAsync("dl1abc");
+            Assert.Equal(("Hans Meier", "Berlin", "JO62qm", 230, 14, (string?)null), (r.Name, r.Qth, r.Grid, r.DxccNumber, r.CqZone, r.Error));
+            Assert.Equal(LookupTokens.NotFound, (await look.LookupAsync("K9ZZZ")).Error);
+            Assert.Equal(1, look.Logins);
+        }
+        finally { qrz.Kill(); }
     }
 
     [Fact]
