@@ -75,6 +75,21 @@ internal static class MonoShims
         public static nint Zero => IntPtr.Zero;
     }
 
+    extension(ThreadPool)
+    {
+        /// <summary>Mono keeps no count of queued work items.</summary>
+        public static long PendingWorkItemCount => 0;
+        public static int ThreadCount
+        {
+            get
+            {
+                ThreadPool.GetMaxThreads(out int max, out _);
+                ThreadPool.GetAvailableThreads(out int free, out _);
+                return max - free;
+            }
+        }
+    }
+
     extension(Array)
     {
         public static void Clear(Array a) => Array.Clear(a, 0, a.Length);
