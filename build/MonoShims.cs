@@ -28,6 +28,25 @@ namespace System.Numerics
     }
 }
 
+namespace System.Runtime.InteropServices
+{
+    /// <summary>Symbol lookup in a library loaded by handle (GetProcAddress on Windows, dlsym elsewhere).</summary>
+    internal static class NativeLibrary
+    {
+        [DllImport("kernel32.dll", EntryPoint = "GetProcAddress", CharSet = CharSet.Ansi)]
+        private static extern IntPtr GetProcAddress(IntPtr handle, string name);
+        [DllImport("libdl.so.2", EntryPoint = "dlsym")]
+        private static extern IntPtr dlsym(IntPtr handle, string name);
+
+        public static IntPtr GetExport(IntPtr handle, string name)
+        {
+            IntPtr p = Environment.OSVersion.Platform == PlatformID.Win32NT ? GetProcAddress(handle, name) : dlsym(handle, name);
+            if (p == IntPtr.Zero) throw new EntryPointNotFoundException(name);
+            return p;
+        }
+    }
+}
+
 internal static class MonoShims
 {
     extension(char)

@@ -29,6 +29,9 @@ public enum SdrPlayAgc
     Hz5 = 3,
 }
 
+/// <summary>One device the API lists: its index in that list (for Select), serial and model.</summary>
+internal sealed record Rsp1DeviceInfo(int Index, string Serial, Rsp1Model Model);
+
 internal interface IRsp1Transport
 {
     string Version { get; }

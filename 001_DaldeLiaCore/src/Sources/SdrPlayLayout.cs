@@ -122,6 +122,34 @@ internal static class SdrPlayLayout
     /// <summary>
     /// 3.08f lies slightly below 3.08, so truncating 307.99… would give 307. Rounding gives 308.
     /// </summary>
+    /// <summary>
+    /// Reads the defaults the API filled into the device parameters and returns why they do not
+    /// look like the checked layout (a field holding a value its type never takes), or null.
+    /// <paramref name="dev"/> may be null (no device-wide parameters).
+    /// </summary>
+    public static unsafe string? CheckPlausible(DevParamsHead* dev, RxChannelHead* rx)
+    {
+        if (rx == null) return "no Rx channel";
+        var t = rx->TunerParams;
+        if (t.BwType is not (200 or 300 or 600 or 1536 or 5000 or 6000 or 7000 or 8000)) return $"bwType {t.BwType}";
+        if (t.IfType is not (0 or 450 or 1620 or 2048)) return $"ifType {t.IfType}";
+        if (t.LoMode is < 0 or > 4) return $"loMode {t.LoMode}";
+        if (t.Gain.GRdB is < 0 or > 59) return $"gRdB {t.Gain.GRdB}";
+        if (t.Gain.LnaState > 27) return $"LNAstate {t.Gain.LnaState}";
+        if (t.Gain.MinGr is < 0 or > 59) return $"minGr {t.Gain.MinGr}";
+        if (!(t.RfFreq.RfHz is >= 1e3 and <= 2.1e9)) return $"rfHz {t.RfFreq.RfHz}";
+        var c = rx->CtrlParams;
+        if (c.Decimation.DecimationFactor is not (1 or 2 or 4 or 8 or 16 or 32)) return $"decimationFactor {c.Decimation.DecimationFactor}";
+        if (c.Agc.Enable is < 0 or > 4) return $"agc.enable {c.Agc.Enable}";
+        if (c.Agc.SetPointDbfs is < -100 or > 0) return $"agc.setPoint {c.Agc.SetPointDbfs}";
+        if (dev != null)
+        {
+            if (!(Math.Abs(dev->Ppm) <= 1000)) return $"ppm {dev->Ppm}";
+            if (!(dev->FsFreq.FsHz is >= 1e6 and <= 1.1e7)) return $"fsHz {dev->FsFreq.FsHz}";
+        }
+        return null;
+    }
+
     public static int Version100(float v) => (int)Math.Round(v * 100d, MidpointRounding.AwayFromZero);
 
     /// <summary>

@@ -19,6 +19,7 @@ internal sealed class SdrPlayTransport : IRsp1Transport
     private const int UpdateCtrlOverloadAck = 0x4000000;
     private const int UpdateExt1None = 0;
     private const int MaxSerialLength = 64;
+    private const int MaxDevices = 16;
 
     public string Version { get; private set; } = "";
     public int Version100 { get; private set; }
@@ -64,7 +65,7 @@ internal sealed class SdrPlayTransport : IRsp1Transport
 
         // The library handle is loaded once and kept across Close, so a later Open only rebinds
         // the entry points.
-        if (_lib == 0)
+        if (_lib == nint.Zero)
             _lib = SdrPlayLocator.Load(out _);
         Bind();
 
@@ -122,6 +123,24 @@ internal sealed class SdrPlayTransport : IRsp1Transport
         }
     }
 
+    /// <summary>Lists the attached devices (under the API lock) into memory this transport owns
+    /// and returns the RSP1 models among them.</summary>
+    public unsafe IReadOnlyList<Rsp1DeviceInfo> Devices()
+    {
+        if (_devs == null)
+            _devs = (SdrPlayLayout.DeviceT*)Marshal.AllocHGlobal(MaxDevices * sizeof(SdrPlayLayout.DeviceT));
+        uint n = 0;
+        Check(_lock!(), "LockDeviceApi");
+        try { Check(_get!(_devs, ref n, MaxDevices), "GetDevices"); }
+        finally { _unlock!(); }
+        _count = (int)Math.Min(n, (uint)MaxDevices);
+        _list.Clear();
+        for (int i = 0; i < _count; i++)
+            if (Rsp1Models.IsSupported(_devs[i].HwVer))
+                _list.Add(new Rsp1DeviceInfo(i, SerialOf(_devs[i].SerNo), (Rsp1Model)_devs[i].HwVer));
+        return _list.ToArray();
+    }
+
     public unsafe void Select(int index)
     {
         // With no device list _count is 0, so every index is rejected.
@@ -143,7 +162,7 @@ internal sealed class SdrPlayTransport : IRsp1Transport
         SdrPlayLayout.DeviceParamsT* dp = null;
         Check(_getParams!(_devs[index].Dev, &dp), "GetDeviceParams");
         // Rx dereferences RxChannelA, so a null pointer has to be rejected here.
-        if (dp == null || dp->RxChannelA == 0)
+        if (dp == null || dp->RxChannelA == IntPtr.Zero)
             throw new IOException("SDRplay API returned no device parameters.");
 
         // Parameters are only written if they match the checked memory layout.
