@@ -129,6 +129,17 @@ internal static class MonoShims
         public Task<byte[]> ReadAsByteArrayAsync(CancellationToken ct) => c.ReadAsByteArrayAsync();
         public Task<Stream> ReadAsStreamAsync(CancellationToken ct) => c.ReadAsStreamAsync();
         public Task<string> ReadAsStringAsync(CancellationToken ct) => c.ReadAsStringAsync();
+        public Task CopyToAsync(Stream stream, CancellationToken ct) => c.CopyToAsync(stream);
+    }
+
+    extension(HttpClient h)
+    {
+        public async Task<string> GetStringAsync(string url, CancellationToken ct)
+        {
+            using var r = await h.GetAsync(url, ct).ConfigureAwait(false);
+            r.EnsureSuccessStatusCode();
+            return await r.Content.ReadAsStringAsync().ConfigureAwait(false);
+        }
     }
 
     extension(HttpRequestException e)
@@ -140,6 +151,10 @@ internal static class MonoShims
     extension(Process p)
     {
         public void Kill(bool entireProcessTree) => p.Kill();
+        public async Task WaitForExitAsync(CancellationToken ct = default)
+        {
+            while (!p.HasExited) await Task.Delay(20, ct).ConfigureAwait(false);
+        }
     }
 
     extension(StringBuilder sb)
@@ -151,4 +166,38 @@ internal static class MonoShims
     {
         public void AddBytes(ReadOnlySpan<byte> bytes) { foreach (byte b in bytes) hc.Add(b); }
     }
+
+    extension(System.Numerics.Vector)
+    {
+        public static T Sum<T>(System.Numerics.Vector<T> v) where T : struct => System.Numerics.Vector.Dot(v, System.Numerics.Vector<T>.One);
+    }
+
+    extension(Convert)
+    {
+        public static string ToHexString(byte[] b) => BitConverter.ToString(b).Replace("-", "");
+    }
+
+    extension(System.Security.Cryptography.SHA256)
+    {
+        public static byte[] HashData(Stream s) { using var h = System.Security.Cryptography.SHA256.Create(); return h.ComputeHash(s); }
+    }
+#if WINFORMS_SHIMS
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<System.Windows.Forms.TextBox, string> Placeholders = new();
+
+    /// <summary>Mono's TextBox has no placeholder: the text is kept with the box.</summary>
+    extension(System.Windows.Forms.TextBox tb)
+    {
+        public string PlaceholderText
+        {
+            get => Placeholders.TryGetValue(tb, out var s) ? s : "";
+            set { Placeholders.Remove(tb); Placeholders.Add(tb, value ?? ""); }
+        }
+    }
+
+    /// <summary>Mono's WinForms does not scale by DPI: logical units are device units.</summary>
+    extension(System.Windows.Forms.Control c)
+    {
+        public int LogicalToDeviceUnits(int value) => value;
+    }
+#endif
 }
