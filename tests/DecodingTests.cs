@@ -67,7 +67,7 @@ public class DecodingTests
         var at700 = channels.Where(c => Math.Abs(c.FrequencyHz - 700) < 25).ToList();
         Assert.True(at700.Count == 1, string.Join(" | ", channels.Select(c => $"{c.FrequencyHz:F0} Hz: {c.Text}")));
         var ch = at700[0];
-        Assert.True(ch.Text.Contains("CQ") && (ch.Text + ch.Pending).Contains("K1ABC"), ch.Text + " / " + ch.Pending);
+        Assert.True(ch.Text.StartsWith("CQ CQ DE") && (ch.Text + ch.Pending).Contains("K1ABC"), ch.Text + " / " + ch.Pending);
         Assert.True(ch.Wpm is > 20 and < 30, ch.Wpm.ToString());
     }
 }

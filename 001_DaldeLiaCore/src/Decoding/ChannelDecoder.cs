@@ -310,7 +310,9 @@ public sealed class ChannelDecoder : IChannelDecoder
         }
         else _sig -= (_sig - noise) * _tickMs / 4000;
 
-        double span = Math.Max(_sig - noise, 1e-12);
+        // Until a mark level well above the noise is known, levels are scaled as if the tone sat
+        // at 3× the noise, so noise peaks do not read as full marks.
+        double span = Math.Max(_sig, 3 * noise) - noise;
         double lvl = Math.Clamp((env - noise) / span, -1, 3);
         double snr = SnrDb;
         _t.CurrentSnrDb = snr;
