@@ -201,28 +201,33 @@ public sealed class ChannelDecoder : IChannelDecoder
 
     public void Reprime(ReadOnlySpan<float> histRe, ReadOnlySpan<float> histIm) => Reprime(histRe, histIm, false);
 
-    /// <summary>Throws away the level and timing adaptation and replays the history. With
-    /// <paramref name="correct"/> the replay's text replaces the channel text (the total grows by
-    /// its length); otherwise the replay only re-adapts and writes nothing.</summary>
+    /// <summary>Throws away the level and timing adaptation and replays the history.
+    /// With <paramref name="correct"/> the whole channel life is re-decoded: the replay's text
+    /// replaces the channel text (the total grows by its length), and words still open at its end
+    /// follow live. Otherwise the old decoder's open words are written out first, the replay only
+    /// re-adapts, and what it leaves open is dropped so no word is written twice.</summary>
     public void Reprime(ReadOnlySpan<float> histRe, ReadOnlySpan<float> histIm, bool correct)
     {
+        if (!correct) { _t.Interrupt(); _shadow?.Interrupt(); }
         var kind = Kind;
-        var t = NewTiming(kind);
-        _t = t;
+        _t = NewTiming(kind);
         _shadow = kind == CwDecoderKind.Classic && !_noShadow ? (ViterbiTiming)NewTiming(CwDecoderKind.Viterbi) : null;
         _nf = new QuietNoiseFloor(_tickMs) { Robust = _nf.Robust };
         _sig = 0; _keyDown = false; _runTicks = 0; _anyMark = false; _jumps = 0;
         _needsReprime = false;
         if (correct) _capture = new StringBuilder();
         else _suppress = true;
-        try { Replay(histRe.ToArray(), histIm.ToArray()); }
+        try
+        {
+            Replay(histRe.ToArray(), histIm.ToArray());
+            if (!correct) { _t.Interrupt(); _shadow?.Interrupt(); _keyDown = false; _anyMark = false; }
+        }
         finally { _suppress = false; }
         if (_capture is { } cap)
         {
             _capture = null;
             Corrected = true;
-            if (cap.Length > 0)
-                lock (_textLock) { _text.Clear().Append(cap); _total += cap.Length; _textCache = null; }
+            lock (_textLock) { _text.Clear().Append(cap); _total += cap.Length; _textCache = null; }
         }
     }
 
