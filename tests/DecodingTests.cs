@@ -1,5 +1,7 @@
 using DaldeLia.Core.Audio;
 using DaldeLia.Core.Decoding;
+using DaldeLia.Core.Sdr;
+using DaldeLia.Core.Sources;
 using Xunit;
 
 namespace DaldeLia.Tests;
@@ -14,7 +16,10 @@ public class DecodingTests
 
     /// <summary>Keyed tone of the text at wpm (PARIS timing, 5 ms raised-cosine edges) with a
     /// little seeded noise, between 1 s pauses.</summary>
-    private static float[] Cw(string text, double wpm, double toneHz, int rate)
+    private static float[] Cw(string text, double wpm, double toneHz, int rate) => Keyed(text, wpm, toneHz, rate, false);
+
+    /// <summary>The same keying as a complex tone at a signed offset, interleaved I/Q.</summary>
+    private static float[] Keyed(string text, double wpm, double toneHz, int rate, bool iq)
     {
         double dit = 1.2 / wpm;
         var keys = new List<(bool On, double Sec)> { (false, 1.0) };
@@ -38,8 +43,10 @@ public class DecodingTests
             {
                 double env = !on ? 0 : Math.Min(1, Math.Min(i / ramp, (n - i) / ramp));
                 env = on ? 0.5 - 0.5 * Math.Cos(Math.PI * env) : 0;
-                double noise = 0.02 * Math.Sqrt(-2 * Math.Log(1 - rnd.NextDouble())) * Math.Cos(2 * Math.PI * rnd.NextDouble());
-                x.Add((float)(0.3 * env * Math.Sin(2 * Math.PI * toneHz * x.Count / rate) + noise));
+                double r = 0.02 * Math.Sqrt(-2 * Math.Log(1 - rnd.NextDouble())), a = 2 * Math.PI * rnd.NextDouble();
+                double ph = 2 * Math.PI * toneHz * (iq ? x.Count / 2 : x.Count) / rate;
+                x.Add((float)(0.3 * env * (iq ? Math.Cos(ph) : Math.Sin(ph)) + r * Math.Cos(a)));
+                if (iq) x.Add((float)(0.3 * env * Math.Sin(ph) + r * Math.Sin(a)));
             }
         }
         return x.ToArray();
@@ -69,5 +76,69 @@ public class DecodingTests
         var ch = at700[0];
         Assert.True(ch.Text.StartsWith("CQ CQ DE") && (ch.Text + ch.Pending).Contains("K1ABC"), ch.Text + " / " + ch.Pending);
         Assert.True(ch.Wpm is > 20 and < 30, ch.Wpm.ToString());
+    }
+
+    [Fact]
+    public void DecodesCwFromAnIqRecordingPlayedAsASource()
+    {
+        // An I/Q recording at 48 kHz around 14.025 MHz with the CW 1.5 kHz above the centre.
+        string path = Path.Combine(Path.GetTempPath(), "iq-" + Guid.NewGuid().ToString("N") + ".wav");
+        using (var w = new IqWavWriter(path, 48000, 14_025_000))
+        {
+            var iq = Keyed("CQ DE K1ABC K1ABC K", 25, 1500, 48000, true);
+            w.Write(iq, iq.Length);
+        }
+        var opt = new SkimmerOptions { AdaptiveLoad = true, PublishSnapshots = true, DisplayThrottle = true, MaxChannelsIq = 400, CenterHz = 14_025_000 };
+        opt.ApplySensitivity(Sensitivity.Medium);
+        using var src = new IqFileSource(path) { Speed = 100 };
+        using var worker = new DecoderWorker(src.SampleRate, true, opt);
+        using var ended = new ManualResetEventSlim();
+        src.SamplesAvailable += (buf, n, peak, clip) => worker.Enqueue(buf, n, peak, clip);
+        src.StatusChanged += s => { if (s.StartsWith("I/Q playback ended")) ended.Set(); };
+        src.Start();
+        Assert.True(ended.Wait(30000));
+        src.Stop();
+        File.Delete(path);
+        var until = DateTime.UtcNow.AddSeconds(60);
+        while ((worker.QueuedBlocks > 0 || worker.BacklogSec > 0) && DateTime.UtcNow < until) Thread.Sleep(20);
+        Thread.Sleep(200);
+
+        Assert.Equal(14_025_000, src.CenterFrequencyHz);
+        var channels = worker.Engine.GetChannels(includeHidden: true);
+        var at = channels.Where(c => Math.Abs(c.FrequencyHz - 1500) < 25).ToList();
+        Assert.True(at.Count == 1, string.Join(" | ", channels.Select(c => $"{c.FrequencyHz:F0} Hz: {c.Text}")));
+        Assert.True(at[0].Text.StartsWith("CQ DE K1ABC"), at[0].Text + " / " + at[0].Pending);
+    }
+
+    [Fact]
+    public void SdrIqParserSplitsControlItemsNakAndDataBlocksAcrossReads()
+    {
+        var parser = new SdrIqStreamParser { SwapIq = true };
+        var items = new List<SdrIqControlMessage>();
+        var blocks = new List<float[]>();
+        parser.Control += items.Add;
+        parser.IqBlock += (iq, peak) => blocks.Add((float[])iq.Clone());
+        // Response to a name request: length 10, type 0, item 0x0001, "SDR-IQ\0".
+        var name = new byte[] { 0x0B, 0x00, 0x01, 0x00, (byte)'S', (byte)'D', (byte)'R', (byte)'-', (byte)'I', (byte)'Q', 0 };
+        // A data block: header 0x8000 (type 4, length 0 = 8192 bytes), first pair I = 0x4000, Q = -0x4000.
+        var data = new byte[2 + 8192];
+        data[1] = 0x80;
+        data[2] = 0x00; data[3] = 0x40; data[4] = 0x00; data[5] = 0xC0;
+        var nak = new byte[] { 0x02, 0x00 };
+        var stream = name.Concat(data).Concat(nak).ToArray();
+        // Fed in uneven pieces, as USB reads arrive.
+        for (int i = 0; i < stream.Length; i += 1000) parser.Push(stream.AsSpan(i, Math.Min(1000, stream.Length - i)));
+
+        Assert.Equal(2, items.Count);
+        Assert.Equal(1, items[0].Item);
+        Assert.Equal("SDR-IQ", items[0].AsText());
+        Assert.True(items[1].IsNak);
+        Assert.Single(blocks);
+        Assert.Equal(4096, blocks[0].Length);
+        // Swapped: Q comes first.
+        Assert.Equal(-0.5f, blocks[0][0]);
+        Assert.Equal(0.5f, blocks[0][1]);
+        // A host request carries its length and type in the header: request of item 0x0002, 4 bytes.
+        Assert.Equal(new byte[] { 0x04, 0x20, 0x02, 0x00 }, SdrIqProtocol.RequestSerial());
     }
 }

@@ -22,6 +22,10 @@ public sealed class ChannelDecoder : IChannelDecoder
 
     public const double TickRateHz = 500;
     public const int BoxLen = 3;
+    /// <summary>The noise floor sees a 50 ms average every 2nd tick (4 ms), so its pause samples
+    /// are not all taken from the same noise peak.</summary>
+    public const int NoiseBoxLen = 25, ObsTicks = 2;
+    private const int WarmTicks = 40;
     private const double OnRatio = 2.2, OffRatio = 1.7, SquelchRatio = 2.0;
     private const int MaxText = 4000;
 
@@ -33,15 +37,15 @@ public sealed class ChannelDecoder : IChannelDecoder
     private double _oc = 1, _os, _rc = 1, _rs;
     private bool _blankTick;
 
-    private readonly double[] _box = new double[BoxLen];
-    private int _boxPos;
-    private double _boxSum;
+    private readonly double[] _box = new double[BoxLen], _nbox = new double[NoiseBoxLen];
+    private int _boxPos, _nboxPos;
+    private double _boxSum, _nboxSum;
     private QuietNoiseFloor _nf;
     private double _sig;
     private bool _keyDown;
     private long _tick, _runTicks, _lastMarkEnd = -1, _liveTicks;
     private double _runLevel;
-    private bool _anyMark;
+    private bool _anyMark, _obsKey;
     private int _jumps;
 
     private double[] _nbHz = Array.Empty<double>();
@@ -79,7 +83,7 @@ public sealed class ChannelDecoder : IChannelDecoder
         _dec = new TriangleDecimator(_factor);
         _lpRe = Biquad.ButterworthLowpass(4, FilterCutoffHz, sampleRate / _factor);
         _lpIm = Biquad.ButterworthLowpass(4, FilterCutoffHz, sampleRate / _factor);
-        _nf = new QuietNoiseFloor(_tickMs);
+        _nf = new QuietNoiseFloor(_tickMs * ObsTicks);
         SetFrequency(frequencyHz);
         _t = NewTiming(kind);
         if (kind == CwDecoderKind.Classic) _shadow = (ViterbiTiming)NewTiming(CwDecoderKind.Viterbi);
@@ -212,7 +216,7 @@ public sealed class ChannelDecoder : IChannelDecoder
         var kind = Kind;
         _t = NewTiming(kind);
         _shadow = kind == CwDecoderKind.Classic && !_noShadow ? (ViterbiTiming)NewTiming(CwDecoderKind.Viterbi) : null;
-        _nf = new QuietNoiseFloor(_tickMs) { Robust = _nf.Robust };
+        _nf = new QuietNoiseFloor(_tickMs * ObsTicks) { Robust = _nf.Robust };
         _sig = 0; _keyDown = false; _runTicks = 0; _anyMark = false; _jumps = 0;
         _needsReprime = false;
         if (correct) _capture = new StringBuilder();
@@ -245,8 +249,9 @@ public sealed class ChannelDecoder : IChannelDecoder
         if (!(factor > 0) || double.IsInfinity(factor)) return;
         _nf.Scale(factor);
         _sig *= factor;
-        _boxSum *= factor;
+        _boxSum *= factor; _nboxSum *= factor;
         for (int i = 0; i < _box.Length; i++) _box[i] *= factor;
+        for (int i = 0; i < _nbox.Length; i++) _nbox[i] *= factor;
     }
 
     public void Interrupt()
@@ -296,12 +301,23 @@ public sealed class ChannelDecoder : IChannelDecoder
         _box[_boxPos] = e;
         _boxPos = (_boxPos + 1) % BoxLen;
         double env = Math.Max(0, _boxSum / BoxLen);
+        _nboxSum += e - _nbox[_nboxPos];
+        _nbox[_nboxPos] = e;
+        _nboxPos = (_nboxPos + 1) % NoiseBoxLen;
+        // The first ticks carry the filters' start-up, far below the true noise; they would pull
+        // the floor's first estimate down.
+        if (_tick <= WarmTicks) return;
 
         bool ready = noise > 0;
         if (ready && _sig < noise) _sig = noise;
         double off = ready ? Math.Max(OffRatio * noise, noise + 0.45 * (_sig - noise)) : 0;
-        // Until the floor has an estimate every sample counts as "not a pause".
-        _nf.Observe(env, !ready || _keyDown || env > off, nbKeyed, BoxLen, _t.DitMs);
+        // Until the floor has an estimate every observation counts as "not a pause".
+        _obsKey |= !ready || _keyDown || nbKeyed;
+        if (_tick % ObsTicks == 0)
+        {
+            _nf.Observe(Math.Max(0, _nboxSum / NoiseBoxLen), _obsKey, nbKeyed, NoiseBoxLen / ObsTicks, _t.DitMs);
+            _obsKey = false;
+        }
         if (!ready) return;
 
         double on = Math.Max(OnRatio * noise, noise + 0.55 * (_sig - noise));
