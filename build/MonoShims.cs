@@ -16,6 +16,17 @@ namespace System
     }
 }
 
+namespace System.Collections.Generic
+{
+    /// <summary>Compares by reference (Mono's own is internal).</summary>
+    internal sealed class ReferenceEqualityComparer : IEqualityComparer<object?>
+    {
+        public static ReferenceEqualityComparer Instance { get; } = new();
+        public new bool Equals(object? x, object? y) => ReferenceEquals(x, y);
+        public int GetHashCode(object? o) => Runtime.CompilerServices.RuntimeHelpers.GetHashCode(o!);
+    }
+}
+
 namespace System.Numerics
 {
     internal static class BitOperations
@@ -91,6 +102,19 @@ internal static class MonoShims
     {
         /// <summary>Mono's exception carries no status: every failure reads as a network error.</summary>
         public HttpStatusCode? StatusCode => null;
+    }
+
+    extension(System.Net.Sockets.TcpClient c)
+    {
+        /// <summary>Cancelling closes the client, which ends the pending connect.</summary>
+        public async Task ConnectAsync(string host, int port, CancellationToken ct)
+        {
+            using (ct.Register(c.Close))
+            {
+                try { await c.ConnectAsync(host, port).ConfigureAwait(false); }
+                catch (Exception) when (ct.IsCancellationRequested) { throw new OperationCanceledException(ct); }
+            }
+        }
     }
 
     extension(Process p)

@@ -831,14 +831,22 @@ internal sealed class CallListForm : Form
         _btnDock.Click += (_, _) => DockClicked?.Invoke();
         _btnClose.Click += (_, _) => Close();
         _dockTip.SetToolTip(_btnClose, "Close");
+        Point? drag = null;   // pointer offset of a manual drag where user32 is missing (not Windows)
         foreach (Control c in new Control[] { _title, _titleLbl })
+        {
             c.MouseDown += (_, e) =>
             {
                 // Mouse capture from the press is released first, then the window is told its
                 // caption was pressed, so Windows runs the normal window drag from the own title
                 // bar.
-                if (e.Button == MouseButtons.Left) { ReleaseCapture(); SendMessage(Handle, 0x00A1, 0x0002, IntPtr.Zero); }   // WM_NCLBUTTONDOWN / HTCAPTION
+                if (e.Button == MouseButtons.Left)
+                    try { ReleaseCapture(); SendMessage(Handle, 0x00A1, 0x0002, IntPtr.Zero); }   // WM_NCLBUTTONDOWN / HTCAPTION
+                    catch (Exception ex) when (ex is EntryPointNotFoundException or DllNotFoundException)
+                    { drag = new Point(Cursor.Position.X - Left, Cursor.Position.Y - Top); }
             };
+            c.MouseMove += (_, e) => { if (drag is { } d && e.Button == MouseButtons.Left) Location = new Point(Cursor.Position.X - d.X, Cursor.Position.Y - d.Y); };
+            c.MouseUp += (_, _) => drag = null;
+        }
         Docked = false;
         // ---- legend panel: colour keys, wrapping onto a second row ----
         const int legendH = 44;
@@ -1242,9 +1250,9 @@ internal sealed class CallListForm : Form
         FitWidthToList();
     }
 
-    protected override void OnDpiChanged(DpiChangedEventArgs e)
+    // Mono's Form raises no DPI change, so this is no override of it there.
+    private void OnDpiChanged(DpiChangedEventArgs e)
     {
-        base.OnDpiChanged(e);
         // Deferred until the DPI change is handled and the controls carry their new sizes.
         BeginInvoke(new Action(ApplyMinWidth));
     }
@@ -1338,7 +1346,7 @@ internal sealed class CallListForm : Form
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         // The diameter is one less than the width so the edge ring stays inside the rectangle.
         float x = r.X, y = r.Y, d = r.Width - 1;
-        using (var blue = new SolidBrush(QsoForm.GlobeBlue))
+        using (var blue = new SolidBrush(GlobeButton.GlobeBlue))
             g.FillEllipse(blue, x, y, d, d);
         using (var line = new Pen(Color.White, Math.Max(1.1f, d / 11f)))
         {
@@ -1456,13 +1464,13 @@ internal sealed class CallListForm : Form
         var top = new Panel { Dock = DockStyle.Top, Height = StudioBar.BarHeight(this, 1), BackColor = StudioBar.Bar };
         top.Paint += (_, e) => StudioBar.Fill(e.Graphics, top.ClientRectangle);
         top.Resize += (_, _) => { StudioBar.PlaceFill(top, _listTiles); PlaceCallBox(); };
-        var hint = new Panel { Dock = DockStyle.Top, Height = LogicalToDeviceUnits(22), BackColor = StudioBar.Bar };
+        var hint = new Panel { Dock = DockStyle.Top, Height = this.LogicalToDeviceUnits(22), BackColor = StudioBar.Bar };
         hint.Paint += (_, e) => StudioBar.Fill(e.Graphics, hint.ClientRectangle);
         hint.Resize += (_, _) => PlaceCallBox();
         _filterHint.Dock = DockStyle.Fill;
         _filterHint.ForeColor = StudioBar.Sub;
         _filterHint.Font = new Font("Segoe UI", 8.25f);
-        _filterHint.Padding = new Padding(LogicalToDeviceUnits(8), 0, 0, 0);
+        _filterHint.Padding = new Padding(this.LogicalToDeviceUnits(8), 0, 0, 0);
         _callBox.Font = new Font("Segoe UI", 9f);
         _callBox.BackColor = CallBoxBg;
         _callBox.ForeColor = StudioBar.Text;
@@ -1513,12 +1521,12 @@ internal sealed class CallListForm : Form
         // Does nothing before the tiles exist or the box has a parent.
         if (!_lt.TryGetValue("CALL", out var t) || _callBox.Parent is null) return;
         _callBox.Left = t.Left;
-        _callBox.Width = Math.Max(LogicalToDeviceUnits(44), t.Width);
-        _callBox.Height = Math.Max(LogicalToDeviceUnits(18), _callBox.Parent.Height - LogicalToDeviceUnits(2));
+        _callBox.Width = Math.Max(this.LogicalToDeviceUnits(44), t.Width);
+        _callBox.Height = Math.Max(this.LogicalToDeviceUnits(18), _callBox.Parent.Height - this.LogicalToDeviceUnits(2));
         _callBox.Top = Math.Max(0, (_callBox.Parent.Height - _callBox.Height) / 2);
         _callBox.Anchor = AnchorStyles.Left | AnchorStyles.Top;
         // When the box shows, the hint text must not draw through the text being typed.
-        int hintLeft = _callBox.Visible ? _callBox.Right + LogicalToDeviceUnits(8) : LogicalToDeviceUnits(8);
+        int hintLeft = _callBox.Visible ? _callBox.Right + this.LogicalToDeviceUnits(8) : this.LogicalToDeviceUnits(8);
         _filterHint.Padding = new Padding(hintLeft, 0, 0, 0);
     }
 
@@ -1526,7 +1534,7 @@ internal sealed class CallListForm : Form
     internal Panel TestEscBarA6 => _escBar;
     private void BuildEscBar()
     {
-        int btnH = LogicalToDeviceUnits(26);
+        int btnH = this.LogicalToDeviceUnits(26);
         _escBar.Height = btnH;
         _escBar.BackColor = StudioBar.Bar;
         _escBar.Paint += (_, e) => StudioBar.Fill(e.Graphics, _escBar.ClientRectangle);
@@ -1536,7 +1544,7 @@ internal sealed class CallListForm : Form
         _escBtn.BackColor = Color.FromArgb(32, 48, 52);
         _escBtn.FlatAppearance.BorderColor = Color.FromArgb(70, 90, 94);
         _escBtn.FlatAppearance.BorderSize = 1;
-        _escBtn.Size = new Size(LogicalToDeviceUnits(56), LogicalToDeviceUnits(22));
+        _escBtn.Size = new Size(this.LogicalToDeviceUnits(56), this.LogicalToDeviceUnits(22));
         _escBtn.Anchor = AnchorStyles.Right | AnchorStyles.Top;
         // Ignored while the list is locked or Calls only is already off.
         _escBtn.Click += (_, _) => { if (!ListLocked && OnlyCalls) OnlyCallsChanged?.Invoke(false); };
@@ -1548,7 +1556,7 @@ internal sealed class CallListForm : Form
     }
     private void PlaceEscBtn()
     {
-        int margin = LogicalToDeviceUnits(6);
+        int margin = this.LogicalToDeviceUnits(6);
         _escBtn.Location = new Point(_escBar.ClientSize.Width - _escBtn.Width - margin,
             Math.Max(0, (_escBar.ClientSize.Height - _escBtn.Height) / 2));
     }
@@ -1731,11 +1739,11 @@ internal sealed class CallListForm : Form
 
     private System.Windows.Forms.Panel ContinentPanel(System.Windows.Forms.ContextMenuStrip menu)
     {
-        int pad = LogicalToDeviceUnits(8);
-        int rowH = LogicalToDeviceUnits(22);
+        int pad = this.LogicalToDeviceUnits(8);
+        int rowH = this.LogicalToDeviceUnits(22);
         var font = new Font("Segoe UI", 9f);
         var hintFont = new Font("Segoe UI", 8f);
-        int w = Math.Max(LogicalToDeviceUnits(150),
+        int w = Math.Max(this.LogicalToDeviceUnits(150),
             TextRenderer.MeasureText("Click = only this · Ctrl+click = add/remove", hintFont).Width + 2 * pad);
         var p = new Panel { Width = w, BackColor = StudioBar.Bar };
         // The fonts are shared by all boxes and freed with the panel.
@@ -1743,7 +1751,7 @@ internal sealed class CallListForm : Form
         // The box list is rebuilt each time the menu opens, so SyncContinentBoxes only touches the
         // open menu.
         _contBoxesA15.Clear();
-        int y = LogicalToDeviceUnits(4);
+        int y = this.LogicalToDeviceUnits(4);
         foreach (string id in new[] { "ALL" }.Concat(ContinentFilter.Continents))
         {
             var box = new CheckBox
@@ -1768,7 +1776,7 @@ internal sealed class CallListForm : Form
             _contBoxesA15.Add(box);
             p.Controls.Add(box);
             y += rowH;
-            if (id == "ALL") y += LogicalToDeviceUnits(2);   // a small gap after ALL
+            if (id == "ALL") y += this.LogicalToDeviceUnits(2);   // a small gap after ALL
         }
         var hint = new Label
         {
@@ -1776,10 +1784,10 @@ internal sealed class CallListForm : Form
             AutoSize = true,
             ForeColor = StudioBar.Sub,
             Font = hintFont,
-            Location = new Point(pad, y + LogicalToDeviceUnits(2)),
+            Location = new Point(pad, y + this.LogicalToDeviceUnits(2)),
         };
         p.Controls.Add(hint);
-        y += LogicalToDeviceUnits(22);            // room for the hint line
+        y += this.LogicalToDeviceUnits(22);            // room for the hint line
         p.Height = y;
         SyncContinentBoxes();
         return p;

@@ -130,7 +130,7 @@ public sealed partial class SkimmerView : Control
     double _trxHz = double.NaN, _txHz = double.NaN;
     double _trxFollowed = double.NaN;
 
-    readonly Dictionary<int, (string Call, long Since)> _flash = new();
+    readonly Dictionary<int, (string Text, long Until)> _flash = new();
 
     bool _forceFrame = true;
     readonly System.Windows.Forms.Timer _tipTimer = new() { Interval = 1000 };
@@ -404,7 +404,7 @@ public sealed partial class SkimmerView : Control
         double now = _clock.Elapsed.TotalSeconds;
         int released = 0;
         WaterfallFrame frame = default!;
-        while (released < MaxColumnsPerCall && _pending.TryRelease(now, ref frame))
+        while (released < MaxColumnsPerCall && _pending.TryRelease(now, out frame))
         {
             ColumnLateStats.Add(1000 * _pending.LastLateness);
             WriteSpectrum(frame);

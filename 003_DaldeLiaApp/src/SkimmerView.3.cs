@@ -7,9 +7,7 @@ using System.Globalization;
 using System.Threading;
 using System.Windows.Forms;
 using DaldeLia.Core.Display;
-using DaldeLia.Core.Spectrum;
 using DaldeLia.Core.Diagnostics;
-using DaldeLia.Core.Radio;
 
 namespace DaldeLia.App;
 
@@ -358,7 +356,7 @@ public sealed partial class SkimmerView : Control
             _scaleLayer = new Bitmap(ScaleWidth, h, PixelFormat.Format32bppPArgb);
         }
         using Graphics g = Graphics.FromImage(_scaleLayer);
-        Color back = A1(StyleA1.ScaleBack);
+        Color back = Rgb(StyleA1.ScaleBack);
         g.Clear(back);
         // This floor prevents division by zero.
         double hzPerPx = Math.Max(1e-09, Window.HzPerPixel);
@@ -379,9 +377,9 @@ public sealed partial class SkimmerView : Control
         // when 500 Hz spans 4 px, else the major step.
         double tickStep = 100d / hzPerPx >= (narrow ? 2 : 3) ? 100d : half ? 500d : majorStep;
 
-        using var majorPen = new Pen(A1(StyleA1.Scale), 2f);
-        using var halfPen = new Pen(A1(StyleA1.Scale), 1.4f);
-        using var finePen = new Pen(A1(StyleA1.ScaleFine), narrow ? 1.2f : 1f);
+        using var majorPen = new Pen(Rgb(StyleA1.Scale), 2f);
+        using var halfPen = new Pen(Rgb(StyleA1.Scale), 1.4f);
+        using var finePen = new Pen(Rgb(StyleA1.ScaleFine), narrow ? 1.2f : 1f);
 
         // In kHz mode the ticks use absolute frequency, while YOf takes the offset-free value.
         double offset = ShowKHz ? BaseHz : 0d;
@@ -411,7 +409,7 @@ public sealed partial class SkimmerView : Control
                 }
                 int top = (int)Math.Round((double)(y - size.Height / 2f));
                 if (top >= MarkerCol && top + size.Height <= h)
-                    TextRenderer.DrawText(g, text, font, new Point(Gap, top), A1(StyleA2.Freq), back, TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(g, text, font, new Point(Gap, top), Rgb(StyleA2.Freq), back, TextFormatFlags.NoPadding);
             }
         }
 
@@ -427,7 +425,7 @@ public sealed partial class SkimmerView : Control
 
         string unit = ShowKHz ? "kHz" : "Hz";
         int unitW = TextRenderer.MeasureText(g, unit, _scaleSmallFont).Width;
-        TextRenderer.DrawText(g, unit, _scaleSmallFont, new Point(Math.Max(0, ScaleWidth - unitW - 2), 1), A1(StyleA2.Freq), back);
+        TextRenderer.DrawText(g, unit, _scaleSmallFont, new Point(Math.Max(0, ScaleWidth - unitW - 2), 1), Rgb(StyleA2.Freq), back);
 
         _trxBlock = RectangleF.Empty;
         if (!TrxVisible) return;

@@ -825,7 +825,7 @@ public sealed partial class SkimmerView : Control
                 CallQuality.Sure => DaldeLia.Core.Spots.ScpDatabase.SureSource(call,
                     DaldeLia.Core.Spots.ScpDatabase.Current) is { } src
                     ? "sure (" + src + ")" : "sure",
-                CallQuality.Decoded => "decoded (read repeatedly)",
+                CallQuality.Normal => "decoded (read repeatedly)",
                 _ => "uncertain (read 1×)",
             };
         }
@@ -875,7 +875,7 @@ public sealed partial class SkimmerView : Control
 
             // The speed shows only once the callsign is established.
             bool callsignSure = row.ManualCall != null
-                || (entry is { Quality: >= CallQuality.Decoded } && !entry.Displaced);
+                || (entry is { Quality: >= CallQuality.Normal } && !entry.Displaced);
             string goodUp = DaldeLia.Core.Display.UpMarker.ShowWpm(row.Wpm, row.SnrDb, callsignSure)
                 ? $" · {row.Wpm:F0} WpM" : "";
             string head = $"{FormatFreq(row.FrequencyHz).Replace(".", "")}{goodUp} · {row.SnrDb:F0} dB · {conf}";

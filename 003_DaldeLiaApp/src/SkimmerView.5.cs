@@ -286,7 +286,7 @@ public sealed partial class SkimmerView : Control
             (0,   Color.Black),   (0.25, Color.FromArgb(0, 0, 160)), (0.5, Color.FromArgb(0, 200, 220)),
             (0.7, Color.Yellow),  (0.88, Color.Red), (1.0, Color.White),
         };
-        var stops = kind == WaterfallPalette.WinLog ? winlog : fire;
+        var stops = kind == WaterfallPalette.Green ? winlog : fire;
         int[] pal = new int[256];
         for (int v = 0; v < 256; v++)
         {
@@ -458,8 +458,9 @@ public sealed partial class SkimmerView : Control
         var req = (Environment.GetEnvironmentVariable("ZB_WF_MODE") ?? "").Trim().ToLowerInvariant();
         // Any value other than "ui" or "gdi" is treated as "auto".
         _requested = (req == "ui" || req == "gdi") ? req : "auto";    // no env = the default (auto)
-        // 'ui' forces UI-thread rendering; never start without a source or test frames.
-        if (_requested == "ui" || (WaterfallSource == null && TestFrameSource == null))
+        // 'ui' forces UI-thread rendering; never start without a source or test frames, nor off
+        // Windows (the presenter draws with gdi32/user32/dwmapi).
+        if (_requested == "ui" || (WaterfallSource == null && TestFrameSource == null) || !OperatingSystem.IsWindows())
         { PresentStats.Mode = "ui"; return; }
         // The surface is a child of this control, sent to the bottom z-order so controls draw over it.
         _surface = new WaterfallSurface { Bounds = WaterfallRect };

@@ -5,10 +5,7 @@ using System.Drawing;
 using System.Drawing.Design;
 using System.Windows.Forms;
 using DaldeLia.Core.Display;
-using DaldeLia.Core.Population;
-using DaldeLia.Core.View;
 using System.Runtime.InteropServices;
-using DaldeLia.Core.Control;
 using DaldeLia.Core.Diagnostics;
 
 namespace DaldeLia.App;
@@ -99,7 +96,7 @@ public sealed partial class SkimmerView : Control {
                 // RingMargin caps the columns taken per frame; anything left stays in the source
                 // for the next frame.
                 while (source != null && taken < RingMargin
-                       && (take != null ? take(out frame) : proc.TryGetFrame(ref frame))) {
+                       && (take != null ? take(out frame) : proc.TryGetFrame(out frame))) {
                     taken++;
                     _colClock.OnArrival(frame.TimeSec, now);
                     _lastArrival = now;
@@ -405,15 +402,15 @@ public sealed partial class SkimmerView : Control {
         _ovOnBlack = _ovOnWhite = null;
     }
 
-    public static readonly Color SureColor = A1(StyleA1.CallSure);
-    public static readonly Color NormalCallColor = A1(StyleA1.CallNormal);
-    public static readonly Color UncertainCallColor = A1(StyleA1.CallUncertain);
-    internal static readonly Color CqColorA1 = A1(StyleA1.Gold);
-    internal static readonly Color WfTextA1 = A1(StyleA1.WfText);
+    public static readonly Color SureColor = Rgb(StyleA1.CallSure);
+    public static readonly Color NormalCallColor = Rgb(StyleA1.CallNormal);
+    public static readonly Color UncertainCallColor = Rgb(StyleA1.CallUncertain);
+    internal static readonly Color CqColorA1 = Rgb(StyleA1.Gold);
+    internal static readonly Color WfTextA1 = Rgb(StyleA1.WfText);
     public static readonly Color KnownColor = Color.FromArgb(110, 220, 40);
     public static readonly Color DecodedColor = Color.FromArgb(90, 170, 255);
     internal static readonly Color RstColor = Color.FromArgb(255, 60, 255);
-    internal static readonly Color GivenReportColor = A1(StyleA1.Report);
+    internal static readonly Color GivenReportColor = Rgb(StyleA1.Report);
 
     private static readonly SolidBrush TxBarBrush = new(Color.FromArgb(160, 160, 0, 0));
     private static readonly SolidBrush TxTriBrush = new(Color.FromArgb(235, 35, 35));

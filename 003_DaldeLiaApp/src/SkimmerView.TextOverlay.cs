@@ -25,7 +25,7 @@ public sealed partial class SkimmerView
         var sel = _rttySel;                                     // 周波数昇順(同値は登録順)
         sel.Clear();
         foreach (CallEntry e in calls.Entries)
-            if (e.IsRtty && e.Quality > CallQuality.Other) sel.Add((e.FrequencyHz, sel.Count, e));
+            if (e.IsRtty && e.Quality > CallQuality.Uncertain) sel.Add((e.FrequencyHz, sel.Count, e));
         // List.Sort is not stable, so the insertion index breaks ties and keeps entry order for
         // equal frequencies.
         sel.Sort((a, b) => a.Item1 != b.Item1 ? a.Item1.CompareTo(b.Item1) : a.Item2.CompareTo(b.Item2));

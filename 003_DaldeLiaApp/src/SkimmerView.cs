@@ -2,7 +2,6 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using DaldeLia.Core.Display;
-using DaldeLia.Core.Hunt;
 using DaldeLia.Core.Rtty;
 using DaldeLia.Core.Spots;
 namespace DaldeLia.App;
@@ -110,8 +109,8 @@ public sealed partial class SkimmerView : Control
 
     public static Color QualityColor(CallQuality q) => q switch
     {
-        CallQuality.Decoded => DecodedColor,
-        CallQuality.Known => KnownColor,
+        CallQuality.Normal => DecodedColor,
+        CallQuality.Sure => KnownColor,
         _ => UncertainCallColor,
     };
 
@@ -126,7 +125,7 @@ public sealed partial class SkimmerView : Control
     {
         var shade = CallShades.Of(call, q, qrz);
         // Color.Empty means "no shade". Callers must test for it rather than draw with it.
-        return shade != CallShade.None ? ShadeColor(shade) : Color.Empty;
+        return shade != CallShade.Hidden ? ShadeColor(shade) : Color.Empty;
     }
 
     public static string QualityText(CallQuality q, string call)
@@ -150,7 +149,7 @@ public sealed partial class SkimmerView : Control
 
     private WaterfallSurface? _surface;
     private IntPtr _surfHwnd;
-    private WfMode _mode = WfMode.Software;
+    private WfMode _mode = WfMode.Ui;
     internal System.Action<DaldeLia.Core.Display.WaterfallFrame>? ScopeColumn;
     internal System.Action<double>? ScopePresent;
     internal System.Action? ScopeStopped;
@@ -189,7 +188,7 @@ public sealed partial class SkimmerView : Control
     [DllImport("winmm.dll")] private static extern uint timeEndPeriod(uint ms);
     /// <summary>Blocks until DWM's next composition pass.</summary>
     [DllImport("dwmapi.dll")] private static extern int DwmFlush();
-    private WaterfallPalette _paletteKind = WaterfallPalette.FtAuto;
+    private WaterfallPalette _paletteKind = WaterfallPalette.Green;
 
     private Bitmap? _bmp;
     private DisplayTextStore? _store;
@@ -572,5 +571,5 @@ public sealed partial class SkimmerView : Control
         set { _paletteKind = value; _palette = BuildPalette(value); }
     }
 
-    private (DisplayRow, string, long)? _firstCall;
+    private (DisplayRow Row, string Key, long Tick)? _firstCall;
 }

@@ -28,9 +28,9 @@ internal sealed class WaterfallSurface : Control
     protected override void WndProc(ref Message m)
     {
         // HTTRANSPARENT makes Windows send mouse input to the window underneath, the form.
-        if (m.Msg == WM_NCHITTEST) { m.Result = HTTRANSPARENT; return; }
+        if (m.Msg == WM_NCHITTEST) { m.Result = (IntPtr)HTTRANSPARENT; return; }
         // Reporting 1 claims the background is already erased.
-        if (m.Msg == WM_ERASEBKGND) { m.Result = 1; return; }            // no GDI erase
+        if (m.Msg == WM_ERASEBKGND) { m.Result = (IntPtr)1; return; }            // no GDI erase
         base.WndProc(ref m);
     }
 

@@ -126,7 +126,7 @@ internal static class WinGeo
     {
         if (!WindowGeometry.TryUnpack(g, out var stored, out flags)) return null;
         var fr = WindowGeometry.Restore(stored, flags, Areas(),
-            f.IsHandleCreated ? f.DeviceDpi : WindowGeometry.BaseDpi);
+            f.IsHandleCreated ? f.DeviceDpi : 96);
         var ins = Insets(f);
         var b = WindowGeometry.ToWindow(fr, ins);
         // Only the size grows to MinimumSize; the position stays.

@@ -39,7 +39,7 @@ internal static class WindowPlaces
                 || g is null || g.Length != 4 || g[2] < 100 || g[3] < 60) return;
             // Manual, so the start position does not override the saved location.
             f.StartPosition = FormStartPosition.Manual;
-            int[] chosen = WindowGeometry.Choose(Settings.WindowFrames?.GetValueOrDefault(key), new GeoRect(g[0], g[1], g[2], g[3]));
+            int[] chosen = WindowGeometry.Choose(Settings.WindowFrames?.GetValueOrDefault(key), new GeoRect(g[0], g[1], g[2], g[3]), false);
             // The frame-based target is preferred. When the tuple is malformed, the clamped saved
             // location, grown to MinimumSize, is used.
             f.Bounds = WinGeo.Target(f, chosen, out _) is Rectangle t ? t : Fit(new Rectangle(g[0], g[1], Math.Max(g[2], f.MinimumSize.Width),
@@ -51,7 +51,7 @@ internal static class WindowPlaces
             if (Settings?.WindowPlaces is not { } all || !all.TryGetValue(key, out int[]? g) || g is null || g.Length != 4 || g[2] < 100 || g[3] < 60) return;
             // Applied again on Shown because Apply can only read the DWM frame for verification
             // once the form is visible.
-            WinGeo.Apply(f, WindowGeometry.Choose(Settings.WindowFrames?.GetValueOrDefault(key), new GeoRect(g[0], g[1], g[2], g[3])), key);
+            WinGeo.Apply(f, WindowGeometry.Choose(Settings.WindowFrames?.GetValueOrDefault(key), new GeoRect(g[0], g[1], g[2], g[3]), false), key);
         };
         f.FormClosing += (_, _) =>
         {
