@@ -120,9 +120,9 @@ internal sealed class Rsp1Dialog : Form
         _agc.Items.AddRange(new object[] { "Off", "5 Hz", "50 Hz", "100 Hz" });
         _agc.SelectedIndex = options.Agc switch
         {
-            SdrPlayAgc.Agc5Hz => 1,
-            SdrPlayAgc.Agc50Hz => 2,
-            SdrPlayAgc.Agc100Hz => 3,
+            SdrPlayAgc.Hz5 => 1,
+            SdrPlayAgc.Hz50 => 2,
+            SdrPlayAgc.Hz100 => 3,
             _ => 0,
         };
         var lblSetPoint = new Label { Left = 290, Top = y + 4, Width = 70, Text = "Target dBFS" };
@@ -229,10 +229,10 @@ internal sealed class Rsp1Dialog : Form
             LnaState = Math.Max(0, _lna.SelectedIndex),
             Agc = _agc.SelectedIndex switch
             {
-                1 => SdrPlayAgc.Agc5Hz,
-                2 => SdrPlayAgc.Agc50Hz,
-                3 => SdrPlayAgc.Agc100Hz,
-                _ => SdrPlayAgc.Disable,
+                1 => SdrPlayAgc.Hz5,
+                2 => SdrPlayAgc.Hz50,
+                3 => SdrPlayAgc.Hz100,
+                _ => SdrPlayAgc.Off,
             },
             AgcSetPointDbfs = (int)_setPoint.Value,
             RfNotch = _rfNotch.Checked,

@@ -27,7 +27,7 @@ internal sealed class SdrPlayAssistantDialog : Form {
         string head = present.Count == 0
             ? "The source RSP1 / RSP1A / RSP1B is selected."
             : "Found on USB: " + string.Join(", ", present.Distinct().Select(Rsp1UsbScan.DeviceText)) + ".";
-        string cause = state == SdrPlayApiState.Outdated
+        string cause = state == SdrPlayApiState.TooOld
             ? "The installed SDRplay API is too old (DaldeLia needs 3.08 or newer, RSP1B from 3.14; checked with 3.15)."
             : "The SDRplay API (sdrplay_api.dll) is not installed on this PC.";
         var info = new Label {
@@ -54,7 +54,7 @@ internal sealed class SdrPlayAssistantDialog : Form {
         // The Forms timer ticks on the UI thread, so setting DialogResult here closes the modal
         // dialog directly. A missing or outdated API keeps it waiting.
         _poll.Tick += (_, _) => {
-            if (SdrPlayAssistant.Probe() != SdrPlayApiState.Ok) return;
+            if (SdrPlayAssistant.Probe() != SdrPlayApiState.Installed) return;
             // Stopped first so no further probe runs while the dialog closes.
             _poll.Stop();
             ApiFound = true; DialogResult = DialogResult.OK;

@@ -258,7 +258,7 @@ public sealed class SettingsDialog : Form
         var grid = _grid;
         var font = grid.Font;
         // Scale factor from 96 dpi: at 144 dpi it is 1.5, so split becomes 33 px and margin 18 px.
-        float dpi = DeviceDpi / 96f;
+        float dpi = this.DeviceDpi / 96f;
         int nameW = 0, valW = 0;
         foreach (PropertyDescriptor p in TypeDescriptor.GetProperties(Values))
         {
@@ -363,7 +363,7 @@ public sealed class SettingsDialog : Form
         RigctldPort = s.RigctldPort,
         RigctldAutoStart = s.RigctldAutoStart,
         RigctldPath = s.EffectiveRigctldPath,
-        RigctldModel = HamlibModels.Display(s.RigctldModel),   // display name (resolved via device list)
+        RigctldModel = HamlibModels.Display(s.RigctldModel, null),   // display name (resolved via device list)
         RigctldComPort = s.RigctldComPort,
         RigctldBaud = s.RigctldBaud,
         PollMs = PollText(s.RigPollMs),
