@@ -7,24 +7,12 @@ using System.Net.Http;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using DaldeLia.Core.Cat;
-using DaldeLia.Core.Clock;
 using DaldeLia.Core.Dsp;
 using DaldeLia.Core.Diagnostics;
 using DaldeLia.Core.Display;
-using DaldeLia.Core.Grid;
-using DaldeLia.Core.Group;
 using DaldeLia.Core.Host;
 using DaldeLia.Core.Lookup;
-using DaldeLia.Core.Prop;
-using DaldeLia.Core.Qso;
-using DaldeLia.Core.Source;
-using DaldeLia.Core.Logging;
-using DaldeLia.Core.Macros;
-using DaldeLia.Core.Telnet;
-using DaldeLia.Core.Tx;
 
-using DaldeLia.Resources;
 
 namespace DaldeLia.App;
 #pragma warning disable IDE1006
@@ -160,7 +148,7 @@ public sealed partial class MainForm : Form
     internal void RenderWindowA1(long recTick)
     {
         RenderReportDemo99();
-        RenderPanel0999(forceOn: true, withReport: true);
+        RenderPanel0999(running: true, rec: true);
         // The test state is set before SyncTiles95 so the tiles pick it up.
         TestOnA1 = new[] { "TX", "DX", "TXT", "AGC" };
         TestRecordingA1 = true;
@@ -226,7 +214,7 @@ public sealed partial class MainForm : Form
             // final value of i.
             var idx = i;
             var e = new ToolStripMenuItem(SoundMenuA13.Entries[i].Label)
-                { Tag = SoundMenuA13.Entries[i].Kind + " " + SoundMenuA13.Entries[i].Name };
+                { Tag = SoundMenuA13.Entries[i].Target + " " + SoundMenuA13.Entries[i].Args };
             e.Click += (_, _) =>
             {
                 var note = SoundMenuA13.Launch(idx);
@@ -255,8 +243,8 @@ public sealed partial class MainForm : Form
 
     // True for a call confirmed by an active QRZ.COM lookup.
     bool QrzGreenA15(string c)
-        => _qrzGreen is { IsQrz: true, State: QrzConfirmService.Mode.Working or
-            QrzConfirmService.Mode.Verified } qs && qs.IsConfirmed(c);
+        => _qrzGreen is { IsQrz: true, State: QrzConfirmService.Mode.Active or
+            QrzConfirmService.Mode.Stopped } qs && qs.IsConfirmed(c);
 
     // KHZ tile: ▾ opens the recent centers, the center control opens the kHz input.
     void SetupKhzTileA15()
@@ -388,7 +376,7 @@ public sealed partial class MainForm : Form
         {
             // An entry outside the current source's range is disabled; a null range disables all
             // entries.
-            var ok = range is { } r && c >= r.Min && c <= r.Max && SdrSelected && !SoftrockSelected;
+            var ok = range is { } r && c >= r.Low && c <= r.High && SdrSelected && !SoftrockSelected;
             var it = new ToolStripMenuItem(CenterHistory.Format(c)) {
                 Checked = Math.Abs(c - _settings.SdrCenterKHz) < 0.05,
                 Enabled = ok, ForeColor = ok ? StudioBar.Text : StudioBar.Sub, Tag = c };

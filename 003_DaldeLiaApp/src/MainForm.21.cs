@@ -27,7 +27,6 @@ public sealed partial class MainForm : Form
     private static readonly Color StartRunBack = Color.FromArgb(200, 230, 201);
     private static readonly Color StartRunFore = Color.FromArgb(27, 94, 32);
 
-    private WaterfallProcessor _wf { get; }
 
     private MeterBlockA2 BuildMeterBlockA2()
     {
@@ -85,7 +84,7 @@ public sealed partial class MainForm : Form
     private string FaderUnitA2(int i) => i switch
     {
         0 or 2 => "dB", // Tone, SNR
-        1 => CurrentRxKind == RxKind.SoundCard ? "" : "dB",
+        1 => CurrentRxKind == RxKind.Sound ? "" : "dB",
         _ => "",
     };
 
@@ -182,7 +181,7 @@ public sealed partial class MainForm : Form
     /// <summary>
     /// Deferred so the layout runs after the DPI change has been processed.
     /// </summary>
-    private void OnDpiChangedLayout(object? s, DpiChangedEventArgs a) => BeginInvoke(new Action(ApplyBarLayout));
+    private void OnDpiChangedLayout(object? s, EventArgs a) => BeginInvoke(new Action(ApplyBarLayout));
     private void OnKey(object? s, KeyEventArgs e) { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; CommitCenterEdit(); } } // Enter in the center-box: one tuning commit
     private void OnCenterMouseDown(object? s, MouseEventArgs e) { if (e.Button == MouseButtons.Right) ResetCenterToAuto(); }
     private void OnCenterHandleCreated(object? s, EventArgs a) => SuppressWindowsTextMenu(_numCenter);
@@ -482,7 +481,7 @@ public sealed partial class MainForm : Form
     /// <summary>Tune-knob: in SSB the wheel moves the upper edge of the passband, otherwise it steps the monitor bandwidth.</summary>
     private void OnToneWheel(int n)
     {
-        bool ssb = EffToneMode() is ToneMode.SSB or ToneMode.SSBR;
+        bool ssb = EffToneMode() is ToneMode.USB or ToneMode.LSB;
         if (ssb)
         {
             // 100 Hz per wheel notch. The upper edge stays at least 1000 Hz above the lower one

@@ -7,10 +7,8 @@ using DaldeLia.Core.Decoding;
 using DaldeLia.Core.Diagnostics;
 using DaldeLia.Core.Display;
 using DaldeLia.Core.Host;
-using DaldeLia.Core.N1mm;
 using DaldeLia.Core.Sdr;
 using DaldeLia.Core.Spots;
-using DaldeLia.Core.Util;
 
 namespace DaldeLia.App;
 
@@ -96,11 +94,11 @@ public sealed partial class MainForm : Form
                     // has returned rather than inside it.
                     BeginInvoke(new Action(() => OnSourceFailed(e.Text)));
                     break;
-                case HostEventKind.RecStateChanged:
+                case HostEventKind.RecordingStopped:
                     UpdateRecButton();
                     SetStatus(e.Text, 20);
                     break;
-                case HostEventKind.TelnetStart:
+                case HostEventKind.TelnetStartStop:
                     // Start only when nothing runs and stop only when something runs, so a
                     // repeated telnet START or STOP does nothing.
                     if (e.Flag && _worker == null) ToggleLive();

@@ -4,20 +4,10 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Windows.Forms;
 using DaldeLia.Core.Audio;
-using DaldeLia.Core.Cat;
-using DaldeLia.Core.Decode;
-using DaldeLia.Core.Decode.Cw;
-using DaldeLia.Core.Decode.Rtty;
 using DaldeLia.Core.Display;
-using DaldeLia.Core.Dtd;
 using DaldeLia.Core.Host;
 using DaldeLia.Core.Rig;
-using DaldeLia.Core.Rx;
-using DaldeLia.Core.Rx.SdrIq;
-using DaldeLia.Core.Pipeline;
 using DaldeLia.Core.Spots;
-using DaldeLia.Core.Alerts;
-using DaldeLia.Core.Log;
 using System.Linq;
 
 namespace DaldeLia.App;
@@ -261,7 +251,7 @@ public sealed partial class MainForm : Form
         else
         {
             WaterfallFrame f = default;
-            while (n++ < 64 && wf.TryGetFrame(ref f))
+            while (n++ < 64 && wf.TryGetFrame(out f))
             {
                 MeterFrame(wf, f);
                 if (scope) _scope.AddSpectrum(f);
@@ -283,7 +273,7 @@ public sealed partial class MainForm : Form
         // Order: manual call, decoded call, else the last word in the committed text that parses
         // as a callsign.
         string? call = r.ManualCall ?? r.Call ?? r.Committed.Split(' ', StringSplitOptions.RemoveEmptyEntries)
-            .Reverse().FirstOrDefault(CallsignParser.IsCallsign);
+            .AsEnumerable().Reverse().FirstOrDefault(CallsignParser.IsCallsign);
         double? sig = SignalRf(r.FrequencyHz);
         // Hz to kHz with one decimal: 14,025,340 Hz gives 140,253.4, which rounds to 140,253,
         // giving 14,025.3 kHz; Math.Round rounds midpoints to even.
@@ -296,7 +286,7 @@ public sealed partial class MainForm : Form
     {
         if (r.ManualCall != null) return true;
         CallEntry? e = _callList.EntryFor(r);
-        return e != null && e.Quality >= CheckQuality.Possible && !e.Displaced;
+        return e != null && e.Quality >= CallQuality.Normal && !e.Displaced;
     }
 
     /// <summary>The station marker follows the call — click in the panoramic display or entry click in the call list.</summary>
@@ -359,7 +349,7 @@ public sealed partial class MainForm : Form
     private void StartDxSplit()
     {
         // Precondition: _upSel is set.
-        var (call, freqHz, offHz) = _upSel!.Value;
+        var (freqHz, call, offHz) = _upSel!.Value;
         RigController? rc = _rig.Controller;
         string? why = rc == null ? "Split: no TRX control selected (Setup → Transceiver …)"
             : !rc.Connected ? "Split not possible: TRX disconnected"
