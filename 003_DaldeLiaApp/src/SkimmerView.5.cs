@@ -401,7 +401,7 @@ public sealed partial class SkimmerView : Control
             {
                 biSize = 40, biWidth = w, biHeight = -h, biPlanes = 1, biBitCount = 32  // top-down
             };
-            hbm = CreateDIBSection(0, ref bi, 0, out nint bits, 0, 0);
+            hbm = CreateDIBSection(IntPtr.Zero, ref bi, 0, out nint bits, IntPtr.Zero, 0);
             if (hbm != 0 && bits != 0)
                 return new Bitmap(w, h, w * 4, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, bits);
         }
@@ -414,7 +414,7 @@ public sealed partial class SkimmerView : Control
     private void DisposeRing()
     {
         _bmp?.Dispose(); _bmp = null;
-        if (_bmpHbm != 0) { DeleteObject(_bmpHbm); _bmpHbm = 0; }
+        if (_bmpHbm != IntPtr.Zero) { DeleteObject(_bmpHbm); _bmpHbm = IntPtr.Zero; }
     }
 
     /// <summary>Align a FRESH ring bitmap with the writer's current column: shift so column _colN-1 lands at
@@ -466,7 +466,7 @@ public sealed partial class SkimmerView : Control
         _surface = new WaterfallSurface { Bounds = WaterfallRect };
         // The handle is read by the presenter thread, so every write goes through _hwndLock.
         _surface.HandleCreated += (s, _) => { lock (_hwndLock) _surfHwnd = ((Control)s).Handle; };
-        _surface.HandleDestroyed += (_, _) => { lock (_hwndLock) _surfHwnd = 0; };
+        _surface.HandleDestroyed += (_, _) => { lock (_hwndLock) _surfHwnd = IntPtr.Zero; };
         Controls.Add(_surface);
         _surface.SendToBack();
         // Every later child is pushed above the surface by sending the surface back again.
