@@ -1,0 +1,75 @@
+using System.Globalization;
+using System.Threading;
+using System.Windows.Forms;
+using DaldeLia.App;
+using DaldeLia.Core.Decoding;
+using DaldeLia.Core.Display;
+using Xunit;
+
+namespace DaldeLia.Tests;
+
+public class AppViewTests
+{
+    /// <summary>Runs a window test on its own STA thread and passes its exception on.</summary>
+    static void OnUi(Action body)
+    {
+        Exception? failure = null;
+        var t = new Thread(() => { try { body(); } catch (Exception ex) { failure = ex; } });
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        t.Join();
+        if (failure != null) throw new Exception("UI thread: " + failure.Message, failure);
+    }
+
+    [Fact]
+    public void CallListWindowShowsItsCallsHighestFrequencyFirst()
+    {
+        var calls = new CallList();
+        var now = DateTime.UtcNow;
+        calls.UpdateRtty("DL1ABC", 14_080_500, 12, true, false, null, now);
+        calls.UpdateRtty("K1ABC", 14_083_000, 15, true, false, null, now);
+        OnUi(() =>
+        {
+            using var f = new CallListForm(calls, hz => (hz / 1000).ToString("F1", CultureInfo.InvariantCulture), 10);
+            f.Show();
+            Application.DoEvents();
+            var rows = f.TestListView.Items.Cast<ListViewItem>().Select(i => ((CallEntry)i.Tag!).Call).ToArray();
+            Assert.Equal(new[] { "K1ABC", "DL1ABC" }, rows);
+        });
+    }
+
+    [Fact]
+    public void SkimmerViewDrawsTheCallOfAStoreRow()
+    {
+        static ChannelSnapshot Snap(double hz, string text) => new(3, hz, 24, 18, false, text, text.Length, 0.9, true);
+        OnUi(() =>
+        {
+            Bitmap Render(DisplayTextStore store)
+            {
+                using var v = new SkimmerView { Width = 700, Height = 500 };
+                v.Window.SetRange(14_000_000, 14_100_000);
+                v.Window.SetCenter(14_025_000);
+                v.StoreClock = () => 11;
+                v.SetStore(store);
+                var bmp = new Bitmap(v.Width, v.Height);
+                v.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                return bmp;
+            }
+            var store = new DisplayTextStore();
+            store.Update(new[] { Snap(14_025_000, "CQ DE DL1ABC ") }, 10);
+            store.Update(new[] { Snap(14_025_000, "CQ DE DL1ABC DL1ABC K ") }, 11);
+            Assert.Equal("DL1ABC", Assert.Single(store.Rows).Call);
+            using var empty = Render(new DisplayTextStore());
+            using var withCall = Render(store);
+            Assert.True(Differs(empty, withCall), "the call column looks the same with and without the row");
+        });
+    }
+
+    static bool Differs(Bitmap a, Bitmap b)
+    {
+        for (int y = 0; y < a.Height; y++)
+            for (int x = 0; x < a.Width; x++)
+                if (a.GetPixel(x, y) != b.GetPixel(x, y)) return true;
+        return false;
+    }
+}
