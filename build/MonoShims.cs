@@ -81,6 +81,16 @@ internal static class MonoShims
         public static int ProcessId => Process.GetCurrentProcess().Id;
     }
 
+    extension(nint)
+    {
+        public static nint Zero => IntPtr.Zero;
+    }
+
+    extension(Array)
+    {
+        public static void Clear(Array a) => Array.Clear(a, 0, a.Length);
+    }
+
     extension(Enum)
     {
         public static T[] GetValues<T>() where T : struct, Enum => (T[])Enum.GetValues(typeof(T));
@@ -161,4 +171,52 @@ internal static class MonoShims
     {
         public static byte[] HashData(Stream s) { using var h = System.Security.Cryptography.SHA256.Create(); return h.ComputeHash(s); }
     }
+#if WINFORMS_SHIMS
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<System.Windows.Forms.TextBox, string> Placeholders = new();
+
+    /// <summary>Mono's TextBox has no placeholder: the text is kept with the box.</summary>
+    extension(System.Windows.Forms.TextBox tb)
+    {
+        public string PlaceholderText
+        {
+            get => Placeholders.TryGetValue(tb, out var s) ? s : "";
+            set { Placeholders.Remove(tb); Placeholders.Add(tb, value ?? ""); }
+        }
+    }
+
+    private static int _screenDpi;
+
+    /// <summary>The screen's DPI, read once; 96 when it cannot be read.</summary>
+    private static int ScreenDpi
+    {
+        get
+        {
+            if (_screenDpi > 0) return _screenDpi;
+            int d = 96;
+            try { using var g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero); if (g.DpiX >= 48) d = (int)Math.Round(g.DpiX); }
+            catch (Exception) { }
+            return _screenDpi = d;
+        }
+    }
+
+    /// <summary>Mono's WinForms has no per-control DPI: the screen's DPI stands for it.</summary>
+    extension(System.Windows.Forms.Control c)
+    {
+        public int DeviceDpi => ScreenDpi;
+        public int LogicalToDeviceUnits(int value) => (int)Math.Round(value * ScreenDpi / 96.0);
+    }
+#endif
 }
+
+#if WINFORMS_SHIMS
+namespace System.Windows.Forms
+{
+    /// <summary>The arguments of a DPI change (Mono's WinForms raises none).</summary>
+    internal sealed class DpiChangedEventArgs : System.ComponentModel.CancelEventArgs
+    {
+        public DpiChangedEventArgs(int oldDpi, int newDpi) { DeviceDpiOld = oldDpi; DeviceDpiNew = newDpi; }
+        public int DeviceDpiOld { get; }
+        public int DeviceDpiNew { get; }
+    }
+}
+#endif
