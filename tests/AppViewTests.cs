@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Globalization;
 using System.Threading;
 using System.Windows.Forms;
@@ -34,7 +35,7 @@ public class AppViewTests
             f.Show();
             Application.DoEvents();
             var rows = f.TestListView.Items.Cast<ListViewItem>().Select(i => ((CallEntry)i.Tag!).Call).ToArray();
-            Assert.Equal(new[] { "K1ABC", "DL1ABC" }, rows);
+            Assert.Equal("K1ABC DL1ABC", string.Join(" ", rows));
         });
     }
 
