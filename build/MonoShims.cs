@@ -16,6 +16,17 @@ namespace System
     }
 }
 
+namespace System.Collections.Generic
+{
+    /// <summary>Compares by reference (Mono's own is internal).</summary>
+    internal sealed class ReferenceEqualityComparer : IEqualityComparer<object?>
+    {
+        public static ReferenceEqualityComparer Instance { get; } = new();
+        public new bool Equals(object? x, object? y) => ReferenceEquals(x, y);
+        public int GetHashCode(object? o) => Runtime.CompilerServices.RuntimeHelpers.GetHashCode(o!);
+    }
+}
+
 namespace System.Numerics
 {
     internal static class BitOperations
@@ -159,6 +170,19 @@ internal static class MonoShims
         public HttpStatusCode? StatusCode => null;
     }
 
+    extension(System.Net.Sockets.TcpClient c)
+    {
+        /// <summary>Cancelling closes the client, which ends the pending connect.</summary>
+        public async Task ConnectAsync(string host, int port, CancellationToken ct)
+        {
+            using (ct.Register(c.Close))
+            {
+                try { await c.ConnectAsync(host, port).ConfigureAwait(false); }
+                catch (Exception) when (ct.IsCancellationRequested) { throw new OperationCanceledException(ct); }
+            }
+        }
+    }
+
     extension(Process p)
     {
         public void Kill(bool entireProcessTree) => p.Kill();
@@ -205,10 +229,39 @@ internal static class MonoShims
         }
     }
 
-    /// <summary>Mono's WinForms does not scale by DPI: logical units are device units.</summary>
+    private static int _screenDpi;
+
+    /// <summary>The screen's DPI, read once; 96 when it cannot be read.</summary>
+    private static int ScreenDpi
+    {
+        get
+        {
+            if (_screenDpi > 0) return _screenDpi;
+            int d = 96;
+            try { using var g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero); if (g.DpiX >= 48) d = (int)Math.Round(g.DpiX); }
+            catch (Exception) { }
+            return _screenDpi = d;
+        }
+    }
+
+    /// <summary>Mono's WinForms has no per-control DPI: the screen's DPI stands for it.</summary>
     extension(System.Windows.Forms.Control c)
     {
-        public int LogicalToDeviceUnits(int value) => value;
+        public int DeviceDpi => ScreenDpi;
+        public int LogicalToDeviceUnits(int value) => (int)Math.Round(value * ScreenDpi / 96.0);
     }
 #endif
 }
+
+#if WINFORMS_SHIMS
+namespace System.Windows.Forms
+{
+    /// <summary>The arguments of a DPI change (Mono's WinForms raises none).</summary>
+    internal sealed class DpiChangedEventArgs : System.ComponentModel.CancelEventArgs
+    {
+        public DpiChangedEventArgs(int oldDpi, int newDpi) { DeviceDpiOld = oldDpi; DeviceDpiNew = newDpi; }
+        public int DeviceDpiOld { get; }
+        public int DeviceDpiNew { get; }
+    }
+}
+#endif
