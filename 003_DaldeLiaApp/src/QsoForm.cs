@@ -52,7 +52,7 @@ internal sealed class QsoForm : Form
     private bool _docked;
     private TableLayoutPanel? _grid;
     // Globe: opens the QRZ.com page for the entered call in the browser.
-    private readonly GlobeButton _globe;
+    private readonly DaldeLia.App.GlobeButton _globe;
     internal static readonly Color GlobeBlue = Color.FromArgb(30, 115, 225);
     // Upload services with a tick to upload the QSO when saving (in the background).
     private readonly Dictionary<QslService, CheckBox> _up = new();
@@ -150,7 +150,7 @@ internal sealed class QsoForm : Form
                 _box[f] = tb;
                 _src[f] = SrcLabel();
                 _lotwSquare = new LotwSquare { Size = new Size(14, 14), Margin = new Padding(2, 5, 2, 0) };
-                _globe = new GlobeButton { Size = new Size(20, 20), Margin = new Padding(2, 2, 2, 0), Enabled = false };
+                _globe = new DaldeLia.App.GlobeButton { Size = new Size(20, 20), Margin = new Padding(2, 2, 2, 0), Enabled = false };
                 _globe.Click += GlobeClick;
                 _qrzLabel = new Label
                 {
