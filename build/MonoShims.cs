@@ -164,6 +164,13 @@ internal static class MonoShims
     extension(System.Windows.Forms.Control c)
     {
         public int LogicalToDeviceUnits(int value) => value;
+        public int DeviceDpi => 96;
+    }
+
+    /// <summary>Mono's folder dialog has no title option: the description shows inside the dialog.</summary>
+    extension(System.Windows.Forms.FolderBrowserDialog d)
+    {
+        public bool UseDescriptionForTitle { get => false; set { } }
     }
 #endif
 }

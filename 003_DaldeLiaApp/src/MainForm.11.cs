@@ -363,7 +363,7 @@ namespace DaldeLia.App
             bool show = _meter.Visible && (MeterSAvailable() || _autoCal != null);
             if (show)
             {
-                Size bs = LabelButton.SizeFor(_btnMeterCal.Text, _btnMeterCal.Font, DeviceDpi);
+                Size bs = LabelButton.SizeFor(_btnMeterCal.Text, _btnMeterCal.Font, this.DeviceDpi);
                 // _meter.Right is relative to the block, so adding _block.Left right-aligns the
                 // button to the instrument in _view coordinates, 2 px below the block.
                 Rectangle r = new Rectangle(_block.Left + _meter.Right - bs.Width, _block.Bottom + 2, bs.Width, bs.Height);

@@ -272,7 +272,7 @@ public sealed partial class MainForm : Form
         _chkMonitor.Text = "";
         _chkMonitor.AutoSize = false;
         // The icon is 20 px at 96 DPI and scales linearly. For example, 144 DPI gives 30 px.
-        int s = (int)Math.Round(20 * DeviceDpi / 96.0);
+        int s = (int)Math.Round(20 * this.DeviceDpi / 96.0);
         _chkMonitor.Size = new Size(s + 14, 23);
         // Clearing the size limits keeps the new size from being clamped by earlier limits.
         _chkMonitor.MinimumSize = _chkMonitor.MaximumSize = Size.Empty;
@@ -386,7 +386,7 @@ public sealed partial class MainForm : Form
         // Logical scaling and frame border make the requested size ≠ the size on the screen: log the real frame too.
         var f = WinGeo.Frame(this);
         string frame = f is { } fr ? $", frame {fr}{(WinGeo.IsSnapped(this) ? " snapped" : "")}" : "";
-        ZbLog.Info("Window", $"{when}: main window {Fmt(main)} {WindowState}{frame}, DPI {DeviceDpi}; call list {cl}");
+        ZbLog.Info("Window", $"{when}: main window {Fmt(main)} {WindowState}{frame}, DPI {this.DeviceDpi}; call list {cl}");
     }
 
     /// <summary>Capture a window's remembered rectangle as four ints for the settings file.</summary>

@@ -193,7 +193,7 @@ public sealed partial class MainForm : Form
             int w = _topBox.ClientSize.Width;
             // Menu bar height: the natural height of the MenuStrip, but never under 24
             // logical pixels.
-            int menuH = Math.Max(_menu.GetPreferredSize(Size.Empty).Height, LogicalToDeviceUnits(24));
+            int menuH = Math.Max(_menu.GetPreferredSize(Size.Empty).Height, this.LogicalToDeviceUnits(24));
             int lineH = _row1.Height + _row2.Height;
             _menu.SetBounds(0, 0, Math.Max(50, w), menuH);
             _ctlPanel.Visible = _panel95.Visible = expanded;
@@ -250,7 +250,7 @@ public sealed partial class MainForm : Form
     private int SliderColumnWidth()
     {
         // Minimum determined by content: the longest label + padding.
-        int w = LogicalToDeviceUnits(30);
+        int w = this.LogicalToDeviceUnits(30);
         // These samples cover the widest captions. A new or longer caption format belongs in this
         // list, or the column clips it.
         foreach (var txt in new[] { "Tone off", "mute", "−40 dB", "In −40", "HF −30", "IF −59", "IF AGC", "RTL 49,6", "RTL AGC", "Receive", "SNR −10", "Dec. MAX", "Dec. 400" })

@@ -127,7 +127,7 @@ public sealed partial class MainForm : Form
     {
         if (DockList() is not { } list) return;
         if (WinGeo.Frame(list) is not { } listNow || WinGeo.Frame(this) is not { } mainNow) return;
-        var (docked, target) = ListDock.OnMainMoved(_settings.MainDockedToList, listNow, mainNow, WinGeo.Areas(), DeviceDpi);
+        var (docked, target) = ListDock.OnMainMoved(_settings.MainDockedToList, listNow, mainNow, WinGeo.Areas(), this.DeviceDpi);
         if (docked != _settings.MainDockedToList)
         {
             _settings.MainDockedToList = docked;
@@ -181,7 +181,7 @@ public sealed partial class MainForm : Form
     private int[]? MainGeometry() => WindowGeometry.MainToRestore(
         _settings.OnlyCallsMain, _settings.WindowFrame,
         _settings.WindowX, _settings.WindowY, _settings.WindowW, _settings.WindowH,
-        _settings.Maximized, IsHandleCreated ? DeviceDpi : 96);
+        _settings.Maximized, IsHandleCreated ? this.DeviceDpi : 96);
 
     /// <summary>
     /// Null when no list geometry is stored (width ≤ 100 or X == -1), so no stored placement is
@@ -208,7 +208,7 @@ public sealed partial class MainForm : Form
         {
             _settings.WindowFrame = _settings.OnlyCallsMain;
             _settings.Maximized = (oldState & 2) != 0;
-            var oldWin = WindowGeometry.ToWindow(oldRect, FrameInsets.Estimate(DeviceDpi));
+            var oldWin = WindowGeometry.ToWindow(oldRect, FrameInsets.Estimate(this.DeviceDpi));
             _settings.WindowX = oldWin.X;
             _settings.WindowY = oldWin.Y;
             _settings.WindowW = oldWin.W;

@@ -115,7 +115,7 @@ public sealed partial class MainForm : Form
     {
         // The padding scales with DPI, while the 23 px floor stays fixed. Text 17 px high at 96
         // dpi gives 17 + 7 = 24.
-        int grip = LogicalToDeviceUnits(7);     // padding above/below the text
+        int grip = this.LogicalToDeviceUnits(7);     // padding above/below the text
         int minH = 23;
         foreach (FlowLayoutPanel row in new[] { _row1L, _row1R, _row2L, _row2R })
         {

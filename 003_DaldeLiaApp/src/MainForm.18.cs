@@ -373,7 +373,7 @@ namespace DaldeLia.App
             string text = DecoderButtonText(_settings.CwDecoder, fallback);
             // Fixed width for the wider of both labels, so the row does not jump.
             int w = Math.Max(TextRenderer.MeasureText("CLASSIC", _chkDecoder.Font).Width,
-                             TextRenderer.MeasureText("VITERBI", _chkDecoder.Font).Width) + LogicalToDeviceUnits(12);
+                             TextRenderer.MeasureText("VITERBI", _chkDecoder.Font).Width) + this.LogicalToDeviceUnits(12);
             // The size is set only when it changes, to avoid extra layout passes on each refresh.
             if (_chkDecoder.MinimumSize.Width != w)
             {

@@ -103,7 +103,7 @@ public sealed partial class MainForm
     // Live width: the longest plausible content (correction % / 100 s clock).
     private int LiveWidth95()
         => TextRenderer.MeasureText("Decoder 100 % · Sieve ≥ 20 dB · Level 4 · UTC 23:59",
-               _menu.Font).Width + LogicalToDeviceUnits(6);
+               _menu.Font).Width + this.LogicalToDeviceUnits(6);
 
     private void Forward95(Control c)
     {

@@ -279,15 +279,15 @@ public sealed partial class MainForm : Form
         var dd = new ToolStripDropDown { Padding = Padding.Empty, BackColor = StudioBar.Bar,
             AutoClose = true };
         var holder = new Panel { BackColor = StudioBar.Bar,
-            Padding = new Padding(LogicalToDeviceUnits(6)) };
+            Padding = new Padding(this.LogicalToDeviceUnits(6)) };
         var lbl = new Label { Text = "New center (kHz):", AutoSize = true,
             ForeColor = StudioBar.Text, Font = new Font("Segoe UI", 9f),
-            Location = new Point(LogicalToDeviceUnits(6), LogicalToDeviceUnits(8)) };
+            Location = new Point(this.LogicalToDeviceUnits(6), this.LogicalToDeviceUnits(8)) };
         // Invariant "0.0" keeps a decimal point whatever the locale, e.g. 144050 → "144050.0".
         var box = new TextBox { Text = _settings.SdrCenterKHz.ToString(
                 "0.0", CultureInfo.InvariantCulture), Font = new Font("Segoe UI", 10f),
                 BackColor = Color.FromArgb(32, 48, 52), ForeColor = StudioBar.Text,
-                BorderStyle = BorderStyle.FixedSingle, Width = LogicalToDeviceUnits(96),
+                BorderStyle = BorderStyle.FixedSingle, Width = this.LogicalToDeviceUnits(96),
                 MaxLength = 16 };
         var hint = new Label { Text = "Enter = set · Esc = cancel", AutoSize = true, ForeColor = StudioBar.Sub,
             Font = new Font("Segoe UI", 8f) };
@@ -299,11 +299,11 @@ public sealed partial class MainForm : Form
         holder.Disposed += (_, _) => { lbl.Font.Dispose(); box.Font.Dispose(); hint.Font.Dispose(); };
         // Positions are derived from lbl.Right and box.Bottom, so they are set after those
         // controls are sized.
-        box.Location = new Point(lbl.Right + LogicalToDeviceUnits(6),
-            LogicalToDeviceUnits(5));
-        hint.Location = new Point(LogicalToDeviceUnits(6), box.Bottom + LogicalToDeviceUnits(4));
-        holder.Size = new Size(Math.Max(box.Right, hint.Right) + LogicalToDeviceUnits(8),
-            hint.Bottom + LogicalToDeviceUnits(6));
+        box.Location = new Point(lbl.Right + this.LogicalToDeviceUnits(6),
+            this.LogicalToDeviceUnits(5));
+        hint.Location = new Point(this.LogicalToDeviceUnits(6), box.Bottom + this.LogicalToDeviceUnits(4));
+        holder.Size = new Size(Math.Max(box.Right, hint.Right) + this.LogicalToDeviceUnits(8),
+            hint.Bottom + this.LogicalToDeviceUnits(6));
         // Enter applies, Esc closes without change; an invalid entry turns red until edited.
         box.KeyDown += (_, e) =>
         {

@@ -98,7 +98,7 @@ public sealed partial class MainForm : Form
 
     private void PlaceMeterBlockA2(bool meterShown)
     {
-        double s = DeviceDpi / 96.0;
+        double s = this.DeviceDpi / 96.0;
         // Sizes scale from a 96-dpi base with a fixed 560:300 aspect. At 96 dpi blw = 242 and blh
         // = round(129.6) = 130. At 144 dpi blw = 363 and blh = round(194.5) = 194.
         int blw = (int)(242 * s), blh = (int)Math.Round(blw * 300.0 / 560.0);

@@ -321,7 +321,7 @@ public sealed partial class MainForm : Form
             menuW += it.Margin.Horizontal + it.GetPreferredSize(Size.Empty).Width;
         _sliderColW = SliderColumnWidth();
         // Room for four slider columns plus 4 logical pixels, scaled to the current DPI.
-        var extraSliders = 4 * _sliderColW + LogicalToDeviceUnits(4);
+        var extraSliders = 4 * _sliderColW + this.LogicalToDeviceUnits(4);
         BarMinWidthOld = Math.Max(menuW, Math.Max(Need(_row1L), Need(_row2L))) + extraSliders;
         menuW = _menu.Padding.Horizontal + 8;
         foreach (ToolStripItem it in _menu.Items)

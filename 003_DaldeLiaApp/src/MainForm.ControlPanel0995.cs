@@ -227,14 +227,14 @@ public sealed partial class MainForm
     /// <summary>display_scale_for "panel" (F7/F8): the test override when set,
     /// else the device DPI over 96. 9pt@96 = 12 px.</summary>
     private double PanelScale95 => TestPanelScale > 0
-        ? TestPanelScale : (DeviceDpi / 96.0);
+        ? TestPanelScale : (this.DeviceDpi / 96.0);
 
     private void MeasurePanel95()
     {
         double S = PanelScale95;
         // The form font already follows the real DPI. Under a test scale it is corrected by test
         // over real. Test 2.0 at 96 dpi gives hpf 2.0; at 144 dpi (1.5) it gives about 1.33.
-        double hpf = TestPanelScale > 0 ? (TestPanelScale / (DeviceDpi / 96.0)) : 1.0;
+        double hpf = TestPanelScale > 0 ? (TestPanelScale / (this.DeviceDpi / 96.0)) : 1.0;
         hpf = hpf * FontScale99;      // A6-vi: worksheet content-extent factor
         float basePt = Font.SizeInPoints;
         // Sizes are written for a 9pt design. With a 12pt form font and hpf 1, mk(fam, 10) yields

@@ -568,7 +568,7 @@ public sealed partial class MainForm
     });
 
     /// <summary>Width of a toggle button for text in the toggle font.</summary>
-    private int TextWidth(string text) => TextRenderer.MeasureText(text, _chkTxt.Font).Width + LogicalToDeviceUnits(12);
+    private int TextWidth(string text) => TextRenderer.MeasureText(text, _chkTxt.Font).Width + this.LogicalToDeviceUnits(12);
 
     /// <summary>Keeps a changed monitor setting.</summary>
     private void Remember() => _settings.Save();
