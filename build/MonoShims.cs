@@ -126,6 +126,7 @@ internal static class MonoShims
     extension(StringBuilder sb)
     {
         public IEnumerable<ReadOnlyMemory<char>> GetChunks() { yield return sb.ToString().AsMemory(); }
+        public StringBuilder Append(IFormatProvider? provider, FormattableString text) => sb.Append(text.ToString(provider));
     }
 
     extension(ref HashCode hc)
