@@ -149,6 +149,12 @@ internal static class MonoShims
         public static byte[] HashData(Stream s) { using var h = System.Security.Cryptography.SHA256.Create(); return h.ComputeHash(s); }
     }
 #if WINFORMS_SHIMS
+    /// <summary>Mono's folder dialog has no title option: the description shows inside the dialog.</summary>
+    extension(System.Windows.Forms.FolderBrowserDialog d)
+    {
+        public bool UseDescriptionForTitle { get => false; set { } }
+    }
+
     private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<System.Windows.Forms.TextBox, string> Placeholders = new();
 
     /// <summary>Mono's TextBox has no placeholder: the text is kept with the box.</summary>
@@ -165,13 +171,6 @@ internal static class MonoShims
     extension(System.Windows.Forms.Control c)
     {
         public int LogicalToDeviceUnits(int value) => value;
-        public int DeviceDpi => 96;
-    }
-
-    /// <summary>Mono's folder dialog has no title option: the description shows inside the dialog.</summary>
-    extension(System.Windows.Forms.FolderBrowserDialog d)
-    {
-        public bool UseDescriptionForTitle { get => false; set { } }
     }
 #endif
 }
