@@ -195,6 +195,7 @@ internal static class MonoShims
     extension(StringBuilder sb)
     {
         public IEnumerable<ReadOnlyMemory<char>> GetChunks() { yield return sb.ToString().AsMemory(); }
+        public StringBuilder Append(IFormatProvider? provider, FormattableString text) => sb.Append(text.ToString(provider));
     }
 
     extension(ref HashCode hc)
@@ -217,6 +218,12 @@ internal static class MonoShims
         public static byte[] HashData(Stream s) { using var h = System.Security.Cryptography.SHA256.Create(); return h.ComputeHash(s); }
     }
 #if WINFORMS_SHIMS
+    /// <summary>Mono's folder dialog has no title option: the description shows inside the dialog.</summary>
+    extension(System.Windows.Forms.FolderBrowserDialog d)
+    {
+        public bool UseDescriptionForTitle { get => false; set { } }
+    }
+
     private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<System.Windows.Forms.TextBox, string> Placeholders = new();
 
     /// <summary>Mono's TextBox has no placeholder: the text is kept with the box.</summary>
