@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using DaldeLia.Core.Host;
 using DaldeLia.Core.Logbook;
 using DaldeLia.Core.Lookup;
 using DaldeLia.Core.Rig;
@@ -65,7 +66,24 @@ public class RigLogTests
             Assert.Equal(7_025_000, rc.FrequencyHz);
             Assert.Equal("USB", rc.LastModeName);
         }
-        finally { rigctld.Kill(); }
+        finally { rigctld.Kill(); rigctld.WaitForExit(); }
+    }
+
+    [Fact]
+    public void RigManagerStartsRigctldOnTheConfiguredPort()
+    {
+        int port = FreePort();
+        var s = new AppSettings
+        {
+            RigBackend = "rigctld", RigctldModel = 1, RigctldPort = port, RigReadMode = true,
+            RigctldAutoStart = true, RigctldPath = "/usr/bin/rigctld",
+        };
+        using var rig = new RigManager();
+        rig.Start(s);
+        Assert.True(rig.StartError is null, rig.StartError);
+        bool up = SpinWait.SpinUntil(() => rig.Controller!.Connected && rig.Controller.FrequencyHz is not null, 10000);
+        Assert.True(up, rig.StatusLine().text);
+        Assert.Equal(1, rig.Watchdog!.Starts);
     }
 
     internal static string Stub(string name)
