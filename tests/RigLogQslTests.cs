@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using DaldeLia.Core.Logbook;
 using Xunit;
 
@@ -19,5 +20,37 @@ public class RigLogQslTests
         Assert.True(r!.Ok, r.Message);
         Assert.Equal(UploadState.Ok, db.GetUpload(id, QslService.Lotw).State);
         Assert.True(File.ReadAllText(Path.Combine(profile, "lotw.txt")).Contains("JA1XYZ|20261203|2210|15M|CW"));
+    }
+
+    [Fact]
+    public async Task LotwFetchConfirmsTheMatchingQsoAndKeepsItsMark()
+    {
+        var profile = RigLogTests.TempProfile();
+        int port = RigLogTests.FreePort();
+        var confirmed = Path.Combine(profile, "confirmed.adi");
+        File.WriteAllText(confirmed, "<eoh>\n"
+            + "<CALL:6>JA1XYZ<QSO_DATE:8>20261203<TIME_ON:6>221500<BAND:3>15M<MODE:2>CW<QSL_RCVD:1>Y<QSLRDATE:8>20261205<APP_LoTW_RXQSL:19>2026-12-05 10:00:00<eor>\n"
+            + "<CALL:5>K2XXX<QSO_DATE:8>20261203<TIME_ON:4>2300<BAND:3>20M<MODE:2>CW<QSL_RCVD:1>Y<APP_LoTW_RXQSL:19>2026-12-05 11:00:00<eor>\n");
+        using var lotw = Process.Start(new ProcessStartInfo("python3",
+            $"\"{RigLogTests.Stub("lotw-report.py")}\" {port} dl9xx \"pass word\" \"{confirmed}\"") { UseShellExecute = false })!;
+        try
+        {
+            RigLogTests.Rigctl(port); // waits until the port answers
+            using var db = LogDb.Open(Path.Combine(profile, LogDb.FileName));
+            long id = db.Insert(LogQso.FromFields(new Dictionary<string, string>
+                { ["CALL"] = "JA1XYZ", ["QSO_DATE"] = "20261203", ["TIME_ON"] = "2210", ["BAND"] = "15m", ["MODE"] = "CW" }), "test");
+            using var http = new HttpClient();
+            using var dl = new LotwDownload(http) { Url = $"http://127.0.0.1:{port}/lotwuser/lotwreport.adi" };
+            var access = new QslAccess { LotwUser = "dl9xx", LotwPassword = "pass word" };
+            var now = new DateTime(2026, 12, 6, 8, 0, 0, DateTimeKind.Utc);
+            var o = await dl.RunAsync(db, access, now);
+            Assert.Equal((true, 2, 1, 1), (o.Ok, o.Received, o.NewConfirmed, o.Unmatched));
+            Assert.Equal(UploadState.Confirmed, db.GetUpload(id, QslService.Lotw).State);
+            Assert.False(LotwDownload.Due(db, now));
+            // The next fetch asks only for confirmations after the stored mark.
+            var again = await dl.RunAsync(db, access, now.AddDays(1));
+            Assert.Equal((true, 0, 0), (again.Ok, again.Received, again.NewConfirmed));
+        }
+        finally { lotw.Kill(); }
     }
 }

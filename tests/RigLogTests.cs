@@ -19,7 +19,7 @@ public class RigLogTests
         return dir;
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();
@@ -29,7 +29,7 @@ public class RigLogTests
     }
 
     /// <summary>Sends rigctld commands from a second client (as a rig's own knobs would) and returns the replies.</summary>
-    private static string Rigctl(int port, params string[] cmds)
+    internal static string Rigctl(int port, params string[] cmds)
     {
         for (var until = DateTime.UtcNow.AddSeconds(5); ; Thread.Sleep(50))
         {
