@@ -53,4 +53,44 @@ public class RigLogQslTests
         }
         finally { lotw.Kill(); }
     }
+
+    [Fact]
+    public async Task UploadsReachEachServiceAndRepeatsCountAsDuplicates()
+    {
+        var profile = RigLogTests.TempProfile();
+        int port = RigLogTests.FreePort();
+        using var services = Process.Start(new ProcessStartInfo("python3",
+            $"\"{RigLogTests.Stub("qsl-services.py")}\" {port} dl9xx \"pass&word\"") { UseShellExecute = false })!;
+        try
+        {
+            RigLogTests.Rigctl(port); // waits until the port answers
+            using var db = LogDb.Open(Path.Combine(profile, LogDb.FileName));
+            var fields = new Dictionary<string, string>
+                { ["CALL"] = "VK2ABC", ["QSO_DATE"] = "20261204", ["TIME_ON"] = "0730", ["BAND"] = "20m", ["MODE"] = "CW" };
+            long first = db.Insert(LogQso.FromFields(fields), "test"), again = db.Insert(LogQso.FromFields(fields), "test");
+            var access = new QslAccess
+            {
+                ClubLogOn = true, EqslOn = true, QrzOn = true, HamQthOn = true,
+                ClubLogEmail = "dl9xx", ClubLogPassword = "pass&word", ClubLogApiKey = "pass&word", ClubLogCall = "DL9XX",
+                QrzApiKey = "pass&word", EqslUser = "dl9xx", EqslPassword = "pass&word",
+                HamQthUser = "dl9xx", HamQthPassword = "pass&word", HamQthCall = "DL9XX",
+            };
+            using var http = new HttpClient();
+            string local = $"http://127.0.0.1:{port}";
+            var up = new QslUpload(http)
+            {
+                ClubLogUrl = local + "/realtime.php", QrzUrl = local + "/api",
+                EqslUrl = local + "/qslcard/ImportADIF.cfm", HamQthUrl = local + "/qso_realtime.php",
+            };
+            foreach (var s in new[] { QslService.ClubLog, QslService.Qrz, QslService.Eqsl, QslService.HamQth })
+            {
+                var r = await up.RunAsync(db, first, s, access);
+                Assert.True(r!.Ok && !r.Duplicate, $"{s}: {r.Message}");
+                Assert.Equal(UploadState.Ok, db.GetUpload(first, s).State);
+                var d = await up.RunAsync(db, again, s, access);
+                Assert.True(d!.Ok && d.Duplicate, $"{s}: {d.Message}");
+            }
+        }
+        finally { services.Kill(); }
+    }
 }
