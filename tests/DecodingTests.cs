@@ -141,4 +141,66 @@ public class DecodingTests
         // A host request carries its length and type in the header: request of item 0x0002, 4 bytes.
         Assert.Equal(new byte[] { 0x04, 0x20, 0x02, 0x00 }, SdrIqProtocol.RequestSerial());
     }
+
+    /// <summary>An RTL-SDR stick as the source drives it: unsigned 8-bit I/Q at the rate it was
+    /// opened with, carrying keyed CW at an RF frequency, until the source cancels.</summary>
+    private sealed class FakeStick : IRtlDevice
+    {
+        private readonly float[] _env;      // keying envelope at 1 kHz (I of a 0 Hz tone)
+        private readonly double _rfHz;
+        private readonly ManualResetEventSlim _cancel = new();
+        private uint _rate, _hw;
+        public FakeStick(float[] env, double rfHz) { _env = env; _rfHz = rfHz; }
+        public (string Name, string GainText) Open(uint inputRate, int ppm, int gain, uint hwFreqHz)
+        { _rate = inputRate; _hw = hwFreqHz; _cancel.Reset(); return ("Test stick", "Gain automatic"); }
+        public void SetFrequency(uint hwFreqHz) => _hw = hwFreqHz;
+        public int ReadAsync(RtlDataHandler data)
+        {
+            var buf = new byte[32768];
+            double w = 2 * Math.PI * (_rfHz - _hw) / _rate, c = 1, s = 0, rc = Math.Cos(w), rs = Math.Sin(w);
+            long n = (long)_env.Length * _rate / 1000, k = 0;
+            var rnd = new Random(3);
+            while (k < n && !_cancel.IsSet)
+            {
+                for (int i = 0; i < buf.Length; i += 2, k++)
+                {
+                    double a = k < n ? _env[k * 1000 / _rate] : 0;
+                    buf[i] = (byte)(128 + 127 * a * c + rnd.NextDouble() - 0.5);
+                    buf[i + 1] = (byte)(128 + 127 * a * s + rnd.NextDouble() - 0.5);
+                    (c, s) = (c * rc - s * rs, s * rc + c * rs);
+                }
+                data(buf);
+            }
+            _cancel.Wait(30000);
+            return 0;
+        }
+        public void Cancel() => _cancel.Set();
+        public void Close() { }
+    }
+
+    [Fact]
+    public void DecodesCwFromAnRtlStick()
+    {
+        var env = Keyed("K1ABC K1ABC", 25, 0, 1000, true).Where((v, i) => i % 2 == 0).ToArray();
+        var stick = new FakeStick(env, 28_026_500);
+        var opt = new SkimmerOptions { AdaptiveLoad = true, PublishSnapshots = true, DisplayThrottle = true, MaxChannelsIq = 400, CenterHz = 28_025_000 };
+        opt.ApplySensitivity(Sensitivity.Medium);
+        using var src = new RtlSdrSource(28_025_000, 48000, 0, false, 0, -1, stick);
+        using var worker = new DecoderWorker(src.SampleRate, true, opt);
+        long pairs = 0;
+        src.SamplesAvailable += (buf, n, peak, clip) => { worker.Enqueue(buf, n, peak, clip); Interlocked.Add(ref pairs, n / 2); };
+        src.Start();
+        var until = DateTime.UtcNow.AddSeconds(60);
+        // The last partial block of 2048 pairs stays in the source.
+        while (Interlocked.Read(ref pairs) < env.Length * 48L - 4096 && DateTime.UtcNow < until) Thread.Sleep(20);
+        src.Stop();
+        while ((worker.QueuedBlocks > 0 || worker.BacklogSec > 0) && DateTime.UtcNow < until) Thread.Sleep(20);
+        Thread.Sleep(200);
+
+        Assert.Equal("Test stick", src.DeviceName);
+        var channels = worker.Engine.GetChannels(includeHidden: true);
+        var at = channels.Where(c => Math.Abs(c.FrequencyHz - 1500) < 25).ToList();
+        Assert.True(at.Count == 1, string.Join(" | ", channels.Select(c => $"{c.FrequencyHz:F0} Hz: {c.Text}")));
+        Assert.True((at[0].Text + at[0].Pending).Contains("K1ABC K1ABC"), at[0].Text + " / " + at[0].Pending);
+    }
 }
