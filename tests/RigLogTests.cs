@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using DaldeLia.Core.Logbook;
+using DaldeLia.Core.Lookup;
 using DaldeLia.Core.Rig;
 using Xunit;
 
@@ -10,7 +11,7 @@ namespace DaldeLia.Tests;
 
 public class RigLogTests
 {
-    private static string TempProfile()
+    internal static string TempProfile()
     {
         var dir = Path.Combine(Path.GetTempPath(), "riglog-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
@@ -67,6 +68,78 @@ public class RigLogTests
         finally { rigctld.Kill(); }
     }
 
+    internal static string Stub(string name)
+    {
+        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
+            if (File.Exists(Path.Combine(d.FullName, "stubs", name))) return Path.Combine(d.FullName, "stubs", name);
+        throw new FileNotFoundException(name);
+    }
+
+    [Fact]
+    public void RigControllerTunesAndReadsDxLabCommander()
+    {
+        int port = FreePort();
+        using var commander = Process.Start(new ProcessStartInfo("python3", $"\"{Stub("dxlab-commander.py")}\" {port} 14025.000 USB") { UseShellExecute = false })!;
+        try
+        {
+            Rigctl(port); // waits until the port answers
+            using var rc = new RigController(() => new DxLabConnection("127.0.0.1", port), "DXLab") { ReadMode = true, PollMs = 50 };
+            Assert.True(SpinWait.SpinUntil(() => rc.Connected, 5000), rc.Status);
+            rc.RequestTune(7_012_500, RigCwMode.CW);
+            Assert.True(SpinWait.SpinUntil(() => rc.FrequencyHz == 7_012_500 && rc.Mode == RigOpMode.CW, 5000),
+                $"{rc.Status} mode={rc.Mode}");
+        }
+        finally { commander.Kill(); }
+    }
+
+    [Fact]
+    public void RigControllerFollowsN1mmRadioInfo()
+    {
+        int port = FreePort();
+        using var listener = new N1mmRadioListener(port);
+        using var rc = new RigController(() => new N1mmRadioConnection(listener), N1mmRadioConnection.BackendName) { ReadMode = true, PollMs = 50 };
+        using var udp = new UdpClient();
+        var xml = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><RadioInfo><StationName>SHACK2</StationName><RadioNr>1</RadioNr>"
+            + "<Freq>702550</Freq><TXFreq>702750</TXFreq><Mode>CW</Mode><IsSplit>True</IsSplit><ActiveRadioNr>1</ActiveRadioNr></RadioInfo>");
+        bool seen = SpinWait.SpinUntil(() =>
+        {
+            udp.Send(xml, xml.Length, new IPEndPoint(IPAddress.Loopback, port));
+            Thread.Sleep(50);
+            return rc.FrequencyHz == 7_025_500 && rc.Mode == RigOpMode.CW && rc.SplitOn && rc.TxFrequencyHz == 7_027_500;
+        }, 8000);
+        Assert.True(seen, $"{rc.Status} mode={rc.Mode} split={rc.SplitOn} tx={rc.TxFrequencyHz}");
+    }
+
+    /// <summary>Sends the service's requests to the stand-in on this machine.</summary>
+    private sealed class ToLocal(int port) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct)
+        {
+            r.RequestUri = new UriBuilder(r.RequestUri!) { Scheme = "http", Host = "127.0.0.1", Port = port }.Uri;
+            return base.SendAsync(r, ct);
+        }
+    }
+
+    [Fact]
+    public async Task QrzLookupLogsInAndReadsTheStation()
+    {
+        int port = FreePort();
+        var table = Path.Combine(TempProfile(), "stations.tsv");
+        File.WriteAllText(table, "call\tfname\tname\taddr2\tgrid\tdxcc\tland\tcqzone\nDL1ABC\tHans\tMeier\tBerlin\tJO62qm\t230\tGermany\t14\n");
+        using var qrz = Process.Start(new ProcessStartInfo("python3",
+            $"\"{Stub("qrz-xml.py")}\" {port} dl9xx \"pass word\" \"{table}\"") { UseShellExecute = false })!;
+        try
+        {
+            Rigctl(port); // waits until the port answers
+            using var look = new QrzLookup("dl9xx", "pass word", new ToLocal(port));
+            var r = await look.LookupAsync("dl1abc");
+            Assert.Equal(("Hans Meier", "Berlin", "JO62qm", 230, 14, (string?)null), (r.Name, r.Qth, r.Grid, r.DxccNumber, r.CqZone, r.Error));
+            Assert.Equal(LookupTokens.NotFound, (await look.LookupAsync("K9ZZZ")).Error);
+            Assert.Equal(1, look.Logins);
+        }
+        finally { qrz.Kill(); }
+    }
+
     [Fact]
     public void SavedQsoLandsInAdifAndDatabase()
     {
@@ -113,28 +186,5 @@ public class RigLogTests
         var ok = other.Query().Single(x => x.Call == "OK1XY");
         Assert.Equal(("80m", new DateTime(2026, 12, 2, 8, 0, 0, DateTimeKind.Utc)), (ok.Band, ok.StartUtc));
         Assert.Equal((0, 2, 0), other.ImportAdif(file));
-    }
-
-    private static string Stub(string name)
-    {
-        for (var d = new DirectoryInfo(AppContext.BaseDirectory); d != null; d = d.Parent)
-            if (File.Exists(Path.Combine(d.FullName, "stubs", name))) return Path.Combine(d.FullName, "stubs", name);
-        throw new FileNotFoundException(name);
-    }
-
-    [Fact]
-    public async Task LotwUploadHandsTheQsoToTqslWithItsStationLocation()
-    {
-        var profile = TempProfile();
-        Environment.SetEnvironmentVariable("TQSL_STUB_LEDGER", Path.Combine(profile, "lotw.txt"));
-        using var db = LogDb.Open(Path.Combine(profile, LogDb.FileName));
-        long id = db.Insert(LogQso.FromFields(new Dictionary<string, string>
-            { ["CALL"] = "JA1XYZ", ["QSO_DATE"] = "20261203", ["TIME_ON"] = "2210", ["BAND"] = "15m", ["MODE"] = "CW" }), "test");
-        var access = new QslAccess { LotwOn = true, TqslPath = Stub("tqsl"), LotwLocation = "Home QTH" };
-        using var http = new HttpClient();
-        var r = await new QslUpload(http).RunAsync(db, id, QslService.Lotw, access);
-        Assert.True(r!.Ok, r.Message);
-        Assert.Equal(UploadState.Ok, db.GetUpload(id, QslService.Lotw).State);
-        Assert.True(File.ReadAllText(Path.Combine(profile, "lotw.txt")).Contains("JA1XYZ|20261203|2210|15M|CW"));
     }
 }

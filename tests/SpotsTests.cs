@@ -1,5 +1,6 @@
 using System.Net.Sockets;
 using System.Text;
+using DaldeLia.Core.Decoding;
 using DaldeLia.Core.Spots;
 using Xunit;
 
@@ -7,6 +8,27 @@ namespace DaldeLia.Tests;
 
 public class SpotsTests
 {
+    [Fact]
+    public void ACallReadAfterCqDeIsSpottedOnceAndABlockedOneNever()
+    {
+        var old = ScpDatabase.Current;
+        ScpDatabase.Current = ScpDatabase.FromCalls(new[] { "DL1ABC", "ZZ8BLK" });
+        try
+        {
+            Assert.Null(CallFilter.AddToUserList("ZZ8BLK"));
+            var engine = new SpotEngine { OwnCall = "DL0TST" };
+            var utc = new DateTime(2026, 12, 1, 12, 0, 0, DateTimeKind.Utc);
+            string text = "CQ CQ DE DL1ABC DL1ABC K CQ DE ZZ8BLK ZZ8BLK K ";
+            var snap = new ChannelSnapshot(1, 700, 28, 17, false, text, text.Length, 0.9, true, Mode: "CW");
+            var spots = engine.Process(new[] { snap }, c => 14_025_000 + c.FrequencyHz - 700, utc);
+            spots.AddRange(engine.Process(new[] { snap }, c => 14_025_000.0, utc.AddSeconds(5)));
+            var s = Assert.Single(spots);
+            Assert.Equal("DL1ABC", s.Call);
+            Assert.Equal(14025.0, s.FrequencyKHz);
+        }
+        finally { ScpDatabase.Current = old; CallFilter.RemoveFromUserList("ZZ8BLK"); }
+    }
+
     [Fact]
     public void UserBlockListBlocksWithReasonListUntilRemoved()
     {
@@ -85,6 +107,40 @@ public class SpotsTests
         Assert.True(UnlikelyPath.Allow("W1ABC", noonPath, "20 m"));
         Assert.True(UnlikelyPath.Allow("W1ABC", new DateTime(2026, 12, 21, 4, 0, 0, DateTimeKind.Utc), "80 m"));
         UnlikelyPath.MyLocator = null;
+    }
+
+    [Fact]
+    public void TelnetWrongPasswordEndsTheSessionAndALocalQsyCommandIsPassedOn()
+    {
+        using var server = new TelnetSpotServer(0, true, "DL0TST-#") { Password = "geheim" };
+        double qsy = 0;
+        server.QsyRequested += khz => qsy = khz;
+        server.Start();
+        using (var bad = new TcpClient("127.0.0.1", server.BoundPort) { ReceiveTimeout = 5000 })
+        {
+            var s = bad.GetStream();
+            ReadUntil(s, "callsign: ");
+            Send(s, "K1TST\r\n");
+            ReadUntil(s, "password: ");
+            Send(s, "falsch\r\n");
+            Assert.True(ReadUntil(s, "\u0000").Contains("Login failed: wrong password."));
+        }
+        using var ok = new TcpClient("127.0.0.1", server.BoundPort) { ReceiveTimeout = 5000 };
+        var t = ok.GetStream();
+        ReadUntil(t, "callsign: ");
+        Send(t, "K1TST\r\n");
+        ReadUntil(t, "password: ");
+        Send(t, "geheim\r\n");
+        ReadUntil(t, "DaldeLia >");
+        Send(t, "skimmer/qsy 14025,5\r\n");
+        ReadUntil(t, "DaldeLia >");
+        Assert.Equal(14025.5, qsy);
+    }
+
+    private static void Send(NetworkStream s, string text)
+    {
+        var b = Encoding.ASCII.GetBytes(text);
+        s.Write(b, 0, b.Length);
     }
 
     private static string ReadUntil(NetworkStream s, string marker)

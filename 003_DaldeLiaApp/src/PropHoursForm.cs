@@ -6,7 +6,7 @@ namespace DaldeLia.App;
 internal sealed class PropHoursForm : Form
 {
     private readonly PropController _ctl;
-    private readonly Func<(decimal power, decimal gainDbi, string cable)> _station;
+    private readonly Func<(decimal power, decimal gainDbi, string noise)> _station;
     private readonly Panel _grid = new GridPanel { Dock = DockStyle.Fill };
     private readonly Label _status = new() { Dock = DockStyle.Bottom };
     private readonly System.Windows.Forms.Timer _clock = new() { Interval = 60000 };
@@ -17,7 +17,7 @@ internal sealed class PropHoursForm : Form
     private Font? _bold;
 
     public PropHoursForm(PropController ctl, bool lp, (double Lat, double Lon, string Name)? target,
-        Func<(decimal power, decimal gainDbi, string cable)> station)
+        Func<(decimal power, decimal gainDbi, string noise)> station)
     {
         _ctl = ctl;
         _lp = lp;
@@ -25,14 +25,14 @@ internal sealed class PropHoursForm : Form
         _station = station;
         Text = "24-hour table – Propagation forecast";
         Icon = AppIcon.Get() ?? Icon;
-        Size = new Size(LogicalToDeviceUnits(900), LogicalToDeviceUnits(360));
-        MinimumSize = new Size(LogicalToDeviceUnits(600), LogicalToDeviceUnits(260));
+        Size = new Size(this.LogicalToDeviceUnits(900), this.LogicalToDeviceUnits(360));
+        MinimumSize = new Size(this.LogicalToDeviceUnits(600), this.LogicalToDeviceUnits(260));
         StartPosition = FormStartPosition.CenterParent;
         Font = new Font("Segoe UI", 9F);
         ShowInTaskbar = false;
         WindowPlaces.Attach(this, "AusbreitungStunden");
 
-        _status.Height = Font.Height + LogicalToDeviceUnits(8);
+        _status.Height = Font.Height + this.LogicalToDeviceUnits(8);
         Controls.Add(_grid);
         Controls.Add(_status);
         _grid.Paint += PaintGrid;
@@ -122,12 +122,12 @@ internal sealed class PropHoursForm : Form
         var st = _st;
         // The station is read on every status refresh, so current settings are shown without
         // rebuilding the form.
-        var (power, gain, cable) = _station();
+        var (power, gain, noise) = _station();
         var line = st is null ? "preparing …"
             : st.Error is not null ? "Error: " + st.Error
             : st.Done < 24 ? $"{st.Done}/24 hours computed" + (st.Running ? " – computing (low priority) …" : " …")
             : "all 24 hours computed";
-        _status.Text = $"{(_lp ? "Long path (LP)" : "Short path (SP)")} · {power.ToString("0", De)} W, {gain.ToString("0.#", De)} dBi, {cable} · {line}";
+        _status.Text = $"{(_lp ? "Long path (LP)" : "Short path (SP)")} · {power.ToString("0", De)} W, {gain.ToString("0.#", De)} dBi, {noise} · {line}";
         _status.ForeColor = st?.Error is null ? SystemColors.ControlText : Color.FromArgb(176, 0, 0);
     }
 
@@ -166,14 +166,14 @@ internal sealed class PropHoursForm : Form
             + $"Target {Math.Abs(tLat).ToString("0.0", De)}° {(tLat >= 0 ? "N" : "S")} {Math.Abs(tLon).ToString("0.0", De)}° {(tLon >= 0 ? "E" : "W")}"
             + $" · Reliability (BCR, %) {(_lp ? "LP" : "SP")} · hour UTC";
         int rowH = Font.Height;
-        int top = LogicalToDeviceUnits(4);
+        int top = this.LogicalToDeviceUnits(4);
         TextRenderer.DrawText(g, header, Font, new Rectangle(8, top, _grid.ClientSize.Width - 16, rowH),
             fore, TextFormatFlags.Left | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
 
         // The label column fits the widest band name plus padding.
-        int labelW = TextRenderer.MeasureText("160 m", Font).Width + LogicalToDeviceUnits(10);
+        int labelW = TextRenderer.MeasureText("160 m", Font).Width + this.LogicalToDeviceUnits(10);
         // Leaves one row for the header and one for the hour labels above the cells.
-        int top2 = top + 2 * rowH + LogicalToDeviceUnits(8);
+        int top2 = top + 2 * rowH + this.LogicalToDeviceUnits(8);
         int w = _grid.ClientSize.Width - labelW - 8, h = _grid.ClientSize.Height - top2 - 6;
         // Too small for a readable grid, so only the header is drawn.
         if (w < 100 || h < 60)
@@ -210,7 +210,7 @@ internal sealed class PropHoursForm : Form
         for (int hour = 0; hour < 24; ++hour)
         {
             TextRenderer.DrawText(g, hour.ToString("00", De), hour == curHour ? _bold : Font,
-                new Rectangle((int)(labelW + hour * cw), top2 - rowH - LogicalToDeviceUnits(2), (int)cw + 1, rowH),
+                new Rectangle((int)(labelW + hour * cw), top2 - rowH - this.LogicalToDeviceUnits(2), (int)cw + 1, rowH),
                 hour == curHour ? mark : fore, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix);
         }
 

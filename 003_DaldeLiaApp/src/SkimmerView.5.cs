@@ -286,7 +286,7 @@ public sealed partial class SkimmerView : Control
             (0,   Color.Black),   (0.25, Color.FromArgb(0, 0, 160)), (0.5, Color.FromArgb(0, 200, 220)),
             (0.7, Color.Yellow),  (0.88, Color.Red), (1.0, Color.White),
         };
-        var stops = kind == WaterfallPalette.WinLog ? winlog : fire;
+        var stops = kind == WaterfallPalette.Green ? winlog : fire;
         int[] pal = new int[256];
         for (int v = 0; v < 256; v++)
         {
@@ -401,7 +401,7 @@ public sealed partial class SkimmerView : Control
             {
                 biSize = 40, biWidth = w, biHeight = -h, biPlanes = 1, biBitCount = 32  // top-down
             };
-            hbm = CreateDIBSection(0, ref bi, 0, out nint bits, 0, 0);
+            hbm = CreateDIBSection(IntPtr.Zero, ref bi, 0, out nint bits, IntPtr.Zero, 0);
             if (hbm != 0 && bits != 0)
                 return new Bitmap(w, h, w * 4, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, bits);
         }
@@ -414,7 +414,7 @@ public sealed partial class SkimmerView : Control
     private void DisposeRing()
     {
         _bmp?.Dispose(); _bmp = null;
-        if (_bmpHbm != 0) { DeleteObject(_bmpHbm); _bmpHbm = 0; }
+        if (_bmpHbm != IntPtr.Zero) { DeleteObject(_bmpHbm); _bmpHbm = IntPtr.Zero; }
     }
 
     /// <summary>Align a FRESH ring bitmap with the writer's current column: shift so column _colN-1 lands at
@@ -458,14 +458,15 @@ public sealed partial class SkimmerView : Control
         var req = (Environment.GetEnvironmentVariable("ZB_WF_MODE") ?? "").Trim().ToLowerInvariant();
         // Any value other than "ui" or "gdi" is treated as "auto".
         _requested = (req == "ui" || req == "gdi") ? req : "auto";    // no env = the default (auto)
-        // 'ui' forces UI-thread rendering; never start without a source or test frames.
-        if (_requested == "ui" || (WaterfallSource == null && TestFrameSource == null))
+        // 'ui' forces UI-thread rendering; never start without a source or test frames, nor off
+        // Windows (the presenter draws with gdi32/user32/dwmapi).
+        if (_requested == "ui" || (WaterfallSource == null && TestFrameSource == null) || !OperatingSystem.IsWindows())
         { PresentStats.Mode = "ui"; return; }
         // The surface is a child of this control, sent to the bottom z-order so controls draw over it.
         _surface = new WaterfallSurface { Bounds = WaterfallRect };
         // The handle is read by the presenter thread, so every write goes through _hwndLock.
         _surface.HandleCreated += (s, _) => { lock (_hwndLock) _surfHwnd = ((Control)s).Handle; };
-        _surface.HandleDestroyed += (_, _) => { lock (_hwndLock) _surfHwnd = 0; };
+        _surface.HandleDestroyed += (_, _) => { lock (_hwndLock) _surfHwnd = IntPtr.Zero; };
         Controls.Add(_surface);
         _surface.SendToBack();
         // Every later child is pushed above the surface by sending the surface back again.
