@@ -170,19 +170,6 @@ internal static class MonoShims
         public HttpStatusCode? StatusCode => null;
     }
 
-    extension(System.Net.Sockets.TcpClient c)
-    {
-        /// <summary>Cancelling closes the client, which ends the pending connect.</summary>
-        public async Task ConnectAsync(string host, int port, CancellationToken ct)
-        {
-            using (ct.Register(c.Close))
-            {
-                try { await c.ConnectAsync(host, port).ConfigureAwait(false); }
-                catch (Exception) when (ct.IsCancellationRequested) { throw new OperationCanceledException(ct); }
-            }
-        }
-    }
-
     extension(Process p)
     {
         public void Kill(bool entireProcessTree) => p.Kill();
