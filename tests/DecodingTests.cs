@@ -111,6 +111,32 @@ public class DecodingTests
     }
 
     [Fact]
+    public void FskSignalLocksItsRegionWhileCwBesideItDecodes()
+    {
+        // CW at +1500 Hz and an FT8-like signal at −3000 Hz: 8 tones 6.25 Hz apart, one per 160 ms.
+        int rate = 48000;
+        var x = Keyed("CQ DE K1ABC K1ABC K", 25, 1500, rate, true);
+        var rnd = new Random(9);
+        double ph = 0; int tone = 0;
+        for (int k = rate / 2; k < x.Length / 2; k++)
+        {
+            if (k % (int)(0.16 * rate) == 0) tone = rnd.Next(8);
+            ph += 2 * Math.PI * (-3000 + 6.25 * tone) / rate;
+            x[2 * k] += (float)(0.2 * Math.Cos(ph)); x[2 * k + 1] += (float)(0.2 * Math.Sin(ph));
+        }
+        var opt = new SkimmerOptions { PublishSnapshots = true, MaxChannelsIq = 400, CenterHz = 14_025_000 };
+        opt.ApplySensitivity(Sensitivity.Medium);
+        var eng = SkimmerEngine.CreateComplex(rate, opt);
+        for (int i = 0; i < x.Length; i += 4096) eng.ProcessComplex(x.AsSpan(i, Math.Min(4096, x.Length - i)));
+
+        Assert.True(eng.ActiveDigitalGroups.Any(g => Math.Abs(-3000 - g.OffsetHz) < g.WidthHz / 2));
+        Assert.Equal("FT8", eng.DetectedDigitalGroups()[0].Call);
+        var channels = eng.GetChannels(includeHidden: true);
+        Assert.False(channels.Any(c => Math.Abs(c.FrequencyHz + 2975) < 60));
+        Assert.True(channels.Any(c => Math.Abs(c.FrequencyHz - 1500) < 25 && c.Text.Contains("K1ABC")));
+    }
+
+    [Fact]
     public void SdrIqParserSplitsControlItemsNakAndDataBlocksAcrossReads()
     {
         var parser = new SdrIqStreamParser { SwapIq = true };
