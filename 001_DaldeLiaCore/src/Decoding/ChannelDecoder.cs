@@ -46,7 +46,7 @@ public sealed class ChannelDecoder : IChannelDecoder
     private long _tick, _runTicks, _lastMarkEnd = -1, _liveTicks;
     private double _runLevel;
     private bool _anyMark, _obsKey;
-    private int _jumps;
+    private int _jumps, _staleTicks;
 
     private double[] _nbHz = Array.Empty<double>();
     private double[] _nbRe = Array.Empty<double>(), _nbIm = Array.Empty<double>();
@@ -329,7 +329,17 @@ public sealed class ChannelDecoder : IChannelDecoder
             if (env > _sig) _sig += 0.3 * (env - _sig);
             else if (key) _sig += 0.005 * (env - _sig);
         }
+        else if (env > OnRatio * noise && _sig > 2 * env)
+        {
+            // A signal clearly above the noise that no longer reaches the keying threshold: the
+            // mark level is stale (the station got weaker or another one took over). It follows
+            // down fast, and after a quarter second of it without a keyed mark the channel asks
+            // for a reprime.
+            _sig -= (_sig - env) * _tickMs / 200;
+            if (++_staleTicks * _tickMs > 250) _needsReprime = true;
+        }
         else _sig -= (_sig - noise) * _tickMs / 4000;
+        if (key) _staleTicks = 0;
 
         // Until a mark level well above the noise is known, levels are scaled as if the tone sat
         // at 3× the noise, so noise peaks do not read as full marks.
@@ -358,8 +368,9 @@ public sealed class ChannelDecoder : IChannelDecoder
                 _shadow?.Mark(ms, mean);
                 _anyMark = true;
                 _lastMarkEnd = _tick;
-                // Marks far off the tracked level three times running: another station took over.
-                _jumps = mean > 4 || mean < 0.25 ? _jumps + 1 : 0;
+                // Marks far below or above the tracked level three times running: another station
+                // took over the frequency.
+                _jumps = mean > 2 || mean < 0.4 ? _jumps + 1 : 0;
                 if (_jumps >= 3) _needsReprime = true;
             }
             _keyDown = key;
