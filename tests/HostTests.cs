@@ -1,5 +1,11 @@
+using System.Net.Sockets;
+using System.Text;
+using DaldeLia.Core.Audio;
+using DaldeLia.Core.Decoding;
 using DaldeLia.Core.Display;
 using DaldeLia.Core.Host;
+using DaldeLia.Core.Sources;
+using DaldeLia.Core.Spots;
 using Xunit;
 
 namespace DaldeLia.Tests;
@@ -28,5 +34,93 @@ public class HostTests
             Assert.Equal(new[] { 511, 0, 842, 1032, 0 }, t.WindowFrame);
         }
         finally { AppSettings.DirOverride = null; }
+    }
+
+    static readonly Dictionary<char, string> Code = new()
+    {
+        ['A'] = ".-", ['B'] = "-...", ['C'] = "-.-.", ['D'] = "-..", ['E'] = ".", ['K'] = "-.-", ['Q'] = "--.-", ['1'] = ".----",
+    };
+
+    // Keyed complex tone at a signed offset (PARIS timing, soft edges, a little seeded noise).
+    static float[] KeyedIq(string text, double wpm, double offHz, int rate)
+    {
+        double dit = 1.2 / wpm;
+        var keys = new List<(bool On, double Sec)> { (false, 1.0) };
+        foreach (var word in text.Split(' '))
+        {
+            foreach (var ch in word)
+            {
+                foreach (var el in Code[ch]) { keys.Add((true, el == '.' ? dit : 3 * dit)); keys.Add((false, dit)); }
+                keys[keys.Count - 1] = (false, 3 * dit);
+            }
+            keys[keys.Count - 1] = (false, 7 * dit);
+        }
+        keys.Add((false, 2.0));
+        var rnd = new Random(3);
+        var x = new List<float>();
+        double ramp = 0.005 * rate;
+        long k = 0;
+        foreach (var (on, sec) in keys)
+        {
+            int n = (int)(sec * rate);
+            for (int i = 0; i < n; i++, k++)
+            {
+                double env = on ? 0.5 - 0.5 * Math.Cos(Math.PI * Math.Min(1, Math.Min(i / ramp, (n - i) / ramp))) : 0;
+                double ph = 2 * Math.PI * offHz * k / rate, r = 0.02 * Math.Sqrt(-2 * Math.Log(1 - rnd.NextDouble())), a = 2 * Math.PI * rnd.NextDouble();
+                x.Add((float)(0.3 * env * Math.Cos(ph) + r * Math.Cos(a)));
+                x.Add((float)(0.3 * env * Math.Sin(ph) + r * Math.Sin(a)));
+            }
+        }
+        return x.ToArray();
+    }
+
+    static string ReadUntil(NetworkStream s, string marker)
+    {
+        var sb = new StringBuilder();
+        var buf = new byte[1024];
+        while (!sb.ToString().Contains(marker))
+        {
+            int n;
+            try { n = s.Read(buf, 0, buf.Length); } catch (IOException) { break; }
+            if (n <= 0) break;
+            sb.Append(Encoding.ASCII.GetString(buf, 0, n));
+        }
+        return sb.ToString();
+    }
+
+    [Fact]
+    public void AnIqRecordingThroughTheHostGivesATelnetSpotOfTheListedCall()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "host-iq-" + Guid.NewGuid().ToString("N") + ".wav");
+        using (var w = new IqWavWriter(path, 48000, 14_025_000))
+        {
+            var iq = KeyedIq("CQ CQ DE K1ABC K1ABC K", 25, 1500, 48000);
+            w.Write(iq, iq.Length);
+        }
+        var oldScp = ScpDatabase.Current;
+        ScpDatabase.Current = ScpDatabase.FromCalls(new[] { "K1ABC" });
+        var settings = new AppSettings { OwnCall = "DL0TST", TelnetEnabled = true, TelnetPort = 0, TelnetLocalOnly = true, RttyEnabled = false };
+        using var host = new SkimmerHost(settings, "test");
+        try
+        {
+            Assert.Null(host.StartTelnet());
+            using var tcp = new TcpClient("127.0.0.1", host.Telnet!.BoundPort) { ReceiveTimeout = 30000 };
+            var s = tcp.GetStream();
+            ReadUntil(s, "callsign: ");
+            var login = Encoding.ASCII.GetBytes("k1tst\r\n");
+            s.Write(login, 0, login.Length);
+            ReadUntil(s, "K1TST de SKIMMER");
+
+            host.Start(new IqFileSource(path) { Speed = 4 }, Sensitivity.Medium, false, false, 0);
+            var text = ReadUntil(s, "K1ABC");
+            Assert.True(text.Contains("DX de DL0TST-#:  14026.5  K1ABC"), text);
+            Assert.True(host.TryGetSpot(out var spot) && spot.Call == "K1ABC", "no spot in the UI queue");
+        }
+        finally
+        {
+            host.Stop();
+            ScpDatabase.Current = oldScp;
+            File.Delete(path);
+        }
     }
 }
