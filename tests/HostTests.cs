@@ -114,7 +114,10 @@ public class HostTests
             host.Start(new IqFileSource(path) { Speed = 4 }, Sensitivity.Medium, false, false, 0);
             var text = ReadUntil(s, "K1ABC");
             Assert.True(text.Contains("DX de DL0TST-#:  14026.5  K1ABC"), text);
-            Assert.True(host.TryGetSpot(out var spot) && spot.Call == "K1ABC", "no spot in the UI queue");
+            // The spot thread hands the spot to telnet first, then to the UI queue.
+            Spot? spot = null;
+            for (int i = 0; i < 100 && spot == null; i++) { if (host.TryGetSpot(out var sp)) spot = sp; else Thread.Sleep(20); }
+            Assert.True(spot?.Call == "K1ABC", "no spot in the UI queue");
         }
         finally
         {
