@@ -126,4 +126,36 @@ public class HostTests
             File.Delete(path);
         }
     }
+    [Fact]
+    public void RttyThroughTheHostGivesATelnetRttySpotOfTheConfirmedCall()
+    {
+        string path = Path.Combine(Path.GetTempPath(), "host-rtty-" + Guid.NewGuid().ToString("N") + ".wav");
+        using (var w = new IqWavWriter(path, 48000, 14_085_000))
+        {
+            var iq = RttyTests.Fsk(string.Concat(Enumerable.Repeat("RYRY CQ CQ DE DL1ABC DL1ABC K ", 3)), 48000, 1500, 2);
+            w.Write(iq, iq.Length);
+        }
+        var settings = new AppSettings { OwnCall = "DL0TST", TelnetEnabled = true, TelnetPort = 0, TelnetLocalOnly = true, RttyEnabled = true };
+        using var host = new SkimmerHost(settings, "test");
+        try
+        {
+            Assert.Null(host.StartTelnet());
+            using var tcp = new TcpClient("127.0.0.1", host.Telnet!.BoundPort) { ReceiveTimeout = 30000 };
+            var s = tcp.GetStream();
+            ReadUntil(s, "callsign: ");
+            var login = Encoding.ASCII.GetBytes("k1tst\r\n");
+            s.Write(login, 0, login.Length);
+            ReadUntil(s, "K1TST de SKIMMER");
+
+            host.Start(new IqFileSource(path) { Speed = 4 }, Sensitivity.Medium, false, false, 0);
+            var text = ReadUntil(s, "DL1ABC");
+            var line = text.Split('\n').FirstOrDefault(l => l.Contains("DL1ABC")) ?? text;
+            Assert.True(line.Contains("DX de DL0TST-#:  1408") && line.Contains("RTTY") && line.Contains("CQ"), line);
+        }
+        finally
+        {
+            host.Stop();
+            File.Delete(path);
+        }
+    }
 }

@@ -6,7 +6,7 @@ namespace DaldeLia.Tests;
 public class RttyTests
 {
     // 45.45 Bd FSK, 170 Hz shift, mark above space, as complex baseband at 12 kHz.
-    static float[] Fsk(string text, double rate, double centerHz, int seed)
+    internal static float[] Fsk(string text, double rate, double centerHz, int seed)
     {
         const string ltrs = "\0E\nA SIU\rDRJNFCKTZLWHYPQOBG\0MXV\0", figs = "\03\n- \a87\r$4',!:(5\")2#6019?&\0./;\0";
         var bits = new List<int>();
