@@ -79,9 +79,9 @@ public class RigLogTests
             RigctldAutoStart = true, RigctldPath = "/usr/bin/rigctld",
         };
         using var rig = new RigManager();
-        rig.Start(s);
+        rig.Start(s); // another rigctld process on this machine delays our start by the watchdog's 10 s grace
         Assert.True(rig.StartError is null, rig.StartError);
-        bool up = SpinWait.SpinUntil(() => rig.Controller!.Connected && rig.Controller.FrequencyHz is not null, 10000);
+        bool up = SpinWait.SpinUntil(() => rig.Controller!.Connected && rig.Controller.FrequencyHz is not null, 20000);
         Assert.True(up, rig.StatusLine().text);
         Assert.Equal(1, rig.Watchdog!.Starts);
     }
