@@ -136,6 +136,42 @@ public class DecodingTests
         Assert.True(channels.Any(c => Math.Abs(c.FrequencyHz - 1500) < 25 && c.Text.Contains("K1ABC")));
     }
 
+    /// <summary>A soft reading of a word: every element sure (|LLR| 5) except those listed with
+    /// their own LLR (mark index → value; positive = dah).</summary>
+    private static WordSoft Reading(string word, params (int El, float Llr)[] marks)
+    {
+        var w = new WordSoft { Word = word, Kind = CwDecoderKind.Viterbi, Valid = true, NChars = word.Length };
+        foreach (var ch in word)
+        {
+            var p = WordSoft.PatternOf(ch)!;
+            for (int i = 0; i < p.Length; i++, w.N++)
+            {
+                w.Mark[w.N] = p[i] == '-' ? 5 : -5;
+                w.Gap[w.N] = i == p.Length - 1 ? 5 : -5;
+            }
+        }
+        foreach (var (el, llr) in marks) w.Mark[el] = llr;
+        for (int i = 0; i < word.Length; i++) w.CharQ[i] = 0.8f;
+        return w;
+    }
+
+    [Fact]
+    public void CallCombinerAmendsOnlyElementsTheReadingWasUnsureOf()
+    {
+        // K1ABC: the last mark (element 17) is the dit that turns C into Y when read as a dah.
+        var comb = new CallCombiner();
+        comb.Add(7025.0, 10, Reading("K1ABC"));
+        comb.Add(7025.2, 20, Reading("K1ABC"));
+        // An unsure dah there is outvoted by the two sure dits.
+        Assert.Equal("K1ABC", comb.Add(7025.1, 30, Reading("K1ABY", (17, 0.5f))).Word);
+
+        // Three unsure dits outweigh a dah the reading is sure of (|LLR| 3): the sum says C, but
+        // the reading keeps its sure element and stays Y.
+        comb = new CallCombiner();
+        for (int i = 0; i < 3; i++) comb.Add(7025.0, 10 * i, Reading("K1ABC", (17, -2f)));
+        Assert.Equal("K1ABY", comb.Add(7025.1, 40, Reading("K1ABY", (17, 3f), (0, 1f))).Word);
+    }
+
     [Fact]
     public void SdrIqParserSplitsControlItemsNakAndDataBlocksAcrossReads()
     {
