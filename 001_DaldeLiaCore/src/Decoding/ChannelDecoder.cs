@@ -129,6 +129,9 @@ public sealed class ChannelDecoder : IChannelDecoder
         if (kind == CwDecoderKind.Viterbi)
         {
             _t.Interrupt();
+            // The shadow's open words repeat what Classic wrote; they are flushed while it is
+            // still silent, its timing model stays.
+            _shadow?.Interrupt();
             var v = _shadow ?? (ViterbiTiming)NewTiming(kind);
             v.WordThreshold = _t.WordThreshold;
             _shadow = null;
@@ -154,9 +157,9 @@ public sealed class ChannelDecoder : IChannelDecoder
     public bool SpeedPlausible => _t.Calibrated && Speed is >= 8 and <= 60;
     public double SignalLevel => _sig;
     private double Noise => _nf.HasEstimate && _nf.Mean > 0 ? _nf.Mean : double.NaN;
-    /// <summary>Mark power over noise power in the channel bandwidth. The noise envelope's mean is
-    /// 1.2533 σ (Rayleigh); a tone of amplitude A has power A²/2 against 2σ²/2 … σ² per
-    /// component pair.</summary>
+    /// <summary>Mark power over noise power in the channel bandwidth: the noise envelope's mean is
+    /// 1.2533 σ (Rayleigh, σ per component, noise power 2σ²) and a tone of envelope A has power
+    /// A², so SNR = A² / 2σ².</summary>
     public double SnrDb => _sig > 0 && Noise > 0 ? 20 * Math.Log10(_sig * 1.2533 / Noise) - 3.01 : double.NaN;
     /// <summary>SNR referred to 500 Hz, as the spectrum and spots report it.</summary>
     public double DisplaySnrDb => SnrDb - 10 * Math.Log10(500 / (2.05 * FilterCutoffHz));
