@@ -136,6 +136,34 @@ public class DecodingTests
         Assert.True(channels.Any(c => Math.Abs(c.FrequencyHz - 1500) < 25 && c.Text.Contains("K1ABC")));
     }
 
+    [Fact]
+    public void RecordsIqThatPlaysBackWithItsCentreAndSamples()
+    {
+        // One second of a complex tone, recorded in source-sized blocks as float32.
+        string dir = Path.Combine(Path.GetTempPath(), "rec-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        string path = Path.Combine(dir, IqWavFile.MakeFileName(14_025_000, 48000, new DateTime(2026, 12, 1, 12, 0, 0)));
+        var iq = Keyed("E", 25, 1500, 48000, true).Take(2 * 48000).ToArray();
+        using (var rec = new AsyncIqRecorder(path, 48000, 14_025_000, float32: true))
+            for (int i = 0; i < iq.Length; i += 4096) rec.Write(iq.AsSpan(i, Math.Min(4096, iq.Length - i)).ToArray(), Math.Min(4096, iq.Length - i));
+
+        var info = IqWavFile.ReadInfo(path);
+        Assert.True(info.LooksLikeIq);
+        Assert.Equal(48000, info.SampleRate);
+        Assert.Equal(48000, info.Frames);
+        Assert.Equal(14_025_000, info.CenterHz);
+        // Played back, the first block holds the recorded samples unchanged.
+        using var src = new IqFileSource(path) { Speed = 100 };
+        float[]? first = null;
+        using var got = new ManualResetEventSlim();
+        src.SamplesAvailable += (buf, n, peak, clip) => { if (first == null) { first = buf.AsSpan(0, n).ToArray(); got.Set(); } };
+        src.Start();
+        Assert.True(got.Wait(5000));
+        src.Stop();
+        Directory.Delete(dir, true);
+        Assert.Equal(iq.Take(first!.Length).ToArray(), first);
+    }
+
     /// <summary>A soft reading of a word: every element sure (|LLR| 5) except those listed with
     /// their own LLR (mark index → value; positive = dah).</summary>
     private static WordSoft Reading(string word, params (int El, float Llr)[] marks)
