@@ -66,6 +66,25 @@ public class AppViewTests
         });
     }
 
+    /// <summary>Off Windows the GDI presenter cannot draw (gdi32/user32/dwmapi are missing) and, once
+    /// started, owns the waterfall so the UI path stops drawing it: with a waterfall source the view
+    /// must keep drawing on the UI thread.</summary>
+    [Fact]
+    public void WaterfallRenderLoopStaysOnTheUiThreadOffWindows()
+    {
+        OnUi(() =>
+        {
+            using var form = new Form { Width = 600, Height = 400 };
+            var v = new SkimmerView { Dock = DockStyle.Fill, WaterfallSource = () => null! };
+            form.Controls.Add(v);
+            form.Show();
+            v.StartRenderLoop();
+            var until = DateTime.UtcNow.AddMilliseconds(300);
+            while (DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(10); }
+            Assert.False(v.PresenterActive);
+        });
+    }
+
     static bool Differs(Bitmap a, Bitmap b)
     {
         for (int y = 0; y < a.Height; y++)
