@@ -85,6 +85,22 @@ public class AppViewTests
         });
     }
 
+    [Fact]
+    public void SettingsDialogShowsTheSettingsAndWritesAnEditBackClamped()
+    {
+        var s = new DaldeLia.Core.Host.AppSettings { DxMinKm = 2500 };
+        OnUi(() =>
+        {
+            using var dlg = new SettingsDialog(s, "Display", (cat, name) => cat.Contains("Display"));
+            dlg.Show();
+            Application.DoEvents();
+            Assert.Equal(2500, dlg.Values.DxMinKm);
+            dlg.Values.DxMinKm = 99999;
+            dlg.ApplyTo(s);
+        });
+        Assert.Equal(20000, s.DxMinKm);
+    }
+
     static bool Differs(Bitmap a, Bitmap b)
     {
         for (int y = 0; y < a.Height; y++)
