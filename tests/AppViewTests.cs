@@ -1,5 +1,8 @@
 using System.Drawing;
 using System.Globalization;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using DaldeLia.App;
@@ -99,6 +102,45 @@ public class AppViewTests
             dlg.ApplyTo(s);
         });
         Assert.Equal(20000, s.DxMinKm);
+    }
+
+    /// <summary>The RBN client logs in with the own call at the server's "call:" prompt and reports
+    /// only the spots of the own call.</summary>
+    [Fact]
+    public void RbnClientLogsInAtThePromptAndReportsOnlyOwnSpots()
+    {
+        var server = new TcpListener(IPAddress.Loopback, 0);
+        server.Start();
+        int port = ((IPEndPoint)server.LocalEndpoint).Port;
+        string? login = null;
+        var feed = Task.Run(() =>
+        {
+            using var c = server.AcceptTcpClient();
+            var st = c.GetStream();
+            void Send(string t) { var b = Encoding.ASCII.GetBytes(t); st.Write(b, 0, b.Length); }
+            Send("Welcome to the Reverse Beacon Network.\r\nPlease enter your call: ");
+            login = new StreamReader(st, Encoding.ASCII).ReadLine();
+            Send("DX de DK8NE-#:     7025.0  OK1XYZ       CW    18 dB  22 WPM  CQ      1233Z\r\n");
+            Send("DX de DK8NE-#:     7025.1  DL1ABC       CW    12 dB  24 WPM  CQ      1234Z\r\n");
+            Thread.Sleep(2000);
+        });
+        var got = new List<RbnSpot>();
+        var seen = new ManualResetEventSlim();
+        using (var rbn = new RbnClient("dl1abc", "127.0.0.1", port))
+        {
+            rbn.OwnSpot += sp => { lock (got) got.Add(sp); seen.Set(); };
+            rbn.Start();
+            Assert.True(seen.Wait(10000), "no own spot: " + rbn.Status);
+            Assert.Equal(2, rbn.Parsed);
+        }
+        server.Stop();
+        Assert.Equal("DL1ABC", login);
+        var spot = Assert.Single(got);
+        Assert.Equal("DK8NE", spot.Skimmer);
+        Assert.Equal("DL1ABC", spot.Spotted);
+        Assert.Equal(7025.1, spot.KHz);
+        Assert.Equal(12, spot.SnrDb);
+        Assert.Equal(24, spot.Speed);
     }
 
     static bool Differs(Bitmap a, Bitmap b)
