@@ -158,4 +158,65 @@ public class HostTests
             File.Delete(path);
         }
     }
+    // A stick that streams unsigned 8-bit I/Q (a tone on noise) at its rate until cancelled.
+    sealed class FakeStick : IRtlDevice
+    {
+        uint _rate;
+        volatile bool _stop;
+        public (string Name, string GainText) Open(uint inputRate, int ppmInteger, int gainTenthDb, uint hwFreqHz)
+        { _rate = inputRate; _stop = false; return ("Test stick", "auto gain"); }
+        public void SetFrequency(uint hwFreqHz) { }
+        public int ReadAsync(RtlDataHandler data)
+        {
+            // 16384 bytes hold 8192 pairs: a whole number of periods of a tone at rate/64.
+            var buf = new byte[16384];
+            for (int i = 0; i < buf.Length; i += 2)
+            {
+                double ph = 2 * Math.PI * (i / 2) / 64.0;
+                buf[i] = (byte)(127.5 + 40 * Math.Cos(ph));
+                buf[i + 1] = (byte)(127.5 + 40 * Math.Sin(ph));
+            }
+            long k = 0;
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            while (!_stop)
+            {
+                data(buf);
+                k += buf.Length / 2;
+                int wait = (int)(k * 1000 / _rate - sw.ElapsedMilliseconds);
+                if (wait > 0) Thread.Sleep(wait);
+            }
+            return 0;
+        }
+        public void Cancel() => _stop = true;
+        public void Close() => _stop = true;
+    }
+
+    [Fact]
+    public void IqRecordingOfAnSdrWritesAnIqWavWithItsCentre()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "rec-" + Guid.NewGuid().ToString("N"));
+        var settings = new AppSettings { RecordFolder = dir, RttyEnabled = false };
+        using var host = new SkimmerHost(settings, "test");
+        try
+        {
+            host.Start(new RtlSdrSource(144_050_000, 48000, 0, false, 0, -1, new FakeStick()), Sensitivity.Medium, false, false, 0);
+            string path = host.StartRecording();
+            Thread.Sleep(1500);
+            host.StopRecording();
+            HostEvent? stopped = null;
+            while (host.TryGetEvent(out var e)) if (e.Kind == HostEventKind.RecordingStopped) stopped = e;
+            Assert.True(stopped != null, "no RecordingStopped event");
+            var info = IqWavFile.ReadInfo(path);
+            Assert.True(info.LooksLikeIq, info.Comment);
+            Assert.Equal(48000, info.SampleRate);
+            Assert.Equal(144_050_000, info.CenterHz);
+            // As much as the machine processed in 1.5 s, never more than real time.
+            Assert.InRange(info.Frames, 1, 2 * 48000);
+        }
+        finally
+        {
+            host.Stop();
+            if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        }
+    }
 }
