@@ -582,8 +582,9 @@ internal sealed class TransceiverForm : Form
     private static GroupBox Group(string title, params Control[] c)
     {
         var inner = Column();
-        // The inner column fills the group box so the group's AutoSize follows the rows.
-        inner.Dock = DockStyle.Fill;
+        // The inner column sits below the title so the group's AutoSize follows the rows (a
+        // docked column keeps Mono's group box at its first size).
+        inner.Location = new Point(6, 18);
         inner.Controls.AddRange(c);
         return new GroupBox
         {
