@@ -61,6 +61,9 @@ public sealed class ChannelDecoder : IChannelDecoder
     private readonly StringBuilder _text = new();
     private string? _textCache;
     private long _total;
+    /// <summary>Tick and total after each write, for a correction to find where its span began.</summary>
+    private readonly Queue<(long Tick, long Total)> _writes = new();
+    private long _writesFloor;
     private StringBuilder? _capture;
     private bool _suppress;
     private long _replayLeft;
@@ -209,9 +212,9 @@ public sealed class ChannelDecoder : IChannelDecoder
     public void Reprime(ReadOnlySpan<float> histRe, ReadOnlySpan<float> histIm) => Reprime(histRe, histIm, false);
 
     /// <summary>Throws away the level and timing adaptation and replays the history.
-    /// With <paramref name="correct"/> the whole channel life is re-decoded: the replay's text
-    /// replaces the channel text (the total grows by its length), and words still open at its end
-    /// follow live. Otherwise the old decoder's open words are written out first, the replay only
+    /// With <paramref name="correct"/> the span is re-decoded: the replay's text replaces what was
+    /// written since the span began (the total grows by its length), and words still open at its
+    /// end follow live. Otherwise the old decoder's open words are written out first, the replay only
     /// re-adapts, and what it leaves open is dropped so no word is written twice.</summary>
     public void Reprime(ReadOnlySpan<float> histRe, ReadOnlySpan<float> histIm, bool correct)
     {
@@ -222,6 +225,7 @@ public sealed class ChannelDecoder : IChannelDecoder
         _nf = new QuietNoiseFloor(_tickMs * ObsTicks) { Robust = _nf.Robust };
         _sig = 0; _keyDown = false; _runTicks = 0; _anyMark = false; _jumps = 0;
         _needsReprime = false;
+        long spanStart = _tick - histRe.Length / _factor;
         if (correct) _capture = new StringBuilder();
         else _suppress = true;
         try
@@ -234,7 +238,18 @@ public sealed class ChannelDecoder : IChannelDecoder
         {
             _capture = null;
             Corrected = true;
-            lock (_textLock) { _text.Clear().Append(cap); _total += cap.Length; _textCache = null; }
+            lock (_textLock)
+            {
+                // Text written before the span began stays: the last write at or before its start.
+                long keep = _writesFloor;
+                foreach (var (tick, total) in _writes) if (tick <= spanStart) keep = total;
+                int from = (int)Math.Max(0, keep - (_total - _text.Length));
+                _text.Remove(from, _text.Length - from).Append(cap);
+                _total += cap.Length;
+                _writes.Clear();
+                _writesFloor = _total;
+                _textCache = null;
+            }
         }
     }
 
@@ -421,6 +436,8 @@ public sealed class ChannelDecoder : IChannelDecoder
         {
             _text.Append(s);
             _total += s.Length;
+            _writes.Enqueue((_tick, _total));
+            if (_writes.Count > 400) _writesFloor = _writes.Dequeue().Total;
             if (_text.Length > MaxText) _text.Remove(0, _text.Length - MaxText / 2);
             _textCache = null;
         }
