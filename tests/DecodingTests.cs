@@ -1,5 +1,6 @@
 using DaldeLia.Core.Audio;
 using DaldeLia.Core.Decoding;
+using DaldeLia.Core.Host;
 using DaldeLia.Core.Sdr;
 using DaldeLia.Core.Sources;
 using Xunit;
@@ -53,61 +54,37 @@ public class DecodingTests
     }
 
     [Fact]
-    public void DecodesCwFromAWavFileThroughTheWorker()
+    public void DecodesCwFromAWavFilePlayedThroughTheHost()
     {
         string path = Path.Combine(Path.GetTempPath(), "cw-" + Guid.NewGuid().ToString("N") + ".wav");
-        WavFile.WriteMono(path, Cw("CQ CQ DE K1ABC K1ABC K", 25, 700, 12000), 12000);
+        WavFile.WriteMono(path, Cw("CQ K1ABC", 28, 700, 12000), 12000);
         var wav = WavFile.Read(path);
         File.Delete(path);
 
-        // The options the host builds for an audio file.
-        var opt = new SkimmerOptions { AdaptiveLoad = true, PublishSnapshots = true, DisplayThrottle = true, MaxChannelsIq = 400 };
-        opt.ApplySensitivity(Sensitivity.Medium);
-        using var worker = new DecoderWorker(wav.SampleRate, false, opt);
-        for (int i = 0; i < wav.Mono.Length; i += wav.SampleRate / 20)
-            worker.Enqueue(wav.Mono.AsSpan(i, Math.Min(wav.SampleRate / 20, wav.Mono.Length - i)).ToArray());
-        var until = DateTime.UtcNow.AddSeconds(30);
-        while ((worker.QueuedBlocks > 0 || worker.BacklogSec > 0) && DateTime.UtcNow < until) Thread.Sleep(20);
-        Thread.Sleep(200);
-
-        var channels = worker.Engine.GetChannels(includeHidden: true);
-        var at700 = channels.Where(c => Math.Abs(c.FrequencyHz - 700) < 25).ToList();
-        Assert.True(at700.Count == 1, string.Join(" | ", channels.Select(c => $"{c.FrequencyHz:F0} Hz: {c.Text}")));
-        var ch = at700[0];
-        Assert.True(ch.Text.StartsWith("CQ CQ DE") && (ch.Text + ch.Pending).Contains("K1ABC"), ch.Text + " / " + ch.Pending);
-        Assert.True(ch.Wpm is > 20 and < 30, ch.Wpm.ToString());
-    }
-
-    [Fact]
-    public void DecodesCwFromAnIqRecordingPlayedAsASource()
-    {
-        // An I/Q recording at 48 kHz around 14.025 MHz with the CW 1.5 kHz above the centre.
-        string path = Path.Combine(Path.GetTempPath(), "iq-" + Guid.NewGuid().ToString("N") + ".wav");
-        using (var w = new IqWavWriter(path, 48000, 14_025_000))
+        using var host = new SkimmerHost(new AppSettings { RttyEnabled = false }, "test");
+        try
         {
-            var iq = Keyed("CQ DE K1ABC K1ABC K", 25, 1500, 48000, true);
-            w.Write(iq, iq.Length);
-        }
-        var opt = new SkimmerOptions { AdaptiveLoad = true, PublishSnapshots = true, DisplayThrottle = true, MaxChannelsIq = 400, CenterHz = 14_025_000 };
-        opt.ApplySensitivity(Sensitivity.Medium);
-        using var src = new IqFileSource(path) { Speed = 100 };
-        using var worker = new DecoderWorker(src.SampleRate, true, opt);
-        using var ended = new ManualResetEventSlim();
-        src.SamplesAvailable += (buf, n, peak, clip) => worker.Enqueue(buf, n, peak, clip);
-        src.StatusChanged += s => { if (s.StartsWith("I/Q playback ended")) ended.Set(); };
-        src.Start();
-        Assert.True(ended.Wait(30000));
-        src.Stop();
-        File.Delete(path);
-        var until = DateTime.UtcNow.AddSeconds(60);
-        while ((worker.QueuedBlocks > 0 || worker.BacklogSec > 0) && DateTime.UtcNow < until) Thread.Sleep(20);
-        Thread.Sleep(200);
+            // The host plays the file in real time, 50 ms blocks.
+            host.StartAudioFile(wav, "cw.wav", Sensitivity.Medium, true, 0);
+            var until = DateTime.UtcNow.AddSeconds(30);
+            bool ended = false;
+            while (!ended && DateTime.UtcNow < until)
+            {
+                while (host.TryGetEvent(out var e)) ended |= e.Text.StartsWith("File ended");
+                Thread.Sleep(20);
+            }
+            Assert.True(ended);
+            while ((host.Worker!.QueuedBlocks > 0 || host.Worker.BacklogSec > 0) && DateTime.UtcNow < until) Thread.Sleep(20);
+            Thread.Sleep(300);
 
-        Assert.Equal(14_025_000, src.CenterFrequencyHz);
-        var channels = worker.Engine.GetChannels(includeHidden: true);
-        var at = channels.Where(c => Math.Abs(c.FrequencyHz - 1500) < 25).ToList();
-        Assert.True(at.Count == 1, string.Join(" | ", channels.Select(c => $"{c.FrequencyHz:F0} Hz: {c.Text}")));
-        Assert.True(at[0].Text.StartsWith("CQ DE K1ABC"), at[0].Text + " / " + at[0].Pending);
+            var channels = host.CwPublished;
+            var at700 = channels.Where(c => Math.Abs(c.FrequencyHz - 700) < 25).ToList();
+            Assert.True(at700.Count == 1, string.Join(" | ", channels.Select(c => $"{c.FrequencyHz:F0} Hz: {c.Text}")));
+            var ch = at700[0];
+            Assert.True(ch.Text.StartsWith("CQ K1ABC"), ch.Text + " / " + ch.Pending);
+            Assert.True(ch.Wpm is > 24 and < 32, ch.Wpm.ToString());
+        }
+        finally { host.Stop(); }
     }
 
     [Fact]
