@@ -143,6 +143,34 @@ public class AppViewTests
         Assert.Equal(24, spot.Speed);
     }
 
+    /// <summary>The spot history of the own call: a reply that rejects the ID with a new one is
+    /// retried once with it; of the spots, only the own call's newest per skimmer and band stay.</summary>
+    [Fact]
+    public void RbnHistoryTakesTheNewIdAndKeepsTheNewestOwnSpotPerSkimmer()
+    {
+        var urls = new List<string>();
+        RbnHistory.TestSetToken(RbnHistory.StartToken);
+        RbnHistory.Fetcher = (url, _) =>
+        {
+            urls.Add(url);
+            return Task.FromResult(url.Contains("h=77aa11")
+                ? "{\"spots\":{\"1\":[\"DK8NE-#\",\"7025.0\",\"DL1ABC\",12,24,0,300,0,1]," +
+                  "\"2\":[\"DK8NE-#\",\"7025.1\",\"DL1ABC\",15,24,0,60,0,1]," +
+                  "\"3\":[\"OH6BG-#\",\"7025.0\",\"OK1XYZ\",20,22,0,60,0,1]}}"
+                : "{\"error\":\"invalid id\",\"ver_h\":\"77aa11\"}");
+        };
+        try
+        {
+            var (spots, error) = RbnHistory.FetchAsync("dl1abc", 15, CancellationToken.None).GetAwaiter().GetResult();
+            Assert.Null(error);
+            Assert.Equal(2, urls.Count);
+            Assert.Equal("77aa11", RbnHistory.Token);
+            var s = Assert.Single(spots);
+            Assert.Equal(("DK8NE", 15, "CW"), (s.Skimmer, s.SnrDb, s.Mode));
+        }
+        finally { RbnHistory.Fetcher = null; RbnHistory.TestSetToken(RbnHistory.StartToken); }
+    }
+
     static bool Differs(Bitmap a, Bitmap b)
     {
         for (int y = 0; y < a.Height; y++)
