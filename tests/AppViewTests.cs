@@ -171,6 +171,21 @@ public class AppViewTests
         finally { RbnHistory.Fetcher = null; RbnHistory.TestSetToken(RbnHistory.StartToken); }
     }
 
+    /// <summary>A run that ends without EndClean leaves its marker: the next start reports the
+    /// session as unclean, with the crash recorded after the marker.</summary>
+    [Fact]
+    public void SessionGuardReportsACrashedRunAtTheNextStart()
+    {
+        SessionGuard.EndClean();
+        SessionGuard.Begin();
+        SessionGuard.LogCrash("UI thread", new InvalidOperationException("boom"));
+        SessionGuard.Begin();
+        Assert.True(SessionGuard.PreviousSessionUnclean);
+        Assert.True((SessionGuard.CrashInfo ?? "").Contains("UI thread: InvalidOperationException: boom"), SessionGuard.CrashInfo);
+        SessionGuard.EndClean();
+        Assert.False(File.Exists(SessionGuard.MarkerPath));
+    }
+
     static bool Differs(Bitmap a, Bitmap b)
     {
         for (int y = 0; y < a.Height; y++)
