@@ -651,6 +651,9 @@ namespace DaldeLia.Core.Host
         public string QrzPassword { get; set; } = "";
         public string HamQthUser { get; set; } = "";
         public string HamQthPassword { get; set; } = "";
+        /// <summary>Addresses of the XML services (QRZ.com, HamQTH; the latter also logs in the HamQTH upload).</summary>
+        public string QrzXmlUrl { get; set; } = "https://xmldata.qrz.com/xml/current/";
+        public string HamQthXmlUrl { get; set; } = "https://www.hamqth.com/xml.php";
 
         // --- station and windows ---------------------------------------------
         public string OperatorName { get; set; } = "";
@@ -704,6 +707,14 @@ namespace DaldeLia.Core.Host
         public string QslLotwUser { get; set; } = "";
         public string QslLotwPassword { get; set; } = "";
         public bool QslLotwAutoFetch { get; set; } = true;
+        /// <summary>Addresses of the QSL services and the LoTW activity list.</summary>
+        public string QslClubLogUrl { get; set; } = "https://clublog.org/realtime.php";
+        public string QslClubLogRestUrl { get; set; } = "https://clublog.org/api/v1";
+        public string QslEqslUrl { get; set; } = "https://www.eqsl.cc/qslcard/ImportADIF.cfm";
+        public string QslQrzUrl { get; set; } = "https://logbook.qrz.com/api";
+        public string QslHamQthUrl { get; set; } = "https://www.hamqth.com/qso_realtime.php";
+        public string QslLotwReportUrl { get; set; } = "https://lotw.arrl.org/lotwuser/lotwreport.adi";
+        public string LotwActivityUrl { get; set; } = "https://lotw.arrl.org/lotw-user-activity.csv";
 
         /// <summary>Colour of manually entered calls.</summary>
         public string ManualCallColor { get; set; } = "#FF40FF";

@@ -6,7 +6,7 @@ public sealed class HamQthLookup : XmlCallLookup
     private readonly string _user;
     private readonly string _pass;
 
-    public const string BaseUrl = "https://www.hamqth.com/xml.php";
+    public static string BaseUrl { get; set; } = "https://www.hamqth.com/xml.php";
 
     public override string Source => "HamQTH";
 

@@ -9,7 +9,7 @@ public sealed class QrzLookup : XmlCallLookup
     private readonly string _user;
     private readonly string _pass;
 
-    public const string BaseUrl = "https://xmldata.qrz.com/xml/current/";
+    public static string BaseUrl { get; set; } = "https://xmldata.qrz.com/xml/current/";
 
     public override string Source => "QRZ.com";
 
