@@ -186,6 +186,33 @@ public class AppViewTests
         Assert.False(File.Exists(SessionGuard.MarkerPath));
     }
 
+    /// <summary>Our own transmission shows in the receiver as a sudden full-scale broadband signal:
+    /// the tone monitor holds the audio until the TX guard has judged it, and mutes those blocks.</summary>
+    [Fact]
+    public void ToneMonitorMutesOurOwnTransmission()
+    {
+        const int rate = 48000, blk = 1024;
+        var chain = new CwToneChain(rate, complex: true, 500);
+        var rnd = new Random(7);
+        bool mutedBefore = false, mutedInTx = false, mutedAfter = false;
+        for (int b = 0; b < 5 * rate / blk; b++)
+        {
+            double t = (double)b * blk / rate;
+            float amp = t >= 2.0 && t < 3.0 ? 0.95f : 0.002f;
+            var data = new float[2 * blk];
+            for (int i = 0; i < data.Length; i++) data[i] = (float)((rnd.NextDouble() * 2 - 1) * amp);
+            chain.Process(data, data.Length, 700);
+            // MutedByTx tells of the blocks just released, which lag the input by the look-ahead.
+            if (t < 1.9) mutedBefore |= chain.MutedByTx;
+            else if (t >= 2.5 && t < 3.0) mutedInTx |= chain.MutedByTx;
+            else if (t >= 4.0) mutedAfter |= chain.MutedByTx;
+        }
+        Assert.False(mutedBefore, "muted before the transmission");
+        Assert.True(mutedInTx, "not muted during the transmission");
+        Assert.False(mutedAfter, "still muted after the transmission");
+        Assert.Equal(1, chain.TxEpisodes);
+    }
+
     static bool Differs(Bitmap a, Bitmap b)
     {
         for (int y = 0; y < a.Height; y++)
