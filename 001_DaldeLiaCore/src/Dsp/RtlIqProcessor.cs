@@ -170,6 +170,13 @@ public sealed class RtlIqProcessor
     {
         float[] h = _taps;
         int L = h.Length;
+        // Without hardware support (Mono) Vector<float> runs several times slower than a plain loop.
+        if (!System.Numerics.Vector.IsHardwareAccelerated)
+        {
+            float p = 0;
+            for (int j = 0; j < L; j++) p += x[off + j] * h[j];
+            return p;
+        }
         int k = 0, VW = System.Numerics.Vector<float>.Count;
         var sumv = System.Numerics.Vector<float>.Zero;
         var xs = x.AsSpan(off, L); var hs = h.AsSpan(0, L);
