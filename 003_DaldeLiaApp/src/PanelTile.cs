@@ -31,7 +31,7 @@ public sealed class PanelTile : Control
 
     string _caption = "", _lower = "";
     bool _on, _available = true, _captionDim, _annunc, _showLamp, _hasMenu, _prominent, _speaker;
-    Color? _fill, _textOverride;
+    Color? _fill, _textOverride, _recLamp;
     Font? _capFont, _subFont;
     double _scale = 1;
 
@@ -48,6 +48,8 @@ public sealed class PanelTile : Control
     public bool SpeakerIcon { get => _speaker; set { if (_speaker != value) { _speaker = value; Invalidate(); } } }
     /// <summary>One-off fill and text colours that replace the style's.</summary>
     public Color? Fill { get => _fill; set { if (_fill != value) { _fill = value; Invalidate(); } } }
+    /// <summary>The blinking REC lamp colour while recording; null clears it.</summary>
+    public Color? RecLamp { get => _recLamp; set { if (_recLamp != value) { _recLamp = value; Invalidate(); } } }
     public Color? TextOverride { get => _textOverride; set { if (_textOverride != value) { _textOverride = value; Invalidate(); } } }
     /// <summary>Accent colour of the bottom stripe and the fill tint; null = none.</summary>
     public (int, int, int)? Accent { get; set; }
@@ -93,7 +95,14 @@ public sealed class PanelTile : Control
         using (var b = new SolidBrush(back)) g.FillRectangle(b, ClientRectangle);
         using (var p = new Pen(C(StyleA2.EdgeOf(Key)))) g.DrawRectangle(p, 0, 0, Width - 1, Height - 1);
 
-        if (HasLampNow)
+        if (_recLamp is { } rec)
+        {
+            LampRect = new Rectangle((Width - S(StyleA1.RecLampW)) / 2, S(StyleA2.LampInset) / 2, S(StyleA1.RecLampW), Math.Max(2, S(StyleA1.RecLampH)));
+            LampDrawn = rec;
+            using var rb = new SolidBrush(rec);
+            g.FillRectangle(rb, LampRect);
+        }
+        else if (HasLampNow)
         {
             var lc = !_available ? StyleA2.LampNa : _on ? StyleA2.LampOn : StyleA2.LampOff;
             LampRect = new Rectangle(S(StyleA2.LampInset), S(StyleA2.LampInset) / 2 + 1, Math.Max(6, S(12)), Math.Max(2, S(StyleA2.LampH)));

@@ -732,6 +732,9 @@ namespace DaldeLia.Core.Host
         /// </summary>
         public int MonitorPitchHz { get; set; } = 600;
 
+        /// <summary>Monitor tone AGC times (Setup of the monitor menu's "Tone AGC").</summary>
+        public AgcProfile ToneAgc { get; set; } = new();
+
         /// <summary>Snaps a pitch to the 50 Hz grid within 300..1000; 0 or less gives the default.</summary>
         public static int SnapPitch(int hz) =>
             hz > 0 ? Math.Clamp((int)Math.Round(hz / 50d) * PitchStepHz, PitchMinHz, PitchMaxHz) : PitchDefaultHz;
@@ -742,7 +745,7 @@ namespace DaldeLia.Core.Host
         /// <summary>Source name → AGC step (normalized, Medium when unknown).</summary>
         public string ToneAgcFor(string source) =>
             ToneAgcBySource != null && source != null && ToneAgcBySource.TryGetValue(source, out var v)
-                ? ToneAgc.Normalize(v) : "Medium";
+                ? Dsp.ToneAgc.Normalize(v) : "Medium";
         public double MonitorVolumeDb { get; set; } = 0;
 
         /// <summary>IQ output to a second device.</summary>
@@ -1237,7 +1240,7 @@ namespace DaldeLia.Core.Host
             s.ToneAgcBySource ??= new();
             // ToList is needed because values are replaced while the keys are enumerated.
             foreach (string key in s.ToneAgcBySource.Keys.ToList())
-                s.ToneAgcBySource[key] = ToneAgc.Normalize(s.ToneAgcBySource[key]);
+                s.ToneAgcBySource[key] = Dsp.ToneAgc.Normalize(s.ToneAgcBySource[key]);
 
             s.Rsp1GainReduction = Rsp1Models.ClampGain(s.Rsp1GainReduction);
             s.Rsp1LnaState = Math.Clamp(s.Rsp1LnaState, 0, 9);
