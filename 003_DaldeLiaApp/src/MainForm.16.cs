@@ -190,7 +190,7 @@ public sealed partial class MainForm
         _lotw = LotwOverride;
         if (_lotw is null && !_settings.NoSave)
         {
-            _lotw = new LotwService(UserDataPath.ProfileDir);
+            _lotw = new LotwService(UserDataPath.ProfileDir) { SourceUrl = _settings.LotwActivityUrl };
             _lotw.Start();
         }
         KnownCalls.Lotw = c => _lotw?.IsLotw(c) ?? false;

@@ -130,8 +130,10 @@ public sealed partial class MainForm
     {
         _miLogbook.Click += (_, _) => OpenLogbook();
         _qslHttp = QslUpload.NewHttp(Version);
-        _qsl = new QslUpload(_qslHttp) { ProgramVersion = Version };
-        _lotwDl = new LotwDownload(_qslHttp);
+        _qsl = new QslUpload(_qslHttp) { ProgramVersion = Version, ClubLogUrl = _settings.QslClubLogUrl, EqslUrl = _settings.QslEqslUrl,
+            QrzUrl = _settings.QslQrzUrl, HamQthUrl = _settings.QslHamQthUrl, HamQthLoginUrl = _settings.HamQthXmlUrl };
+        _qsl.ClubLogRest.BaseUrl = _settings.QslClubLogRestUrl;
+        _lotwDl = new LotwDownload(_qslHttp) { Url = _settings.QslLotwReportUrl };
 
         // v0.9.9.3: real radio frequency in the QSO form (WinForms
         // wrapper; the counters and logic live in QsoDraft.FollowTrx).

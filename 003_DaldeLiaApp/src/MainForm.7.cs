@@ -145,6 +145,7 @@ public sealed partial class MainForm : Form {
     private void RebuildLookup() {
         (_lookup as IDisposable)?.Dispose(); _lookup = null;
         var s = _settings;
+        QrzLookup.BaseUrl = s.QrzXmlUrl; HamQthLookup.BaseUrl = s.HamQthXmlUrl;
         // Passwords are unprotected once and passed to every dependent client built below.
         var qrzPw = SecretText.Unprotect(s.QrzPassword); var hqPw = SecretText.Unprotect(s.HamQthPassword);
         // The service is chosen by exact name match; any other setting value leaves _lookup null,
