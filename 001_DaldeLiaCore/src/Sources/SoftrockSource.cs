@@ -188,10 +188,9 @@ public sealed class SoftrockSource : ISampleSource, IDisposable
     private const int WAVE_FORMAT_QUERY = 1, WAVE_FORMAT_PCM = 1;
 
     /// <summary>waveInOpen mit WAVE_FORMAT_QUERY: prüft das Stereo-16-Bit-Format am Capture-Gerät, ohne es zu öffnen;
-    /// false = Gerät unterstützt die Rate nicht (oder kein Windows).</summary>
+    /// false = Gerät unterstützt die Rate nicht (ohne winmm wirft der Aufruf, SupportedRates fängt das).</summary>
     private static bool QueryFormat(int device, int rate)
     {
-        if (!OperatingSystem.IsWindows()) { return false; }
         var f = new WaveFormatEx { wFormatTag = WAVE_FORMAT_PCM, nChannels = 2, nSamplesPerSec = rate,
             wBitsPerSample = 16, nBlockAlign = 4, nAvgBytesPerSec = rate * 4 };
         return waveInOpen(IntPtr.Zero, (IntPtr)device, ref f, IntPtr.Zero, IntPtr.Zero, WAVE_FORMAT_QUERY) == 0;
