@@ -101,6 +101,7 @@ public sealed class Rsp1Source : ISampleSource, IDiscontinuitySource
             Model = d.Model;
             Serial = d.Serial;
             _api.Select(d.Index);
+            _opt = _opt.Normalize(Model, _center);
             _api.Prepare(Model, _center, _opt);
             // Two seconds of device samples: the consumer may stall that long before blocks drop.
             _ring = new IqRing((int)DeviceRate * 2);
@@ -122,9 +123,10 @@ public sealed class Rsp1Source : ISampleSource, IDiscontinuitySource
     public void Apply(Rsp1Options o)
     {
         var old = _opt;
+        if (_open) o = o.Normalize(Model, _center);
         _opt = o;
         if (!_open) return;
-        if (o.GainReduction != old.GainReduction || o.LnaState != old.LnaState) _api.SetGain(Math.Clamp(o.GainReduction, Rsp1Models.GainReductionMin, Rsp1Models.GainReductionMax), o.LnaState);
+        if (o.GainReduction != old.GainReduction || o.LnaState != old.LnaState) _api.SetGain(o.GainReduction, o.LnaState);
         if (o.Agc != old.Agc || o.AgcSetPointDbfs != old.AgcSetPointDbfs) _api.SetAgc(o.Agc, o.AgcSetPointDbfs);
         if (Rsp1Models.HasNotchAndBiasT(Model) && (o.RfNotch != old.RfNotch || o.DabNotch != old.DabNotch || o.BiasT != old.BiasT))
             _api.SetRsp1aOptions(o.RfNotch, o.DabNotch, o.BiasT, o.RfNotch != old.RfNotch, o.DabNotch != old.DabNotch, o.BiasT != old.BiasT);
