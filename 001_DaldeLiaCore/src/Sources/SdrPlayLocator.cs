@@ -30,6 +30,9 @@ public static class SdrPlayLocator
     [DllImport("kernel32", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern IntPtr LoadLibraryExW(string name, IntPtr file, uint flags);
 
+    [DllImport("libdl.so.2")]
+    private static extern IntPtr dlopen(string file, int mode);
+
     /// <summary>Known paths, deduplicated, registry first (the Install_Dir
     /// value, the dll lies in its x64 subdirectory), program files directory
     /// second.</summary>
@@ -63,6 +66,9 @@ public static class SdrPlayLocator
         string pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
         if (pf.Length > 0)
             AddUnique(list, DllIn(Path.Combine(pf, "SDRplay", "API")));
+        // Elsewhere the shared library named by SDRPLAY_API_LIB, else the one in the program folder.
+        if (!OperatingSystem.IsWindows())
+            AddUnique(list, Environment.GetEnvironmentVariable("SDRPLAY_API_LIB") ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "libsdrplay_api.so"));
         return list;
     }
 
@@ -122,9 +128,8 @@ public static class SdrPlayLocator
         {
             tried.Add(p);
             if (!File.Exists(p)) continue;
-            // Off Windows the handle stays zero, so every existing file is logged as not loadable
-            // and the exception follows.
-            IntPtr h = OperatingSystem.IsWindows() ? LoadLibraryExW(p, IntPtr.Zero, LoadWithAlteredSearchPath) : IntPtr.Zero;
+            // Off Windows the library is opened with dlopen (RTLD_NOW).
+            IntPtr h = OperatingSystem.IsWindows() ? LoadLibraryExW(p, IntPtr.Zero, LoadWithAlteredSearchPath) : dlopen(p, 2);
             if (h != IntPtr.Zero)
             {
                 path = p;
