@@ -143,6 +143,76 @@ public class AppViewTests
         Assert.Equal(24, spot.Speed);
     }
 
+    /// <summary>The spot history of the own call: a reply that rejects the ID with a new one is
+    /// retried once with it; of the spots, only the own call's newest per skimmer and band stay.</summary>
+    [Fact]
+    public void RbnHistoryTakesTheNewIdAndKeepsTheNewestOwnSpotPerSkimmer()
+    {
+        var urls = new List<string>();
+        RbnHistory.TestSetToken(RbnHistory.StartToken);
+        RbnHistory.Fetcher = (url, _) =>
+        {
+            urls.Add(url);
+            return Task.FromResult(url.Contains("h=77aa11")
+                ? "{\"spots\":{\"1\":[\"DK8NE-#\",\"7025.0\",\"DL1ABC\",12,24,0,300,0,1]," +
+                  "\"2\":[\"DK8NE-#\",\"7025.1\",\"DL1ABC\",15,24,0,60,0,1]," +
+                  "\"3\":[\"OH6BG-#\",\"7025.0\",\"OK1XYZ\",20,22,0,60,0,1]}}"
+                : "{\"error\":\"invalid id\",\"ver_h\":\"77aa11\"}");
+        };
+        try
+        {
+            var (spots, error) = RbnHistory.FetchAsync("dl1abc", 15, CancellationToken.None).GetAwaiter().GetResult();
+            Assert.Null(error);
+            Assert.Equal(2, urls.Count);
+            Assert.Equal("77aa11", RbnHistory.Token);
+            var s = Assert.Single(spots);
+            Assert.Equal(("DK8NE", 15, "CW"), (s.Skimmer, s.SnrDb, s.Mode));
+        }
+        finally { RbnHistory.Fetcher = null; RbnHistory.TestSetToken(RbnHistory.StartToken); }
+    }
+
+    /// <summary>A run that ends without EndClean leaves its marker: the next start reports the
+    /// session as unclean, with the crash recorded after the marker.</summary>
+    [Fact]
+    public void SessionGuardReportsACrashedRunAtTheNextStart()
+    {
+        SessionGuard.EndClean();
+        SessionGuard.Begin();
+        SessionGuard.LogCrash("UI thread", new InvalidOperationException("boom"));
+        SessionGuard.Begin();
+        Assert.True(SessionGuard.PreviousSessionUnclean);
+        Assert.True((SessionGuard.CrashInfo ?? "").Contains("UI thread: InvalidOperationException: boom"), SessionGuard.CrashInfo);
+        SessionGuard.EndClean();
+        Assert.False(File.Exists(SessionGuard.MarkerPath));
+    }
+
+    /// <summary>Our own transmission shows in the receiver as a sudden full-scale broadband signal:
+    /// the tone monitor holds the audio until the TX guard has judged it, and mutes those blocks.</summary>
+    [Fact]
+    public void ToneMonitorMutesOurOwnTransmission()
+    {
+        const int rate = 48000, blk = 1024;
+        var chain = new CwToneChain(rate, complex: true, 500);
+        var rnd = new Random(7);
+        bool mutedBefore = false, mutedInTx = false, mutedAfter = false;
+        for (int b = 0; b < 5 * rate / blk; b++)
+        {
+            double t = (double)b * blk / rate;
+            float amp = t >= 2.0 && t < 3.0 ? 0.95f : 0.002f;
+            var data = new float[2 * blk];
+            for (int i = 0; i < data.Length; i++) data[i] = (float)((rnd.NextDouble() * 2 - 1) * amp);
+            chain.Process(data, data.Length, 700);
+            // MutedByTx tells of the blocks just released, which lag the input by the look-ahead.
+            if (t < 1.9) mutedBefore |= chain.MutedByTx;
+            else if (t >= 2.5 && t < 3.0) mutedInTx |= chain.MutedByTx;
+            else if (t >= 4.0) mutedAfter |= chain.MutedByTx;
+        }
+        Assert.False(mutedBefore, "muted before the transmission");
+        Assert.True(mutedInTx, "not muted during the transmission");
+        Assert.False(mutedAfter, "still muted after the transmission");
+        Assert.Equal(1, chain.TxEpisodes);
+    }
+
     static bool Differs(Bitmap a, Bitmap b)
     {
         for (int y = 0; y < a.Height; y++)
