@@ -339,13 +339,13 @@ static void *stream(void *arg)
         int gain_event = 0, overload_event = 0;
         if (d->agc) {
             double bw = d->agc == 1 ? 100 : d->agc == 2 ? 50 : 5, level = 10 * log10(sum2 / PKT + 1e-20);
-            d->agc_acc += (level - d->setpoint) * (1 - exp(-2 * M_PI * bw * PKT / d->rate));
-            int target = (int)lround(d->agc_gr + d->agc_acc), lo = d->rx.tunerParams.gain.minGr;
+            /* the level error, smoothed; whole-dB steps once it reaches 1 dB */
+            d->agc_acc += (level - d->setpoint - d->agc_acc) * (1 - exp(-2 * M_PI * bw * PKT / d->rate));
+            int target = d->agc_gr + (int)d->agc_acc, lo = d->rx.tunerParams.gain.minGr;
             target = target < lo ? lo : target > 59 ? 59 : target;
             if (target != d->agc_gr) {
                 d->agc_acc -= target - d->agc_gr;
                 d->agc_gr = target;
-                if (d->agc_gr == lo || d->agc_gr == 59) d->agc_acc = 0;
                 d->grChanged = gain_event = 1;
                 gp.gainParams.gRdB = (unsigned)d->agc_gr; gp.gainParams.lnaGRdB = (unsigned)lna_gr(d);
                 gp.gainParams.currGain = REF_DB - d->agc_gr - lna_gr(d);
