@@ -31,7 +31,7 @@ public sealed class PanelTile : Control
 
     string _caption = "", _lower = "";
     bool _on, _available = true, _captionDim, _annunc, _showLamp, _hasMenu, _prominent, _speaker;
-    Color? _fill, _textOverride;
+    Color? _fill, _textOverride, _recLamp;
     Font? _capFont, _subFont;
     double _scale = 1;
 
@@ -49,6 +49,8 @@ public sealed class PanelTile : Control
     /// <summary>One-off fill and text colours that replace the style's.</summary>
     public Color? Fill { get => _fill; set { if (_fill != value) { _fill = value; Invalidate(); } } }
     public Color? TextOverride { get => _textOverride; set { if (_textOverride != value) { _textOverride = value; Invalidate(); } } }
+    /// <summary>The recording lamp's colour of the moment (it blinks); null = the plain lamp.</summary>
+    public Color? RecLamp { get => _recLamp; set { if (_recLamp != value) { _recLamp = value; Invalidate(); } } }
     /// <summary>Accent colour of the bottom stripe and the fill tint; null = none.</summary>
     public (int, int, int)? Accent { get; set; }
     /// <summary>Smallest caption size (pt) a long caption may shrink to.</summary>
@@ -93,11 +95,11 @@ public sealed class PanelTile : Control
         using (var b = new SolidBrush(back)) g.FillRectangle(b, ClientRectangle);
         using (var p = new Pen(C(StyleA2.EdgeOf(Key)))) g.DrawRectangle(p, 0, 0, Width - 1, Height - 1);
 
-        if (HasLampNow)
+        if (HasLampNow || _recLamp != null)
         {
             var lc = !_available ? StyleA2.LampNa : _on ? StyleA2.LampOn : StyleA2.LampOff;
             LampRect = new Rectangle(S(StyleA2.LampInset), S(StyleA2.LampInset) / 2 + 1, Math.Max(6, S(12)), Math.Max(2, S(StyleA2.LampH)));
-            LampDrawn = C(lc);
+            LampDrawn = _recLamp ?? C(lc);
             using var lb = new SolidBrush(LampDrawn);
             g.FillRectangle(lb, LampRect);
         }
