@@ -48,9 +48,9 @@ public sealed class PanelTile : Control
     public bool SpeakerIcon { get => _speaker; set { if (_speaker != value) { _speaker = value; Invalidate(); } } }
     /// <summary>One-off fill and text colours that replace the style's.</summary>
     public Color? Fill { get => _fill; set { if (_fill != value) { _fill = value; Invalidate(); } } }
-    /// <summary>The blinking REC lamp colour while recording; null clears it.</summary>
-    public Color? RecLamp { get => _recLamp; set { if (_recLamp != value) { _recLamp = value; Invalidate(); } } }
     public Color? TextOverride { get => _textOverride; set { if (_textOverride != value) { _textOverride = value; Invalidate(); } } }
+    /// <summary>The recording lamp's colour of the moment (it blinks); null = the plain lamp.</summary>
+    public Color? RecLamp { get => _recLamp; set { if (_recLamp != value) { _recLamp = value; Invalidate(); } } }
     /// <summary>Accent colour of the bottom stripe and the fill tint; null = none.</summary>
     public (int, int, int)? Accent { get; set; }
     /// <summary>Smallest caption size (pt) a long caption may shrink to.</summary>
@@ -95,18 +95,11 @@ public sealed class PanelTile : Control
         using (var b = new SolidBrush(back)) g.FillRectangle(b, ClientRectangle);
         using (var p = new Pen(C(StyleA2.EdgeOf(Key)))) g.DrawRectangle(p, 0, 0, Width - 1, Height - 1);
 
-        if (_recLamp is { } rec)
-        {
-            LampRect = new Rectangle((Width - S(StyleA1.RecLampW)) / 2, S(StyleA2.LampInset) / 2, S(StyleA1.RecLampW), Math.Max(2, S(StyleA1.RecLampH)));
-            LampDrawn = rec;
-            using var rb = new SolidBrush(rec);
-            g.FillRectangle(rb, LampRect);
-        }
-        else if (HasLampNow)
+        if (HasLampNow || _recLamp != null)
         {
             var lc = !_available ? StyleA2.LampNa : _on ? StyleA2.LampOn : StyleA2.LampOff;
             LampRect = new Rectangle(S(StyleA2.LampInset), S(StyleA2.LampInset) / 2 + 1, Math.Max(6, S(12)), Math.Max(2, S(StyleA2.LampH)));
-            LampDrawn = C(lc);
+            LampDrawn = _recLamp ?? C(lc);
             using var lb = new SolidBrush(LampDrawn);
             g.FillRectangle(lb, LampRect);
         }
