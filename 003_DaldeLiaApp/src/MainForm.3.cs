@@ -592,7 +592,7 @@ public sealed partial class MainForm : Form
         _view.SizeChanged += (_, _) => PlaceDockedCallForm();
         status.Items.AddRange(new ToolStripItem[]
         {
-            _stLevel, _stTx, _stClip, _stRec, _stSpots, _stLoad, _stScp, _stInfo, _stRender
+            _stLevel, _stTx, _stTrx, _stClip, _stRec, _stSpots, _stLoad, _stScp, _stInfo, _stRender
         });
         _stScp.Click += (_, _) => ChooseScpFile();
         Controls.Add(_split);

@@ -13,7 +13,7 @@ public sealed partial class MainForm : Form
     /// Nur bei echter Änderung neu rechnen.</summary>
     private void FitStatus(bool force)
     {
-        var labels = new[] { _stTx, _stClip, _stRec, _stLevel, _stLoad, _stSpots, _stScp, _stInfo, _stRender };
+        var labels = new[] { _stTx, _stTrx, _stClip, _stRec, _stLevel, _stLoad, _stSpots, _stScp, _stInfo, _stRender };
         foreach (var l in labels)
         {
             // A label never seen before gets "\0" as its last shown text, so any text it has, even
