@@ -651,6 +651,9 @@ namespace DaldeLia.Core.Host
         public string QrzPassword { get; set; } = "";
         public string HamQthUser { get; set; } = "";
         public string HamQthPassword { get; set; } = "";
+        /// <summary>Addresses of the XML services (QRZ.com, HamQTH; the latter also logs in the HamQTH upload).</summary>
+        public string QrzXmlUrl { get; set; } = "https://xmldata.qrz.com/xml/current/";
+        public string HamQthXmlUrl { get; set; } = "https://www.hamqth.com/xml.php";
 
         // --- station and windows ---------------------------------------------
         public string OperatorName { get; set; } = "";
@@ -704,6 +707,14 @@ namespace DaldeLia.Core.Host
         public string QslLotwUser { get; set; } = "";
         public string QslLotwPassword { get; set; } = "";
         public bool QslLotwAutoFetch { get; set; } = true;
+        /// <summary>Addresses of the QSL services and the LoTW activity list.</summary>
+        public string QslClubLogUrl { get; set; } = "https://clublog.org/realtime.php";
+        public string QslClubLogRestUrl { get; set; } = "https://clublog.org/api/v1";
+        public string QslEqslUrl { get; set; } = "https://www.eqsl.cc/qslcard/ImportADIF.cfm";
+        public string QslQrzUrl { get; set; } = "https://logbook.qrz.com/api";
+        public string QslHamQthUrl { get; set; } = "https://www.hamqth.com/qso_realtime.php";
+        public string QslLotwReportUrl { get; set; } = "https://lotw.arrl.org/lotwuser/lotwreport.adi";
+        public string LotwActivityUrl { get; set; } = "https://lotw.arrl.org/lotw-user-activity.csv";
 
         /// <summary>Colour of manually entered calls.</summary>
         public string ManualCallColor { get; set; } = "#FF40FF";
@@ -721,6 +732,9 @@ namespace DaldeLia.Core.Host
         /// </summary>
         public int MonitorPitchHz { get; set; } = 600;
 
+        /// <summary>Monitor tone AGC times (Setup of the monitor menu's "Tone AGC").</summary>
+        public AgcProfile ToneAgc { get; set; } = new();
+
         /// <summary>Snaps a pitch to the 50 Hz grid within 300..1000; 0 or less gives the default.</summary>
         public static int SnapPitch(int hz) =>
             hz > 0 ? Math.Clamp((int)Math.Round(hz / 50d) * PitchStepHz, PitchMinHz, PitchMaxHz) : PitchDefaultHz;
@@ -731,7 +745,7 @@ namespace DaldeLia.Core.Host
         /// <summary>Source name → AGC step (normalized, Medium when unknown).</summary>
         public string ToneAgcFor(string source) =>
             ToneAgcBySource != null && source != null && ToneAgcBySource.TryGetValue(source, out var v)
-                ? ToneAgc.Normalize(v) : "Medium";
+                ? Dsp.ToneAgc.Normalize(v) : "Medium";
         public double MonitorVolumeDb { get; set; } = 0;
 
         /// <summary>IQ output to a second device.</summary>
@@ -1226,7 +1240,7 @@ namespace DaldeLia.Core.Host
             s.ToneAgcBySource ??= new();
             // ToList is needed because values are replaced while the keys are enumerated.
             foreach (string key in s.ToneAgcBySource.Keys.ToList())
-                s.ToneAgcBySource[key] = ToneAgc.Normalize(s.ToneAgcBySource[key]);
+                s.ToneAgcBySource[key] = Dsp.ToneAgc.Normalize(s.ToneAgcBySource[key]);
 
             s.Rsp1GainReduction = Rsp1Models.ClampGain(s.Rsp1GainReduction);
             s.Rsp1LnaState = Math.Clamp(s.Rsp1LnaState, 0, 9);
