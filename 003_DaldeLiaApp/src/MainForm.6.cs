@@ -54,8 +54,6 @@ namespace DaldeLia.App
     /// Assistant opens if missing or If too old (or rechecking on demand).
     private bool CheckSdrPlay(bool atStartup, string detail, bool forceTooOld = false)
     {
-      // Non-Windows systems skip the check and report success.
-      if (!OperatingSystem.IsWindows()) return true;
       SdrPlayApiState state;
       IReadOnlyList<Rsp1Model> offered;
       try { state = forceTooOld ? SdrPlayApiState.TooOld : SdrPlayAssistant.Probe(); offered = Rsp1UsbScan.Present(); }
