@@ -20,7 +20,7 @@ public class RigTests
         try
         {
             Rigctl(port); // waits until the port answers
-            var rig = new RigManager();
+            using var rig = new RigManager();
             rig.Start(new AppSettings
             {
                 RigBackend = "rigctld", RigctldModel = 3013, RigctldPort = port, RigReadMode = true,
@@ -39,7 +39,7 @@ public class RigTests
             rig.Ticker!.Enqueue("cq test", 14_025_000);
             Assert.True(SpinWait.SpinUntil(() => rig.Ticker.Frames == 1 && rig.Ticker.Ok >= 2, 8000), $"frames {rig.Ticker.Frames} ok {rig.Ticker.Ok}");
 
-            rig.Dispose(); // restore: ticker and TAG cleared, VFO A, split off, mode, frequency
+            rig.Stop(); // restore: ticker and TAG cleared, VFO A, split off, mode, frequency
             string[] sent = File.ReadAllLines(log).Select(l => l.Split(' ')[0]).ToArray();
             Assert.True(sent.Contains("0xFE:0xFE:0x5E:0xE0:0x7E:0x01:0x44:0x4C:0x31:0x41:0x42:0x43:0xFD"));   // TAG DL1ABC
             Assert.True(sent.Contains("0xFE:0xFE:0x5E:0xE0:0x7E:0x05:0x43:0x51:0x20:0x54:0x45:0x53:0x54:0xFD")); // ticker CQ TEST
