@@ -71,6 +71,7 @@ public sealed partial class MainForm : Form
             avail -= wFull;                                    // Rest für die folgenden Felder; leer = rechts Luft
             if (avail < 0) avail = 0;
         }
+        _status.PerformLayout(); // Mono does not lay the strip out again when an item's width changes
     }
 
     private ToolStripMenuItem BuildSettingsMenu()
