@@ -6,6 +6,11 @@ using Xunit;
 
 namespace DaldeLia.Tests;
 
+/// <summary>The main window runs its own message loop: it runs alone, after the parallel tests.</summary>
+[CollectionDefinition("MainForm", DisableParallelization = true)]
+public class MainFormCollection { }
+
+[Collection("MainForm")]
 public class MainFormTests
 {
     /// <summary>The main window is built from fresh settings, shown, and closed through its normal
@@ -23,9 +28,18 @@ public class MainFormTests
                 AppSettings.DirOverride = dir;
                 Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
                 Application.ThreadException += (_, e) => failure ??= e.Exception;
+                // A start after a clean end, as Program.Main does it; another test of this process
+                // may have left the session guard's "unclean" flag set, which would show a notice.
+                SessionGuard.EndClean();
+                typeof(SessionGuard).GetProperty(nameof(SessionGuard.PreviousSessionUnclean))!.SetValue(null, false);
                 var settings = AppSettings.Load();
                 settings.NoSave = true;                       // no station dialog, no files written
+                // Mono's WindowsFormsSynchronizationContext posts through one control made on the
+                // first thread that used it (another window test's thread): continuations of the
+                // form's async handlers are posted to this form instead.
+                WindowsFormsSynchronizationContext.AutoInstall = false;
                 using var form = new MainForm(settings);
+                SynchronizationContext.SetSynchronizationContext(new PostToForm(form));
                 form.Shown += (_, _) =>
                 {
                     shown = true;
@@ -44,5 +58,11 @@ public class MainFormTests
         Assert.Null(failure);
         Assert.True(shown);
         Assert.True(closed);
+    }
+
+    private sealed class PostToForm(Control form) : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) => form.BeginInvoke(d, state);
+        public override void Send(SendOrPostCallback d, object? state) => form.Invoke(d, state);
     }
 }
