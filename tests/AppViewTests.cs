@@ -12,6 +12,12 @@ using Xunit;
 
 namespace DaldeLia.Tests;
 
+/// <summary>The window tests run alone: Mono's WinForms shares its X11 driver between threads, and a
+/// second UI thread pumping messages beside another test's window disturbs that window's timers.</summary>
+[CollectionDefinition("App views", DisableParallelization = true)]
+public class AppViewsCollection { }
+
+[Collection("App views")]
 public class AppViewTests
 {
     /// <summary>Runs a window test on its own STA thread and passes its exception on.</summary>
