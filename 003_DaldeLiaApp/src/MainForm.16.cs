@@ -343,6 +343,7 @@ public sealed partial class MainForm
 
     internal SkimmerView TestView => _view;
     internal CallList TestCallList => _callList;
+    internal void TestOpenFile(string path) => OpenFile(path);
     internal CallListForm? TestCallForm => _callForm;
     internal void TestHookCallForm(CallListForm cf) => HookV093(cf);
     internal int SettingCallTextWidth => _settings.CallColumnTextWidthPx;

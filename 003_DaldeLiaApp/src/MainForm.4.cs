@@ -61,8 +61,9 @@ public sealed partial class MainForm : Form
                 else { shown = ""; wFull = 0; }                // sieht ohnehin niemand
             }
             if (l.Text != shown) l.Text = shown;
-            // Width excludes the margin because the layout adds the margin on top of it.
-            l.Width = Math.Max(0, wFull - l.Margin.Horizontal);
+            // Width excludes the margin because the layout adds the margin on top of it. The height
+            // is set too: with AutoSize off a label keeps its height, and a zero one collapses the strip.
+            l.Size = new Size(Math.Max(0, wFull - l.Margin.Horizontal), l.Font.Height + 4);
             // The truncated text is stored as Shown so the next pass compares against it.
             // Otherwise the cut text would look like new outside text and replace the full one.
             _stText[l] = (full, shown);

@@ -326,7 +326,7 @@ namespace DaldeLia.App
     {
       _miBandAuto.Enabled = SdrSelected && !SoftrockSelected;
       _miSwap.Enabled = SdrIqSelected;
-      _miRecord.Enabled = SdrSelected;               // in the legacy softrock path too
+      _miRecord.Enabled = SdrSelected && !SoftrockSelected;   // the host records SDR-IQ, RTL-SDR and RSP1 only
       foreach (Control c in _sdrItems) c.Visible = SdrSelected;
       UpdateCenterField();
       _chkTx.Enabled = SdrSelected;

@@ -282,20 +282,24 @@ public sealed partial class MainForm
     }
 
     /// <summary>Plays a WAV (audio) or I/Q file through the normal path.</summary>
-    private void OpenFile()
+    private void OpenFile(string? path = null)
     {
-        using var dlg = new OpenFileDialog
+        if (path == null)
         {
-            Title = "Open WAV/I-Q file",
-            Filter = "WAV files (*.wav)|*.wav|All files (*.*)|*.*",
-            InitialDirectory = Directory.Exists(_settings.RecordFolder) ? _settings.RecordFolder : "",
-        };
-        if (dlg.ShowDialog(this) != DialogResult.OK) return;
-        string path = dlg.FileName, name = Path.GetFileName(path);
+            using var dlg = new OpenFileDialog
+            {
+                Title = "Open WAV/I-Q file",
+                Filter = "WAV files (*.wav)|*.wav|All files (*.*)|*.*",
+                InitialDirectory = Directory.Exists(_settings.RecordFolder) ? _settings.RecordFolder : "",
+            };
+            if (dlg.ShowDialog(this) != DialogResult.OK) return;
+            path = dlg.FileName;
+        }
+        string name = Path.GetFileName(path);
         StopAll();
         try
         {
-            if (IqWavFile.ReadInfo(path).Channels == 2)
+            if (IqWavFile.ReadInfo(path).LooksLikeIq)
             {
                 _ = StartSourceAsync(new IqFileSource(path), true);
                 return;

@@ -1,0 +1,104 @@
+using System.Threading;
+using System.Windows.Forms;
+using DaldeLia.App;
+using DaldeLia.Core.Audio;
+using DaldeLia.Core.Host;
+using Xunit;
+
+namespace DaldeLia.Tests;
+
+public class ReceiveTests
+{
+    static readonly Dictionary<char, string> Code = new()
+    {
+        ['A'] = ".-", ['B'] = "-...", ['C'] = "-.-.", ['D'] = "-..", ['E'] = ".", ['K'] = "-.-", ['Q'] = "--.-", ['1'] = ".----",
+    };
+
+    // Keyed tone (PARIS timing, 5 ms edges) with a little seeded noise, between pauses.
+    static float[] Cw(string text, double wpm, double toneHz, int rate)
+    {
+        double dit = 1.2 / wpm;
+        var keys = new List<(bool On, double Sec)> { (false, 0.5) };
+        foreach (var word in text.Split(' '))
+        {
+            foreach (var ch in word)
+            {
+                foreach (var el in Code[ch]) { keys.Add((true, el == '.' ? dit : 3 * dit)); keys.Add((false, dit)); }
+                keys[^1] = (false, 3 * dit);
+            }
+            keys[^1] = (false, 7 * dit);
+        }
+        keys.Add((false, 1.0));
+        var rnd = new Random(11);
+        var x = new List<float>();
+        double ramp = 0.005 * rate;
+        foreach (var (on, sec) in keys)
+        {
+            int n = (int)(sec * rate);
+            for (int i = 0; i < n; i++)
+            {
+                double env = on ? 0.5 - 0.5 * Math.Cos(Math.PI * Math.Min(1, Math.Min(i / ramp, (n - i) / ramp))) : 0;
+                x.Add((float)(0.3 * env * Math.Sin(2 * Math.PI * toneHz * x.Count / rate) + 0.02 * (rnd.NextDouble() - 0.5)));
+            }
+        }
+        return x.ToArray();
+    }
+
+    /// <summary>File → Open with an audio WAV: the file plays through the host, the decoded call
+    /// reaches the call list, and the status bar tells when the file has ended.</summary>
+    [Fact]
+    public void OpeningAWavInTheMainWindowPutsItsCallInTheCallList()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "receive-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        string wav = Path.Combine(dir, "cw.wav"), scp = Path.Combine(dir, "master.scp");
+        WavFile.WriteMono(wav, Cw("CQ DE K1ABC K1ABC K", 26, 700, 12000), 12000);
+        File.WriteAllText(scp, "K1ABC\n");
+        Exception? failure = null;
+        bool found = false, ended = false;
+        string seen = "";
+        var ui = new Thread(() =>
+        {
+            try
+            {
+                AppSettings.DirOverride = dir;
+                Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+                Application.ThreadException += (_, e) => failure ??= e.Exception;
+                var settings = AppSettings.Load();
+                settings.NoSave = true;
+                settings.OwnCall = "DL0TST";
+                settings.N1mmScpFile = scp;
+                using var form = new MainForm(settings);
+                var until = DateTime.UtcNow.AddSeconds(45);
+                var poll = new System.Windows.Forms.Timer { Interval = 200 };
+                poll.Tick += (_, _) =>
+                {
+                    // A crash test elsewhere in this process leaves SessionGuard's unclean flag set;
+                    // its safe-start notice is dismissed as a user would.
+                    foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.Text.EndsWith("safe start")).ToList()) box.Close();
+                    found |= form.TestCallList.Entries.Any(e => e.Call == "K1ABC");
+                    ended |= form.TestStatusText.StartsWith("File ended: cw.wav");
+                    seen = form.TestStatusText + " / " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.Text));
+                    if ((found && ended) || DateTime.UtcNow > until) { poll.Stop(); form.Close(); }
+                };
+                form.Shown += (_, _) => { form.TestOpenFile(wav); poll.Start(); };
+                Application.Run(form);
+            }
+            catch (Exception ex) { failure ??= ex; }
+        });
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        try
+        {
+            Assert.True(ui.Join(TimeSpan.FromSeconds(90)), "the window did not close: " + seen);
+            Assert.Null(failure);
+            Assert.True(found, "K1ABC not in the call list: " + seen);
+            Assert.True(ended, "no \"File ended\" status: " + seen);
+        }
+        finally
+        {
+            AppSettings.DirOverride = null;
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
+    }
+}
