@@ -12,12 +12,9 @@ using Xunit;
 
 namespace DaldeLia.Tests;
 
-/// <summary>The window tests run alone: Mono's WinForms shares its X11 driver between threads, and a
-/// second UI thread pumping messages beside another test's window disturbs that window's timers.</summary>
-[CollectionDefinition("App views", DisableParallelization = true)]
-public class AppViewsCollection { }
-
-[Collection("App views")]
+// The window tests run alone, in one collection with the main window test: Mono's WinForms shares its
+// X11 driver between threads, and both use the session guard.
+[Collection("MainForm")]
 public class AppViewTests
 {
     /// <summary>Runs a window test on its own STA thread and passes its exception on.</summary>
