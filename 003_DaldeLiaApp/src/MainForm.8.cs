@@ -389,9 +389,9 @@ public sealed partial class MainForm : Form
     /// the stored center (kHz scale, CW region shading) and center it on the band's CW segment.</summary>
     private void PresetSdrViewA1614()
     {
-        // Only for a selected, stopped SDR other than the Softrock. A running source sets the view
-        // itself.
-        if (!SdrSelected || SoftrockSelected || _sdrMode || _host.Source != null) { return; }
+        // Only for a selected, stopped SDR other than the Softrock. A running source or audio file
+        // sets the view itself.
+        if (!SdrSelected || SoftrockSelected || _sdrMode || _host.Running) { return; }
         double rate = CenterRate, ctr = _settings.SdrCenterKHz * 1000;
         _view.ShowKHz = true; _scope.ShowKHz = true;
         _view.BaseHz = ctr; _scope.BaseHz = ctr;
