@@ -102,6 +102,9 @@ public class AppViewTests
             dlg.ApplyTo(s);
         });
         Assert.Equal(20000, s.DxMinKm);
+        DaldeLia.Core.Host.AppSettings.DirOverride = Path.Combine(Path.GetTempPath(), "dlg-" + Guid.NewGuid().ToString("N"));
+        try { s.SaveNow(); Assert.Equal(20000, DaldeLia.Core.Host.AppSettings.Load().DxMinKm); }
+        finally { DaldeLia.Core.Host.AppSettings.DirOverride = null; }
     }
 
     /// <summary>The RBN client logs in with the own call at the server's "call:" prompt and reports
