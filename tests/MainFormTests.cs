@@ -6,6 +6,7 @@ using Xunit;
 
 namespace DaldeLia.Tests;
 
+[Collection("MainForm")]
 public class MainFormTests
 {
     /// <summary>The main window is built from fresh settings, shown, and closed through its normal
@@ -23,6 +24,7 @@ public class MainFormTests
                 AppSettings.DirOverride = dir;
                 Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
                 Application.ThreadException += (_, e) => failure ??= e.Exception;
+                LoggingTests.OwnAwaits();                     // its close awaits the source stop
                 var settings = AppSettings.Load();
                 settings.NoSave = true;                       // no station dialog, no files written
                 using var form = new MainForm(settings);

@@ -503,7 +503,9 @@ public sealed partial class MainForm
     private void AskStation()
     {
         using var dlg = new StationSetupForm(_settings);
-        if (dlg.ShowDialog(this) == DialogResult.OK) _settings.Save();
+        if (dlg.ShowDialog(this) != DialogResult.OK) return;
+        _settings.OwnCall = dlg.Call; _settings.MyLocator = dlg.Locator;
+        _settings.Save();
     }
 
     private void ShowAbout()
