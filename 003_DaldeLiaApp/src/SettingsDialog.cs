@@ -977,7 +977,7 @@ public sealed class SettingsDialog : Form
         [DisplayName("Folder")]
         [Description("Destination folder for “Record I/Q” (default: Documents\\RENRERA-Skimmer\\Aufnahmen). File name: " +
                      "ZB_<center>kHz_<rate>Hz_<date_time>.wav")]
-        [Editor(typeof(System.Windows.Forms.Design.FolderNameEditor), typeof(UITypeEditor))]
+        [Editor(typeof(FolderEditor), typeof(UITypeEditor))]
         [Category("5 I/Q recording")]
         public string RecordFolder { get; set; } = "";
 
@@ -1206,6 +1206,16 @@ public sealed class SettingsDialog : Form
         /// </summary>
         public override object? GetEditor(Type editorBaseType)
             => editorBaseType == typeof(UITypeEditor) ? new EyeEditor(_m, _p.Name) : null;
+    }
+
+    /// <summary>The folder picker; Mono's FolderNameEditor throws instead of showing its browser.</summary>
+    internal sealed class FolderEditor : System.Windows.Forms.Design.FolderNameEditor
+    {
+        public override object? EditValue(ITypeDescriptorContext? c, IServiceProvider? provider, object? value)
+        {
+            using var dlg = new FolderBrowserDialog { SelectedPath = value as string ?? "" };
+            return dlg.ShowDialog() == DialogResult.OK ? dlg.SelectedPath : value;
+        }
     }
 
     /// <summary>
