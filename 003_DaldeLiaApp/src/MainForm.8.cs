@@ -32,6 +32,7 @@ public sealed partial class MainForm : Form
         _settings.Save();
         // Index 1 is the classic decoder and index 0 the other.
         _cbDecoder.SelectedIndex = StoredUi.IsClassic(_settings.CwDecoder) ? 1 : 0;
+        ShowDecoderButton();
         StartRig();
         StartTelnet();
         _host.ApplySpotSettings();
