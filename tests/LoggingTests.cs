@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DaldeLia.Tests;
 
-[Collection("MainForm")]  // one main window at a time: libgdiplus text layout is not thread-safe
+[Collection("MainForm")]
 public class LoggingTests
 {
     private static IEnumerable<Control> All(Control p)
@@ -21,28 +21,31 @@ public class LoggingTests
     }
 
     /// <summary>Mono's WindowsFormsSynchronizationContext posts every await continuation to one static
-    /// control, made on the first thread that created a control; once that thread has ended, a later window's
-    /// awaits never resume. A UI thread calls this first to point that control at itself.</summary>
-    internal static void OwnAwaits()
-    {
-        var c = new Control();
-        c.CreateControl();
-        typeof(WindowsFormsSynchronizationContext).GetField("invoke_control",
-            System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)?.SetValue(null, c);
-    }
+    /// control, made on the first thread that used it; once that thread has ended, a later window's awaits
+    /// never resume. The UI thread points that control at itself while its window runs, then puts it back.</summary>
+    private static readonly System.Reflection.FieldInfo? AwaitControl = typeof(WindowsFormsSynchronizationContext)
+        .GetField("invoke_control", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
 
     /// <summary>Runs the main window on its own UI thread; <paramref name="tick"/> is called every 200 ms
     /// (also inside modal dialogs) until it returns true, then the window closes through its normal shutdown.</summary>
     private static void RunMain(AppSettings settings, Func<MainForm, bool> tick)
     {
         Exception? failure = null;
+        object? before = null;
         var ui = new Thread(() =>
         {
             try
             {
                 Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
                 Application.ThreadException += (_, e) => failure ??= e.Exception;
-                OwnAwaits();
+                var c = new Control();
+                c.CreateControl();
+                before = AwaitControl?.GetValue(null);
+                AwaitControl?.SetValue(null, c);
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                // A start after a clean end, as Program.Main does it (no "did not end properly" notice).
+                SessionGuard.EndClean();
+                typeof(SessionGuard).GetProperty(nameof(SessionGuard.PreviousSessionUnclean))!.SetValue(null, false);
                 using var form = new MainForm(settings);
                 var t = new System.Windows.Forms.Timer { Interval = 200 };
                 t.Tick += (_, _) =>
@@ -56,6 +59,7 @@ public class LoggingTests
                 Application.Run(form);
             }
             catch (Exception ex) { failure ??= ex; }
+            finally { if (before != null) AwaitControl?.SetValue(null, before); }
         });
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
