@@ -352,6 +352,8 @@ public sealed partial class MainForm : Form
             _propBgDelay.Stop();
             StopPropBackground(false);
             // The propagation map is a tool window owned by the main window.
+            PropForm.RbnEndpoint = (_settings.RbnHost, _settings.RbnPort);
+            RbnHistory.Url = _settings.RbnHistoryUrl;
             _propForm = new PropForm(PropConfig(), PropLocator());
             _propForm.FitToOwner(this);
             _propForm.MiniSlot = MiniSlotA12;

@@ -500,7 +500,8 @@ public sealed partial class MainForm
         DataRoot = UserDataPath.ProfileDir,
         Locator = _settings.MyLocator ?? "",
         Call = _settings.OwnCall ?? "",
-        GeoJsonPath = Path.Combine(AppContext.BaseDirectory, "ne_110m_land.geojson")
+        GeoJsonPath = Path.Combine(AppContext.BaseDirectory, "ne_110m_land.geojson"),
+        SsnUrl = _settings.SsnUrl
     };
 
     private void BuildV0971()

@@ -12,7 +12,7 @@ namespace DaldeLia.App;
 /// </summary>
 public static class RbnHistory
 {
-    public const string Url = "https://www.reversebeacon.net/spots.php";
+    public static string Url { get; set; } = "https://www.reversebeacon.net/spots.php";
     public const double Minutes = 15;
     public const int MaxRows = 100;
     public const string StartToken = "55b805";

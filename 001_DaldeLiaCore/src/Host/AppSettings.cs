@@ -472,6 +472,11 @@ namespace DaldeLia.Core.Host
         public int CallListCallColumnPx { get; set; }
         public int CallColumnTextWidthPx { get; set; }
         public bool MapLegendOpen { get; set; }
+        /// <summary>Addresses of the propagation map's outside services: RBN telnet, RBN spot history, SSN series.</summary>
+        public string RbnHost { get; set; } = "telnet.reversebeacon.net";
+        public int RbnPort { get; set; } = 7000;
+        public string RbnHistoryUrl { get; set; } = "https://www.reversebeacon.net/spots.php";
+        public string SsnUrl { get; set; } = "https://prop.kc2g.com/api/essn.json";
 
         // --- rig control (v0.11) -------------------------------------------
         /// <summary>"None" or "rigctld".</summary>
