@@ -81,7 +81,7 @@ public sealed partial class MainForm
         catch (Exception ex)
         {
             ZbLog.Error("MainForm.CreateLiveSource", ex);
-            errors.Add("The source could not be opened: " + SdrPlayApiProblem(ex).Message);
+            errors.Add("The source could not be opened: " + (SdrPlayApiProblem(ex) ?? ex).Message);
             return null;
         }
     }
@@ -116,7 +116,7 @@ public sealed partial class MainForm
         {
             ZbLog.Error("MainForm.StartSource", ex);
             if (generation == _sourceGeneration) { _sourceStarting = false; EndWait(); StartStyle(false); _btnStart.Text = "Start"; }
-            string msg = src.Name + ": " + SdrPlayApiProblem(ex).Message;
+            string msg = src.Name + ": " + (SdrPlayApiProblem(ex) ?? ex).Message;
             SetStatus("Start failed – " + msg, 30);
             if (showErrors && !IsDisposed) MessageBox.Show(this, msg, "Start", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return msg;
