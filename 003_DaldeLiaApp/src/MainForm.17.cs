@@ -131,7 +131,8 @@ public sealed partial class MainForm
         _miLogbook.Click += (_, _) => OpenLogbook();
         _qslHttp = QslUpload.NewHttp(Version);
         _qsl = new QslUpload(_qslHttp) { ProgramVersion = Version, ClubLogUrl = _settings.QslClubLogUrl, EqslUrl = _settings.QslEqslUrl,
-            QrzUrl = _settings.QslQrzUrl, HamQthUrl = _settings.QslHamQthUrl, HamQthLoginUrl = _settings.HamQthXmlUrl };
+            QrzUrl = _settings.QslQrzUrl, HamQthUrl = _settings.QslHamQthUrl, HamQthLoginUrl = _settings.HamQthXmlUrl,
+            TqslDataDir = _settings.QslTqslDataDir.Length > 0 ? _settings.QslTqslDataDir : null };
         _qsl.ClubLogRest.BaseUrl = _settings.QslClubLogRestUrl;
         _lotwDl = new LotwDownload(_qslHttp) { Url = _settings.QslLotwReportUrl };
 

@@ -436,7 +436,8 @@ public sealed partial class MainForm : Form {
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             if (!File.Exists(path)) File.WriteAllText(path, "");
             // The path is quoted so profile folders with spaces open correctly.
-            var p = Process.Start(new ProcessStartInfo("notepad.exe", $"\"{path}\"") { UseShellExecute = false });
+            // Outside Windows the desktop's opener (xdg-open) hands the file to its text editor.
+            var p = Process.Start(new ProcessStartInfo(OperatingSystem.IsWindows() ? "notepad.exe" : "xdg-open", $"\"{path}\"") { UseShellExecute = false });
             SetStatus($"{Path.GetFileName(path)} in the editor – changes take effect after saving", 10);
             // Reloads only after the editor process exits, posted to the UI thread; if the form is
             // gone by then, BeginInvoke throws and the error is only logged.

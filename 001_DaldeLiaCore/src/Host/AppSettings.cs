@@ -687,6 +687,8 @@ namespace DaldeLia.Core.Host
         public bool CtyAutoUpdate { get; set; } = true;
         public bool QslLotwOn { get; set; }
         public string QslTqslPath { get; set; } = "";
+        /// <summary>TQSL data folder with station_data; empty = %APPDATA%\TrustedQSL (Linux TQSL keeps it in ~/.tqsl).</summary>
+        public string QslTqslDataDir { get; set; } = "";
         public string QslLotwLocation { get; set; } = "Home";
         public bool QslClubLogOn { get; set; }
         public string QslClubLogEmail { get; set; } = "";

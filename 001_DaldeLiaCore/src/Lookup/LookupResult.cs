@@ -66,10 +66,10 @@ public sealed record LookupResult(
     {
         // Known callsign, just no database data (typical logbook-only call):
         // short unified text — consistent with the Lookup tab.
-        if (Error is not null && !NetError)
+        if (LookupTokens.IsNotFound(Error))
         {
-            // Applies only to non-network errors; when NotFoundText returns null the generic error
-            // line below is used.
+            // Applies only to "not found" (a rejected login keeps its own error); when NotFoundText
+            // returns null the generic error line below is used.
             var nf = DaldeLia.Core.Spots.LogbookCalls.NotFoundText(Call);
             if (nf is not null) return nf;
         }
