@@ -13,7 +13,7 @@ public sealed partial class MainForm : Form
     /// Nur bei echter Änderung neu rechnen.</summary>
     private void FitStatus(bool force)
     {
-        var labels = new[] { _stTx, _stClip, _stRec, _stLevel, _stLoad, _stSpots, _stScp, _stInfo, _stRender };
+        var labels = new[] { _stTx, _stTrx, _stClip, _stRec, _stLevel, _stLoad, _stSpots, _stScp, _stInfo, _stRender };
         foreach (var l in labels)
         {
             // A label never seen before gets "\0" as its last shown text, so any text it has, even
@@ -61,8 +61,9 @@ public sealed partial class MainForm : Form
                 else { shown = ""; wFull = 0; }                // sieht ohnehin niemand
             }
             if (l.Text != shown) l.Text = shown;
-            // Width excludes the margin because the layout adds the margin on top of it.
-            l.Width = Math.Max(0, wFull - l.Margin.Horizontal);
+            // Width excludes the margin because the layout adds the margin on top of it. The height
+            // is set too: with AutoSize off a label keeps its height, and a zero one collapses the strip.
+            l.Size = new Size(Math.Max(0, wFull - l.Margin.Horizontal), l.Font.Height + 4);
             // The truncated text is stored as Shown so the next pass compares against it.
             // Otherwise the cut text would look like new outside text and replace the full one.
             _stText[l] = (full, shown);
@@ -71,6 +72,7 @@ public sealed partial class MainForm : Form
             avail -= wFull;                                    // Rest für die folgenden Felder; leer = rechts Luft
             if (avail < 0) avail = 0;
         }
+        _status.PerformLayout(); // Mono does not lay the strip out again when an item's width changes
     }
 
     private ToolStripMenuItem BuildSettingsMenu()

@@ -54,8 +54,6 @@ namespace DaldeLia.App
     /// Assistant opens if missing or If too old (or rechecking on demand).
     private bool CheckSdrPlay(bool atStartup, string detail, bool forceTooOld = false)
     {
-      // Non-Windows systems skip the check and report success.
-      if (!OperatingSystem.IsWindows()) return true;
       SdrPlayApiState state;
       IReadOnlyList<Rsp1Model> offered;
       try { state = forceTooOld ? SdrPlayApiState.TooOld : SdrPlayAssistant.Probe(); offered = Rsp1UsbScan.Present(); }
@@ -328,7 +326,7 @@ namespace DaldeLia.App
     {
       _miBandAuto.Enabled = SdrSelected && !SoftrockSelected;
       _miSwap.Enabled = SdrIqSelected;
-      _miRecord.Enabled = SdrSelected;               // in the legacy softrock path too
+      _miRecord.Enabled = SdrSelected && !SoftrockSelected;   // the host records SDR-IQ, RTL-SDR and RSP1 only
       foreach (Control c in _sdrItems) c.Visible = SdrSelected;
       UpdateCenterField();
       _chkTx.Enabled = SdrSelected;
