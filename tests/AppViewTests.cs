@@ -190,6 +190,8 @@ public class AppViewTests
         Assert.True((SessionGuard.CrashInfo ?? "").Contains("UI thread: InvalidOperationException: boom"), SessionGuard.CrashInfo);
         SessionGuard.EndClean();
         Assert.False(File.Exists(SessionGuard.MarkerPath));
+        // later windows in this process start as after a clean end
+        typeof(SessionGuard).GetProperty(nameof(SessionGuard.PreviousSessionUnclean))!.SetValue(null, false);
     }
 
     /// <summary>Our own transmission shows in the receiver as a sudden full-scale broadband signal:

@@ -5,6 +5,7 @@ using Xunit;
 
 namespace DaldeLia.Tests;
 
+[Collection("MainForm")]  // windows run one at a time
 public class AppWindowTests
 {
     private static IEnumerable<Control> All(Control p)

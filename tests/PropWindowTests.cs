@@ -8,6 +8,7 @@ using Xunit;
 
 namespace DaldeLia.Tests;
 
+[Collection("MainForm")]  // windows run one at a time
 public class PropWindowTests
 {
     private static void PumpUntil(Func<bool> done, int seconds)

@@ -5,6 +5,7 @@ using Xunit;
 
 namespace DaldeLia.Tests;
 
+[Collection("MainForm")]  // windows run one at a time
 public class QslLookupAppTests
 {
     [Fact]

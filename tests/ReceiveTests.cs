@@ -7,6 +7,7 @@ using Xunit;
 
 namespace DaldeLia.Tests;
 
+[Collection("MainForm")]  // windows run one at a time
 public class ReceiveTests
 {
     static readonly Dictionary<char, string> Code = new()
