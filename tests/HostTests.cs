@@ -10,6 +10,7 @@ using Xunit;
 
 namespace DaldeLia.Tests;
 
+[Collection("MainForm")]  // shares the settings folder (AppSettings.DirOverride) with the window tests
 public class HostTests
 {
     [Fact]

@@ -24,6 +24,7 @@ internal sealed class GlobeButton : Control
         using (var bg = new SolidBrush(Parent?.BackColor ?? SystemColors.Control))
             e.Graphics.FillRectangle(bg, ClientRectangle);
         int size = Math.Min(Width, Height) - 2;
+        if (size < 2) return;   // not laid out yet: GDI+ refuses the zero-size pen and arcs
         var r = new Rectangle((Width - size) / 2, (Height - size) / 2, size, size);
         if (Enabled)
         {
