@@ -96,7 +96,7 @@ public sealed partial class MainForm : Form
         miSoftrock.ToolTipText = "Capture device, fixed LO frequency (kHz), sample rate, swap I/Q, image balance (amplitude/phase), DC offset.";
         miSoftrock.Click += (_, _) => ShowSoftrockDialog();
         var miApi = new ToolStripMenuItem("Check SDRplay API …");                       // v0.4.9
-        miApi.Click += (_, _) => CheckSdrPlay(false, null, false);
+        miApi.Click += (_, _) => SetStatus(CheckSdrPlay(false, null, false) ? "SDRplay API found – source “RSP1(x)” can be started." : "SDRplay API not found.", 15);
         mRx.DropDownItems.AddRange(new ToolStripItem[]
         {
             miDevice, miCh, miReload, miRate, miRf, miIf, _miSwap, miCal,       // v0.8.6: ADC-Kalibrierung
