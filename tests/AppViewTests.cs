@@ -12,6 +12,9 @@ using Xunit;
 
 namespace DaldeLia.Tests;
 
+// The window tests run alone, in one collection with the main window test: Mono's WinForms shares its
+// X11 driver between threads, and both use the session guard.
+[Collection("MainForm")]
 public class AppViewTests
 {
     /// <summary>Runs a window test on its own STA thread and passes its exception on.</summary>
@@ -102,6 +105,9 @@ public class AppViewTests
             dlg.ApplyTo(s);
         });
         Assert.Equal(20000, s.DxMinKm);
+        DaldeLia.Core.Host.AppSettings.DirOverride = Path.Combine(Path.GetTempPath(), "dlg-" + Guid.NewGuid().ToString("N"));
+        try { s.SaveNow(); Assert.Equal(20000, DaldeLia.Core.Host.AppSettings.Load().DxMinKm); }
+        finally { DaldeLia.Core.Host.AppSettings.DirOverride = null; }
     }
 
     /// <summary>The RBN client logs in with the own call at the server's "call:" prompt and reports
@@ -184,6 +190,8 @@ public class AppViewTests
         Assert.True((SessionGuard.CrashInfo ?? "").Contains("UI thread: InvalidOperationException: boom"), SessionGuard.CrashInfo);
         SessionGuard.EndClean();
         Assert.False(File.Exists(SessionGuard.MarkerPath));
+        // later windows in this process start as after a clean end
+        typeof(SessionGuard).GetProperty(nameof(SessionGuard.PreviousSessionUnclean))!.SetValue(null, false);
     }
 
     /// <summary>Our own transmission shows in the receiver as a sudden full-scale broadband signal:

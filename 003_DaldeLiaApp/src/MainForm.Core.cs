@@ -81,7 +81,7 @@ public sealed partial class MainForm
         catch (Exception ex)
         {
             ZbLog.Error("MainForm.CreateLiveSource", ex);
-            errors.Add("The source could not be opened: " + SdrPlayApiProblem(ex).Message);
+            errors.Add("The source could not be opened: " + (SdrPlayApiProblem(ex) ?? ex).Message);
             return null;
         }
     }
@@ -116,7 +116,7 @@ public sealed partial class MainForm
         {
             ZbLog.Error("MainForm.StartSource", ex);
             if (generation == _sourceGeneration) { _sourceStarting = false; EndWait(); StartStyle(false); _btnStart.Text = "Start"; }
-            string msg = src.Name + ": " + SdrPlayApiProblem(ex).Message;
+            string msg = src.Name + ": " + (SdrPlayApiProblem(ex) ?? ex).Message;
             SetStatus("Start failed – " + msg, 30);
             if (showErrors && !IsDisposed) MessageBox.Show(this, msg, "Start", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return msg;
@@ -282,20 +282,24 @@ public sealed partial class MainForm
     }
 
     /// <summary>Plays a WAV (audio) or I/Q file through the normal path.</summary>
-    private void OpenFile()
+    private void OpenFile(string? path = null)
     {
-        using var dlg = new OpenFileDialog
+        if (path == null)
         {
-            Title = "Open WAV/I-Q file",
-            Filter = "WAV files (*.wav)|*.wav|All files (*.*)|*.*",
-            InitialDirectory = Directory.Exists(_settings.RecordFolder) ? _settings.RecordFolder : "",
-        };
-        if (dlg.ShowDialog(this) != DialogResult.OK) return;
-        string path = dlg.FileName, name = Path.GetFileName(path);
+            using var dlg = new OpenFileDialog
+            {
+                Title = "Open WAV/I-Q file",
+                Filter = "WAV files (*.wav)|*.wav|All files (*.*)|*.*",
+                InitialDirectory = Directory.Exists(_settings.RecordFolder) ? _settings.RecordFolder : "",
+            };
+            if (dlg.ShowDialog(this) != DialogResult.OK) return;
+            path = dlg.FileName;
+        }
+        string name = Path.GetFileName(path);
         StopAll();
         try
         {
-            if (IqWavFile.ReadInfo(path).Channels == 2)
+            if (IqWavFile.ReadInfo(path).LooksLikeIq)
             {
                 _ = StartSourceAsync(new IqFileSource(path), true);
                 return;
@@ -503,7 +507,9 @@ public sealed partial class MainForm
     private void AskStation()
     {
         using var dlg = new StationSetupForm(_settings);
-        if (dlg.ShowDialog(this) == DialogResult.OK) _settings.Save();
+        if (dlg.ShowDialog(this) != DialogResult.OK) return;
+        _settings.OwnCall = dlg.Call; _settings.MyLocator = dlg.Locator;
+        _settings.Save();
     }
 
     private void ShowAbout()
