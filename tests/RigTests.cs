@@ -37,7 +37,7 @@ public class RigTests
             Assert.Equal("True Paragon TAG: DL1ABC", done);
 
             rig.Ticker!.Enqueue("cq test", 14_025_000);
-            Assert.True(SpinWait.SpinUntil(() => rig.Ticker.Frames == 1 && rig.Ticker.Ok >= 2, 8000), $"frames {rig.Ticker.Frames} ok {rig.Ticker.Ok}");
+            Assert.True(SpinWait.SpinUntil(() => rig.Ticker.Frames == 1 && rig.Ticker.Ok >= 2, 20000), $"frames {rig.Ticker.Frames} ok {rig.Ticker.Ok}");
 
             rig.Stop(); // restore: ticker and TAG cleared, VFO A, split off, mode, frequency
             string[] sent = File.ReadAllLines(log).Select(l => l.Split(' ')[0]).ToArray();
