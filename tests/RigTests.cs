@@ -36,6 +36,8 @@ public class RigTests
             Assert.True(SpinWait.SpinUntil(() => done != null, 8000), rc.Status);
             Assert.Equal("True Paragon TAG: DL1ABC", done);
 
+            // the tune has reached the ticker (its clear on the frequency change), so the text stays
+            Assert.True(SpinWait.SpinUntil(() => rig.Ticker!.Changes >= 1, 8000), "no frequency change seen");
             rig.Ticker!.Enqueue("cq test", 14_025_000);
             Assert.True(SpinWait.SpinUntil(() => rig.Ticker.Frames == 1 && rig.Ticker.Ok >= 2, 20000), $"frames {rig.Ticker.Frames} ok {rig.Ticker.Ok}");
 
