@@ -1,10 +1,11 @@
 #!/usr/bin/env python3
 # Stand-in for the QSL upload services' HTTP endpoints, each with its own login fields and reply
-# form: Club Log realtime (/realtime.php), QRZ.com logbook (/api), eQSL.cc (/qslcard/ImportADIF.cfm)
-# and HamQTH (/qso_realtime.php). Accepted QSOs (call, date, time, band, mode) are kept per service;
+# form: Club Log realtime (/realtime.php) and REST (/qso, /qso/batch, /me/usage with a Bearer token),
+# QRZ.com logbook (/api), eQSL.cc (/qslcard/ImportADIF.cfm) and HamQTH (/qso_realtime.php). Accepted
+# QSOs (call, date, time, band, mode) are kept per service (Club Log's two paths share one log);
 # a QSO sent again is answered as that service answers a duplicate.
-# Usage: qsl-services.py <port> <user> <password>   (the password doubles as API key)
-import http.server, re, sys, urllib.parse
+# Usage: qsl-services.py <port> <user> <password>   (the password doubles as API key and Club Log token)
+import http.server, json, re, sys, urllib.parse
 
 port, user, password = int(sys.argv[1]), sys.argv[2], sys.argv[3]
 logs = {}
@@ -24,10 +25,48 @@ def take(service, adif):
     log.update(new)
     return len(new), len(keys) - len(new)
 
+def rest_item(adif):
+    """One Club Log REST entry: created with its qsoid, or duplicate."""
+    new, dup = take("clublog", adif)
+    if new:
+        return {"status": "created", "qsoid": len(logs["clublog"])}
+    return {"status": "duplicate", "message": "QSO already in log"} if dup else {"status": "rejected", "message": "no QSO in ADIF"}
+
 class Handler(http.server.BaseHTTPRequestHandler):
+    def rest(self, path, raw):
+        """Club Log REST: JSON replies; a wrong Bearer token gets 401."""
+        if self.headers.get("Authorization") != "Bearer " + password:
+            return 401, {"error": {"message": "invalid token"}}
+        if path.endswith("/me/usage"):
+            return 200, {"qso_uploads_per_day": len(logs.get("clublog", ()))}
+        if raw is None:
+            return 404, {"message": "not found"}
+        req = json.loads(raw or "{}")
+        if path.endswith("/qso/batch"):
+            return 200, {"results": [dict(rest_item(e.get("adif", "")), index=i) for i, e in enumerate(req.get("qsos", []))]}
+        item = rest_item(req.get("adif", ""))
+        return (201 if item["status"] == "created" else 200), item
+
+    def reply(self, code, body, ctype="text/plain"):
+        data = body.encode()
+        self.send_response(code)
+        self.send_header("Content-Type", ctype)
+        self.send_header("Content-Length", str(len(data)))
+        self.end_headers()
+        self.wfile.write(data)
+
+    def do_GET(self):
+        path = urllib.parse.urlsplit(self.path).path
+        code, obj = self.rest(path, None)
+        self.reply(code, json.dumps(obj), "application/json")
+
     def do_POST(self):
-        f = {k: v[0] for k, v in urllib.parse.parse_qs(self.rfile.read(int(self.headers["Content-Length"])).decode()).items()}
+        raw = self.rfile.read(int(self.headers["Content-Length"])).decode()
         path, code = urllib.parse.urlsplit(self.path).path, 200
+        if path.endswith("/qso") or path.endswith("/qso/batch"):    # Club Log REST
+            code, obj = self.rest(path, raw)
+            return self.reply(code, json.dumps(obj), "application/json")
+        f = {k: v[0] for k, v in urllib.parse.parse_qs(raw).items()}
         if path.endswith("/realtime.php"):                        # Club Log
             if (f.get("email"), f.get("password"), f.get("api")) != (user, password, password):
                 code, body = 403, "Access denied"
@@ -54,12 +93,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
                 code, body = (200, "QSO inserted") if new else (400, "QSO already exists in the log")
         else:
             code, body = 404, "not found"
-        data = body.encode()
-        self.send_response(code)
-        self.send_header("Content-Type", "text/plain")
-        self.send_header("Content-Length", str(len(data)))
-        self.end_headers()
-        self.wfile.write(data)
+        self.reply(code, body)
 
     def log_message(self, *a):
         pass

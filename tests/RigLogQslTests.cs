@@ -93,4 +93,38 @@ public class RigLogQslTests
         }
         finally { services.Kill(); }
     }
+
+    [Fact]
+    public async Task ClubLogRestUploadsWithTheTokenAndRefusesAWrongOne()
+    {
+        var profile = RigLogTests.TempProfile();
+        int port = RigLogTests.FreePort();
+        using var services = Process.Start(new ProcessStartInfo("python3",
+            $"\"{RigLogTests.Stub("qsl-services.py")}\" {port} dl9xx cl_secret42") { UseShellExecute = false })!;
+        try
+        {
+            RigLogTests.Rigctl(port); // waits until the port answers
+            using var db = LogDb.Open(Path.Combine(profile, LogDb.FileName));
+            var fields = new Dictionary<string, string>
+                { ["CALL"] = "ZL1AB", ["QSO_DATE"] = "20261205", ["TIME_ON"] = "0915", ["BAND"] = "40m", ["MODE"] = "RTTY" };
+            long first = db.Insert(LogQso.FromFields(fields), "test"), again = db.Insert(LogQso.FromFields(fields), "test");
+            var access = new QslAccess { ClubLogOn = true, ClubLogToken = " cl_secret42 ", ClubLogCall = "DL9XX" };
+            using var http = new HttpClient();
+            var up = new QslUpload(http);
+            up.ClubLogRest.BaseUrl = $"http://127.0.0.1:{port}/api/v1/";
+            var r = await up.RunAsync(db, first, QslService.ClubLog, access);
+            Assert.True(r!.Ok && !r.Duplicate, r.Message);
+            Assert.Equal(UploadState.Ok, db.GetUpload(first, QslService.ClubLog).State);
+            var d = await up.RunAsync(db, again, QslService.ClubLog, access);
+            Assert.True(d!.Ok && d.Duplicate, d.Message);
+            fields["TIME_ON"] = "0920";
+            long other = db.Insert(LogQso.FromFields(fields), "test");
+            access.ClubLogToken = "cl_wrong";
+            var bad = await up.RunAsync(db, other, QslService.ClubLog, access);
+            Assert.False(bad!.Ok);
+            Assert.True(bad.Message.Contains("token invalid"), bad.Message);
+            Assert.Equal(UploadState.Error, db.GetUpload(other, QslService.ClubLog).State);
+        }
+        finally { services.Kill(); }
+    }
 }
