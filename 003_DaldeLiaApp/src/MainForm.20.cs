@@ -324,7 +324,8 @@ public sealed partial class MainForm : Form
             // Fields are only cleared if they still refer to this popup, not to a newer one.
             if (ReferenceEquals(_centerInputA15, dd)) { _centerInputA15 = null; TestCenterBoxA15 = null; }
             // Disposal is deferred so the popup is not disposed inside its own Closed handler.
-            BeginInvoke(new Action(() => dd.Dispose()));
+            // Mono keeps routing keys to a closed drop-down (its keyboard capture), so it is not disposed there.
+            if (Type.GetType("Mono.Runtime") == null) BeginInvoke(new Action(() => dd.Dispose()));
         };
         _centerInputA15 = dd;
         TestCenterBoxA15 = box;
