@@ -53,6 +53,13 @@ public sealed class RtlIqProcessor
         if (factor == 1) return [1f];
         double sinc = 0.5 / factor;                      // cutoff as a fraction of the input rate
         double beta = 5.65;
+        return WindowedSinc(n, sinc, beta);
+    }
+
+    /// <summary>The Kaiser-windowed sinc of <paramref name="n"/> taps with its cutoff
+    /// <paramref name="sinc"/> as a fraction of the input rate; also the RTTY channel's design.</summary>
+    internal static float[] WindowedSinc(int n, double sinc, double beta)
+    {
         var taps = new double[n];
         double sum = 0;
         double mid = (n - 1) / 2.0;
