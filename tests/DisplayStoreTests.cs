@@ -75,4 +75,17 @@ public class DisplayStoreTests
         Assert.Empty(store.Rows);
         Assert.Equal(new[] { 7 }, removed);
     }
+
+    [Fact]
+    public void AfterClearTextARowShowsOnlyTheTextDecodedAfterTheClear()
+    {
+        var store = new DisplayTextStore();
+        var before = Snap(2, 700, "CQ DE DL1ABC ") with { Pending = "DL1A" };
+        store.Update(new[] { before }, 1);
+        store.Clear(new Dictionary<int, long> { [2] = before.TextTotal });   // as MainForm's Clear text notes it
+        store.Update(new[] { before }, 2);
+        Assert.Equal("", Assert.Single(store.Rows).Committed + store.Rows[0].Pending);
+        store.Update(new[] { Snap(2, 700, "CQ DE DL1ABC DL1ABC K ") }, 3);
+        Assert.Equal("DL1ABC K ", store.Rows[0].Committed);
+    }
 }

@@ -523,7 +523,7 @@ public sealed partial class MainForm
     {
         foreach (var c in _host.CwPublished) _textCleared[c.Id] = c.TextTotal;
         foreach (DataGridViewRow row in _grid.Rows) row.Cells["Text"].Value = "";
-        _store.Clear();
+        _store.Clear(_textCleared);
         _view.RowsChanged();
         _trxLine.SetContent("", "", "");
         SetStatus("Text cleared", 3);

@@ -26,6 +26,8 @@ public sealed class DisplayTextStore
 
     readonly List<DisplayRow> _rows = new();
     readonly Dictionary<int, DisplayRow> _byChannel = new();
+    readonly Dictionary<int, long> _clearedAt = new();
+    readonly Dictionary<int, string> _pendingAtClear = new();
     readonly int _maxChars;
     int _nextKey = 1 << 20;
 
@@ -66,8 +68,17 @@ public sealed class DisplayTextStore
         }
     }
 
-    public void Clear()
+    /// <param name="textFrom">Per channel, the text total at a "Clear text": a row attached to that
+    /// channel again shows only what was decoded after it.</param>
+    public void Clear(IReadOnlyDictionary<int, long>? textFrom = null)
     {
+        _clearedAt.Clear(); _pendingAtClear.Clear();
+        if (textFrom != null)
+            foreach (var kv in textFrom)
+            {
+                _clearedAt[kv.Key] = kv.Value;
+                if (_byChannel.TryGetValue(kv.Key, out var old)) _pendingAtClear[kv.Key] = old.Pending;
+            }
         var gone = _rows.ToList();
         _rows.Clear(); _byChannel.Clear();
         foreach (var r in gone) RowRemoved?.Invoke(r);
@@ -105,7 +116,7 @@ public sealed class DisplayTextStore
             r._wordIndex = r._tape.Length;
         }
         r.ChannelId = s.Id;
-        r._lastTotal = 0;
+        r._lastTotal = _clearedAt.TryGetValue(s.Id, out long cleared) ? cleared : 0;
         r._channelStart = r._tape.Length;
         r.LastActivitySec = now;
         _byChannel[s.Id] = r;
@@ -152,8 +163,15 @@ public sealed class DisplayTextStore
             r._tape.Append(text, (int)(a - start), (int)(total - a));
             r._lastTotal = total;
         }
-        if (grew || s.KeyDown || s.Pending != r.Pending) r.LastActivitySec = now;
-        r.Pending = s.Pending ?? "";
+        string pending = s.Pending ?? "";
+        // The tail that was pending at a "Clear text" stays hidden until the decoder changes it.
+        if (_pendingAtClear.TryGetValue(s.Id, out var atClear))
+        {
+            if (pending == atClear) pending = "";
+            else _pendingAtClear.Remove(s.Id);
+        }
+        if (grew || s.KeyDown || pending != r.Pending) r.LastActivitySec = now;
+        r.Pending = pending;
         Words(r, s, now);
         Cut(r);
         r._highWater = Math.Max(r._highWater, r._tape.Length + r.Pending.Length);
