@@ -28,7 +28,7 @@ public class LoggingTests
 
     /// <summary>Runs the main window on its own UI thread; <paramref name="tick"/> is called every 200 ms
     /// (also inside modal dialogs) until it returns true, then the window closes through its normal shutdown.</summary>
-    private static void RunMain(AppSettings settings, Func<MainForm, bool> tick)
+    internal static void RunMain(AppSettings settings, Func<MainForm, bool> tick)
     {
         Exception? failure = null;
         object? before = null;

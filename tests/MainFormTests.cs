@@ -1,3 +1,4 @@
+using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using DaldeLia.App;
@@ -58,6 +59,40 @@ public class MainFormTests
         Assert.Null(failure);
         Assert.True(shown);
         Assert.True(closed);
+    }
+
+    /// <summary>A telnet client's SKIMMER/STATUS DUPE reaches the main window's call status (grey on the
+    /// waterfall and in the call list); another code clears it.</summary>
+    [Fact]
+    public void ATelnetStatusLineMarksTheCallAndAnotherCodeClearsIt()
+    {
+        var settings = new AppSettings { OwnCall = "DL0TST", MyLocator = "JO62QM", NoSave = true, TelnetEnabled = true,
+            TelnetPort = RigLogTests.FreePort(), TelnetLocalOnly = true };
+        Task? client = null;
+        var codes = new List<string?>();
+        var next = new System.Collections.Concurrent.BlockingCollection<string>();
+        LoggingTests.RunMain(settings, main =>
+        {
+            client ??= Task.Run(() =>
+            {
+                using var tcp = new TcpClient("127.0.0.1", settings.TelnetPort) { ReceiveTimeout = 10000 };
+                var s = tcp.GetStream();
+                SpotsTests.ReadUntil(s, "callsign: ");
+                SpotsTests.Send(s, "K1TST\r\n");
+                SpotsTests.ReadUntil(s, "DaldeLia >");
+                foreach (var code in new[] { "DUPE", "NEWCTY", "QRV" })
+                {
+                    next.TryTake(out _, 10000);                  // the window has shown the last code
+                    SpotsTests.Send(s, $"SKIMMER/STATUS K1ABC 7035000 {code}\r\n");
+                    SpotsTests.ReadUntil(s, "DaldeLia >");
+                }
+            });
+            string? now = main.TestView.CallStatus?.TryGetValue("k1abc", out var c) == true ? c : null;
+            if (codes.Count == 0 || now != codes[^1]) { codes.Add(now); next.Add(""); }
+            return codes.Count == 4 || client.IsCompleted;
+        });
+        client!.Wait(5000);
+        Assert.Equal(new[] { null, "DUPE", "NEWCTY", null }, codes);
     }
 
     private sealed class PostToForm(Control form) : SynchronizationContext

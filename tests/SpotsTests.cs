@@ -137,13 +137,13 @@ public class SpotsTests
         Assert.Equal(14025.5, qsy);
     }
 
-    private static void Send(NetworkStream s, string text)
+    internal static void Send(NetworkStream s, string text)
     {
         var b = Encoding.ASCII.GetBytes(text);
         s.Write(b, 0, b.Length);
     }
 
-    private static string ReadUntil(NetworkStream s, string marker)
+    internal static string ReadUntil(NetworkStream s, string marker)
     {
         var sb = new StringBuilder();
         var buf = new byte[1024];

@@ -113,8 +113,8 @@ public sealed partial class MainForm : Form
                     SetCenterKHz(e.Value / 1000.0);
                     SetStatus($"Telnet: SKIMMER/LO_FREQ → SDR center {e.Value / 1000.0:F1} kHz");
                     break;
-                case HostEventKind.UdpSpot:
-                    // UDP spot → highlight the call colored by reason (DUPE, NEWCTY, BNDCTY, NOTCFM)
+                case HostEventKind.TelnetStatus:
+                    // Telnet SKIMMER/STATUS → highlight the call colored by reason (DUPE, NEWCTY, BNDCTY, NOTCFM)
                     bool lateStatus = e.Code == "DUPE" || e.Code == "NEWCTY"
                         || e.Code == "BNDCTY" || e.Code == "NOTCFM";
                     if (lateStatus)
@@ -129,7 +129,7 @@ public sealed partial class MainForm : Form
                     }
 
                     // The view gets its own copy with case-insensitive lookup. Later edits to
-                    // _callStatus reach it only with the next UDP spot.
+                    // _callStatus reach it only with the next STATUS line.
                     _view.CallStatus = new Dictionary<string, string>(
                         _callStatus, StringComparer.OrdinalIgnoreCase);
                     break;
@@ -522,7 +522,7 @@ public sealed partial class MainForm : Form
         LoadScp(_settings.ScpFile);
     }
 
-    /// <summary>Color for a call: manual color, then the status from a UDP spot, then orange
+    /// <summary>Color for a call: manual color, then the status from a telnet STATUS line, then orange
     /// for a CQ call (when cqFirst), else the color of its quality.</summary>
     internal Color CallColor(CallEntry e, bool cqFirst)
     {
@@ -534,7 +534,7 @@ public sealed partial class MainForm : Form
             var c = SkimmerView.StatusColor(status, Color.Empty);
             if (!c.IsEmpty)
             {
-                return c; // DUPE, NEWCTY, BNDCTY, NOTCFM (UDP spot)
+                return c; // DUPE, NEWCTY, BNDCTY, NOTCFM (telnet STATUS)
             }
         }
 

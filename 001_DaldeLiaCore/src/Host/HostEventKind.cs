@@ -11,5 +11,4 @@ public enum HostEventKind
     TelnetStartStop,
     TelnetLoFreq,
     TelnetStatus,
-    UdpSpot,
 }
