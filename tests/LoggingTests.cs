@@ -68,12 +68,21 @@ public class LoggingTests
     }
 
     /// <summary>From a fresh start: the station question refuses a malformed call and stores a valid one;
-    /// then a QSO opened for a call as a double-click does is saved into logbuch.db and logbuch.adi.</summary>
+    /// then a QSO opened for a call as a double-click does shows what the HamQTH lookup (stand-in) answers
+    /// and is saved into logbuch.db and logbuch.adi.</summary>
     [Fact]
     public void FreshStartAsksForTheStationThenLogsAQsoToDatabaseAndAdif()
     {
-        var settings = new AppSettings();
-        string? refused = null;
+        int port = RigLogTests.FreePort();
+        var table = Path.Combine(RigLogTests.TempProfile(), "stations.tsv");
+        File.WriteAllText(table, "call\tfname\taddr2\tgrid\nK1ABC\tJohn\tBoston\tFN42\n");
+        using var xml = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("python3",
+            $"\"{RigLogTests.Stub("qrz-xml.py")}\" {port} dl9xx pw \"{table}\"") { UseShellExecute = false })!;
+        RigLogTests.Rigctl(port); // waits until the port answers
+        var settings = new AppSettings { LookupService = "HamQTH", HamQthUser = "dl9xx", HamQthPassword = "pw",
+            HamQthXmlUrl = $"http://127.0.0.1:{port}/xml.php" };
+        string? refused = null, qth = null;
+        int waited = 0;
         LogQso? inDb = null;
         Dictionary<string, string>? inAdi = null;
         RunMain(settings, main =>
@@ -91,11 +100,12 @@ public class LoggingTests
                 return false;
             }
             if (refused == null || !main.Visible) return false;
-            main.TestOpenQso("k1abc");                                // as a double-click on the call does
-            var f = main.TestQsoForm!;
-            var name = All(f).OfType<FlowLayoutPanel>()
-                .Single(p => p.Controls.Count > 1 && p.Controls[0].Text == "Name").Controls.OfType<TextBox>().Single();
-            name.Text = "John";
+            if (main.TestQsoForm == null) { main.TestOpenQso("k1abc"); return false; }   // as a double-click on the call does
+            var f = main.TestQsoForm;
+            TextBox Box(string label) => All(f).OfType<FlowLayoutPanel>()
+                .Single(p => p.Controls.Count > 1 && p.Controls[0].Text == label).Controls.OfType<TextBox>().Single();
+            if (Box("Name").Text != "John" && ++waited < 50) return false;   // the lookup's answer shows in the form
+            qth = Box("QTH").Text;
             var on = main.TestQso.StartUtc!.Value.ToString("HHmmss");
             All(f).OfType<Button>().Single(b => b.Text == "Save").PerformClick();
             inDb = main.TestLogDb!.Query(null).SingleOrDefault(q => q.Call == "K1ABC" && q.F("TIME_ON") == on);
@@ -103,7 +113,9 @@ public class LoggingTests
                 .LastOrDefault(r => r["CALL"] == "K1ABC" && r["TIME_ON"] == on);
             return true;
         });
+        xml.Kill();
         Assert.StartsWith("Callsign not recognized", refused);
+        Assert.Equal("Boston", qth);
         Assert.Equal(("DL2ABC/P", "JO62QM"), (settings.OwnCall, settings.MyLocator));
         Assert.NotNull(inDb);
         Assert.Equal(("CW", "John"), (inDb!.Mode, inDb.F("NAME")));

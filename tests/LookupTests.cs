@@ -4,6 +4,7 @@ using Xunit;
 
 namespace DaldeLia.Tests;
 
+[Collection("MainForm")]  // sets the lookup services' static addresses, which the main window sets too
 public class LookupTests
 {
     private static Process Serve(string stub, int port, string args)

@@ -422,7 +422,7 @@ public sealed partial class MainForm : Form
     /// Lookup fill for a QSO only if the call is still the draft's (generation check in the service).
     private async void StartQsoLookup(int gen, string call)
     {
-        void Report(string msg) { ZbLog.Info("QSO form", msg); SetStatus(msg); }
+        void Report(string msg) { ZbLog.Info("QSO form", msg); SetStatus(msg); _qsoForm?.ShowDraft(msg, false); }
 
         if (_qsoChain != null) SetStatus($"QSO form {call}: querying {_qsoChain.Source} …", 10, false);
         // This is async void, so an exception escaping it would reach the UI context uncaught. It
