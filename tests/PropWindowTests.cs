@@ -57,4 +57,31 @@ public class PropWindowTests
         Assert.True(f.IsDisposed);
         rbn.Stop();
     }
+
+    /// <summary>With auto zoom on (the default) the map zooms in on the decoded calls' spots in the USA,
+    /// Japan and South Africa, and every spot stays on the map.</summary>
+    [Fact]
+    public void AutoZoomFitsTheSpotsAndKeepsThemOnTheMap()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "propzoom-" + Guid.NewGuid().ToString("N"));
+        var grids = new Dictionary<string, string> { ["K1ABC"] = "FN42", ["JA1XYZ"] = "PM95", ["ZS6ABC"] = "KG33" };
+        using var loc = new PropQrzLocator((c, ct) => Task.FromResult(grids.TryGetValue(c, out var g)
+            ? new LookupResult(c, "test", Grid: g) : new LookupResult(c, "test", Error: "not found")),
+            Path.Combine(root, "qrz-standorte.json")) { GapMs = 0 };
+        var f = new PropForm(new PropControllerConfig { DataRoot = root, Locator = "JN58TO", Call = "DL1AA",
+            SsnUrl = "http://127.0.0.1:9/api/essn.json" }, loc);
+        f.Show();
+        f.AutoZoom = true;                                       // as the main window sets it (on by default)
+        var now = DateTime.UtcNow;
+        f.SetSpots(grids.Keys.Select(c => (c, 14_025_000.0, now, true, true)).ToList(), 10);
+        PumpUntil(() => f.TestVisibleCalls().Count == 3, 10);
+        f.TestAutoTick();
+        Assert.True(f.TestView.Z > 1.0001, "no zoom");
+        foreach (var call in grids.Keys)
+        {
+            var p = f.TestSpotPoint(call);
+            Assert.True(p is { } q && q.X >= 0 && q.Y >= 0 && q.X < f.MapSize.Width && q.Y < f.MapSize.Height, call + " off the map: " + p);
+        }
+        f.Close();
+    }
 }

@@ -272,7 +272,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
     /// <summary>Points the auto zoom has to cover: visible spots plus the own station.</summary>
     internal List<(double, double)> AutoPoints()
     {
-        var pts = new List<(double Lat, double Lon)>();
+        var pts = new List<(double X, double Y)>();
         int w = _map.ClientSize.Width, h = _map.ClientSize.Height;
         // A map under 20 px or an unknown own position yields an empty list.
         if (w < 20 || h < 20 || double.IsNaN(_ctl.Lat) || double.IsNaN(_ctl.Lon)) return pts;
@@ -298,9 +298,10 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
 
         void Add(double lat, double lon)
         {
-            // Only points that project in the unzoomed layout for this projection are kept.
-            if (PropMap.Project(layout, _ctl.Lat, _ctl.Lon, lat, lon, out _, out _))
-                pts.Add((lat, lon));
+            // Only points that project in the unzoomed layout for this projection are kept, as
+            // the unzoomed pixel points that the fit takes.
+            if (PropMap.Project(layout, _ctl.Lat, _ctl.Lon, lat, lon, out float x, out float y))
+                pts.Add((x, y));
         }
     }
 
