@@ -46,7 +46,8 @@ public class ReceiveTests
     }
 
     /// <summary>File → Open with an audio WAV: the file plays through the host, the decoded call
-    /// reaches the call list, and the status bar tells when the file has ended.</summary>
+    /// reaches the call list, and the status bar tells when the file has ended. An I/Q file opened
+    /// next moves the view's base to its centre; the call keeps its true frequency.</summary>
     [Fact]
     public void OpeningAWavInTheMainWindowPutsItsCallInTheCallList()
     {
@@ -55,8 +56,12 @@ public class ReceiveTests
         string wav = Path.Combine(dir, "cw.wav"), scp = Path.Combine(dir, "master.scp");
         WavFile.WriteMono(wav, Cw("CQ DE K1ABC K1ABC K", 26, 700, 12000), 12000);
         File.WriteAllText(scp, "K1ABC\n");
+        string iq = Path.Combine(dir, IqWavFile.MakeFileName(14_070_000, 48000, DateTime.Now));
+        using (var rec = new AsyncIqRecorder(iq, 48000, 14_070_000, float32: false)) rec.Write(new float[96000], 96000);
         Exception? failure = null;
         bool found = false, ended = false;
+        bool opened = false;
+        double? afterIq = null;
         string seen = "";
         var ui = new Thread(() =>
         {
@@ -80,7 +85,10 @@ public class ReceiveTests
                     found |= form.TestCallList.Entries.Any(e => e.Call == "K1ABC");
                     ended |= form.TestStatusText.StartsWith("File ended: cw.wav");
                     seen = form.TestStatusText + " / " + string.Join(", ", Application.OpenForms.Cast<Form>().Select(f => f.Text));
-                    if ((found && ended) || DateTime.UtcNow > until) { poll.Stop(); form.Close(); }
+                    if (found && ended && !opened) { opened = true; form.TestOpenFile(iq); }
+                    if (form.TestView.BaseHz == 14_070_000)
+                        afterIq = form.TestView.BaseHz + form.TestCallList.Entries.Single(e => e.Call == "K1ABC").FrequencyHz;
+                    if (afterIq != null || DateTime.UtcNow > until) { poll.Stop(); form.Close(); }
                 };
                 form.Shown += (_, _) => { form.TestOpenFile(wav); poll.Start(); };
                 Application.Run(form);
@@ -95,6 +103,7 @@ public class ReceiveTests
             Assert.Null(failure);
             Assert.True(found, "K1ABC not in the call list: " + seen);
             Assert.True(ended, "no \"File ended\" status: " + seen);
+            Assert.InRange(afterIq ?? 0, 650, 750);                  // 700 Hz, not 14 070.7 kHz
         }
         finally
         {

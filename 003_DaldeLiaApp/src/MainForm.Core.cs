@@ -135,6 +135,9 @@ public sealed partial class MainForm
         _sdrMode = _host.SdrMode;
         _sourceName = src.Name;
         _view.ShowKHz = _scope.ShowKHz = _sdrMode;
+        // Calls keep their absolute frequency on the new base, as RetuneView keeps them.
+        double dBase = (_sdrMode ? _host.CenterHz : 0) - _view.BaseHz;
+        foreach (var e in _callList.Entries) e.FrequencyHz -= dBase;
         if (_sdrMode)
         {
             _view.BaseHz = _scope.BaseHz = _host.CenterHz;
@@ -321,6 +324,7 @@ public sealed partial class MainForm
                 _sdrMode = false;
                 _sourceName = name;
                 _view.ShowKHz = _scope.ShowKHz = false;
+                foreach (var e in _callList.Entries) e.FrequencyHz += _view.BaseHz;   // absolute frequency kept (RetuneView)
                 _view.BaseHz = _scope.BaseHz = 0;
                 _view.MinHz = _scope.MinHz = _host.ViewMinHz;
                 _view.MaxHz = _scope.MaxHz = _host.ViewMaxHz;
@@ -651,6 +655,7 @@ public sealed partial class MainForm
             ZbLog.Info("TRX", err);
         }
         HookParagonTag();
-        _stTrx.Text = err == null ? "TRX: " + (_rig.Controller?.Connected == true ? "connected" : "connecting …") : "TRX: error";
+        _stTrx.Text = err != null ? "TRX: error" : _rig.Controller == null ? _rig.StatusLine().text
+            : "TRX: " + (_rig.Controller.Connected ? "connected" : "connecting …");
     }
 }
