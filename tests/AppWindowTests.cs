@@ -61,4 +61,20 @@ public class AppWindowTests
         Assert.StartsWith("1 QSO imported, 1 already present (skipped), 1 without callsign/date.", shown);
         Assert.Single(db.Query(null));
     }
+
+    /// <summary>The help window opens on the help text shipped with the program, at the propagation map's
+    /// section when its HELP tile asks for it; About lists the bundled packages.</summary>
+    [Fact]
+    public void HelpOpensOnTheShippedTextAtItsTopicAndAboutListsThePackages()
+    {
+        using var owner = new Form();
+        owner.Show();
+        HelpForm.ShowHelp(owner, "Propagation forecast");        // as PropForm's HELP tile does
+        var help = Application.OpenForms.OfType<HelpForm>().Single();
+        var text = All(help).OfType<TextBox>().Single();
+        Assert.True(text.SelectionStart > 0, text.Text);
+        Assert.StartsWith("Propagation forecast", text.Text.Substring(text.SelectionStart));
+        help.Close();
+        Assert.True(AboutForm.LicenseText().Contains("NAudio.Core"), AboutForm.LicenseText());
+    }
 }

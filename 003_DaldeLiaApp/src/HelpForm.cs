@@ -2,7 +2,7 @@ using DaldeLia.Core.Host;
 
 namespace DaldeLia.App;
 
-/// <summary>The help text (DaldeLia-Hilfe.txt in the profile folder) in one window; a topic scrolls to
+/// <summary>The help text (DaldeLia-Hilfe.txt in the profile folder, else beside the program) in one window; a topic scrolls to
 /// its first line.</summary>
 internal sealed class HelpForm : Form
 {
@@ -24,6 +24,7 @@ internal sealed class HelpForm : Form
         };
         Controls.Add(_text);
         string path = Path.Combine(UserDataPath.ProfileDir, "DaldeLia-Hilfe.txt");
+        if (!File.Exists(path)) path = Path.Combine(AppContext.BaseDirectory, "DaldeLia-Hilfe.txt");   // the shipped text
         try { _text.Text = File.Exists(path) ? File.ReadAllText(path) : "No help text found: " + path; }
         catch (Exception ex) { _text.Text = "Help text not readable: " + path + "\r\n" + ex.Message; }
         KeyDown += (_, e) => { if (e.KeyCode == Keys.Escape) Close(); };
