@@ -95,6 +95,17 @@ public class MainFormTests
         Assert.Equal(new[] { null, "DUPE", "NEWCTY", null }, codes);
     }
 
+    /// <summary>The main window comes up at its saved width; computing the minimum width before the
+    /// form was laid out widened it at every start.</summary>
+    [Fact]
+    public void TheMainWindowStartsAtItsSavedWidth()
+    {
+        var settings = new AppSettings { OwnCall = "DL0TST", NoSave = true, WindowX = 100, WindowY = 50, WindowW = 1200, WindowH = 800 };
+        int width = 0;
+        LoggingTests.RunMain(settings, main => { if (!main.Visible) return false; width = main.Width; return true; });
+        Assert.Equal(1200, width);
+    }
+
     private sealed class PostToForm(Control form) : SynchronizationContext
     {
         public override void Post(SendOrPostCallback d, object? state) => form.BeginInvoke(d, state);

@@ -58,8 +58,8 @@ public class PropWindowTests
         rbn.Stop();
     }
 
-    /// <summary>With auto zoom on (the default) the map zooms in on the decoded calls' spots in the USA,
-    /// Japan and South Africa, and every spot stays on the map.</summary>
+    /// <summary>The map window opens wholly on the screen. With auto zoom on (the default) the map zooms in
+    /// on the decoded calls' spots in the USA, Japan and South Africa, and every spot stays on the map.</summary>
     [Fact]
     public void AutoZoomFitsTheSpotsAndKeepsThemOnTheMap()
     {
@@ -70,6 +70,9 @@ public class PropWindowTests
             Path.Combine(root, "qrz-standorte.json")) { GapMs = 0 };
         var f = new PropForm(new PropControllerConfig { DataRoot = root, Locator = "JN58TO", Call = "DL1AA",
             SsnUrl = "http://127.0.0.1:9/api/essn.json" }, loc);
+        using var owner = new Form();
+        f.FitToOwner(owner);                                     // placed as the main window opens it
+        Assert.True(Screen.FromControl(owner).WorkingArea.Contains(f.Bounds), f.Bounds + " off the screen");
         f.Show();
         f.AutoZoom = true;                                       // as the main window sets it (on by default)
         var now = DateTime.UtcNow;

@@ -71,6 +71,9 @@ internal sealed class CallListForm : Form
 
     public event Action<string>? GlobeClicked;
 
+    /// <summary>A new window for the form (Mono moves a shown form whose owner changes out of sight).</summary>
+    internal void RecreateWindow() => RecreateHandle();
+
     /// <summary>
     /// Null means the call is not in the list.
     /// </summary>

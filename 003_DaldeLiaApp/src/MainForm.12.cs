@@ -599,6 +599,7 @@ public sealed partial class MainForm : Form
             return;
         }
         _switchingOnlyCalls = true;
+        bool mono = Type.GetType("Mono.Runtime") != null;
         try
         {
             if (on)
@@ -623,8 +624,10 @@ public sealed partial class MainForm : Form
                 try
                 {
                     // Windows hides owned forms along with a minimized owner, so the list must be
-                    // unowned before the main window is minimized.
+                    // unowned before the main window is minimized. Mono moves a shown form whose
+                    // owner changes out of sight: there the list gets a new window after the change.
                     cf.Owner = null; // leave the main window's z-order group while the main window is minimized
+                    if (mono) cf.RecreateWindow();
                     if (cf.WindowState != FormWindowState.Normal) cf.WindowState = FormWindowState.Normal;
                     cf.Bounds = OnlyCallsBounds(cf);
                     WinGeo.Apply(cf, CallListOnlyGeometry(), "Call list (Calls only)");
@@ -677,6 +680,7 @@ public sealed partial class MainForm : Form
                     {
                         // Re-owning brings the list back into the main window's z-order group.
                         cfb.Owner = this;
+                        if (mono) cfb.RecreateWindow();
                         if (!_settings.CallListDocked) // docked: the docking below places it
                         {
                             cfb.Bounds = FullCallListBounds();

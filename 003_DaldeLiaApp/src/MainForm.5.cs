@@ -341,7 +341,9 @@ public sealed partial class MainForm : Form
 
     private void UpdateMinWidth()
     {
-        if (IsDisposed) return;
+        // An unlaid view (Mono lays the form out only when it is shown) would count the whole
+        // client width as fixed; Shown computes it again.
+        if (IsDisposed || _view.Width == 0) return;
         // MinimumSize is a window size, so the non-client border width is added back to the
         // client-based need.
         var borders = Width - ClientSize.Width;

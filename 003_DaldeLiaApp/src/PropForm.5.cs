@@ -80,8 +80,10 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         var box = LayoutPreset0998.ScaleBox(LayoutPreset0998.PropagationBox, new GeoRect(work.X, work.Y, work.Width, work.Height));
         StartPosition = FormStartPosition.Manual;
         // The preset box is scaled to the owner screen's working area and widened to the bar width
-        // and the minimum height before WindowPlaces.Fit.
-        Bounds = WindowPlaces.Fit(new Rectangle(box.Item1, box.Item2, Math.Max(need, box.Item3), Math.Max(S(MinH), box.Item4)));
+        // and the minimum height before WindowPlaces.Fit; the widened box moves left as far as it
+        // must to stay within the working area.
+        int w = Math.Max(need, box.Item3);
+        Bounds = WindowPlaces.Fit(new Rectangle(Math.Max(work.X, Math.Min(box.Item1, work.Right - w)), box.Item2, w, Math.Max(S(MinH), box.Item4)));
         LayoutPropBar();
     }
 
