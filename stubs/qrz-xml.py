@@ -5,11 +5,14 @@
 # hands out a session_id; ?id=<session_id>&callsign=<call>&prg answers. The table is a tab-separated
 # file with a header line naming QRZ's <Callsign> fields (call, fname, name, addr2, grid, dxcc, ...);
 # HamQTH's answer carries the same data under HamQTH's names.
-# Usage: qrz-xml.py <port> <user> <password> <stations.tsv>
+# Usage: qrz-xml.py <port> <user> <password> <stations.tsv> [subexp]
+#   subexp: the QRZ.com subscription reported at login, e.g. "Fri Dec 31 00:00:00 2027" for a subscriber;
+#   default "non-subscriber".
 import http.server, secrets, sys, urllib.parse
 from xml.sax.saxutils import escape
 
 port, user, password, table = int(sys.argv[1]), sys.argv[2], sys.argv[3], sys.argv[4]
+subexp = sys.argv[5] if len(sys.argv) > 5 else "non-subscriber"
 rows = [line.rstrip("\n").split("\t") for line in open(table, encoding="utf-8") if line.strip()]
 stations = {r[0].upper(): dict(zip(rows[0], r)) for r in rows[1:]}
 sessions = set()
@@ -23,7 +26,7 @@ def doc(inner):
             + inner + '</QRZDatabase>').encode("utf-8")
 
 def session(key=None, error=None):
-    return ("<Session>" + (f"<Key>{key}</Key><SubExp>non-subscriber</SubExp>" if key else "")
+    return ("<Session>" + (f"<Key>{key}</Key><SubExp>{escape(subexp)}</SubExp>" if key else "")
             + (f"<Error>{escape(error)}</Error>" if error else "") + "</Session>")
 
 def hamqth(inner):

@@ -4,6 +4,7 @@
 # QRZ.com logbook (/api), eQSL.cc (/qslcard/ImportADIF.cfm) and HamQTH (/qso_realtime.php). Accepted
 # QSOs (call, date, time, band, mode) are kept per service (Club Log's two paths share one log);
 # a QSO sent again is answered as that service answers a duplicate.
+# QRZ's ACTION=STATUS answers the logbook's callsign (the user, upper case) and the count of QSOs it holds.
 # Usage: qsl-services.py <port> <user> <password>   (the password doubles as API key and Club Log token)
 import http.server, json, re, sys, urllib.parse
 
@@ -76,6 +77,8 @@ class Handler(http.server.BaseHTTPRequestHandler):
         elif path.endswith("/api"):                               # QRZ.com logbook
             if f.get("KEY") != password:
                 body = "RESULT=AUTH&REASON=invalid+api+key"
+            elif f.get("ACTION") == "STATUS":
+                body = f"RESULT=OK&CALLSIGN={user.upper()}&COUNT={len(logs.get('qrz', ()))}"
             else:
                 new, dup = take("qrz", f.get("ADIF", ""))
                 body = f"RESULT=OK&LOGID={len(logs['qrz'])}&COUNT=1" if new else "RESULT=FAIL&REASON=Unable+to+add+QSO+to+database:+duplicate"

@@ -17,7 +17,7 @@
  * in real time at the selected rate. The signal comes from an I/Q WAV (stereo, left I / right Q, 16-bit or
  * float; centre from its LIST/INFO comment "Mitte=<Hz> Hz" or a "ZB_<kHz>kHz" file name), looped, shifted by
  * the difference between the recording's centre and the frequency the NCO actually tunes, resampled to the
- * output rate (linear interpolation up, boxcar average down) and scaled by RF and IF gain.
+ * output rate (Kaiser-windowed sinc, which leaves no images) and scaled by RF and IF gain.
  * Full scale at the A/D (after the RF attenuator) is reported as an unsolicited status 0x20 (overload).
  *
  * Environment:
@@ -60,6 +60,8 @@ enum { FT_OK = 0, FT_INVALID_HANDLE = 1, FT_DEVICE_NOT_FOUND = 2, FT_DEVICE_NOT_
 #define PAIRS 2048
 #define BLOCK (2 + 4 * PAIRS)
 #define RXCAP (1 << 20)
+#define HALF 32          /* taps each side of the resampling kernel (when not decimating) */
+#define NPHASE 2048      /* fractional positions of the kernel table */
 
 static const int rates[] = { 8138, 16276, 37793, 55556, 111111, 158730, 196078 };
 static const int rfgains[] = { 0, -10, -20, -30 };
@@ -90,9 +92,10 @@ typedef struct {
     long frames;
     int fs, bits, isfloat;
     double centre;
-    /* sampler state */
-    double pos, phase;
-    long k;
+    /* sampler state: input position, NCO phase at input frame 0, kernel table for one output rate */
+    double pos, phase, kernel_for;
+    float *table;
+    int half, ntaps;
     struct timespec due;
 } Dev;
 
@@ -296,34 +299,54 @@ static void control(Dev *d, const unsigned char *m, size_t len)
     else { note(d, "nak type %d item 0x%04X", type, item); push(d, nak, 2); }
 }
 
-/* One output sample: the recording shifted to the tuned frequency at the output rate. */
+static double bessel_i0(double x)
+{
+    double s = 1, t = 1;
+    for (int k = 1; k < 50 && t > 1e-12 * s; k++) { t *= (x / (2 * k)) * (x / (2 * k)); s += t; }
+    return s;
+}
+
+/* Kernel table for an output rate: cutoff 0.47 of the lower Nyquist, Kaiser beta 5.65, each fractional
+ * position (NPHASE + 1 rows, interpolated between) normalised to unity gain. */
+static void make_kernel(Dev *d, double rate)
+{
+    double r = rate / d->fs < 1 ? rate / d->fs : 1, fc = 0.47 * r;
+    d->half = (int)ceil(HALF / r);
+    d->ntaps = 2 * d->half;
+    free(d->table);
+    d->table = malloc(sizeof(float) * (NPHASE + 1) * d->ntaps);
+    for (int p = 0; p <= NPHASE; p++) {
+        double sum = 0, frac = (double)p / NPHASE;
+        float *row = d->table + (size_t)p * d->ntaps;
+        for (int k = 0; k < d->ntaps; k++) {
+            double x = k - d->half + 1 - frac, u = x / (d->half + 1);
+            double s = x == 0 ? 2 * fc : sin(2 * M_PI * fc * x) / (M_PI * x);
+            row[k] = (float)(s * bessel_i0(5.65 * sqrt(fmax(0, 1 - u * u))) / bessel_i0(5.65));
+            sum += row[k];
+        }
+        for (int k = 0; k < d->ntaps; k++) row[k] = (float)(row[k] / sum);
+    }
+    d->kernel_for = rate;
+}
+
+/* One output sample: the recording shifted to the tuned frequency (mixed at the input rate, dphi per
+ * frame, before the filter) and resampled to the output rate. */
 static void sample(Dev *d, double step, double dphi, double *I, double *Q)
 {
-    double i0, q0;
-    if (step <= 1) {
-        double i1, q1, f = d->pos - floor(d->pos);
-        long a = (long)d->pos % d->frames;
-        frame(d, a, &i0, &q0);
-        frame(d, (a + 1) % d->frames, &i1, &q1);
-        i0 += f * (i1 - i0); q0 += f * (q1 - q0);
-        double c = cos(d->phase), s = sin(d->phase);
-        *I = i0 * c - q0 * s; *Q = i0 * s + q0 * c;
-        d->phase += dphi * step;
-        d->pos += step;
-        d->k = (long)ceil(d->pos);
-    } else {
-        double si = 0, sq = 0;
-        int cnt = 0;
-        for (d->pos += step; d->k < d->pos; d->k++, cnt++) {
-            frame(d, d->k % d->frames, &i0, &q0);
-            double c = cos(d->phase), s = sin(d->phase);
-            si += i0 * c - q0 * s; sq += i0 * s + q0 * c;
-            d->phase += dphi;
-        }
-        *I = cnt ? si / cnt : 0; *Q = cnt ? sq / cnt : 0;
+    long i0 = (long)floor(d->pos), k = i0 - d->half + 1;
+    double fp = (d->pos - i0) * NPHASE, a = fp - (int)fp;   /* between two kernel rows */
+    const float *h = d->table + (size_t)(int)fp * d->ntaps, *h1 = h + d->ntaps;
+    double th = d->phase + dphi * k, c = cos(th), s = sin(th), wc = cos(dphi), ws = sin(dphi), si = 0, sq = 0;
+    for (int j = 0; j < d->ntaps; j++, k++) {
+        double i, q, t;
+        frame(d, (k % d->frames + d->frames) % d->frames, &i, &q);
+        double hj = h[j] + a * (h1[j] - h[j]);
+        si += hj * (i * c - q * s); sq += hj * (i * s + q * c);
+        t = c * wc - s * ws; s = c * ws + s * wc; c = t;
     }
-    d->phase = fmod(d->phase, 2 * M_PI);
-    if (d->pos >= d->frames) { d->pos -= d->frames; d->k -= d->frames; }
+    *I = si; *Q = sq;
+    d->pos += step;
+    if (d->pos >= d->frames) { d->pos -= d->frames; d->phase = fmod(d->phase + dphi * d->frames, 2 * M_PI); }
 }
 
 static void *stream(void *arg)
@@ -351,6 +374,7 @@ static void *stream(void *arg)
         }
         if (late > 0.5) d->due = now;   /* fell behind: no catch-up burst */
         double rate = output_rate(d), step = d->fs / rate;
+        if (d->kernel_for != rate) make_kernel(d, rate);
         double dphi = -2 * M_PI * (tuned_hz(d) - d->centre) / d->fs;
         double gain = pow(10, (d->rf_db + d->if_db) / 20.0), atten = pow(10, d->rf_db / 20.0);
         int over = 0;
@@ -379,6 +403,7 @@ static void *stream(void *arg)
 static void release(Dev *d)
 {
     if (d->map) munmap(d->map, d->maplen);
+    free(d->table);
     if (d->log) fclose(d->log);
     free(d->rx);
     free(d);

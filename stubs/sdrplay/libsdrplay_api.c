@@ -12,7 +12,7 @@
  * real time at the device rate (fsHz, divided by the decimation factor when decimation is enabled). The
  * signal comes from an I/Q WAV (stereo, left I / right Q, 16-bit or float; centre from its LIST/INFO
  * comment "Mitte=<Hz> Hz" or a "ZB_<kHz>kHz" file name), looped, interpolated to the device rate
- * (windowed sinc) and shifted by the difference between the recording's centre and the tuned rfHz.
+ * (Kaiser-windowed sinc) and shifted by the difference between the recording's centre and the tuned rfHz.
  * Its level follows the gain: full scale in the recording reaches the A/D at full scale when gain
  * reduction plus LNA reduction (the RSP1's LNA table of the band) is 30 dB. Beyond full scale the A/D
  * clips and a power overload event is raised (detected, later corrected), each awaiting its acknowledge.
@@ -128,7 +128,7 @@ _Static_assert(sizeof(sdrplay_api_ControlParamsT) == 32, "ControlParamsT");
 
 #define PKT 1008
 #define REF_DB 30.0     /* total gain reduction at which the recording's full scale is the A/D's full scale */
-#define TAPS 8          /* interpolation kernel half-width in recording samples */
+#define TAPS 32         /* interpolation kernel half-width in recording samples */
 #define KRES 512        /* kernel table points per recording sample */
 
 typedef struct {
@@ -239,12 +239,14 @@ static void frame(const Dev *d, long i, double *I, double *Q)
     }
 }
 
-/* Lanczos kernel sinc(x) sinc(x/TAPS) on |x| < TAPS. */
+/* Kaiser-windowed sinc (beta 8, cutoff 0.45 of the recording's rate) on |x| < TAPS. */
+static double bessel_i0(double x) { double s = 1, t = 1; for (int k = 1; k < 40; k++) { t *= x / (2 * k); t *= x / (2 * k); s += t; } return s; }
 static void make_kernel(Dev *d)
 {
+    const double c = 0.90, beta = 8.0;
     for (int i = 0; i <= TAPS * KRES; i++) {
-        double x = (double)i / KRES, a = M_PI * x, b = a / TAPS;
-        d->kernel[i] = i == 0 ? 1 : i == TAPS * KRES ? 0 : sin(a) / a * sin(b) / b;
+        double x = (double)i / KRES, a = M_PI * c * x, u = x / TAPS;
+        d->kernel[i] = i == TAPS * KRES ? 0 : (i == 0 ? c : c * sin(a) / a) * bessel_i0(beta * sqrt(1 - u * u)) / bessel_i0(beta);
     }
 }
 
