@@ -40,6 +40,7 @@
 #include <unistd.h>
 #include <sys/mman.h>
 #include <sys/stat.h>
+#include "../kaiser.h"
 
 typedef uint32_t DWORD;
 typedef uint32_t ULONG;
@@ -299,13 +300,6 @@ static void control(Dev *d, const unsigned char *m, size_t len)
     else { note(d, "nak type %d item 0x%04X", type, item); push(d, nak, 2); }
 }
 
-static double bessel_i0(double x)
-{
-    double s = 1, t = 1;
-    for (int k = 1; k < 50 && t > 1e-12 * s; k++) { t *= (x / (2 * k)) * (x / (2 * k)); s += t; }
-    return s;
-}
-
 /* Kernel table for an output rate: cutoff 0.47 of the lower Nyquist, Kaiser beta 5.65, each fractional
  * position (NPHASE + 1 rows, interpolated between) normalised to unity gain. */
 static void make_kernel(Dev *d, double rate)
@@ -314,18 +308,7 @@ static void make_kernel(Dev *d, double rate)
     d->half = (int)ceil(HALF / r);
     d->ntaps = 2 * d->half;
     free(d->table);
-    d->table = malloc(sizeof(float) * (NPHASE + 1) * d->ntaps);
-    for (int p = 0; p <= NPHASE; p++) {
-        double sum = 0, frac = (double)p / NPHASE;
-        float *row = d->table + (size_t)p * d->ntaps;
-        for (int k = 0; k < d->ntaps; k++) {
-            double x = k - d->half + 1 - frac, u = x / (d->half + 1);
-            double s = x == 0 ? 2 * fc : sin(2 * M_PI * fc * x) / (M_PI * x);
-            row[k] = (float)(s * bessel_i0(5.65 * sqrt(fmax(0, 1 - u * u))) / bessel_i0(5.65));
-            sum += row[k];
-        }
-        for (int k = 0; k < d->ntaps; k++) row[k] = (float)(row[k] / sum);
-    }
+    d->table = kaiser_table(NPHASE, d->half, fc);
     d->kernel_for = rate;
 }
 

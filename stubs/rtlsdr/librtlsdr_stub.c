@@ -27,6 +27,7 @@
 #include <strings.h>
 #include <time.h>
 #include <unistd.h>
+#include "../kaiser.h"
 
 #define XTAL 28800000.0
 #define HALF 32          /* taps each side of the interpolation kernel (when not decimating) */
@@ -247,13 +248,6 @@ int rtlsdr_set_agc_mode(rtlsdr_dev_t *d, int on) { if (!d) return -1; d->agc = o
 
 int rtlsdr_reset_buffer(rtlsdr_dev_t *d) { return d ? 0 : -1; }
 
-static double bessel_i0(double x)
-{
-    double s = 1, t = 1;
-    for (int k = 1; k < 50 && t > 1e-12 * s; k++) { t *= (x / (2 * k)) * (x / (2 * k)); s += t; }
-    return s;
-}
-
 /* Kernel table for the current rate pair: cutoff 0.47 of the lower Nyquist, Kaiser beta 5.65, each
  * fractional position normalised to unity gain. */
 static void make_kernel(rtlsdr_dev_t *d)
@@ -262,18 +256,7 @@ static void make_kernel(rtlsdr_dev_t *d)
     d->half = (int)ceil(HALF / r);
     d->ntaps = 2 * d->half;
     free(d->table);
-    d->table = malloc(sizeof(float) * NPHASE * d->ntaps);
-    for (int p = 0; p < NPHASE; p++) {
-        double sum = 0, frac = (double)p / NPHASE;
-        float *row = d->table + (size_t)p * d->ntaps;
-        for (int k = 0; k < d->ntaps; k++) {
-            double x = k - d->half + 1 - frac, u = x / (d->half + 1);
-            double s = x == 0 ? 2 * fc : sin(2 * M_PI * fc * x) / (M_PI * x);
-            row[k] = (float)(s * bessel_i0(5.65 * sqrt(fmax(0, 1 - u * u))) / bessel_i0(5.65));
-            sum += row[k];
-        }
-        for (int k = 0; k < d->ntaps; k++) row[k] = (float)(row[k] / sum);
-    }
+    d->table = kaiser_table(NPHASE, d->half, fc);
     d->step = d->wav_rate / d->rate;
     d->kernel_for = d->rate;
     d->t = d->half;                      /* zeros before the first frame fill the kernel's left half */

@@ -38,6 +38,7 @@
 #include <strings.h>
 #include <time.h>
 #include <fcntl.h>
+#include "../kaiser.h"
 #include <unistd.h>
 #include <sys/mman.h>
 #include <sys/stat.h>
@@ -240,7 +241,6 @@ static void frame(const Dev *d, long i, double *I, double *Q)
 }
 
 /* Kaiser-windowed sinc (beta 8, cutoff 0.45 of the recording's rate) on |x| < TAPS. */
-static double bessel_i0(double x) { double s = 1, t = 1; for (int k = 1; k < 40; k++) { t *= x / (2 * k); t *= x / (2 * k); s += t; } return s; }
 static void make_kernel(Dev *d)
 {
     const double c = 0.90, beta = 8.0;
