@@ -41,6 +41,7 @@
 #include <sys/mman.h>
 #include <sys/stat.h>
 #include "../kaiser.h"
+#include "../iqwav.h"
 
 typedef uint32_t DWORD;
 typedef uint32_t ULONG;
@@ -87,12 +88,7 @@ typedef struct {
     int rf_db, if_db, rate, running;
     double told_clock, true_clock;
     /* the recording */
-    unsigned char *map;
-    size_t maplen;
-    const unsigned char *data;
-    long frames;
-    int fs, bits, isfloat;
-    double centre;
+    IqWav wav;
     /* sampler state: input position, NCO phase at input frame 0, kernel table for one output rate */
     double pos, phase, kernel_for;
     float *table;
@@ -101,88 +97,6 @@ typedef struct {
 } Dev;
 
 static Dev *g_dev;
-
-/* ---- the I/Q recording ---------------------------------------------------------------------- */
-
-static uint32_t le32(const unsigned char *p) { return p[0] | p[1] << 8 | p[2] << 16 | (uint32_t)p[3] << 24; }
-static uint64_t le64(const unsigned char *p) { return le32(p) | (uint64_t)le32(p + 4) << 32; }
-
-static int open_wav(Dev *d, const char *path)
-{
-    int fd = open(path, O_RDONLY);
-    struct stat st;
-    if (fd < 0) return 0;
-    if (fstat(fd, &st) != 0 || st.st_size < 44) { close(fd); return 0; }
-    d->maplen = (size_t)st.st_size;
-    d->map = mmap(NULL, d->maplen, PROT_READ, MAP_PRIVATE, fd, 0);
-    close(fd);
-    if (d->map == MAP_FAILED) { d->map = NULL; return 0; }
-    const unsigned char *m = d->map;
-    if ((memcmp(m, "RIFF", 4) && memcmp(m, "RF64", 4)) || memcmp(m + 8, "WAVE", 4)) return 0;
-    uint64_t ds64data = 0, datalen = 0;
-    int channels = 0, tag = 0;
-    d->centre = -1;
-    for (size_t o = 12; o + 8 <= d->maplen;) {
-        uint64_t size = le32(m + o + 4);
-        const unsigned char *b = m + o + 8;
-        size_t avail = d->maplen - o - 8;
-        if (!memcmp(m + o, "ds64", 4) && avail >= 16) ds64data = le64(b + 8);
-        else if (!memcmp(m + o, "fmt ", 4) && avail >= 16) {
-            tag = b[0] | b[1] << 8;
-            channels = b[2] | b[3] << 8;
-            d->fs = (int)le32(b + 4);
-            d->bits = b[14] | b[15] << 8;
-            if (tag == 0xFFFE && avail >= 26) tag = b[24] | b[25] << 8;   /* WAVE_FORMAT_EXTENSIBLE sub-format */
-        } else if (!memcmp(m + o, "LIST", 4)) {
-            size_t n = size < avail ? (size_t)size : avail;
-            for (size_t i = 0; i + 6 < n; i++) {
-                const char *s = (const char *)b + i;
-                if (!strncmp(s, "Mitte=", 6) || (i + 7 < n && !strncmp(s, "Middle=", 7))) {
-                    d->centre = strtod(strchr(s, '=') + 1, NULL);
-                    break;
-                }
-            }
-        } else if (!memcmp(m + o, "data", 4)) {
-            d->data = b;
-            datalen = size == 0xFFFFFFFFu && ds64data ? ds64data : size;
-            if (datalen > avail) datalen = avail;   /* a recording still being written */
-            break;
-        }
-        o += 8 + size + (size & 1);
-    }
-    d->isfloat = tag == 3;
-    if (!d->data || channels != 2 || d->fs <= 0 || !((tag == 1 && d->bits == 16) || (tag == 3 && d->bits == 32)))
-        return 0;
-    d->frames = (long)(datalen / (uint64_t)(2 * d->bits / 8));
-    if (d->centre < 0) {
-        /* "ZB_14074.0kHz_96000Hz_..." */
-        const char *base = strrchr(path, '/');
-        const char *z = strstr(base ? base : path, "ZB_");
-        d->centre = 0;
-        if (z) {
-            char num[32];
-            size_t n = 0;
-            for (z += 3; n < sizeof num - 1 && (z[n] == '.' || z[n] == ',' || (z[n] >= '0' && z[n] <= '9')); n++)
-                num[n] = z[n] == ',' ? '.' : z[n];
-            num[n] = 0;
-            if (n && !strncasecmp(z + n, "kHz", 3)) d->centre = strtod(num, NULL) * 1e3;
-        }
-    }
-    return d->frames > 0;
-}
-
-static void frame(const Dev *d, long i, double *I, double *Q)
-{
-    if (d->isfloat) {
-        float v[2];
-        memcpy(v, d->data + (size_t)i * 8, 8);
-        *I = v[0]; *Q = v[1];
-    } else {
-        const unsigned char *p = d->data + (size_t)i * 4;
-        *I = (int16_t)(p[0] | p[1] << 8) / 32768.0;
-        *Q = (int16_t)(p[2] | p[3] << 8) / 32768.0;
-    }
-}
 
 /* ---- the radio ---------------------------------------------------------------------------------- */
 
@@ -304,7 +218,7 @@ static void control(Dev *d, const unsigned char *m, size_t len)
  * position (NPHASE + 1 rows, interpolated between) normalised to unity gain. */
 static void make_kernel(Dev *d, double rate)
 {
-    double r = rate / d->fs < 1 ? rate / d->fs : 1, fc = 0.47 * r;
+    double r = rate / d->wav.fs < 1 ? rate / d->wav.fs : 1, fc = 0.47 * r;
     d->half = (int)ceil(HALF / r);
     d->ntaps = 2 * d->half;
     free(d->table);
@@ -322,14 +236,14 @@ static void sample(Dev *d, double step, double dphi, double *I, double *Q)
     double th = d->phase + dphi * k, c = cos(th), s = sin(th), wc = cos(dphi), ws = sin(dphi), si = 0, sq = 0;
     for (int j = 0; j < d->ntaps; j++, k++) {
         double i, q, t;
-        frame(d, (k % d->frames + d->frames) % d->frames, &i, &q);
+        iqwav_frame(&d->wav, k, &i, &q);
         double hj = h[j] + a * (h1[j] - h[j]);
         si += hj * (i * c - q * s); sq += hj * (i * s + q * c);
         t = c * wc - s * ws; s = c * ws + s * wc; c = t;
     }
     *I = si; *Q = sq;
     d->pos += step;
-    if (d->pos >= d->frames) { d->pos -= d->frames; d->phase = fmod(d->phase + dphi * d->frames, 2 * M_PI); }
+    if (d->pos >= d->wav.frames) { d->pos -= d->wav.frames; d->phase = fmod(d->phase + dphi * d->wav.frames, 2 * M_PI); }
 }
 
 static void *stream(void *arg)
@@ -356,9 +270,9 @@ static void *stream(void *arg)
             continue;
         }
         if (late > 0.5) d->due = now;   /* fell behind: no catch-up burst */
-        double rate = output_rate(d), step = d->fs / rate;
+        double rate = output_rate(d), step = d->wav.fs / rate;
         if (d->kernel_for != rate) make_kernel(d, rate);
-        double dphi = -2 * M_PI * (tuned_hz(d) - d->centre) / d->fs;
+        double dphi = -2 * M_PI * (tuned_hz(d) - d->wav.centre) / d->wav.fs;
         double gain = pow(10, (d->rf_db + d->if_db) / 20.0), atten = pow(10, d->rf_db / 20.0);
         int over = 0;
         blk[0] = 0x00; blk[1] = 0x80;
@@ -385,7 +299,7 @@ static void *stream(void *arg)
 
 static void release(Dev *d)
 {
-    if (d->map) munmap(d->map, d->maplen);
+    iqwav_close(&d->wav);
     free(d->table);
     if (d->log) fclose(d->log);
     free(d->rx);
@@ -405,7 +319,7 @@ FT_STATUS FT_OpenEx(PVOID pArg1, DWORD Flags, FT_HANDLE *pHandle)
     snprintf(d->serial, sizeof d->serial, "%s", ser && *ser ? ser : "SQ000001");
     int match = (Flags == FT_OPEN_BY_DESCRIPTION && !strcmp(pArg1, "SDR-IQ"))
              || (Flags == FT_OPEN_BY_SERIAL_NUMBER && !strcmp(pArg1, d->serial));
-    if (!match || !open_wav(d, iq)) { release(d); return FT_DEVICE_NOT_FOUND; }
+    if (!match || !iqwav_open(&d->wav, iq)) { release(d); return FT_DEVICE_NOT_FOUND; }
     if (__atomic_load_n(&g_dev, __ATOMIC_SEQ_CST)) { release(d); return FT_DEVICE_NOT_OPENED; }   /* in use */
     d->rx = malloc(RXCAP);
     d->true_clock = clk && *clk ? strtod(clk, NULL) : NOMINAL_CLOCK;

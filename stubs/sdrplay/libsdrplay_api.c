@@ -39,6 +39,7 @@
 #include <time.h>
 #include <fcntl.h>
 #include "../kaiser.h"
+#include "../iqwav.h"
 #include <unistd.h>
 #include <sys/mman.h>
 #include <sys/stat.h>
@@ -147,12 +148,8 @@ typedef struct {
     int gr, lna, agc, agc_gr, grChanged, rfChanged, overload, await_ack, gap;
     double agc_acc;
     /* the recording */
-    unsigned char *map;
-    size_t maplen;
-    const unsigned char *data;
-    long frames;
-    int fs, bits, isfloat;
-    double centre, kernel[TAPS * KRES + 1];
+    IqWav wav;
+    double kernel[TAPS * KRES + 1];
     /* sampler state */
     double pos, pr, pi;
     unsigned int sampleNum;
@@ -162,83 +159,6 @@ static Dev g;
 static int g_open;
 static pthread_mutex_t g_api = PTHREAD_MUTEX_INITIALIZER;
 static const int lna_rsp1[3][4] = { { 0, 24, 19, 43 }, { 0, 7, 19, 26 }, { 0, 5, 19, 24 } };   /* <420, <1000, else MHz */
-
-static uint32_t le32(const unsigned char *p) { return p[0] | p[1] << 8 | p[2] << 16 | (uint32_t)p[3] << 24; }
-static uint64_t le64(const unsigned char *p) { return le32(p) | (uint64_t)le32(p + 4) << 32; }
-
-static int open_wav(Dev *d, const char *path)
-{
-    int fd = open(path, O_RDONLY);
-    struct stat st;
-    if (fd < 0) return 0;
-    if (fstat(fd, &st) != 0 || st.st_size < 44) { close(fd); return 0; }
-    d->maplen = (size_t)st.st_size;
-    d->map = mmap(NULL, d->maplen, PROT_READ, MAP_PRIVATE, fd, 0);
-    close(fd);
-    if (d->map == MAP_FAILED) { d->map = NULL; return 0; }
-    const unsigned char *m = d->map;
-    if ((memcmp(m, "RIFF", 4) && memcmp(m, "RF64", 4)) || memcmp(m + 8, "WAVE", 4)) return 0;
-    uint64_t ds64data = 0, datalen = 0;
-    int channels = 0, tag = 0;
-    d->centre = -1;
-    for (size_t o = 12; o + 8 <= d->maplen;) {
-        uint64_t size = le32(m + o + 4);
-        const unsigned char *b = m + o + 8;
-        size_t avail = d->maplen - o - 8;
-        if (!memcmp(m + o, "ds64", 4) && avail >= 16) ds64data = le64(b + 8);
-        else if (!memcmp(m + o, "fmt ", 4) && avail >= 16) {
-            tag = b[0] | b[1] << 8;
-            channels = b[2] | b[3] << 8;
-            d->fs = (int)le32(b + 4);
-            d->bits = b[14] | b[15] << 8;
-            if (tag == 0xFFFE && avail >= 26) tag = b[24] | b[25] << 8;   /* WAVE_FORMAT_EXTENSIBLE sub-format */
-        } else if (!memcmp(m + o, "LIST", 4)) {
-            size_t n = size < avail ? (size_t)size : avail;
-            for (size_t i = 0; i + 6 < n; i++)
-                if (!strncmp((const char *)b + i, "Mitte=", 6)) { d->centre = strtod((const char *)b + i + 6, NULL); break; }
-        } else if (!memcmp(m + o, "data", 4)) {
-            d->data = b;
-            datalen = size == 0xFFFFFFFFu && ds64data ? ds64data : size;
-            if (datalen > avail) datalen = avail;   /* a recording still being written */
-            break;
-        }
-        o += 8 + size + (size & 1);
-    }
-    d->isfloat = tag == 3;
-    if (!d->data || channels != 2 || d->fs <= 0 || !((tag == 1 && d->bits == 16) || (tag == 3 && d->bits == 32)))
-        return 0;
-    d->frames = (long)(datalen / (uint64_t)(2 * d->bits / 8));
-    if (d->centre < 0) {
-        /* "ZB_14074.0kHz_96000Hz_..." */
-        const char *base = strrchr(path, '/');
-        const char *z = strstr(base ? base : path, "ZB_");
-        d->centre = 0;
-        if (z) {
-            char num[32];
-            size_t n = 0;
-            for (z += 3; n < sizeof num - 1 && (z[n] == '.' || z[n] == ',' || (z[n] >= '0' && z[n] <= '9')); n++)
-                num[n] = z[n] == ',' ? '.' : z[n];
-            num[n] = 0;
-            if (n && !strncasecmp(z + n, "kHz", 3)) d->centre = strtod(num, NULL) * 1e3;
-        }
-    }
-    return d->frames > 2 * TAPS;
-}
-
-static void frame(const Dev *d, long i, double *I, double *Q)
-{
-    i %= d->frames;
-    if (i < 0) i += d->frames;
-    if (d->isfloat) {
-        float v[2];
-        memcpy(v, d->data + (size_t)i * 8, 8);
-        *I = v[0]; *Q = v[1];
-    } else {
-        const unsigned char *p = d->data + (size_t)i * 4;
-        *I = (int16_t)(p[0] | p[1] << 8) / 32768.0;
-        *Q = (int16_t)(p[2] | p[3] << 8) / 32768.0;
-    }
-}
 
 /* Kaiser-windowed sinc (beta 8, cutoff 0.45 of the recording's rate) on |x| < TAPS. */
 static void make_kernel(Dev *d)
@@ -264,7 +184,7 @@ static void at(const Dev *d, double pos, double *I, double *Q)
     double si = 0, sq = 0;
     for (long k = k0 - TAPS + 1; k <= k0 + TAPS; k++) {
         double i, q, w = kern(d, pos - k);
-        frame(d, k, &i, &q);
+        iqwav_frame(&d->wav, k, &i, &q);
         si += w * i; sq += w * q;
     }
     *I = si; *Q = sq;
@@ -311,7 +231,7 @@ static void *stream(void *arg)
             continue;
         }
         if (late > 0.5) { due = now; d->gap = 1; }   /* fell behind: samples are lost, the stream restarts */
-        double step = d->fs / d->rate, w = -2 * M_PI * (d->rf - d->centre) / d->rate;
+        double step = d->wav.fs / d->rate, w = -2 * M_PI * (d->rf - d->wav.centre) / d->rate;
         double cr = cos(w), ci = sin(w), sum2 = 0;
         int gr = d->agc ? d->agc_gr : d->gr;
         double gain = pow(10, (REF_DB - gr - lna_gr(d)) / 20.0);
@@ -323,7 +243,7 @@ static void *stream(void *arg)
             double t = d->pr * cr - d->pi * ci;
             d->pi = d->pr * ci + d->pi * cr; d->pr = t;
             d->pos += step;
-            if (d->pos >= d->frames) d->pos -= d->frames;
+            if (d->pos >= d->wav.frames) d->pos -= d->wav.frames;
             sum2 += yi * yi + yq * yq;
             if (fabs(yi) >= 1 || fabs(yq) >= 1) clipped = 1;
             long vi = lround(yi * 32767), vq = lround(yq * 32767);
@@ -396,12 +316,6 @@ static void defaults(Dev *d)
     d->params.rxChannelB = NULL;
 }
 
-static void release_wav(Dev *d)
-{
-    if (d->map) munmap(d->map, d->maplen);
-    d->map = NULL; d->data = NULL; d->frames = 0;
-}
-
 /* ---- API ----------------------------------------------------------------------------------------- */
 
 sdrplay_api_ErrT sdrplay_api_Open(void) { g_open = 1; return sdrplay_api_Success; }
@@ -432,8 +346,8 @@ sdrplay_api_ErrT sdrplay_api_GetDevices(sdrplay_api_DeviceT *devices, unsigned i
     *numDevs = 0;
     const char *iq = getenv("SDRPLAY_STUB_IQ"), *ser = getenv("SDRPLAY_STUB_SERIAL");
     if (g.selected) return sdrplay_api_Success;   /* a selected device is no longer listed */
-    release_wav(&g);
-    if (!iq || !*iq || maxDevs < 1 || !open_wav(&g, iq)) { release_wav(&g); return sdrplay_api_Success; }
+    iqwav_close(&g.wav);
+    if (!iq || !*iq || maxDevs < 1 || !iqwav_open(&g.wav, iq) || g.wav.frames <= 2 * TAPS) { iqwav_close(&g.wav); return sdrplay_api_Success; }
     memset(devices, 0, sizeof *devices);
     snprintf(devices->SerNo, sizeof devices->SerNo, "%s", ser && *ser ? ser : "1600000001");
     devices->hwVer = 1;
@@ -446,7 +360,7 @@ sdrplay_api_ErrT sdrplay_api_GetDevices(sdrplay_api_DeviceT *devices, unsigned i
 
 sdrplay_api_ErrT sdrplay_api_SelectDevice(sdrplay_api_DeviceT *device)
 {
-    if (!device || device->dev != &g || !g.data) return sdrplay_api_InvalidParam;
+    if (!device || device->dev != &g || !g.wav.data) return sdrplay_api_InvalidParam;
     if (g.selected) return sdrplay_api_Fail;
     pthread_mutex_init(&g.mu, NULL);
     defaults(&g);
@@ -464,7 +378,7 @@ sdrplay_api_ErrT sdrplay_api_ReleaseDevice(sdrplay_api_DeviceT *device)
     if (g.log) fclose(g.log);
     g.log = NULL;
     g.selected = 0;
-    release_wav(&g);
+    iqwav_close(&g.wav);
     return sdrplay_api_Success;
 }
 
