@@ -76,8 +76,10 @@ public class PropWindowTests
         f.Show();
         f.AutoZoom = true;                                       // as the main window sets it (on by default)
         var now = DateTime.UtcNow;
-        f.SetSpots(grids.Keys.Select(c => (c, 14_025_000.0, now, true, true)).ToList(), 10);
-        PumpUntil(() => f.TestVisibleCalls().Count == 3, 10);
+        var spots = grids.Keys.Select(c => (c, 14_025_000.0, now, true, true)).ToList();
+        // Pushed again while waiting, as the main window's timer does: a rebuild that started before
+        // the last call was located may finish last.
+        PumpUntil(() => { f.SetSpots(spots, 10); return f.TestVisibleCalls().Count == 3; }, 10);
         f.TestAutoTick();
         Assert.True(f.TestView.Z > 1.0001, "no zoom");
         foreach (var call in grids.Keys)
