@@ -106,6 +106,50 @@ public class MainFormTests
         Assert.Equal(1200, width);
     }
 
+    /// <summary>From a fresh start the main window stands flush right of the call list (factory layout),
+    /// and follows the list when it moves.</summary>
+    [Fact]
+    public void TheMainWindowStandsFlushRightOfTheCallListAndFollowsIt()
+    {
+        var settings = new AppSettings { OwnCall = "DL0TST", NoSave = true };
+        var gaps = new List<int>();
+        int ticks = 0;
+        LoggingTests.RunMain(settings, main =>
+        {
+            if (Application.OpenForms.OfType<CallListForm>().FirstOrDefault() is not { Visible: true } list || !main.Visible) return false;
+            // Docking is armed a moment after the start: wait up to 5 s for each place.
+            if (main.Left != list.Right && ++ticks < 25) return false;
+            gaps.Add(main.Left - list.Right);
+            ticks = 0;
+            list.Location = new System.Drawing.Point(list.Left + 60, list.Top + 40);
+            return gaps.Count == 2;
+        });
+        Assert.Equal(new[] { 0, 0 }, gaps);
+    }
+
+    /// <summary>A restart places the windows where the last run saved them: the saved main window
+    /// neither grows nor moves from one start to the next.</summary>
+    [Fact]
+    public void TheSavedWindowPlacesSurviveARestart()
+    {
+        AppSettings.DirOverride = Path.Combine(Path.GetTempPath(), "restart-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var saved = new List<string>();
+            for (int run = 0; run < 2; run++)
+            {
+                var settings = AppSettings.Load();
+                (settings.OwnCall, settings.MyLocator) = ("DL0TST", "JO62QM");
+                int ticks = 0;
+                LoggingTests.RunMain(settings, main => main.Visible && ++ticks > 10);
+                var s = AppSettings.Load();
+                saved.Add(string.Join(",", s.WindowFrame!) + " / " + string.Join(",", s.CallListFrame!));
+            }
+            Assert.Equal(saved[0], saved[1]);
+        }
+        finally { AppSettings.DirOverride = null; }
+    }
+
     private sealed class PostToForm(Control form) : SynchronizationContext
     {
         public override void Post(SendOrPostCallback d, object? state) => form.BeginInvoke(d, state);

@@ -43,10 +43,12 @@ internal static class WinGeo
 
     private static Rectangle R(GeoRect g) => new(g.X, g.Y, g.W, g.H);
 
-    /// <summary>Visible frame incl. borders (DWM) – null without a handle or on platforms without it.</summary>
+    /// <summary>Visible frame incl. borders (DWM) – null without a handle. Mono draws no invisible
+    /// resize borders: off Windows the frame is the bounds.</summary>
     public static GeoRect? Frame(Form f)
     {
-        if (!f.IsHandleCreated || !OperatingSystem.IsWindows()) return null;
+        if (!f.IsHandleCreated) return null;
+        if (!OperatingSystem.IsWindows()) return G(f.Bounds);
         try
         {
             // Any nonzero HRESULT counts as failure and gives null.

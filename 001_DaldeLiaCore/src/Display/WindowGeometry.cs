@@ -13,6 +13,8 @@ public readonly record struct FrameInsets(int L, int T, int R, int B)
     /// <summary>Geschätzte Rand-Insets: T == 0; L/R/B = 7 Px bei 96 DPI, mit der DPI skaliert.</summary>
     public static FrameInsets Estimate(int dpi)
     {
+        // Off Windows the frame is the window's bounds (no invisible resize borders): no insets.
+        if (!OperatingSystem.IsWindows()) return default;
         // At 144 DPI this gives round(7·1.5) = 11 px; DPI below 96 is treated as 96.
         var f = (int)Math.Round(7.0 * Math.Max(96, dpi) / 96);
         return new FrameInsets(f, 0, f, f);
