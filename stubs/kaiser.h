@@ -1,6 +1,10 @@
-/* Kaiser-windowed sinc kernel table shared by the SDR stand-ins' resamplers. */
+/* Kaiser-windowed sinc kernel table shared by the SDR stand-ins' resamplers. Beta 12.26 puts the stop
+ * band about 120 dB down, below what a 16-bit output can show, so no image is left to find. */
 #include <math.h>
 #include <stdlib.h>
+
+#define HALF 69          /* taps each side of the kernel (when not decimating): at beta 12.26 a transition
+                          * about 0.06 of the input rate wide around the cutoff */
 
 static double bessel_i0(double x)
 {
@@ -10,7 +14,7 @@ static double bessel_i0(double x)
 }
 
 /* nphase + 1 rows (fractional positions p / nphase) of 2 * half taps: cutoff fc (of the input rate),
- * Kaiser beta 5.65, each row normalised to unity gain. */
+ * Kaiser beta 12.26, each row normalised to unity gain. */
 static float *kaiser_table(int nphase, int half, double fc)
 {
     int ntaps = 2 * half;
@@ -21,7 +25,7 @@ static float *kaiser_table(int nphase, int half, double fc)
         for (int k = 0; k < ntaps; k++) {
             double x = k - half + 1 - frac, u = x / (half + 1);
             double s = x == 0 ? 2 * fc : sin(2 * M_PI * fc * x) / (M_PI * x);
-            row[k] = (float)(s * bessel_i0(5.65 * sqrt(fmax(0, 1 - u * u))) / bessel_i0(5.65));
+            row[k] = (float)(s * bessel_i0(12.26 * sqrt(fmax(0, 1 - u * u))) / bessel_i0(12.26));
             sum += row[k];
         }
         for (int k = 0; k < ntaps; k++) row[k] = (float)(row[k] / sum);

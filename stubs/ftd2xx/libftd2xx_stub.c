@@ -62,7 +62,6 @@ enum { FT_OK = 0, FT_INVALID_HANDLE = 1, FT_DEVICE_NOT_FOUND = 2, FT_DEVICE_NOT_
 #define PAIRS 2048
 #define BLOCK (2 + 4 * PAIRS)
 #define RXCAP (1 << 20)
-#define HALF 32          /* taps each side of the resampling kernel (when not decimating) */
 #define NPHASE 2048      /* fractional positions of the kernel table */
 
 static const int rates[] = { 8138, 16276, 37793, 55556, 111111, 158730, 196078 };
@@ -214,7 +213,7 @@ static void control(Dev *d, const unsigned char *m, size_t len)
     else { note(d, "nak type %d item 0x%04X", type, item); push(d, nak, 2); }
 }
 
-/* Kernel table for an output rate: cutoff 0.47 of the lower Nyquist, Kaiser beta 5.65, each fractional
+/* Kernel table for an output rate: cutoff 0.47 of the lower Nyquist, Kaiser beta 12.26, each fractional
  * position (NPHASE + 1 rows, interpolated between) normalised to unity gain. */
 static void make_kernel(Dev *d, double rate)
 {

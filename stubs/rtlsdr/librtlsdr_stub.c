@@ -30,7 +30,6 @@
 #include "../kaiser.h"
 
 #define XTAL 28800000.0
-#define HALF 32          /* taps each side of the interpolation kernel (when not decimating) */
 #define NPHASE 2048      /* fractional positions of the kernel table */
 #define CAP 65536        /* input frames staged at a time */
 
@@ -248,7 +247,7 @@ int rtlsdr_set_agc_mode(rtlsdr_dev_t *d, int on) { if (!d) return -1; d->agc = o
 
 int rtlsdr_reset_buffer(rtlsdr_dev_t *d) { return d ? 0 : -1; }
 
-/* Kernel table for the current rate pair: cutoff 0.47 of the lower Nyquist, Kaiser beta 5.65, each
+/* Kernel table for the current rate pair: cutoff 0.47 of the lower Nyquist, Kaiser beta 12.26, each
  * fractional position normalised to unity gain. */
 static void make_kernel(rtlsdr_dev_t *d)
 {
