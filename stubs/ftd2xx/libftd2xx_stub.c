@@ -15,9 +15,11 @@
  *
  * While running it streams data items (header 0x00 0x80, 8192 bytes: 2048 complex 16-bit samples, I then Q)
  * in real time at the selected rate. The signal comes from an I/Q WAV (stereo, left I / right Q, 16-bit or
- * float; centre from its LIST/INFO comment "Mitte=<Hz> Hz" or a "ZB_<kHz>kHz" file name), looped, shifted by
- * the difference between the recording's centre and the frequency the NCO actually tunes, resampled to the
- * output rate (Kaiser-windowed sinc, which leaves no images) and scaled by RF and IF gain.
+ * float; centre from its LIST/INFO comment "Mitte=<Hz> Hz" or a "ZB_<kHz>kHz" file name), looped, resampled
+ * to the output rate (Kaiser-windowed sinc, which leaves no images), shifted by the difference between the
+ * recording's centre and the frequency the NCO actually tunes (before the filter when it decimates, after it
+ * at the output rate when it interpolates: each signal shows at its own frequency inside the output band,
+ * what falls outside is gone) and scaled by RF and IF gain.
  * Full scale at the A/D (after the RF attenuator) is reported as an unsolicited status 0x20 (overload).
  *
  * Environment:
@@ -88,8 +90,9 @@ typedef struct {
     double told_clock, true_clock;
     /* the recording */
     IqWav wav;
-    /* sampler state: input position, NCO phase at input frame 0, kernel table for one output rate */
-    double pos, phase, kernel_for;
+    /* sampler state: input position, NCO phase at input frame 0, phase of the shift after the filter, kernel
+     * table for one output rate and cutoff */
+    double pos, phase, out_phase, kernel_for, kernel_fc;
     float *table;
     int half, ntaps;
     struct timespec due;
@@ -213,20 +216,21 @@ static void control(Dev *d, const unsigned char *m, size_t len)
     else { note(d, "nak type %d item 0x%04X", type, item); push(d, nak, 2); }
 }
 
-/* Kernel table for an output rate: cutoff 0.47 of the lower Nyquist, Kaiser beta 12.26, each fractional
- * position (NPHASE + 1 rows, interpolated between) normalised to unity gain. */
-static void make_kernel(Dev *d, double rate)
+/* Kernel table for an output rate and a cutoff fc (of the recording's rate): Kaiser beta 12.26, each
+ * fractional position (NPHASE + 1 rows, interpolated between) normalised to unity gain. */
+static void make_kernel(Dev *d, double rate, double fc)
 {
-    double r = rate / d->wav.fs < 1 ? rate / d->wav.fs : 1, fc = 0.47 * r;
+    double r = rate / d->wav.fs < 1 ? rate / d->wav.fs : 1;
     d->half = (int)ceil(HALF / r);
     d->ntaps = 2 * d->half;
     free(d->table);
     d->table = kaiser_table(NPHASE, d->half, fc);
     d->kernel_for = rate;
+    d->kernel_fc = fc;
 }
 
-/* One output sample: the recording shifted to the tuned frequency (mixed at the input rate, dphi per
- * frame, before the filter) and resampled to the output rate. */
+/* One output sample: the recording mixed at the input rate (dphi per frame, before the filter) and
+ * resampled to the output rate. */
 static void sample(Dev *d, double step, double dphi, double *I, double *Q)
 {
     long i0 = (long)floor(d->pos), k = i0 - d->half + 1;
@@ -270,14 +274,23 @@ static void *stream(void *arg)
         }
         if (late > 0.5) d->due = now;   /* fell behind: no catch-up burst */
         double rate = output_rate(d), step = d->wav.fs / rate;
-        if (d->kernel_for != rate) make_kernel(d, rate);
-        double dphi = -2 * M_PI * (tuned_hz(d) - d->wav.centre) / d->wav.fs;
-        double gain = pow(10, (d->rf_db + d->if_db) / 20.0), atten = pow(10, d->rf_db / 20.0);
+        /* The recording's offsets lo..hi that land inside 0.47 of the output rate. Decimating, all of the shift
+         * sh comes before the filter (cutoff 0.47 of the output rate). Interpolating, the shift at the recording's
+         * rate would fold: lo..hi is mixed to its middle, cut to its width and shifted the rest after the filter. */
+        double sh = d->wav.centre - tuned_hz(d), lo = -0.47 * rate - sh, hi = 0.47 * rate - sh;
+        if (rate > d->wav.fs) { lo = fmax(lo, -0.47 * d->wav.fs); hi = fmax(lo, fmin(hi, 0.47 * d->wav.fs)); }
+        double mid = (lo + hi) / 2, fc = fmax(hi - lo, 1) / 2 / d->wav.fs;
+        if (d->kernel_for != rate || d->kernel_fc != fc) make_kernel(d, rate, fc);
+        double dphi = -2 * M_PI * mid / d->wav.fs, dout = 2 * M_PI * (mid + sh) / rate;
+        double gain = (hi > lo) * pow(10, (d->rf_db + d->if_db) / 20.0), atten = pow(10, d->rf_db / 20.0);
         int over = 0;
         blk[0] = 0x00; blk[1] = 0x80;
         for (int n = 0; n < PAIRS; n++) {
             double I, Q;
             sample(d, step, dphi, &I, &Q);
+            double c = cos(d->out_phase), s = sin(d->out_phase), t = I * c - Q * s;
+            Q = I * s + Q * c; I = t;
+            d->out_phase = fmod(d->out_phase + dout, 2 * M_PI);
             if (fabs(I) * atten >= 1 || fabs(Q) * atten >= 1) over = 1;
             long vi = lround(I * gain * 32767), vq = lround(Q * gain * 32767);
             vi = vi > 32767 ? 32767 : vi < -32768 ? -32768 : vi;
