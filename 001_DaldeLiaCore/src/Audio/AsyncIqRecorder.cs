@@ -84,7 +84,11 @@ public sealed class AsyncIqRecorder : IDisposable
         finally
         {
             while (_queue.TryTake(out var item)) ArrayPool<float>.Shared.Return(item.Data);
-            _writer.Dispose();
+            try { _writer.Dispose(); }
+            catch (Exception ex)
+            {
+                if (_error is null) { _error = ex; Failed?.Invoke("Recording error: " + ex.Message); }
+            }
         }
     }
 
