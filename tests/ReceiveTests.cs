@@ -111,4 +111,16 @@ public class ReceiveTests
             try { Directory.Delete(dir, true); } catch (IOException) { }
         }
     }
+
+    /// <summary>A streamed WAV whose data chunk still holds the all-ones placeholder length reads
+    /// the samples present.</summary>
+    [Fact]
+    public void StreamedWavWithThePlaceholderDataLengthReadsItsSamples()
+    {
+        string wav = Path.Combine(Path.GetTempPath(), "streamed-" + Guid.NewGuid().ToString("N") + ".wav");
+        WavFile.WriteMono(wav, new[] { 0.5f, -0.5f, 0.25f }, 12000);
+        using (var fs = File.OpenWrite(wav)) { fs.Position = 40; fs.Write(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }, 0, 4); }
+        Assert.Equal(3, WavFile.Read(wav).Mono.Length);
+        File.Delete(wav);
+    }
 }

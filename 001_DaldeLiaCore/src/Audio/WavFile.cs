@@ -39,7 +39,7 @@ public static class WavFile
         while (br.BaseStream.Position + 8 <= br.BaseStream.Length)
         {
             string id = new string(br.ReadChars(4));
-            int size = br.ReadInt32();
+            long size = br.ReadUInt32();
             // Chunks are padded to even length, so a 5-byte chunk ends 6 bytes after its header.
             long chunkEnd = br.BaseStream.Position + size + (size & 1); // pad auf gerade Länge
             if (id == "fmt ")
