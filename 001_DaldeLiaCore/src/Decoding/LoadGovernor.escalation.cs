@@ -290,7 +290,7 @@ public sealed partial class LoadGovernor
             }
             // The display only recovers once the decoder is back at 0 and both calm counters have
             // run for DownSec.
-            if (!escalate && Level == 0 && DisplayLevel > 0 && _dispUnderSec >= DownSec && _underSec >= DownSec)
+            if (!escalate && !InGrace && Level == 0 && DisplayLevel > 0 && _dispUnderSec >= DownSec && _underSec >= DownSec)
             {
                 Mark(ThrottleReason.DisplayCalm);
                 DisplayLevel--; DisplayLevelChanges++; _dispUnderSec = 0;
@@ -305,7 +305,7 @@ public sealed partial class LoadGovernor
             _overSec = 0; _underSec = 0; _probeSec = 0;
             MaxLevelReached = Math.Max(MaxLevelReached, Level);
         }
-        else if (Level > 0 && (_underSec >= DownSec || _probeSec >= ProbeSec))
+        else if (!InGrace && Level > 0 && (_underSec >= DownSec || _probeSec >= ProbeSec))
         {
             Mark(_underSec >= DownSec ? ThrottleReason.Calm : ThrottleReason.Probe);
             Level--; _levelChanges++;
