@@ -897,7 +897,7 @@ public sealed class SkimmerEngine
             if (Cooling(cand.Hz)) { CooldownBlocks++; _candidates.Remove(cand); continue; }
             // The TRX frequency bypasses the rate limit and displacement.
             if (!atTrx && !RateOk()) { RateLimited++; continue; }
-            if (!atTrx && !HasRoom()) continue;
+            if (!atTrx && !NewBlocked(cand.Hz) && !HasRoom()) continue;
             // In manual mode one channel is closed to make room for the TRX channel. Otherwise the
             // TRX channel goes over the limit and is counted.
             if (atTrx && _channels.Count >= MaxCh && LoadGovernor.ManualDecoders) TrimManual(MaxCh - 1, "room for TRX (Dec. limit)");
@@ -931,7 +931,7 @@ public sealed class SkimmerEngine
                 if (Cooling(p.FrequencyHz)) { CooldownBlocks++; continue; }
                 // Here a rate-limit or room failure ends the loop instead of skipping one line.
                 if (!RateOk()) { RateLimited++; break; }
-                if (!HasRoom()) break;
+                if (!NewBlocked(p.FrequencyHz) && !HasRoom()) break;
                 _createPath = 'P';
                 CreateChannel(p.FrequencyHz);
             }
@@ -1185,6 +1185,9 @@ public sealed class SkimmerEngine
             _traceQ.RemoveAt(i);
         }
     }
+
+    /// <summary>CreateChannel would reject this frequency before making a channel.</summary>
+    private bool NewBlocked(double hz) => OutsideCw(hz) || FixedLocked(hz) || BelowMinNewSnr(hz) || SieveBlocksNew(hz);
 
     private void CreateChannel(double hz)
     {
