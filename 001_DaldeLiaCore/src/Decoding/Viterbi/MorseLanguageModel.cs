@@ -96,15 +96,15 @@ public static class MorseLanguageModel
         // stations get extra bonus. Cheap lookup so it's computed per
         // decode call, not cached.
         return base_ + (base_ >= ShortCallBonus && base_ != VocabBonus
-                && base_ != NumberBonus && scp is not null && scp.Contains(w)
+                && !(base_ == NumberBonus && IsDigits(w)) && scp is not null && scp.Contains(w)
             ? ScpBonus : 0);
     }
 
     /// <summary>
     /// The result depends on w and the current bonus properties and is cached by WordBonus.
     /// Changing those properties later leaves old values in use until the next wipe. The SCP test
-    /// in WordBonus tells buckets apart by exact value, so a call value equal to VocabBonus or
-    /// NumberBonus gets no SCP bonus.
+    /// in WordBonus tells the vocabulary bucket apart by exact value, so a call value equal to
+    /// VocabBonus gets no SCP bonus. The number bucket is told apart by value and all-digit shape.
     /// </summary>
     private static double LexicalBonus(string w)
     {
