@@ -22,7 +22,7 @@ public static class SignalMeterStyle
 
     public static readonly (int, int, int) Face = (0xf6, 0xe8, 0xc4);      // interior parchment #f6e8c4
     public static readonly (int, int, int) DarkPlate = (28, 28, 30);       // plate for contrast above the on-face value
-    public static readonly (int, int, int) Text = (0xff, 0xd7, 0x00);      // gold #ffd700
+    public static readonly (int, int, int) Text = DarkPlate;               // dark text on the parchment face
     public static readonly (int, int, int) Shadow = (16, 12, 4);           // drop shadow under dark text
     public static readonly (int, int, int) ValueOnDark = (0xff, 0xd7, 0x00);  // value text over the dark plate
 }
