@@ -169,10 +169,10 @@ public sealed class WaterfallHistory
         var data = _data;
         for (int x = 0; x < width; x++)
         {
-            // With newestX < 0, x = 0 shows the oldest stored column and x = count-1 the newest.
-            // Larger x gives a negative age, which is skipped. Otherwise age is the distance from
-            // newestX, wrapping at width.
-            int age = newestX < 0 ? _count - 1 - x
+            // With newestX < 0, x = 0 shows the newest stored column and older columns follow to
+            // the right. An x at or beyond count has no column and is skipped. Otherwise age is the
+            // distance from newestX, wrapping at width.
+            int age = newestX < 0 ? x
                     : olderLeft ? ((newestX - x) % width + width) % width
                                 : ((x - newestX) % width + width) % width;
             // Pixels in skipped columns keep whatever the buffer already held.
