@@ -985,7 +985,13 @@ namespace DaldeLia.Core.Host
             }
             // This writes directly through WriteAtomic rather than SaveNow, so NoSave is not
             // consulted here. The old file also ends up as settings.json.bak.
-            WriteAtomic(FilePath, SettingsCompat.Serialize(Preset(current ?? Load()), WriteOptions));
+            AppSettings source = current ?? Load();
+            lock (SaveLock)
+            {
+                source._saveTimer?.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+                System.Threading.Interlocked.Exchange(ref source._savePending, 0);
+                WriteAtomic(FilePath, SettingsCompat.Serialize(Preset(source), WriteOptions));
+            }
             return backup;
         }
 
