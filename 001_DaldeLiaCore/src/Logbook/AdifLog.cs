@@ -49,6 +49,8 @@ public static class AdifLog
             if (char.IsWhiteSpace(ch) || char.IsControl(ch)) { sb.Append(' '); continue; }
             // FormD splits é into e plus a combining accent. Only the ASCII parts are kept, and a
             // character with none becomes '?'.
+            if (char.IsLowSurrogate(ch)) continue;   // second half of a pair already written as '?'
+            if (char.IsHighSurrogate(ch)) { sb.Append('?'); continue; }
             var decomposed = ch.ToString().Normalize(NormalizationForm.FormD);   // é→e
             bool hit = false;
             foreach (var ch2 in decomposed)
