@@ -99,7 +99,7 @@ public static class AdifReader
             // A value cut off before its declared length (truncated file): stop at the
             // next '<' so tag fragments never end up concatenated into the value.
             int cut = value.IndexOf('<');
-            if (cut >= 0) { value = value.Substring(0, cut); avail = cut; }
+            if (cut >= 0 && avail < len) { value = value.Substring(0, cut); avail = cut; }
             // Names with other characters are dropped, but their value is still skipped. A
             // repeated name keeps its last value.
             if (name.Length > 0 && name.All(c => char.IsLetterOrDigit(c) || c == '_')) current[name] = value.Trim();
