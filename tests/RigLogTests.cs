@@ -183,6 +183,19 @@ public class RigLogTests
              onDisk["TIME_ON"].Substring(0, 4), onDisk["TIME_OFF"].Substring(0, 4)));
     }
 
+    /// <summary>A corrected call drops the DOK and CQ zone that a lookup gave the previous call.</summary>
+    [Fact]
+    public void CorrectedCallDropsTheLookedUpValuesOfThePreviousCall()
+    {
+        var draft = new QsoDraft();
+        var start = new DateTime(2026, 12, 1, 12, 34, 0, DateTimeKind.Utc);
+        int gen = draft.Begin("DL1ABC", QsoSource.Skimmer, start, 14_025_300, QsoSource.Rig, "CW");
+        Assert.True(draft.ApplyLookup(gen, "DL1ABC", new LookupResult("DL1ABC", "QRZ.com") { CqZone = 14, Dok = "B01" }) > 0);
+        Assert.True(draft.ConfirmCall("DL2XYZ", start));
+        var rec = draft.CompleteForSave(start.AddMinutes(3))!;
+        Assert.Equal((null, ""), (rec.CqZone, rec[QsoField.Dok].Text));
+    }
+
     [Fact]
     public void AdifExportReimportsOnlyNewQsos()
     {

@@ -142,11 +142,12 @@ public sealed class QsoDraft
         LastLookupOk = null;
         _f[QsoField.Call] = new(c, c.Length > 0 ? QsoSource.Input : QsoSource.Empty);
         // Only values from QRZ/HamQTH belong to the old call. Hand-typed fields stay.
-        foreach (QsoField f in new[] { QsoField.Name, QsoField.Qth, QsoField.Locator, QsoField.State })
+        foreach (QsoField f in new[] { QsoField.Name, QsoField.Qth, QsoField.Locator, QsoField.State, QsoField.Dok })
             if (this[f].Source is QsoSource.Qrz or QsoSource.HamQth)
                 _f.Remove(f);
         DxccNumber = null;
         Country = null;
+        CqZone = null;
         SetDxccPrefix();
         // The start is stamped only on the first non-empty call. Correcting the call keeps the
         // original start.
