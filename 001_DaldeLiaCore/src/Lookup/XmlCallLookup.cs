@@ -101,7 +101,8 @@ public abstract class XmlCallLookup : ICallLookup, IDisposable
                 res = await Query(SessionKey, call, ct).ConfigureAwait(false);
                 if (res is null) SessionKey = null;  // session invalid → renew and once more
             }
-            res ??= new LookupResult(call, Source, Error: "Session invalid");
+            if (res is null)
+                return new LookupResult(call, Source, Error: "Session invalid");
             // Only results reaching this point are cached; exceptions skip it, so failures are
             // retried on the next call.
             _cache[call] = (UtcNow(), res);
