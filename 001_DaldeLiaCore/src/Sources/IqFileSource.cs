@@ -75,6 +75,7 @@ public sealed class IqFileSource : ISampleSource
                 long remain = _info.DataBytes;
                 var sw = Stopwatch.StartNew();
                 long sent = 0;
+                double dueMs = 0;                         // play time of the sent blocks, each at its own Speed
                 while (_run && remain > 0)
                 {
                     // Never reads past DataBytes, so trailing chunks are not played as samples.
@@ -104,7 +105,8 @@ public sealed class IqFileSource : ISampleSource
                     PositionSec = (double)sent / SampleRate;
                     // Lead of the sent pairs over elapsed time, with no sleep when behind: at
                     // 48000 Hz and Speed 1, 2048 pairs are due at 42.7 ms.
-                    double ms = sent / (SampleRate * Speed) * 1000 - sw.ElapsedMilliseconds;
+                    dueMs += samples / 2 / (SampleRate * Speed) * 1000;
+                    double ms = dueMs - sw.ElapsedMilliseconds;
                     if (ms > 1) Thread.Sleep((int)ms);    // pace the playback at SampleRate * Speed
                 }
                 if (!_run) break;
