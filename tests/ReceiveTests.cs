@@ -123,4 +123,16 @@ public class ReceiveTests
         Assert.Equal(3, WavFile.Read(wav).Mono.Length);
         File.Delete(wav);
     }
+
+    /// <summary>An overdriven Softrock block with a sample at the negative 16-bit limit is
+    /// processed and counted as clipping.</summary>
+    [Fact]
+    public void SoftrockBlockAtTheNegativeFullScaleCountsAsClipping()
+    {
+        var proc = new DaldeLia.Core.Sources.SoftrockIqProcessor(new DaldeLia.Core.Sources.SoftrockIqOptions(), 48000);
+        var iq = new float[4];
+        byte[] pcm = { 0x00, 0x80, 0x00, 0x00, 0x00, 0x10, 0x00, 0x10 };   // L = -32768, R = 0; then 4096, 4096
+        Assert.Equal(4, proc.ProcessPcm16(pcm, iq, out float peak, out float clip));
+        Assert.Equal((1f, 0.25f), (peak, clip));
+    }
 }

@@ -36,7 +36,7 @@ public sealed class SoftrockIqProcessor
         {
             short l = (short)(pcm[4 * i] | (pcm[4 * i + 1] << 8));
             short r = (short)(pcm[4 * i + 2] | (pcm[4 * i + 3] << 8));
-            int al = Math.Abs(l), ar = Math.Abs(r);
+            int al = Math.Abs((int)l), ar = Math.Abs((int)r);
             if (al > mx) mx = al;
             if (ar > mx) mx = ar;
             if (al >= 32700) over++;
