@@ -16,7 +16,7 @@ public static class CallCorrection
         .ToDictionary(g => g.Key, g => g.First().Key);
 
     /// <summary>The Morse error sign.</summary>
-    public static bool IsErrorSign(string w) => w is "<HH>" or "<HH>";
+    public static bool IsErrorSign(string w) => w is "<HH>" or "HH";
 
     /// <summary>
     /// Whether a newly decoded call retracts the previous sighting of a spot.
