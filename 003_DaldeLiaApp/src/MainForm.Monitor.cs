@@ -324,7 +324,7 @@ public sealed partial class MainForm
                 return Core.Speech.SpeechText.FrequencyShort(con ? c!.FrequencyHz : null, FreqDisplay.TenHz);
             case Core.Speech.SpeechAction.Mode:
                 return con ? Core.Speech.SpeechText.Mode(c!.Mode)
-                           : Core.Speech.SpeechUtterance.Of(DockedCallListWidth, "Mode", "no value");
+                           : Core.Speech.SpeechUtterance.Of(Core.Speech.SpeechText.GroupPauseMs, "Mode", "no value");
             case Core.Speech.SpeechAction.VfoSplit:
                 return con ? Core.Speech.SpeechText.VfoSplit(c!.ActiveVfo, c.SplitOn, c.TxFrequencyHz, FreqDisplay.TenHz)
                            : Core.Speech.SpeechText.VfoNoValue();
