@@ -134,7 +134,7 @@ public sealed partial class SkimmerView
                 : Color.FromArgb(14, Gap, 14);
             if (isCursor)                                       // 行ハイライト
             {
-                var wash = CachedBrush(Color.FromArgb(MinScaleWidth, 200, 30, 30));
+                var wash = CachedBrush(Color.FromArgb(70, 200, 30, 30));
                 if (_showText) ops.FillRectangle(wash, textL, py - 1, textW, lineH);
                 ops.FillRectangle(wash, callL - 2, py - 1, colW + 2, lineH);
             }
