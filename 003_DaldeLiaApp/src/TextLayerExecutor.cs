@@ -268,6 +268,9 @@ sealed class TextLayerExecutor : IDisposable
                     // Highlighted words are redrawn over the base text with an opaque row
                     // background.
                     HighlightCalls(sg, s1, tx, yy, r);
+                    // The font cache may have been refilled while highlighting, so the base font
+                    // is fetched again.
+                    fo = F(r.TextFont);
                 }
                 // Greyed character runs, one draw per run at its char column.
                 foreach ((int Start, int End) gv in r.GreyVis)
