@@ -276,7 +276,7 @@ internal sealed class TransceiverForm : Form
         _m.RigctldModel = HamlibModels.Display(mod, _rigs);
         _m.RigctldComPort = _rigPort;
         // Text that is not a positive integer keeps the previous baud rate.
-        if (int.TryParse(_cbBaud.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var baud) && baud > 0)
+        if (!Paragon && int.TryParse(_cbBaud.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var baud) && baud > 0)
             _m.RigctldBaud = baud;
         _m.RigctldStopBits = _cbStop.Text;
         _m.RigctldHandshake = _cbHs.Text;
@@ -322,6 +322,7 @@ internal sealed class TransceiverForm : Form
         if (isP) _parPort = _cbPort.Text.Trim(); else _rigPort = _cbPort.Text.Trim();
         _shownMode = _cbMode.SelectedIndex;
         FillPorts(Paragon ? _parPort : _rigPort);
+        if (isP) _cbBaud.Text = _m.RigctldBaud.ToString(CultureInfo.InvariantCulture);
     }
 
     private void UpdateEnabled()
