@@ -7,6 +7,7 @@ public interface ICallLookup : IDisposable
     string Source { get; }
 
     /// <summary>Looks up one callsign. Never throws for "not found" – that is a normal <see cref="LookupResult"/>.</summary>
+    /// <remarks>The token defaults to none, so callers may omit cancellation.</remarks>
     Task<LookupResult> LookupAsync(string call, CancellationToken ct = default);
 }
 
