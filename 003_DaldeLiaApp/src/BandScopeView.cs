@@ -160,7 +160,7 @@ public sealed class BandScopeView : Control
     int[] _palette = Array.Empty<int>();
 
     readonly Font _font = new("Consolas", 9.5f, FontStyle.Bold);
-    internal static readonly Color FreqA2 = Color.FromArgb(StyleA2.Freq.Item1, StyleA2.Freq.Item2, StyleA2.Freq.Item3);
+    internal static readonly Color FreqColor = Color.FromArgb(StyleA2.Freq.Item1, StyleA2.Freq.Item2, StyleA2.Freq.Item3);
     readonly ToolTip _tip = new() { InitialDelay = 150, ReshowDelay = 50 };
     bool _dirty = true;
 
@@ -431,9 +431,9 @@ public sealed class BandScopeView : Control
     public const float SpecSnrMaxDb = 40f;
 
     /// Colours of the SNR scale labels of the spectrum-only scope.
-    public static readonly Color SnrLabelColor0992 = Color.FromArgb(138, 155, 176);
+    public static readonly Color SnrLabelColor = Color.FromArgb(138, 155, 176);
     public static readonly Color SnrLabelOutline = Color.FromArgb(16, 12, 0);
-    readonly Font _snrFontBold = new(MainForm.SemiboldFamilyA1, 8.5f);
+    readonly Font _snrFontBold = new(MainForm.SemiboldFamily, 8.5f);
 
     /// Loupe ribbon and edge colours.
     internal static readonly Color LupeBarColor = Color.FromArgb(176, 28, 168, 28);
@@ -641,7 +641,7 @@ public sealed class BandScopeView : Control
                 int ty = (int)Math.Round(y - capH / 2f);
                 // A label that would be cut off at the top or bottom is left out.
                 if (ty >= 0 && ty + capH <= key.h)
-                    TextRenderer.DrawText(g, label, _font, new Point(LabelX, ty), FreqA2, back, TextFormatFlags.NoPadding);
+                    TextRenderer.DrawText(g, label, _font, new Point(LabelX, ty), FreqColor, back, TextFormatFlags.NoPadding);
             }
         }
         return _axis;
@@ -659,7 +659,7 @@ public sealed class BandScopeView : Control
                     if (dx != 0 || dy != 0)
                         TextRenderer.DrawText(g, t, _snrFontBold, new Point(p.X + dx, p.Y + dy),
                             SnrLabelOutline, TextFormatFlags.NoPadding);
-            TextRenderer.DrawText(g, t, _snrFontBold, p, SnrLabelColor0992, TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(g, t, _snrFontBold, p, SnrLabelColor, TextFormatFlags.NoPadding);
         }
         float span = SpecSnrMaxDb;
         int floor = int.MaxValue;

@@ -241,7 +241,7 @@ internal sealed class CallListForm : Form
 
     /// <summary>Each visible legend entry: text, colour, bold, its bounds in the panel, and whether
     /// it fits (no clipping at the panel edge).</summary>
-    internal IEnumerable<(string Text, Color Fore, bool Bold, Rectangle Bounds, bool FitsPanel)> TestLegendA15()
+    internal IEnumerable<(string Text, Color Fore, bool Bold, Rectangle Bounds, bool FitsPanel)> TestLegend()
         => _legendPanel?.Controls.Cast<Control>().Where(c => c.Visible).Select(c => (c.Text, c.ForeColor, c.Font.Bold,
             c.Bounds, c.Right <= _legendPanel.ClientSize.Width && c.Bottom <= _legendPanel.ClientSize.Height
              && c.Width >= c.PreferredSize.Width))
@@ -309,7 +309,7 @@ internal sealed class CallListForm : Form
         TextAlign = ContentAlignment.MiddleCenter,
         AutoSize = false,
         BackColor = Color.FromArgb(16, 20, 16),
-        ForeColor = FreqA2,
+        ForeColor = FreqColor,
         Font = new Font("Segoe UI", 11f),
     };
 
@@ -336,7 +336,7 @@ internal sealed class CallListForm : Form
         ForeColor = LotwBg,
         Padding = new Padding(12, 3, 6, 0),
     };
-    internal int TestHiddenA15;      // rows left out by their shade, for the tests
+    internal int TestHidden;      // rows left out by their shade, for the tests
     private readonly Font _boldFont = new("Consolas", 10f, FontStyle.Bold);
     private bool _settingCallWidth;
     private int _lastCallWidth = DefaultCallColPx;
@@ -429,7 +429,7 @@ internal sealed class CallListForm : Form
     internal static readonly Color MapMarkColor = Color.FromArgb(255, 208, 0);   // the popup's Map button, solid
 
     // Shared with the status bar and the popups.
-    internal static readonly Color FreqA2 = Color.FromArgb(StyleA2.Freq.Item1, StyleA2.Freq.Item2, StyleA2.Freq.Item3);
+    internal static readonly Color FreqColor = Color.FromArgb(StyleA2.Freq.Item1, StyleA2.Freq.Item2, StyleA2.Freq.Item3);
 
     private static readonly string[] AllContinents = { "EU", "AF", "AS", "NA", "SA", "OC" };
     private static readonly Color CallBoxBg = Color.FromArgb(32, 48, 52);
@@ -523,8 +523,8 @@ internal sealed class CallListForm : Form
     private bool _lotwOnly;
     private bool _searchOpen;
     private readonly HashSet<string> _continents = new(StringComparer.OrdinalIgnoreCase) { "EU", "AF", "AS", "NA", "SA", "OC" };
-    private Panel? _contPanelA15;
-    private readonly List<CheckBox> _contBoxesA15 = new();
+    private Panel? _contPanel;
+    private readonly List<CheckBox> _contBoxes = new();
 
     private sealed class DbListView : ListView
     {
@@ -1023,7 +1023,7 @@ internal sealed class CallListForm : Form
         _restoreBlinkLit = !_restoreBlinkLit;
         // The text blinks by taking the background colour, so the label's size and layout never
         // change.
-        _n1mmNotice.ForeColor = _restoreBlinkLit ? FreqA2 : _n1mmNotice.BackColor;
+        _n1mmNotice.ForeColor = _restoreBlinkLit ? FreqColor : _n1mmNotice.BackColor;
     }
 
     private void StartRestoreBlink()
@@ -1031,7 +1031,7 @@ internal sealed class CallListForm : Form
         // A running blink is not restarted, so its phase does not jump.
         if (_restoreBlink.Enabled) return;
         _restoreBlinkLit = true;
-        _n1mmNotice.ForeColor = FreqA2;
+        _n1mmNotice.ForeColor = FreqColor;
         _restoreBlink.Start();
     }
 
@@ -1039,7 +1039,7 @@ internal sealed class CallListForm : Form
     {
         if (_restoreBlink.Enabled) _restoreBlink.Stop();
         _restoreBlinkLit = true;
-        _n1mmNotice.ForeColor = FreqA2;
+        _n1mmNotice.ForeColor = FreqColor;
     }
 
     private void ApplyN1mmListUi()
@@ -1111,11 +1111,11 @@ internal sealed class CallListForm : Form
         {
             if (_chkDx.Checked && IsDx is not null && !IsDx(e)) continue;
             if (_chkCq.Checked && !CallList.InCqView(e)) continue;
-            if (!PassA5(e)) continue;
+            if (!PassesTileFilters(e)) continue;
             var shade = CallShades.Of(e.Call, e.Quality, IsQrzConfirmed);
             // Rows whose shade says hidden are left out unless set by hand; the counter only feeds
             // the tests.
-            if (shade == CallShade.Hidden && !e.Manual) { TestHiddenA15++; continue; }
+            if (shade == CallShade.Hidden && !e.Manual) { TestHidden++; continue; }
             string[] cells =
             {
                 _formatFreq(e.FrequencyHz),
@@ -1170,7 +1170,7 @@ internal sealed class CallListForm : Form
                 item.SubItems[4].ForeColor = plain;
                 item.SubItems[5].ForeColor = plain;
             }
-            if (item.SubItems[0].ForeColor != FreqA2) item.SubItems[0].ForeColor = FreqA2;
+            if (item.SubItems[0].ForeColor != FreqColor) item.SubItems[0].ForeColor = FreqColor;
             var modeColor = e.IsRtty ? RyColor : plain;
             if (item.SubItems[3].ForeColor != modeColor) item.SubItems[3].ForeColor = modeColor;
             var modeFont = _list.Font;
@@ -1440,25 +1440,25 @@ internal sealed class CallListForm : Form
         TextRenderer.DrawText(g, text, font, r, fore, flags);
     }
 
-    internal IReadOnlyDictionary<string, PanelTile> TestTilesA5 => _lt;
-    internal string TestFilterHintA5 => _filterHint.Text;
+    internal IReadOnlyDictionary<string, PanelTile> TestTiles => _lt;
+    internal string TestFilterHint => _filterHint.Text;
 
-    internal void TestSetPrefixA5(string p) { _prefix = (p ?? "").Trim().ToUpperInvariant(); RefreshList(force: true); SyncListTiles(); }
-    internal void TestSetCallQueryA5(string q) { _callQuery = (q ?? "").Trim(); RefreshList(force: true); SyncListTiles(); }
-    internal TextBox TestCallBoxA6 => _callBox;
-    internal bool TestSearchOpenA6 => _searchOpen || _callBox.Visible;
-    internal string TestPrefixA6 => _prefix;
-    internal bool TestEscVisibleA6 => _escBar.Visible && _escBtn.Visible;
-    internal Button TestEscButtonA6 => _escBtn;
-    internal bool TestCwOnlyA6 => _cwOnly;
-    internal bool TestRttyOnlyA6 => _rttyOnly;
-    internal bool TestLotwOnlyA6 => _lotwOnly;
-    internal void TestToggleSearchA6() => ToggleSearch();
-    internal void TestShowFilterA6() => ShowFilterMenu();
-    internal void TestShowContinentA6() => ShowContinentMenu();
-    internal bool TestMenuOpenA6(string key) => _lt.TryGetValue(key, out var t) && _menus.IsOpen(t);
-    internal void TestClearFiltersA6() => ClearFilters();
-    internal void TestApplyPrefixA6(string p) => ApplyPrefix(p);
+    internal void TestSetPrefix(string p) { _prefix = (p ?? "").Trim().ToUpperInvariant(); RefreshList(force: true); SyncListTiles(); }
+    internal void TestSetCallQuery(string q) { _callQuery = (q ?? "").Trim(); RefreshList(force: true); SyncListTiles(); }
+    internal TextBox TestCallBox => _callBox;
+    internal bool TestSearchOpen => _searchOpen || _callBox.Visible;
+    internal string TestPrefix => _prefix;
+    internal bool TestEscVisible => _escBar.Visible && _escBtn.Visible;
+    internal Button TestEscButton => _escBtn;
+    internal bool TestCwOnly => _cwOnly;
+    internal bool TestRttyOnly => _rttyOnly;
+    internal bool TestLotwOnly => _lotwOnly;
+    internal void TestToggleSearch() => ToggleSearch();
+    internal void TestShowFilter() => ShowFilterMenu();
+    internal void TestShowContinent() => ShowContinentMenu();
+    internal bool TestMenuOpen(string key) => _lt.TryGetValue(key, out var t) && _menus.IsOpen(t);
+    internal void TestClearFilters() => ClearFilters();
+    internal void TestApplyPrefix(string p) => ApplyPrefix(p);
 
     private Panel BuildListBar()
     {
@@ -1534,7 +1534,7 @@ internal sealed class CallListForm : Form
     }
 
     /// <summary>The ESC row at the bottom: the Calls-only view's way back to the normal view.</summary>
-    internal Panel TestEscBarA6 => _escBar;
+    internal Panel TestEscBar => _escBar;
     private void BuildEscBar()
     {
         int btnH = this.LogicalToDeviceUnits(26);
@@ -1732,13 +1732,13 @@ internal sealed class CallListForm : Form
         var panel = ContinentPanel(menu);
         menu.Items.Add(new ToolStripControlHost(panel) { AutoSize = false, Size = panel.Size });
         menu.Closing += (_, e) => { if (e.CloseReason == ToolStripDropDownCloseReason.ItemClicked) e.Cancel = true; };
-        _contPanelA15 = panel;
+        _contPanel = panel;
         _menus.Show(t, menu, new Point(0, t.Height));
     }
 
-    internal Panel? TestContinentPanelA15 => _contPanelA15;
-    internal IReadOnlyCollection<string> TestContinentsA15 => _continents;
-    internal void TestContinentClickA15(string id, bool ctrl) => ContinentClick(id, ctrl, null);
+    internal Panel? TestContinentPanel => _contPanel;
+    internal IReadOnlyCollection<string> TestContinents => _continents;
+    internal void TestContinentClick(string id, bool ctrl) => ContinentClick(id, ctrl, null);
 
     private System.Windows.Forms.Panel ContinentPanel(System.Windows.Forms.ContextMenuStrip menu)
     {
@@ -1753,7 +1753,7 @@ internal sealed class CallListForm : Form
         p.Disposed += (_, _) => { font.Dispose(); hintFont.Dispose(); };
         // The box list is rebuilt each time the menu opens, so SyncContinentBoxes only touches the
         // open menu.
-        _contBoxesA15.Clear();
+        _contBoxes.Clear();
         int y = this.LogicalToDeviceUnits(4);
         foreach (string id in new[] { "ALL" }.Concat(ContinentFilter.Continents))
         {
@@ -1776,7 +1776,7 @@ internal sealed class CallListForm : Form
             string captured = id;
             // The Ctrl state is read at click time.
             box.Click += (_, _) => ContinentClick(captured, (ModifierKeys & Keys.Control) != 0, menu);
-            _contBoxesA15.Add(box);
+            _contBoxes.Add(box);
             p.Controls.Add(box);
             y += rowH;
             if (id == "ALL") y += this.LogicalToDeviceUnits(2);   // a small gap after ALL
@@ -1808,7 +1808,7 @@ internal sealed class CallListForm : Form
     private void SyncContinentBoxes()
     {
         bool all = ContinentFilter.IsAll(_continents);
-        foreach (var box in _contBoxesA15)
+        foreach (var box in _contBoxes)
         {
             string id = (string)box.Tag!;
             // ALL is checked only when every continent is chosen; then no single continent shows
@@ -1825,7 +1825,7 @@ internal sealed class CallListForm : Form
                            || _cwOnly || _rttyOnly || _lotwOnly || _prefix.Length > 0;
 
     /// <summary>The tile filters: call search, prefix, mode, LoTW and region.</summary>
-    private bool PassA5(CallEntry e)
+    private bool PassesTileFilters(CallEntry e)
     {
         // The search matches anywhere in the callsign, ignoring case.
         if (_callQuery.Length > 0 && e.Call.IndexOf(_callQuery, StringComparison.OrdinalIgnoreCase) < 0) return false;

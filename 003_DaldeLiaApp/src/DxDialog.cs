@@ -9,7 +9,7 @@ namespace DaldeLia.App;
 internal static class DxDialog
 {
     // Feste Kultur für die Anzeige der Frequenzen im Dialog.
-    private static readonly CultureInfo De = CultureInfo.GetCultureInfo("en-US");
+    private static readonly CultureInfo EnUs = CultureInfo.GetCultureInfo("en-US");
 
     public static (string Call, long Hz)? Ask(IWin32Window owner, string call, double kHz, double upKHz)
     {
@@ -25,11 +25,11 @@ internal static class DxDialog
         var tbCall = new TextBox { Text = call, Location = new Point(10, 30), Width = 320,
             Font = new Font("Consolas", 12f, FontStyle.Bold), CharacterCasing = CharacterCasing.Upper };
         var lk = new Label { Text = "DXpedition frequency (kHz):", AutoSize = true, Location = new Point(10, 64) };
-        var tbFreq = new TextBox { Text = kHz > 0 ? kHz.ToString("0.0#", De) : "", Location = new Point(10, 84), Width = 160,
+        var tbFreq = new TextBox { Text = kHz > 0 ? kHz.ToString("0.0#", EnUs) : "", Location = new Point(10, 84), Width = 160,
             Font = new Font("Consolas", 12f, FontStyle.Bold) };
         var hint = new Label
         {
-            Text = $"Split: RX on the DX frequency, TX {(upKHz >= 0 ? "+" : "−")}{Math.Abs(upKHz).ToString("0.0#", De)} kHz ({(upKHz >= 0 ? "UP" : "DOWN")}; Setup → DXpedition …).\nSpan 10 kHz (mouse wheel up to 30 kHz).", AutoSize = false,
+            Text = $"Split: RX on the DX frequency, TX {(upKHz >= 0 ? "+" : "−")}{Math.Abs(upKHz).ToString("0.0#", EnUs)} kHz ({(upKHz >= 0 ? "UP" : "DOWN")}; Setup → DXpedition …).\nSpan 10 kHz (mouse wheel up to 30 kHz).", AutoSize = false,
             Location = new Point(10, 118), Size = new Size(320, 34),
         };
         var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Location = new Point(174, 162), Width = 75 };

@@ -230,7 +230,7 @@ internal sealed class LookupResultForm : Form
         del.Click += (_, _) =>
         {
             // Cancelling the question leaves the call and the window untouched.
-            if (!Confirm99.Ask(this, $"Remove {call} from the call list and the call column?\n\nIt will reappear only after a new confirmation.", "Delete callsign"))
+            if (!Confirm.Ask(this, $"Remove {call} from the call list and the call column?\n\nIt will reappear only after a new confirmation.", "Delete callsign"))
                 return;
             // The window closes even if Delete throws; the error is only logged.
             try { a.Delete(); } catch (Exception ex) { DaldeLia.Core.Diagnostics.ZbLog.Ignored("LookupResultForm.Loeschen", ex); }
@@ -241,7 +241,7 @@ internal sealed class LookupResultForm : Form
         tip.SetToolTip(block, $"Add {call} to the block list (blacklist.txt) – no longer shown and never spotted");
         block.Click += (_, _) =>
         {
-            if (!Confirm99.Ask(this, $"Add {call} to the block list (blacklist.txt)?\n\nIt will then no longer be shown and will never be spotted.", "Block callsign"))
+            if (!Confirm.Ask(this, $"Add {call} to the block list (blacklist.txt)?\n\nIt will then no longer be shown and will never be spotted.", "Block callsign"))
                 return;
             // The window closes even if Block throws; the error is only logged.
             try { a.Block(); } catch (Exception ex) { DaldeLia.Core.Diagnostics.ZbLog.Ignored("LookupResultForm.Sperren", ex); }

@@ -287,7 +287,7 @@ public sealed partial class MainForm : Form
 
         double khz = _settings.SdrCenterKHz;
         string? band = null; double center = 0; string what = "";
-        if (RtlSelected && RtlStartA1())
+        if (RtlSelected && ApplyRtlStart())
         {
             return;
         }
@@ -382,13 +382,13 @@ public sealed partial class MainForm : Form
         {
             _view.SetHzPerPixel(_settings.AudioHzPerPixel);
             _view.CenterOn(_settings.CwPitchHz);
-            PresetSdrViewA1614();
+            PresetSdrView();
         }
     }
 
     /// <summary>SDR source selected but not running: preset the view to the full span around
     /// the stored center (kHz scale, CW region shading) and center it on the band's CW segment.</summary>
-    private void PresetSdrViewA1614()
+    private void PresetSdrView()
     {
         // Only for a selected, stopped SDR other than the Softrock. A running source or audio file
         // sets the view itself.
@@ -409,7 +409,7 @@ public sealed partial class MainForm : Form
         UpdateScopeVisible();
     }
 
-    internal (bool ShowKHz, double BaseHz, double MinHz, double MaxHz, double TopDb, double BottomDb) TestLupeA1614
+    internal (bool ShowKHz, double BaseHz, double MinHz, double MaxHz, double TopDb, double BottomDb) TestSdrViewPreset
         => (_view.ShowKHz, _view.BaseHz, _view.MinHz, _view.MaxHz, _view.Window.TopHz, _view.Window.BottomHz);
 
     private int ReferenceHeight

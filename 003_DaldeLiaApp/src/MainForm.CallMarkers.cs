@@ -42,7 +42,7 @@ public sealed partial class MainForm
 
 
     /// <summary>v0.9 Testhook: Beispielwerte wie der Demo-Lauf - Fenster wie der Knopf "Liste"</summary>
-    internal CallListForm RenderV09()
+    internal CallListForm RenderCallListDemo()
     {
         RenderDemo();
         var now = DateTime.UtcNow;
@@ -182,7 +182,7 @@ public sealed partial class MainForm
 
     // ---- v0.9.3 ------------------------------------------------------------------------
     /// <summary>v0.9.3: Breite der Ruftextspalte, LoTW-Dienst und Bestätigungsabfrage einrichten.</summary>
-    private void BuildV093()
+    private void SetupCallMarkSources()
     {
         // Negative saved widths are clamped to 0.
         _view.CallColumnTextWidthPx = Math.Max(0, _settings.CallColumnTextWidthPx);
@@ -201,7 +201,7 @@ public sealed partial class MainForm
             if (_callForm is CallListForm cf && !cf.IsDisposed) cf.RefreshList(true);
             _qsoForm?.ApplyCallColors();
         });
-        BuildV094();
+        SetupFriendList();
         _qrzGreenTimer.Tick += (_, _) => FeedQrzGreen();
         _qrzGreenTimer.Start();
         // Only a service created here is disposed; an injected override belongs to its caller.
@@ -223,10 +223,10 @@ public sealed partial class MainForm
     }
 
     /// <summary>Markierungsquellen an das Ruflistenfenster hängen</summary>
-    private void HookV093(CallListForm cf)
+    private void HookCallForm(CallListForm cf)
     {
         cf.IsLotw = c => _lotw?.IsLotw(c) ?? false;
-        cf.IsQrzConfirmed = QrzGreenA15;
+        cf.IsQrzConfirmed = IsQrzGreen;
         cf.QrzLegend = _qrzGreen is { IsQrz: true, State: QrzConfirmService.Mode.Active };
         cf.IsFriend = FriendCalls.Contains;
         cf.IsListed = IsListedInDatabase;
@@ -291,13 +291,13 @@ public sealed partial class MainForm
             _view.ListedChanged();
             if (_callForm is { IsDisposed: false } cf)
             {
-                HookV093(cf);
+                HookCallForm(cf);
                 cf.RefreshList(true);
             }
         });
         _qrzGreen = svc;
         // An already open list window gets its markers hooked to the new service.
-        if (_callForm is { IsDisposed: false } form) HookV093(form);
+        if (_callForm is { IsDisposed: false } form) HookCallForm(form);
     }
 
     private void UpdateQrzGreenStatus()
@@ -335,7 +335,7 @@ public sealed partial class MainForm
             _view.ListedChanged();
             if (_callForm is { IsDisposed: false } cf)
             {
-                HookV093(cf);
+                HookCallForm(cf);
                 cf.RefreshList(true);
             }
         });
@@ -345,7 +345,7 @@ public sealed partial class MainForm
     internal CallList TestCallList => _callList;
     internal void TestOpenFile(string path) => OpenFile(path);
     internal CallListForm? TestCallForm => _callForm;
-    internal void TestHookCallForm(CallListForm cf) => HookV093(cf);
+    internal void TestHookCallForm(CallListForm cf) => HookCallForm(cf);
     internal int SettingCallTextWidth => _settings.CallColumnTextWidthPx;
     internal int SettingCallWidth => _settings.CallColumnWidthPx;
     internal string TestStatusText => _srcStatus ?? "";
@@ -353,7 +353,7 @@ public sealed partial class MainForm
     // ---- v0.9.4 ------------------------------------------------------------------------
 
     /// <summary>v0.9.4: Freundesliste im Profilordner einrichten</summary>
-    private void BuildV094()
+    private void SetupFriendList()
     {
         if (FriendCalls.Path is null && !_settings.NoSave)
         {

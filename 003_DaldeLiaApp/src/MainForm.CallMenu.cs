@@ -110,7 +110,7 @@ public sealed partial class MainForm : Form {
 
     private ToolStripItem[] CallMenuItems(DisplayRow? r, string call) {
         var del = new ToolStripMenuItem($"Delete ({call})");
-        del.Click += (_, _) => { if (Confirm99.Ask(this, $"Remove {call} from the call list and the call column?\n\nIt will reappear only after a new confirmation.", "Delete callsign")) DeleteCall(call); };
+        del.Click += (_, _) => { if (Confirm.Ask(this, $"Remove {call} from the call list and the call column?\n\nIt will reappear only after a new confirmation.", "Delete callsign")) DeleteCall(call); };
         // Pin keeps the call on the signal; a second click releases it.
         var pin = new ToolStripMenuItem("Pin") { Checked = r != null && r.CallFixed && r.ManualCall == call };
         pin.Enabled = r != null;
@@ -130,7 +130,7 @@ public sealed partial class MainForm : Form {
         var fix = new ToolStripMenuItem($"Correct …");
         fix.Click += (_, _) => CorrectCall(r, call);
         var spot = new ToolStripMenuItem($"Add to the block list ({call})");
-        spot.Click += (_, _) => { if (Confirm99.Ask(this, $"Add {call} to the block list (blacklist.txt)?\n\nIt will then no longer be shown and will never be spotted.", "Block callsign")) AddToBlacklist(call); };
+        spot.Click += (_, _) => { if (Confirm.Ask(this, $"Add {call} to the block list (blacklist.txt)?\n\nIt will then no longer be shown and will never be spotted.", "Block callsign")) AddToBlacklist(call); };
         var mark = new ToolStripMenuItem($"Add to the watch list ({call})") { Checked = MarkedCalls.Contains(call) };
         mark.Click += (_, _) => ToggleMarked(call);
         var look = new ToolStripMenuItem(_lookup != null ? $"Look up ({call}, {_lookup.Source})" : $"Look up ({call}) – set up the service under Setup → Callsign lookup");
@@ -246,7 +246,7 @@ public sealed partial class MainForm : Form {
         // call.
         var i = new ToolStripMenuItem("Clear list") { Enabled = _callList.Entries.Count > 0 ||
             _store.Rows.Any(r => r.Call != null || r.ManualCall != null) };
-        i.Click += (_, _) => { if (Confirm99.Ask(this, "Clear the entire call list and call column?\n\nSpots and log stay untouched.", "Clear list")) ClearCallList(); };
+        i.Click += (_, _) => { if (Confirm.Ask(this, "Clear the entire call list and call column?\n\nSpots and log stay untouched.", "Clear list")) ClearCallList(); };
         return i;
     }
 

@@ -20,11 +20,11 @@ namespace DaldeLia.App;
 public sealed partial class MainForm : Form
 {
     // Live theme editor: restyle the running UI from the StyleA1 values.
-    void ApplyStyleA1()
+    void ApplyTheme()
     {
-        _status.Renderer = new StatusRendererA1();
-        _status.BackColor = CA1(StyleA1.Status);
-        _status.ForeColor = CA1(StyleA1.StatusText);
+        _status.Renderer = new StatusRenderer();
+        _status.BackColor = C(StyleA1.Status);
+        _status.ForeColor = C(StyleA1.StatusText);
         // _stClip and _stTrx are skipped here but not recoloured below.
         foreach (ToolStripItem it in _status.Items)
         {
@@ -33,68 +33,68 @@ public sealed partial class MainForm : Form
                 && !ReferenceEquals(it, _stClip) && !ReferenceEquals(it, _stScp)
                 && !ReferenceEquals(it, _stTrx))
             {
-                it.ForeColor = CA1(StyleA1.StatusText);
+                it.ForeColor = C(StyleA1.StatusText);
             }
         }
         // Warning lamps get the panel's warning back colour, the scope label the warning text colour.
-        _stTx.BackColor = Color.FromArgb(ControlPanel0995.WarnBack.Item1, ControlPanel0995.WarnBack.Item2, ControlPanel0995.WarnBack.Item3);
-        _stRec.BackColor = Color.FromArgb(ControlPanel0995.WarnBack.Item1, ControlPanel0995.WarnBack.Item2, ControlPanel0995.WarnBack.Item3);
-        _stScp.ForeColor = WarnText99;
+        _stTx.BackColor = Color.FromArgb(ControlPanel.WarnBack.Item1, ControlPanel.WarnBack.Item2, ControlPanel.WarnBack.Item3);
+        _stRec.BackColor = Color.FromArgb(ControlPanel.WarnBack.Item1, ControlPanel.WarnBack.Item2, ControlPanel.WarnBack.Item3);
+        _stScp.ForeColor = WarnTextColor;
 
-        _grid.BackgroundColor = CA1(StyleA1.GridBack);
-        _grid.GridColor = CA1(StyleA1.Edge);
+        _grid.BackgroundColor = C(StyleA1.GridBack);
+        _grid.GridColor = C(StyleA1.Edge);
         _grid.BorderStyle = BorderStyle.None;
-        _grid.DefaultCellStyle.BackColor = CA1(StyleA1.GridBack);
-        _grid.DefaultCellStyle.ForeColor = CA1(StyleA1.GridRow);
-        _grid.DefaultCellStyle.SelectionBackColor = CA1(StyleA1.GridSelect);
-        _grid.DefaultCellStyle.SelectionForeColor = CA1(StyleA1.Text);
-        _grid.AlternatingRowsDefaultCellStyle.BackColor = CA1(StyleA1.GridAlt);
+        _grid.DefaultCellStyle.BackColor = C(StyleA1.GridBack);
+        _grid.DefaultCellStyle.ForeColor = C(StyleA1.GridRow);
+        _grid.DefaultCellStyle.SelectionBackColor = C(StyleA1.GridSelect);
+        _grid.DefaultCellStyle.SelectionForeColor = C(StyleA1.Text);
+        _grid.AlternatingRowsDefaultCellStyle.BackColor = C(StyleA1.GridAlt);
         // Without this, the header colours below are ignored in favour of visual styles.
         _grid.EnableHeadersVisualStyles = false;
         _grid.ColumnHeadersBorderStyle = DataGridViewHeaderBorderStyle.Single;
-        _grid.ColumnHeadersDefaultCellStyle.BackColor = CA1(StyleA1.GridHead);
-        _grid.ColumnHeadersDefaultCellStyle.ForeColor = CA1(StyleA1.GridHeadText);
+        _grid.ColumnHeadersDefaultCellStyle.BackColor = C(StyleA1.GridHead);
+        _grid.ColumnHeadersDefaultCellStyle.ForeColor = C(StyleA1.GridHeadText);
         // Header selection colours match the normal ones, so a selected header looks unchanged.
-        _grid.ColumnHeadersDefaultCellStyle.SelectionBackColor = CA1(StyleA1.GridHead);
-        _grid.ColumnHeadersDefaultCellStyle.SelectionForeColor = CA1(StyleA1.GridHeadText);
+        _grid.ColumnHeadersDefaultCellStyle.SelectionBackColor = C(StyleA1.GridHead);
+        _grid.ColumnHeadersDefaultCellStyle.SelectionForeColor = C(StyleA1.GridHeadText);
 
-        _spotList.BackColor = CA1(StyleA1.GridBack);
-        _spotList.ForeColor = CA1(StyleA1.GridRow);
+        _spotList.BackColor = C(StyleA1.GridBack);
+        _spotList.ForeColor = C(StyleA1.GridRow);
 
         foreach (TabPage tp in _tabs.TabPages)
         {
-            tp.BackColor = CA1(StyleA1.GridBack);
-            tp.ForeColor = CA1(StyleA1.GridRow);
+            tp.BackColor = C(StyleA1.GridBack);
+            tp.ForeColor = C(StyleA1.GridRow);
             // Otherwise visual styles paint over BackColor.
             tp.UseVisualStyleBackColor = false;
         }
-        _split.Panel2.BackColor = CA1(StyleA1.TabBack);
+        _split.Panel2.BackColor = C(StyleA1.TabBack);
 
-        _split.BackColor = CA1(StyleA1.Bar);
-        ApplyStyleA2();
+        _split.BackColor = C(StyleA1.Bar);
+        ApplyFreqColumnColor();
     }
 
     // RTL-SDR start: band 2 m, center 144.050 MHz.
-    bool RtlStartA1()
+    bool ApplyRtlStart()
     {
         _srcSwitch = true;   // don't remove spots on the automatic correction from the band change
         // The try/finally always clears _srcSwitch, even if Save throws, so later band changes can
         // remove spots again.
         try
         {
-            var idx = _cbBand.Items.IndexOf("2 m");
+            var idx = _cbBand.Items.IndexOf(RtlStartValues.Band);
             // If "2 m" is not in the list, the band is left unchanged. The index is only written
             // when it differs, so the selection-change handler does not fire for nothing.
             if (idx >= 0 && _cbBand.SelectedIndex != idx) _cbBand.SelectedIndex = idx;
             // The center is applied after the band switch, so it is the last value set.
-            SetCenterKHz(144050);
-            _settings.RtlBand = "2 m";
-            _settings.RtlCenterKHz = 144050;
+            SetCenterKHz(RtlStartValues.CenterKHz);
+            _settings.RtlBand = RtlStartValues.Band;
+            _settings.RtlCenterKHz = RtlStartValues.CenterKHz;
             _settings.Save();
         }
         finally { _srcSwitch = false; }
         // The ppm format shows a sign, e.g. 1.5 → "+1.5", −2 → "−2" (Unicode minus), 0 → "0".
-        SetStatus($"RTL-SDR: band {"2 m"}, center {_settings.SdrCenterKHz:#,##0.0} kHz, correction {_settings.RtlPpm:+0.##;−0.##;0} ppm", 8);
+        SetStatus($"RTL-SDR: band {RtlStartValues.Band}, center {_settings.SdrCenterKHz:#,##0.0} kHz, correction {_settings.RtlPpm:+0.##;−0.##;0} ppm", 8);
         return true;
     }
 
@@ -115,7 +115,7 @@ public sealed partial class MainForm : Form
         if (_tileTarget[key] is CheckBox cb && check is bool ch && cb.Checked != ch) cb.Checked = ch;
     }
 
-    internal void TestSync95() => SyncTiles95();
+    internal void TestSyncTiles() => SyncTiles();
 
     internal Rectangle TestTileRect(string key) => _tiles[key].Bounds;
 
@@ -130,30 +130,29 @@ public sealed partial class MainForm : Form
         return (t.LampRect, t.LampDrawn, t.FillColor, t.TextColor);
     }
 
-    internal Font? TestCapFont => _capFont95;
+    internal Font? TestCapFont => _capFont;
 
     internal string TestDiagnosticsText() => DiagnosticsText();
 
     internal static string TestAppTitle => AppTitle;
     internal static string TestVersion => Version;
 
-    internal Control TestMeterA1 => _meter;
     // Menu/layout sync probe: measured menu width, DPI bar floor, center-band width
     // at the window floor, and the form MinimumSize.
-    internal (int MenuMin, int BarMin, int CenterMin, int FormMin) TestMinWidthA1 =>
+    internal (int MenuMin, int BarMin, int CenterMin, int FormMin) TestWidthFloors =>
         (_menuMinW, BarMinWidth, Math.Max(0, ClientSize.Width - _view.Width) + _view.MinContentWidth,
          MinimumSize.Width);
 
     // Demo report and panel for a window shot, then the tile row is synced over it.
-    internal void RenderWindowA1(long recTick)
+    internal void RenderWindowDemo(long recTick)
     {
-        RenderReportDemo99();
-        RenderPanel0999(running: true, rec: true);
-        // The test state is set before SyncTiles95 so the tiles pick it up.
-        TestOnA1 = new[] { "TX", "DX", "TXT", "AGC" };
-        TestRecordingA1 = true;
+        RenderReportDemo();
+        RenderPanelDemoRec(running: true, rec: true);
+        // The test state is set before SyncTiles so the tiles pick it up.
+        TestOnKeys = new[] { "TX", "DX", "TXT", "AGC" };
+        TestRecording = true;
         TestRecTickMs = recTick;
-        SyncTiles95();
+        SyncTiles();
     }
 
     // Meter size at a given DPI: 242 px wide at 96 dpi, 560:300 aspect.
@@ -181,10 +180,10 @@ public sealed partial class MainForm : Form
     }
 
     // Instance convenience for callers outside the partial (mini stow placement).
-    internal Rectangle MiniSlotA12() => MiniSlotFor(this, _status);
+    internal Rectangle PropMiniSlot() => MiniSlotFor(this, _status);
 
     // SPKR tile: speaker icon and lamp; ▾ opens the monitor checkbox's context menu.
-    void SetupSpkrTileA13()
+    void SetupSpkrTile()
     {
         var t = _tiles["SPKR"];
         t.SpeakerIcon = true;
@@ -202,62 +201,62 @@ public sealed partial class MainForm : Form
         };
     }
 
-    internal ContextMenuStrip SoundMenuStripA13()
+    internal ContextMenuStrip SoundMenuStrip()
     {
         // Built once and cached, so later calls return the same strip.
-        if (_soundMenuA13 != null) return _soundMenuA13;
+        if (_soundMenu != null) return _soundMenu;
         var menu = new ContextMenuStrip();
         // Each entry launches its sound utility.
-        for (int i = 0; i < SoundMenuA13.Entries.Length; i++)
+        for (int i = 0; i < SoundMenu.Entries.Length; i++)
         {
             // Copy of the loop variable, so each Click handler launches its own entry and not the
             // final value of i.
             var idx = i;
-            var e = new ToolStripMenuItem(SoundMenuA13.Entries[i].Label)
-                { Tag = SoundMenuA13.Entries[i].Target + " " + SoundMenuA13.Entries[i].Args };
+            var e = new ToolStripMenuItem(SoundMenu.Entries[i].Label)
+                { Tag = SoundMenu.Entries[i].Target + " " + SoundMenu.Entries[i].Args };
             e.Click += (_, _) =>
             {
-                var note = SoundMenuA13.Launch(idx);
+                var note = SoundMenu.Launch(idx);
                 if (note != null) { SetStatus(note, 8); }
             };
             menu.Items.Add(e);
         }
-        return _soundMenuA13 = menu;
+        return _soundMenu = menu;
     }
 
-    void ShowSoundMenuA13(PanelTile t)
+    void ShowSoundMenu(PanelTile t)
     {
-        var menu = SoundMenuStripA13();
+        var menu = SoundMenuStrip();
         // Recorded before the test hook returns, so tests can inspect the menu.
-        _testMenu95 = menu;
+        _testMenu = menu;
         if (TestForwardHook != null) { TestForwardHook(_chkMonitor, "Sound menu"); return; }
         menu.Show(t, new Point(0, t.Height));
     }
 
     // Center tile: clicks on the center control start kHz input; ▾ holds the
     // recent centers plus Auto.
-    internal ToolStripDropDown? TestCenterInputA15 => _centerInputA15;
-    internal ContextMenuStrip? TestCenterMenuA15 => _centerMenuA15;
-    internal decimal TestCenterValueA15 => _numCenter.Value;
-    internal IReadOnlyList<double> TestRecentCentersA15 => _settings.RecentCentersKHz;
+    internal ToolStripDropDown? TestCenterInput => _centerInput;
+    internal ContextMenuStrip? TestCenterMenu => _centerMenu;
+    internal decimal TestCenterValue => _numCenter.Value;
+    internal IReadOnlyList<double> TestRecentCenters => _settings.RecentCentersKHz;
 
     // True for a call confirmed by an active QRZ.COM lookup.
-    bool QrzGreenA15(string c)
+    bool IsQrzGreen(string c)
         => _qrzGreen is { IsQrz: true, State: QrzConfirmService.Mode.Active or
             QrzConfirmService.Mode.Stopped } qs && qs.IsConfirmed(c);
 
     // KHZ tile: ▾ opens the recent centers, the center control opens the kHz input.
-    void SetupKhzTileA15()
+    void SetupKhzTile()
     {
         // Call shading: confirmed QRZ.COM calls.
-        CallShades.QrzConfirmed = QrzGreenA15;
+        CallShades.QrzConfirmed = IsQrzGreen;
         var t = _tiles["KHZ"];
-        t.ChevronClick += () => ShowRecentCentersA15(t);
+        t.ChevronClick += () => ShowRecentCenters(t);
         // Every part of the center control opens the input.
         void Doors(Control c)
         {
             c.Cursor = Cursors.Hand;
-            c.Click += (_, _) => ShowCenterInputA15(t);
+            c.Click += (_, _) => ShowCenterInput(t);
         }
         Doors(_numCenter);
         // NumericUpDown's inner edit box and spin buttons get their own clicks, so each child is
@@ -265,17 +264,17 @@ public sealed partial class MainForm : Form
         foreach (Control c in _numCenter.Controls) Doors(c);
     }
 
-    internal void ShowCenterInputA15(PanelTile t)
+    internal void ShowCenterInput(PanelTile t)
     {
         var range = CenterHistory.Range(_settings.Source);
         // A null range means the source has no settable center.
         if (range == null || !SdrSelected || SoftrockSelected)
         {
-            StatusA15("The center of this source cannot be set here.");
+            CenterStatus("The center of this source cannot be set here.");
             return;
         }
         // At most one input popup is open at a time.
-        _centerInputA15?.Close();
+        _centerInput?.Close();
         var dd = new ToolStripDropDown { Padding = Padding.Empty, BackColor = StudioBar.Bar,
             AutoClose = true };
         var holder = new Panel { BackColor = StudioBar.Bar,
@@ -313,7 +312,7 @@ public sealed partial class MainForm : Form
             // SuppressKeyPress keeps the Enter key from reaching the text box.
             e.Handled = e.SuppressKeyPress = true;
             // Null means applied. Any other return is the error text, and the popup stays open.
-            if (ApplyCenterInputA15(box.Text) == null) dd.Close();
+            if (ApplyCenterInput(box.Text) == null) dd.Close();
             else { box.ForeColor = Color.FromArgb(255, 120, 120); box.SelectAll(); }
         };
         box.TextChanged += (_, _) => box.ForeColor = StudioBar.Text;
@@ -322,30 +321,30 @@ public sealed partial class MainForm : Form
         dd.Closed += (_, _) =>
         {
             // Fields are only cleared if they still refer to this popup, not to a newer one.
-            if (ReferenceEquals(_centerInputA15, dd)) { _centerInputA15 = null; TestCenterBoxA15 = null; }
+            if (ReferenceEquals(_centerInput, dd)) { _centerInput = null; TestCenterBox = null; }
             // Disposal is deferred so the popup is not disposed inside its own Closed handler.
             // Mono keeps routing keys to a closed drop-down (its keyboard capture), so it is not disposed there.
             if (Type.GetType("Mono.Runtime") == null) BeginInvoke(new Action(() => dd.Dispose()));
         };
-        _centerInputA15 = dd;
-        TestCenterBoxA15 = box;
+        _centerInput = dd;
+        TestCenterBox = box;
         dd.Show(t, new Point(0, t.Height));
         box.Focus(); box.SelectAll();
     }
 
-    internal string? ApplyCenterInputA15(string text)
+    internal string? ApplyCenterInput(string text)
     {
         if (!SdrSelected || SoftrockSelected)
-        { string na = "The center of this source cannot be set here."; StatusA15(na); return na; }
+        { string na = "The center of this source cannot be set here."; CenterStatus(na); return na; }
         // Validate checks the text against the current source's range and returns an error message
         // or null.
         var err = CenterHistory.Validate(text, _settings.Source, out var khz);
-        if (err != null) { StatusA15(err); return err; }
-        SetCenterManualA15(khz);
+        if (err != null) { CenterStatus(err); return err; }
+        SetCenterManual(khz);
         return null;
     }
 
-    void SetCenterManualA15(double khz)
+    void SetCenterManual(double khz)
     {
         double old = _settings.SdrCenterKHz;
         _settings.RecentCentersKHz ??= new List<double>();
@@ -358,12 +357,12 @@ public sealed partial class MainForm : Form
         decimal r = (decimal)Math.Clamp(Math.Round(khz, 1),
             (double)_numCenter.Minimum, (double)_numCenter.Maximum);
         if (_numCenter.Value != r) _numCenter.Value = r; else _settings.Save();
-        StatusA15($"SDR center → {CenterHistory.Format((double)r)} (band {_settings.Band})");
+        CenterStatus($"SDR center → {CenterHistory.Format((double)r)} (band {_settings.Band})");
     }
 
-    internal void ShowRecentCentersA15(PanelTile t)
+    internal void ShowRecentCenters(PanelTile t)
     {
-        var menu = _centerMenuA15 ?? (_centerMenuA15 = StudioBar.DarkMenu());
+        var menu = _centerMenu ?? (_centerMenu = StudioBar.DarkMenu());
         menu.Items.Clear();
         // A null history is shown as empty without creating the list.
         var recent = _settings.RecentCentersKHz ?? new List<double>();
@@ -381,7 +380,7 @@ public sealed partial class MainForm : Form
             var it = new ToolStripMenuItem(CenterHistory.Format(c)) {
                 Checked = Math.Abs(c - _settings.SdrCenterKHz) < 0.05,
                 Enabled = ok, ForeColor = ok ? StudioBar.Text : StudioBar.Sub, Tag = c };
-            it.Click += (_, _) => SetCenterManualA15(c);
+            it.Click += (_, _) => SetCenterManual(c);
             menu.Items.Add(it);
         }
         menu.Items.Add(new ToolStripSeparator());
@@ -393,11 +392,11 @@ public sealed partial class MainForm : Form
         menu.Show(t, new Point(0, t.Height));
     }
 
-    internal void TestPickRecentA15(double khz) => SetCenterManualA15(khz);
+    internal void TestPickRecent(double khz) => SetCenterManual(khz);
 
-    void StatusA15(string text)
+    void CenterStatus(string text)
     {
-        TestLastStatusA15 = text;
+        TestLastStatus = text;
         SetStatus(text, 8);
     }
 
@@ -405,15 +404,15 @@ public sealed partial class MainForm : Form
     // While EXPAND is on, the main window reaches the right screen edge;
     // switching it off restores all window positions saved when it was
     // switched on. One undo slot of recorded positions.
-    void SetupExpandA16()
+    void SetupExpand()
     {
         _tip.SetToolTip(_chkTxt, "EXPAND: text column (all channels), main window up to the right screen edge / Off: previous window positions, one line (TRX frequency)");
         if (_settings.NoSave) return;
         // Deferred so the saved EXPAND state is applied after the form has been shown.
-        Shown += (_, _) => BeginInvoke(new Action(() => { if (_chkTxt.Checked) ExpandA16(true); }));
+        Shown += (_, _) => BeginInvoke(new Action(() => { if (_chkTxt.Checked) SetExpanded(true); }));
     }
 
-    internal void ExpandA16(bool on)
+    internal void SetExpanded(bool on)
     {
         // _expandBusy blocks re-entry while bounds change. During close only switching off is
         // allowed.
@@ -433,7 +432,7 @@ public sealed partial class MainForm : Form
                 _expandSnap ??= Application.OpenForms.Cast<Form>()
                     .Where(f => !f.IsDisposed && f.Visible && f.WindowState == FormWindowState.Normal)
                     .Select(f => (f, f.Bounds)).ToList();
-                var target = ExpandedBoundsA16(Bounds, Screen.FromControl(this).WorkingArea);
+                var target = ExpandedBounds(Bounds, Screen.FromControl(this).WorkingArea);
                 if (target != Bounds) Bounds = target;
                 ZbLog.Info("Window", $"EXPAND on: {_expandSnap.Count} window positions saved, main window {target}");
             }
@@ -469,7 +468,7 @@ public sealed partial class MainForm : Form
     // Pure: the right edge moves to the work-area right edge, left is clamped
     // into the work area; with less than 100 px left the bounds stay as they are.
     // Top and height stay as they are.
-    internal static Rectangle ExpandedBoundsA16(Rectangle main, Rectangle work)
+    internal static Rectangle ExpandedBounds(Rectangle main, Rectangle work)
     {
         // Work area 0,0 1920×1040: left 50 → (50, top, 1870 wide). Left −30 → left 0, width 1920.
         // Left 1850 ≥ 1820 → unchanged.
@@ -481,10 +480,10 @@ public sealed partial class MainForm : Form
 
     // Close path: put the windows back BEFORE the geometry and dock children are
     // read, so the normal close stores the real positions.
-    void EndExpandForCloseA16()
+    void EndExpandForClose()
     {
         // Does nothing when EXPAND is not active.
-        if (_expandSnap != null) ExpandA16(false);
+        if (_expandSnap != null) SetExpanded(false);
     }
 
     internal bool TestExpanded => _expandSnap != null;
@@ -493,10 +492,5 @@ public sealed partial class MainForm : Form
     /// Unknown key gives "", unlike TestTileRect, which throws.
     /// </summary>
     internal string TestTileCaption(string key) => _tiles.TryGetValue(key, out var t) ? t.Caption : "";
-
-    /// <summary>
-    /// Alpha is always 255.
-    /// </summary>
-    static Color CA2((int R, int G, int B) c) => Color.FromArgb(c.R, c.G, c.B);
 }
 #pragma warning restore IDE1006

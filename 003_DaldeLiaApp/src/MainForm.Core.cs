@@ -163,7 +163,7 @@ public sealed partial class MainForm
         if (!_waitFirstFrame) _btnStart.Text = "Stop";
         SetStatus(src.Name + " running", 6);
         ZbLog.Info("Source", $"started: {src.Name}, {src.SampleRate:F0} Hz{(_sdrMode ? $", centre {_host.CenterHz / 1000:F1} kHz" : "")}");
-        SyncTiles95();
+        SyncTiles();
     }
 
     /// <summary>Stops receiving: queued after any running start or retune, UI at once.</summary>
@@ -189,7 +189,7 @@ public sealed partial class MainForm
         _view.SetMonitorBand(double.NaN, double.NaN, 0, null);
         _stTx.Visible = false;
         UpdateRecButton();
-        SyncTiles95();
+        SyncTiles();
         stop.ContinueWith(t =>
         {
             if (t.Exception != null) ZbLog.Error("MainForm.StopAll", t.Exception.GetBaseException());
@@ -592,7 +592,7 @@ public sealed partial class MainForm
     }
 
     /// <summary>LoTW fetch and callsign lookup for the logbook window.</summary>
-    private void HookLogbookV0994(LogbookForm f)
+    private void HookLogbookForm(LogbookForm f)
     {
         f.LotwAutoDue = () => _settings.QslLotwAutoFetch && _logDb != null && _lotwDl != null
             && LotwDownload.NotReady(QslAccessNow()) == null && LotwDownload.Due(_logDb, DateTime.UtcNow);

@@ -120,7 +120,7 @@ public sealed partial class MainForm : Form
         Dock = DockStyle.Fill, Font = new Font("Consolas", 9.5f), BackColor = Color.FromArgb(16, 20, 16),
         ForeColor = Color.FromArgb(170, 230, 170), IntegralHeight = false
     };
-    private DarkTabsA1 _tabs = new() { Dock = DockStyle.Fill };
+    private DarkTabs _tabs = new() { Dock = DockStyle.Fill };
     private SplitContainer _split = new() { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
     private ToolStripStatusLabel _stLevel = new() { AutoSize = true };
     private ToolStripStatusLabel _stTx = new()
@@ -135,9 +135,9 @@ public sealed partial class MainForm : Form
         AutoSize = true, ForeColor = Color.White, BackColor = Color.Firebrick, Visible = false
     };
     private ToolStripStatusLabel _stInfo = new() { AutoSize = true, TextAlign = ContentAlignment.MiddleLeft };
-    private ToolStripStatusLabel _stRender = new() { AutoSize = true, ForeColor = StatusTextA1 };
+    private ToolStripStatusLabel _stRender = new() { AutoSize = true, ForeColor = StatusTextColor };
     private ToolStripStatusLabel _stLoad = new() { AutoSize = true };
-    private ToolStripStatusLabel _stScp = new() { AutoSize = true, IsLink = false, Text = "", ForeColor = WarnText99 };
+    private ToolStripStatusLabel _stScp = new() { AutoSize = true, IsLink = false, Text = "", ForeColor = WarnTextColor };
     /// <summary>
     /// 50 ms gives about 20 UpdateUi passes per second.
     /// </summary>
@@ -233,7 +233,7 @@ public sealed partial class MainForm : Form
     /// <summary>
     /// Mirrors the decoder slider, which also starts at MaxPos.
     /// </summary>
-    private int _decPosA12 = DecoderScale.MaxPos;
+    private int _decPos = DecoderScale.MaxPos;
     private Label _lblDec = new() { AutoSize = false, TextAlign = ContentAlignment.MiddleCenter, Margin = Padding.Empty };
     private CheckBox _chkRec = Toggle("Rec.", false);
     private CheckBox _chkAgc = Toggle("AGC", false);
@@ -291,8 +291,8 @@ public sealed partial class MainForm : Form
     private N1mmExitWatch _n1mmExit = new();
     private CheckBox _chkDecoder = Toggle("Viterbi", false);
     private GcMinute _gcMinute = new();
-    private Panel _panel95 = new() { Margin = Padding.Empty };
-    private FlowLayoutPanel _carry95 = new()
+    private Panel _panel = new() { Margin = Padding.Empty };
+    private FlowLayoutPanel _carry = new()
     {
         AutoSize = true, WrapContents = false, Margin = Padding.Empty, Padding = Padding.Empty
     };
@@ -303,25 +303,25 @@ public sealed partial class MainForm : Form
     {
         Alignment = ToolStripItemAlignment.Right, AutoSize = false, TextAlign = ContentAlignment.MiddleRight
     };
-    private ToolStripMenuItem _miStart95 = new("RUN")
+    private ToolStripMenuItem _miStart = new("RUN")
     {
         Available = false, Tag = "start95", Font = new Font("Segoe UI", 9f, FontStyle.Bold)
     };
     private Label[] _sHead = new Label[4];
     private Label[] _sVal = new Label[4];
     private Dictionary<(string, FontStyle, int), Font> _sliderFit = new();
-    private float _minFitPt95 = 8f;
-    private ToolStripMenuItem _miFontMinus99 = new("A−")
+    private float _minFitPt = 8f;
+    private ToolStripMenuItem _miFontMinus = new("A−")
     {
         Alignment = ToolStripItemAlignment.Right, Tag = "font99", AutoToolTip = false
     };
-    private ToolStripMenuItem _miFontPlus99 = new("A+")
+    private ToolStripMenuItem _miFontPlus = new("A+")
     {
         Alignment = ToolStripItemAlignment.Right, Tag = "font99", AutoToolTip = false
     };
-    private ToolStripLabel _lblFont99 = new("Font") { Alignment = ToolStripItemAlignment.Right };
-    private GivenReports _given99 = new();
-    private StudioFaderA2[] _faders = new StudioFaderA2[4];
+    private ToolStripLabel _lblFont = new("Font") { Alignment = ToolStripItemAlignment.Right };
+    private GivenReports _given = new();
+    private StudioFader[] _faders = new StudioFader[4];
 
     public MainForm(AppSettings settings)
     {
@@ -359,7 +359,7 @@ public sealed partial class MainForm : Form
             _cbRf, _cbIf, _cbSens, _cbRegion, _cbDevice, _cbChannel, _cbRate, _cbDecoder, _cbSpan, _cbRange, _chkDecClicks
         });
 
-        BuildBar0732();
+        BuildTopRows();
         // Fixed width so the combo next to the gain label does not move as the dB text changes
         // length.
         _lblGain.AutoSize = false;                    // fixed column so the combo does not shift
@@ -399,12 +399,12 @@ public sealed partial class MainForm : Form
             c.Margin = new Padding(1, 1, 1, 0);  // all elements on the same plane; spacing comes from the panel
 
         BuildMenu();
-        BuildPropMenu08();
-        BuildV093();
-        BuildV096();
-        BuildV097();
-        SetupExpandA16();
-        BuildV0971();
+        SetupPropagation();
+        SetupCallMarkSources();
+        SetupUpCallResolver();
+        SetupLogbookAndQsl();
+        SetupExpand();
+        SetupPropBackground();
         _tip.SetToolTip(_cbSource, "Source: sound card, SDR-IQ, RTL-SDR, RSP1(x) (RSP1, RSP1A, RSP1B), or Softrock (I/Q via the stereo input\nof a sound card, fixed LO frequency).\nSource settings: menu Settings → Receiver.");
         _tip.SetToolTip(_cbBand, "Band – the skimmer follows the TRX band; with “Follow the transceiver”, a choice here also switches the TRX.");
         _tip.SetToolTip(_numCenter,
@@ -600,7 +600,7 @@ public sealed partial class MainForm : Form
         Controls.Add(status);
         MainMenuStrip = _menu;
 
-        ApplyStyleA1();
+        ApplyTheme();
 
         _btnStart.Click += (_, _) => ToggleLive();
         _btnRefresh.Click += (_, _) => LoadDevices();
@@ -608,7 +608,7 @@ public sealed partial class MainForm : Form
         {
             _settings.Band = (string)_cbBand.SelectedItem!;
             _settings.Save();
-            SyncUnlikelyA7();
+            SyncUnlikelyPath();
             // Order matters here. First the automatic source may re-center, then automatic mode or
             // a band change from the TRX centers to the band, and last a center that does not
             // cover the band is replaced.
@@ -987,16 +987,16 @@ public sealed partial class MainForm : Form
                 _view.TxLineHz = double.NaN;
             }
         };
-        SetupSplit063();
-        SetupAb0981();
+        SetupSplit();
+        SetupAbToggle();
         SetupMeter();
-        SetupWindows063();
-        SetupWindows064();
+        SetupScreenFit();
+        SetupBoundsMemory();
         SetupDock();
-        SetupOnlyCalls073();
+        SetupOnlyCalls();
         SetupQso();
         TipGuard.Attach(_tip, this);
-        SetupTips0991();
+        SetupTipGuard();
         _tip.SetToolTip(_chkDx,
             "DXpedition: callsign and frequency of the DXpedition (from the clicked station or by hand),\n" +
             "span 10 kHz (up to 30 kHz), split: RX on the DX frequency, TX + offset (Setup, default 2 kHz UP).\n" +
@@ -1006,9 +1006,9 @@ public sealed partial class MainForm : Form
             if (_dxSync) return;
             if (_chkDx.Checked) StartDx(); else EndDx("manual");
         };
-        _store.WordAppended = (r, w, t) => { OnDxWord(r, w, t); _given99.OnWord(r.Key, w, t); };
-        _store.RowRemoved += r => { _rst.Forget(r.Key); _given99.Forget(r.Key); };
-        _view.GivenReportFor = k => _given99.For(k, _storeClock.Elapsed.TotalSeconds);
+        _store.WordAppended = (r, w, t) => { OnDxWord(r, w, t); _given.OnWord(r.Key, w, t); };
+        _store.RowRemoved += r => { _rst.Forget(r.Key); _given.Forget(r.Key); };
+        _view.GivenReportFor = k => _given.For(k, _storeClock.Elapsed.TotalSeconds);
         _cbRange.SelectedIndexChanged += (_, _) =>
         {
             // ranges is the same array that filled the combo, so the index maps straight back to
@@ -1144,7 +1144,7 @@ public sealed partial class MainForm : Form
             _closingMain = true;
             try
             {
-                EndExpandForCloseA16();
+                EndExpandForClose();
                 SaveCallForm();
                 SaveWindow();
                 LogWindows("Exit");

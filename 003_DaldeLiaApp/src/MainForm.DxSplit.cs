@@ -29,7 +29,7 @@ public sealed partial class MainForm : Form
             HookQso(_callForm);
             _callForm.GlobeClicked += OpenDatabasePage;
             _callForm.MapMarkCall = _mapMarkCall;
-            HookV093(_callForm);
+            HookCallForm(_callForm);
             _callForm.EmptyRightClicked += p =>
                 ShowMenu(p, ListClearItem(), N1mmSettingsItem());
             _callForm.ClearClicked += () => ClearCallList();
@@ -193,7 +193,7 @@ public sealed partial class MainForm : Form
         _settings.Save();
     }
 
-    private void SyncUnlikelyA7()
+    private void SyncUnlikelyPath()
     {
         UnlikelyPath.MyLocator = _settings.MyLocator;
         UnlikelyPath.BandName = _settings.Band;
@@ -315,11 +315,11 @@ public sealed partial class MainForm : Form
     /// <summary>
     /// Same condition as the ask state in ShowSplitAsk.
     /// </summary>
-    internal bool TestSplitAskA6 => _upSel != null && _dxSplit == null && !_chkSplit.Checked;
-    internal string? TestUpSelCallA6 => _upSel?.Call;
-    internal int TestUpSelOffHzA6 => _upSel?.OffHz ?? 0;
+    internal bool TestSplitAsk => _upSel != null && _dxSplit == null && !_chkSplit.Checked;
+    internal string? TestUpSelCall => _upSel?.Call;
+    internal int TestUpSelOffHz => _upSel?.OffHz ?? 0;
 
-    internal void TestStationClickedA6(DisplayRow? r, string? call, string? upFromList = null)
+    internal void TestStationClicked(DisplayRow? r, string? call, string? upFromList = null)
         => StationClicked(r, call, upFromList);
 
     /// <summary>"Split?" as a bright yellow button until asked — button attracts more than a checkbox.</summary>
@@ -331,9 +331,9 @@ public sealed partial class MainForm : Form
         else if (_dxSplit != null) { _chkSplit.BackColor = SplitAsk; _chkSplit.ForeColor = Color.Black; }  // a split is active → stays highlighted so you see it
         else { _chkSplit.BackColor = Color.Empty; _chkSplit.ForeColor = Color.Empty; _chkSplit.UseVisualStyleBackColor = true; }
         _tip.SetToolTip(_chkSplit, ask
-            ? $"{_upSel!.Value.Call} works UP {(_upSel!.Value.OffHz / 1000.0).ToString("0.#", De)} kHz – on: split on the TRX (VFO A = DX, VFO B = DX + {(_upSel!.Value.OffHz / 1000.0).ToString("0.#", De)} kHz)"
+            ? $"{_upSel!.Value.Call} works UP {(_upSel!.Value.OffHz / 1000.0).ToString("0.#", EnUs)} kHz – on: split on the TRX (VFO A = DX, VFO B = DX + {(_upSel!.Value.OffHz / 1000.0).ToString("0.#", EnUs)} kHz)"
             : "Split: a click in the waterfall tunes the TX VFO (VFO B), Shift+click tunes RX.\nOff: split on the TRX is off.");
-        SyncTiles95();
+        SyncTiles();
     }
 
     private void SetSplitBox(bool on)
@@ -468,7 +468,7 @@ public sealed partial class MainForm : Form
             _cbSpan.Items.Clear();
             int n = FrequencyWindow.PresetCount(_view.Window.MaxPresetHz);
             for (int i = 0; i < n; i++)
-                _cbSpan.Items.Add((FrequencyWindow.SpanPresetsHz[i] / 1000.0).ToString("0.#", De) + " kHz");
+                _cbSpan.Items.Add((FrequencyWindow.SpanPresetsHz[i] / 1000.0).ToString("0.#", EnUs) + " kHz");
             _cbSpan.SelectedIndex = Math.Clamp(select, 0, n - 1);
         }
         finally { _spanSync = false; }
@@ -522,7 +522,7 @@ public sealed partial class MainForm : Form
         }
         // The sign is written separately, so a negative offset gets the typographic minus; the
         // magnitude always shows at least one decimal.
-        string off = (_settings.DxUpKHz >= 0 ? "+" : "−") + Math.Abs(_settings.DxUpKHz).ToString("0.0#", De);
+        string off = (_settings.DxUpKHz >= 0 ? "+" : "−") + Math.Abs(_settings.DxUpKHz).ToString("0.0#", EnUs);
         if (_rig.Controller is not { Connected: true } rc)
         {
             SetSplitBox(false);

@@ -21,18 +21,18 @@ public sealed partial class MainForm : Form
     private static readonly string Version = AppVersion();
 
     /// <summary>Fixed formatting culture for all fields.</summary>
-    private static readonly CultureInfo De = CultureInfo.GetCultureInfo("en-US");
+    private static readonly CultureInfo EnUs = CultureInfo.GetCultureInfo("en-US");
 
     /// <summary>Start/Stop button colours while running.</summary>
     private static readonly Color StartRunBack = Color.FromArgb(200, 230, 201);
     private static readonly Color StartRunFore = Color.FromArgb(27, 94, 32);
 
 
-    private MeterBlockA2 BuildMeterBlockA2()
+    private MeterBlock BuildMeterBlock()
     {
-        _block = new MeterBlockA2(_meter);
+        _block = new MeterBlock(_meter);
         // The three arrays run parallel and their order fixes the fader index: 0 monitor, 1 IF, 2
-        // SNR, 3 Dec. FaderUnitA2 and FaderTicksA2 switch on that same index.
+        // SNR, 3 Dec. FaderUnit and FaderTicks switch on that same index.
         var src = new[] { _tbVol, _tbRx, _tbSnr, _tbDec };
         var lbl = new[] { _lblVol, _lblRx, _lblSnr, _lblDec };
         var heads = new[] { "MONITOR", "IF", "SNR", "Dec." };
@@ -41,15 +41,15 @@ public sealed partial class MainForm : Form
             // A copy of the loop variable for the lambdas. Capturing i would see 4 after the loop
             // and overrun the arrays.
             int k = i; var tb = src[i];
-            var f = new StudioFaderA2(tb)
+            var f = new StudioFader(tb)
             {
                 Caption = () =>
                 {
-                    var (cap, u) = ControlPanel0995.SplitCaption(lbl[k].Text, heads[k]);
+                    var (cap, u) = ControlPanel.SplitCaption(lbl[k].Text, heads[k]);
                     if (cap == "Tone") cap = "MONITOR"; // der Ton ist bloß der Monitor-Pegel
-                    return (cap, FaderUnitA2(k), u);
+                    return (cap, FaderUnit(k), u);
                 },
-                Ticks = () => FaderTicksA2(k, tb),
+                Ticks = () => FaderTicks(k, tb),
                 // Rad/Loslassen an den Traegerschieber weiterreichen: OnMouseWheel/OnMouseUp sind protected.
                 ForwardWheel = e => OnMouseWheelMi.Invoke(tb, new object[] { e }),
                 ForwardMouseUp = e => OnMouseUpMi.Invoke(tb, new object[] { e }),
@@ -65,7 +65,7 @@ public sealed partial class MainForm : Form
         }
         _block.SetFaders(_faders);
         _meter.DragTarget = _block;
-        _meter.BackColor = CA2(StyleA2.BlockCase);
+        _meter.BackColor = C(StyleA2.BlockCase);
         _block.PositionChanged += () =>
         {
             _settings.MeterX = _block.Left; _settings.MeterY = _block.Top; _settings.Save();
@@ -81,22 +81,22 @@ public sealed partial class MainForm : Form
         return _block;
     }
 
-    private string FaderUnitA2(int i) => i switch
+    private string FaderUnit(int i) => i switch
     {
         0 or 2 => "dB", // Tone, SNR
         1 => CurrentRxKind == RxKind.Sound ? "" : "dB",
         _ => "",
     };
 
-    private IReadOnlyList<FaderScaleA2.Tick> FaderTicksA2(int i, TrackBar tb) => i switch
+    private IReadOnlyList<FaderScale.Tick> FaderTicks(int i, TrackBar tb) => i switch
     {
-        0 => FaderScaleA2.Ton(tb.Minimum, tb.Maximum),
-        1 => FaderScaleA2.Zf(CurrentRxKind.ToString(), tb.Minimum, tb.Maximum, SdrIqProtocol.RfGains, RtlSdrSource.R820tGains),
-        2 => FaderScaleA2.Snr(tb.Minimum, tb.Maximum),
-        _ => FaderScaleA2.DecA12(),
+        0 => FaderScale.Ton(tb.Minimum, tb.Maximum),
+        1 => FaderScale.Zf(CurrentRxKind.ToString(), tb.Minimum, tb.Maximum, SdrIqProtocol.RfGains, RtlSdrSource.R820tGains),
+        2 => FaderScale.Snr(tb.Minimum, tb.Maximum),
+        _ => FaderScale.DecoderScaleTicks(),
     };
 
-    private void PlaceMeterBlockA2(bool meterShown)
+    private void PlaceMeterBlock(bool meterShown)
     {
         double s = this.DeviceDpi / 96.0;
         // Sizes scale from a 96-dpi base with a fixed 560:300 aspect. At 96 dpi blw = 242 and blh
@@ -115,25 +115,22 @@ public sealed partial class MainForm : Form
         _block.BringToFront();
     }
 
-    private void ApplyStyleA2()
+    private void ApplyFreqColumnColor()
     {
         var fcol = _grid.Columns["Freq"];
-        if (fcol != null) fcol.DefaultCellStyle.ForeColor = CA2(StyleA2.Freq);
+        if (fcol != null) fcol.DefaultCellStyle.ForeColor = C(StyleA2.Freq);
     }
 
-    internal System.Windows.Forms.Control TestBlockA2 => _block;
-    internal StudioFaderA2[] TestFadersA2 => _faders;
-    internal TrackBar[] TestTrackBarsA2 => new[] { _tbVol, _tbRx, _tbSnr, _tbDec };
-    internal (int? X, int? Y) TestMeterPosA2 => (_settings.MeterX, _settings.MeterY);
-    internal void TestPlaceMeterA2() => PlaceMeter();
-    internal void TestSetMeterShowA2(bool on) { _settings.MeterShow = on; PlaceMeter(); }
+    internal System.Windows.Forms.Control TestBlock => _block;
+    internal StudioFader[] TestFaders => _faders;
+    internal TrackBar[] TestTrackBars => new[] { _tbVol, _tbRx, _tbSnr, _tbDec };
+    internal (int? X, int? Y) TestMeterPos => (_settings.MeterX, _settings.MeterY);
+    internal void TestPlaceMeter() => PlaceMeter();
+    internal void TestSetMeterShow(bool on) { _settings.MeterShow = on; PlaceMeter(); }
 
-    internal System.Windows.Forms.Control TestViewA2 => _view;
-    internal System.Windows.Forms.DataGridView TestGridA2 => _grid;
+    internal System.Windows.Forms.Control TestTileParent() => _panel;
 
-    internal System.Windows.Forms.Control TestTileParentA2() => _panel95;
-
-    internal (System.Drawing.Rectangle Rect, Color Randlinie) TestTileAccentA2(string key)
+    internal (System.Drawing.Rectangle Rect, Color Randlinie) TestTileAccent(string key)
     {
         var t = _tiles[key];
         // DrawToBitmap forces a real paint so AccentRect and AccentDrawn reflect a rendered tile.
@@ -145,9 +142,9 @@ public sealed partial class MainForm : Form
     /// <summary>
     /// A tile counts as on only while it is also available.
     /// </summary>
-    internal bool TestTileOnA2(string key) => _tiles[key].On && _tiles[key].Available;
-    internal bool TestTileAvailA2(string key) => _tiles[key].Available;
-    internal string TestTileCaptionA2(string key) => _tiles[key].Caption;
+    internal bool TestTileOn(string key) => _tiles[key].On && _tiles[key].Available;
+    internal bool TestTileAvail(string key) => _tiles[key].Available;
+    internal string TestTileCaptionStrict(string key) => _tiles[key].Caption;
 
     internal static int PropBgDelayMs = 1;
     private static readonly Color N1mmLit = Color.FromArgb(46, 125, 50);
@@ -217,7 +214,7 @@ public sealed partial class MainForm : Form
     {
         _settings.Band = (string)_cbBand.SelectedItem;
         _settings.Save();
-        SyncUnlikelyA7();
+        SyncUnlikelyPath();
         // Auto-source bands recentre here only when neither band-auto nor a band from the
         // transceiver will recentre just below.
         if (!_srcSwitch && AutoSourceForBand(BandPlan.Find(_settings.Band)) && !_miBandAuto.Checked && !_bandFromTrx)

@@ -73,7 +73,7 @@ public sealed partial class MainForm
     // instance resolves its own view).
     internal UpCallResolver? UpFix => _upFix;
 
-    private void BuildV096()
+    private void SetupUpCallResolver()
     {
         // --no-save / ZB_NO_SAVE_PATH: NO file changes (cache,
         // settings, logbook, diag) - resolutions only in memory, for the
@@ -126,7 +126,7 @@ public sealed partial class MainForm
 
     // === v0.9.7: logbook + QSL uploading, WSJT-X start =======================
 
-    private void BuildV097()
+    private void SetupLogbookAndQsl()
     {
         _miLogbook.Click += (_, _) => OpenLogbook();
         _qslHttp = QslUpload.NewHttp(Version);
@@ -265,7 +265,7 @@ public sealed partial class MainForm
             form.ShowDraft(null, false);
     }
 
-    private void HookQsoV097(QsoForm f)
+    private void HookQsoForm(QsoForm f)
     {
         f.LogbookClicked += OpenLogbook;
         f.UploadChecksChanged += keys =>
@@ -433,7 +433,7 @@ public sealed partial class MainForm
         LogbookForm f = new LogbookForm(_logDb, Version, () => QslAccessNow());
         _logForm = f;
         f.UploadRequested += (ids, svc) => StartUploads(ids, svc);
-        HookLogbookV0994(f);
+        HookLogbookForm(f);
         f.FormClosed += (_, _) =>
         {
             // Cleared only if no newer window has replaced this one.
@@ -505,7 +505,7 @@ public sealed partial class MainForm
         SsnUrl = _settings.SsnUrl
     };
 
-    private void BuildV0971()
+    private void SetupPropBackground()
     {
         if (!Features.SplitDx)
         {

@@ -30,7 +30,7 @@ public sealed partial class MainForm : Form
         miFile.DropDownItems.AddRange(new ToolStripItem[]
         {
             _miFile, _miRecord, new ToolStripSeparator(),
-            miRecFolder, miOpenRecFolder, miFloat, RecLimitMenu99(), new ToolStripSeparator(), miExit
+            miRecFolder, miOpenRecFolder, miFloat, RecLimitMenu(), new ToolStripSeparator(), miExit
         });
         _miFile.Click += (_, _) => OpenFile();
         _miRecord.Click += (_, _) => ToggleRecording();
@@ -217,10 +217,10 @@ public sealed partial class MainForm : Form
         miDiag.Click += (_, _) => OpenDiagnostics();
 
         _menu.Items.AddRange(new ToolStripItem[] { miFile, miView, BuildSettingsMenu(), BuildSetupMenu(), miHelp,
-            _miCollapse, _miStart95, _miLive });
-        BuildFontButtons99();
+            _miCollapse, _miStart, _miLive });
+        BuildFontButtons();
         BuildTopToggles(miF10);
-        _carry95.Controls.AddRange(new Control[] { _btnStart, _chkTxt, _chkF10 });
+        _carry.Controls.AddRange(new Control[] { _btnStart, _chkTxt, _chkF10 });
         // Aligns the palette checks with the stored palette once the items exist.
         UpdatePaletteMenu();
     }
@@ -326,9 +326,9 @@ public sealed partial class MainForm : Form
         menuW = _menu.Padding.Horizontal + 8;
         foreach (ToolStripItem it in _menu.Items)
             menuW += it.Margin.Horizontal + it.GetPreferredSize(Size.Empty).Width;
-        MeasurePanel95();
+        MeasureControlPanel();
         // The bar's minimum width is taken from the measured panel geometry.
-        BarMinWidth = _geo95.Width;                                          // = bar width
+        BarMinWidth = _geo.Width;                                          // = bar width
         _menuMinW = menuW;
         UpdateVolCaption();
         SyncRxControls();
@@ -362,7 +362,7 @@ public sealed partial class MainForm : Form
 
     private void ApplyCollapsed()
     {
-        SyncTiles95();
+        SyncTiles();
         LayoutTop();
         _miCollapse.Text = _miBar.Checked ? "▲" : "▼";
         UpdateMinWidth();

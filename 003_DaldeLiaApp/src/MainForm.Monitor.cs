@@ -87,9 +87,9 @@ public sealed partial class MainForm
     internal void TestStartTrx(long hz) => StartTrxTick(hz);
 
     /// <summary>A/B / VFO toggle (v0.9.8.1; display from v0.9.8.4).</summary>
-    private void SetupAb0981()
+    private void SetupAbToggle()
     {
-        _chkAB.Visible = false; // only visible when A/B or split is available (UpdateAb0981)
+        _chkAB.Visible = false; // only visible when A/B or split is available (UpdateAbToggle)
         _chkAB.MinimumSize = new Size(52, 23);
         _tip.SetToolTip(_chkAB, "Select VFO A / VFO B (Paragon: 07 00 / 07 01) – also without split.\n" +
                                "The caption shows the selected VFO. In split, RENRERA is on VFO B (TX) and reads its frequency;\nRX is VFO A. No switching during transmit.");
@@ -111,7 +111,7 @@ public sealed partial class MainForm
         SetStatus(_txHoldNow ? $"VFO {target}: waiting until the end of transmit" : $"Select VFO {target} …", 4, true);
     }
 
-    private void UpdateAb0981()
+    private void UpdateAbToggle()
     {
         var c = _rig.Controller;
         // v0.9.8.4/0.9.8.5: visible only when A/B or split is available — otherwise the
@@ -144,7 +144,7 @@ public sealed partial class MainForm
     }
 
     // Internal access for the test host.
-    internal void TestUpdateAb() => UpdateAb0981();
+    internal void TestUpdateAb() => UpdateAbToggle();
     internal string TestAbText => _chkAB.Text;
     internal bool TestAbVisible => _chkAB.Visible;
     internal Control TestCtlPanel => _ctlPanel;
@@ -432,7 +432,7 @@ public sealed partial class MainForm
         {
             if (on)
             {
-                StopRecForN1mm99();
+                StopRecForN1mm();
             }
             (bool telnet, bool udp) = on ? N1mmMode.Enter(_settings) : N1mmMode.Leave(_settings);
             // This is saved before the rig and servers start, so an exception in a later step
@@ -501,7 +501,7 @@ public sealed partial class MainForm
         {
             form.SetN1mmList(on);
         }
-        SyncTiles95();
+        SyncTiles();
     }
 
     /// <summary>v0.9.9.2: while the mode is left the call list shows only the restore state.</summary>
@@ -517,7 +517,7 @@ public sealed partial class MainForm
         {
             form.BeginN1mmRestore();
         }
-        SyncTiles95();
+        SyncTiles();
     }
 
     private void EndN1mmRestoreUi()

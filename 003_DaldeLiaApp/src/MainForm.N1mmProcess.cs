@@ -118,7 +118,7 @@ namespace DaldeLia.App
         }
 
         // ── tooltip protection (TipGuard) & N1MM+ window watch ──────────
-        private void SetupTips0991()
+        private void SetupTipGuard()
         {
             Resize += (_, _) =>
             {
@@ -248,7 +248,7 @@ namespace DaldeLia.App
                     _n1mmRestoring = false;
                     if (_callForm is { IsDisposed: false } f) { f.SetN1mmList(true); }
                     ShowN1mm();
-                    SyncTiles95();
+                    SyncTiles();
                     break;
                 case N1mmExitWatch.Step.Restore:
                     N1mmLeaveStepwise();
@@ -412,11 +412,14 @@ namespace DaldeLia.App
         internal string TestDecoderSetting => _settings.CwDecoder;
         internal BandScopeView TestScope => _scope;
 
-        internal static string SemiboldFamilyA1 =>
-            _semiA1 ??= FontFamily.Families.Any(f => f.Name == "Segoe UI Semibold")
+        internal static string SemiboldFamily =>
+            _semi ??= FontFamily.Families.Any(f => f.Name == "Segoe UI Semibold")
                 ? "Segoe UI Semibold"
                 : "Segoe UI";   // Windows stock
 
+        /// <summary>
+        /// Alpha is always 255.
+        /// </summary>
         private static Color C((int R, int G, int B) c) => Color.FromArgb(c.R, c.G, c.B);
     }
 }

@@ -13,10 +13,10 @@ public sealed partial class MainForm
 {
     // S-LY2.1: test seams (internal, for the tests).
     internal IReadOnlyDictionary<string, PanelTile> TestTiles => _tiles;
-    internal Control TestPanel => _panel95;
+    internal Control TestPanel => _panel;
     internal Control TestMeter => _meter;
     // S-LY2.2: the live state of the panel.
-    internal void RenderPanel0997()
+    internal void RenderPanelDemo()
     {
         _sdrMode = true;
         _btnStart.Text = "Stop";
@@ -25,25 +25,25 @@ public sealed partial class MainForm
         if (!_chkCalls.Checked) _chkCalls.Checked = true;
         if (!_chkMonitor.Checked) _chkMonitor.Checked = true;
         if (!_chkTable.Checked) _chkTable.Checked = true;
-        SyncTiles95();
+        SyncTiles();
         _settings.MeterShow = true; _meter.Mode = SignalMeter.MeterMode.Snr;
         // The meter is placed again once visible, since the first placement ran while it was
         // hidden.
         PlaceMeter(); if (!_meter.Visible) { _meter.Visible = true; PlaceMeter(); }
         _meter.Advance(18d, 1d); _meter.Refresh();
     }
-    internal void RenderPanel0998(bool running)
+    internal void RenderPanelDemoRun(bool running)
     {
         // Builds the full live state, then overrides the button caption and resyncs the tiles so
         // they reflect it.
-        RenderPanel0997();
+        RenderPanelDemo();
         _btnStart.Text = running ? "Stop" : "Start";
-        SyncTiles95();
+        SyncTiles();
     }
     internal Control TestSliders => _sliders;
     internal Label[] TestSliderHeads => _sHead;
     internal Label[] TestSliderValues => _sVal;
-    internal Font TestSliderValFont => _sliderValFont95;
+    internal Font TestSliderValFont => _sliderValFont;
     internal ToolStripItem TestLive => _miLive;
     internal MenuStrip TestMenu => _menu;
     internal ToolStripItem TestCollapse => _miCollapse;
@@ -56,36 +56,36 @@ public sealed partial class MainForm
             (x.Text ?? "").Replace("&", "").StartsWith("Settings", StringComparison.Ordinal));
     internal void TestFillToneModeItems(ToolStripItemCollection items)
         => FillToneModeItems(items);
-    internal ToolStripMenuItem TestMenuStart => _miStart95;
-    internal void TestClickMenuStart() => _miStart95.PerformClick();
+    internal ToolStripMenuItem TestMenuStart => _miStart;
+    internal void TestClickMenuStart() => _miStart.PerformClick();
     internal NumericUpDown TestCenterField => _numCenter;
     internal Control TestTarget(string key) => _tileTarget[key];
-    internal DaldeLia.Core.Display.ControlPanel0995.Geometry TestGeometry => _geo95;
-    internal ContextMenuStrip TestLastMenu => _testMenu95;
-    internal void TestTileLeft(string key) => TileLeft95(_tiles[key]);
-    internal void TestTileRight(string key) => TileRight95(_tiles[key]);
+    internal DaldeLia.Core.Display.ControlPanel.Geometry TestGeometry => _geo;
+    internal ContextMenuStrip TestLastMenu => _testMenu;
+    internal void TestTileLeft(string key) => TileLeft(_tiles[key]);
+    internal void TestTileRight(string key) => TileRight(_tiles[key]);
     internal void TestTileWheel(string key, int delta)
-        => TileWheel95(_tiles[key], delta);
+        => TileWheel(_tiles[key], delta);
     /// <summary>
-    /// TileTip95 runs first so the returned tooltip is current.
+    /// TileTip runs first so the returned tooltip is current.
     /// </summary>
-    internal string TestTileTip(string key) { TileTip95(_tiles[key]); return _tip.GetToolTip(_tiles[key]) ?? ""; }
+    internal string TestTileTip(string key) { TileTip(_tiles[key]); return _tip.GetToolTip(_tiles[key]) ?? ""; }
     internal void TestRelayout(double scale)
     {
         TestPanelScale = scale;
         ApplyBarLayout();
     }
-    internal void TestSync() { SyncTiles95(); UpdateLive95(); }
+    internal void TestSync() { SyncTiles(); UpdateLive(); }
     internal bool TestOwnVisible(Control c) => OwnVisible(c);
 
-    private void UpdateLive95()
+    private void UpdateLive()
     {
         // Before the panel is built, _miLive is not updated.
-        if (!_panelBuilt95) return;
+        if (!_panelBuilt) return;
         var w = _worker;
         var dg = w?.Engine.PublishedDiagnostics;
         // Without a worker, Load is null, the sieve is NaN and the level is 0.
-        string text = ControlPanel0995.LiveText(dg?.Load, w?.Engine.Governor.SieveDb ?? double.NaN,
+        string text = ControlPanel.LiveText(dg?.Load, w?.Engine.Governor.SieveDb ?? double.NaN,
             dg?.GovernorLevel ?? 0, DateTime.UtcNow);
         // The tooltip copies _stLoad.Text only when the short text changes. It can therefore show
         // older status-bar details.
@@ -96,16 +96,16 @@ public sealed partial class MainForm
         }
         // Null comparisons are false, so without diagnostics the Live colour is used. Level 3 or
         // higher gets the warning colour, and levels 1–2 the mild one.
-        var col = dg?.GovernorLevel >= 3 ? C(StyleA1.StatusWarn) : dg?.GovernorLevel > 0 ? C(ControlPanel0995.WarnTextMild) : C(ControlPanel0995.Live);
+        var col = dg?.GovernorLevel >= 3 ? C(StyleA1.StatusWarn) : dg?.GovernorLevel > 0 ? C(ControlPanel.WarnTextMild) : C(ControlPanel.Live);
         if (_miLive.ForeColor != col) _miLive.ForeColor = col;
     }
 
     // Live width: the longest plausible content (correction % / 100 s clock).
-    private int LiveWidth95()
+    private int LiveWidth()
         => TextRenderer.MeasureText("Decoder 100 % · Sieve ≥ 20 dB · Level 4 · UTC 23:59",
                _menu.Font).Width + this.LogicalToDeviceUnits(6);
 
-    private void Forward95(Control c)
+    private void ForwardTileClick(Control c)
     {
         // With a test hook set, nothing is invoked and the tiles are not resynced; the hook only
         // records the control and action.
@@ -116,16 +116,16 @@ public sealed partial class MainForm
         }
         // Reflection call into the control's click handler. An exception it throws arrives wrapped
         // in a TargetInvocationException, so the inner one is rethrown with its original stack
-        // trace. A wrapper without an inner exception passes through unchanged, and SyncTiles95 is
+        // trace. A wrapper without an inner exception passes through unchanged, and SyncTiles is
         // then skipped.
         try { OnClickMi.Invoke(c, new object[] { EventArgs.Empty }); }
         catch (TargetInvocationException tie) when (tie.InnerException != null)
         { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(tie.InnerException).Throw(); }
-        SyncTiles95();
+        SyncTiles();
     }
 
     // Right-click on a target control: MouseUp with the given button, like the click forwarding.
-    private void ForwardMouseUp95(Control c, MouseButtons b)
+    private void ForwardTileMouseUp(Control c, MouseButtons b)
     {
         if (TestForwardHook is { } h) { h(c, "Right-click"); return; }
         // One click at position (1, 1) with no wheel delta.
@@ -133,28 +133,28 @@ public sealed partial class MainForm
     }
 
     // Left-click: popup menus for SRC / BAND, center input for KHZ; all else forwards a click to the target.
-    private void TileLeft95(PanelTile t)
+    private void TileLeft(PanelTile t)
     {
         switch (t.Key)
         {
-            case "SRC": ShowComboMenu95(t, _cbSource, withDevices: true); break;
-            case "BAND": ShowComboMenu95(t, _cbBand, withDevices: false); break;
+            case "SRC": ShowComboMenu(t, _cbSource, withDevices: true); break;
+            case "BAND": ShowComboMenu(t, _cbBand, withDevices: false); break;
             case "PROP":
-                if (_btnGlobe.Enabled) Forward95(_btnGlobe);
+                if (_btnGlobe.Enabled) ForwardTileClick(_btnGlobe);
                 else SetStatus("Map (propagation): 160 m … 10 m only", 5d);
                 break;
-            case "KHZ": ShowCenterInputA15(t); break;
+            case "KHZ": ShowCenterInput(t); break;
             // Keys without their own case must map to a control in _tileTarget.
-            default: Forward95(_tileTarget[t.Key]); break;
+            default: ForwardTileClick(_tileTarget[t.Key]); break;
         }
     }
-    private void TileRight95(PanelTile t)
+    private void TileRight(PanelTile t)
     {
         switch (t.Key)
         {
             case "BAND": break;// no right-click behaviour
-            case "KHZ": ForwardMouseUp95(_numCenter, MouseButtons.Right); break; // center menu
-            case "SPKR": ShowSoundMenuA13(t); break;
+            case "KHZ": ForwardTileMouseUp(_numCenter, MouseButtons.Right); break; // center menu
+            case "SPKR": ShowSoundMenu(t); break;
             case "SCOPE":
                 if (TestForwardHook is { } sh)
                 {
@@ -163,7 +163,7 @@ public sealed partial class MainForm
                 }
                 if (_scope.ContextMenuStrip is { } sm)
                 {
-                    _testMenu95 = sm;
+                    _testMenu = sm;
                     sm.Show(t, new Point(0, t.Height));
                 }
                 break;
@@ -175,11 +175,11 @@ public sealed partial class MainForm
                     cm.Show(t, new Point(0, t.Height));
                 }
                 else
-                    ForwardMouseUp95(c, MouseButtons.Right);
+                    ForwardTileMouseUp(c, MouseButtons.Right);
                 break;
         }
     }
-    private void TileWheel95(PanelTile t, int delta)
+    private void TileWheel(PanelTile t, int delta)
     {
         if (t.Key != "SPKR") return;
         if (TestForwardHook is { } h) { h(_chkMonitor, "Mouse wheel"); return; }
@@ -190,7 +190,7 @@ public sealed partial class MainForm
     }
 
     // Tooltips of the tiles – adapted to the pure tile action (click = left, right-click/arrow = menu).
-    private void TileTip95(PanelTile t)
+    private void TileTip(PanelTile t)
     {
         // Every tile key, not only the default cases, must have an entry in _tileTarget, or the
         // indexer throws KeyNotFoundException.
@@ -207,7 +207,7 @@ public sealed partial class MainForm
                 + "\n" + "Right-click: choose the view (spectrum + waterfall, waterfall only, spectrum only), "
                 + "dimming, averaging";
                 break;
-            case "REC": baseTip += "\n" + RecTipExtra99(); break;// S-LY2.3: colour states + limit
+            case "REC": baseTip += "\n" + RecTipExtra(); break;// S-LY2.3: colour states + limit
             case "N1MM": baseTip += "\nRight-click or ▾ at the bottom right: N1MM+ settings";
                 break;
         }
@@ -218,7 +218,7 @@ public sealed partial class MainForm
             baseTip += "\nRight-click or ▾ at the bottom right: Settings";
         }
         // S-LY2.1.3: never an empty tooltip – all tiles get a fallback (before the unavailable suffix).
-        if (baseTip.Trim().Length == 0) baseTip = TileFallbackTip99(t.Key);
+        if (baseTip.Trim().Length == 0) baseTip = TileFallbackTip(t.Key);
         // This suffix comes after the fallback, so an unavailable tile with no tooltip shows the
         // fallback text plus the suffix.
         if (!t.Available) baseTip += "\n(currently unavailable)";
@@ -228,7 +228,7 @@ public sealed partial class MainForm
     }
 
     // Popup menu with the entries of a combo box (for SRC also the devices and a rescan).
-    private void ShowComboMenu95(PanelTile t, ComboBox cb, bool withDevices)
+    private void ShowComboMenu(PanelTile t, ComboBox cb, bool withDevices)
     {
         var m = new ContextMenuStrip();
         for (int i = 0; i < cb.Items.Count; i++)
@@ -242,7 +242,7 @@ public sealed partial class MainForm
                 // Assigned only on a change, so picking the current entry raises no
                 // SelectedIndexChanged.
                 if (cb.SelectedIndex != k) cb.SelectedIndex = k;
-                SyncTiles95();
+                SyncTiles();
             };
             m.Items.Add(it);
         }
@@ -259,24 +259,24 @@ public sealed partial class MainForm
                 m.Items.Add(dev);
             }
             var rescan = new ToolStripMenuItem("Rescan devices");
-            rescan.Click += (_, _) => Forward95(_btnRefresh);
+            rescan.Click += (_, _) => ForwardTileClick(_btnRefresh);
             m.Items.Add(rescan);
         }
         // A new menu is built on every click. Disposal is queued with BeginInvoke so it runs only
-        // after the Closed handlers have returned. _testMenu95 may still point at the disposed
+        // after the Closed handlers have returned. _testMenu may still point at the disposed
         // menu afterwards.
         m.Closed += (_, _) => BeginInvoke(new Action(m.Dispose));
-        _testMenu95 = m;
+        _testMenu = m;
         m.Show(t, new Point(0, t.Height));
     }
 
     // S-LY2.3.2: font size of the main window. A−/A+ in the menu bar scale the control panel, the menu bar
     // and the text in the waterfall together; saved.
-    private double FontScale99 => ControlPanel0995.ClampFontPct(_settings.UiFontPercent) / 100d;
+    private double FontScale => ControlPanel.ClampFontPct(_settings.UiFontPercent) / 100d;
     // S-LY2.3.3: the blinking caption of the recording display.
-    internal static string RecBlinkCaption(bool recording, long tickMs) => ControlPanel0995.RecBlinkCaption(recording, tickMs);
+    internal static string RecBlinkCaption(bool recording, long tickMs) => ControlPanel.RecBlinkCaption(recording, tickMs);
     // S-LY2.3.3: the REC tile tooltip – colour meanings + limit.
-    private string RecTipExtra99()
+    private string RecTipExtra()
     {
         int lim = _settings.RecordMaxMinutes;
         // Zero or a negative limit means no automatic end.
@@ -287,7 +287,7 @@ public sealed partial class MainForm
     /// <summary>
     /// Unknown keys fall back to the key itself.
     /// </summary>
-    private static string TileFallbackTip99(string key) => key switch
+    private static string TileFallbackTip(string key) => key switch
     {
         "SRC" => "Source: choose receiver or sound card",
         "BAND" => "Choose band",
@@ -307,26 +307,26 @@ public sealed partial class MainForm
         "PROP" => "MAP: propagation map (click opens, another click closes)",
         _ => key,
     };
-    private void BuildFontButtons99()
+    private void BuildFontButtons()
     {
-        _miFontPlus99.ToolTipText = "A+: larger font in the main window (control panel, menu bar, text in the waterfall); saved";
-        _miFontMinus99.ToolTipText = "A−: smaller font in the main window; saved";
-        _lblFont99.ToolTipText = "Font size of the main window (" + 80 + " … " + 150 + " %)";
-        _lblFont99.ForeColor = Color.FromArgb(StyleA1.Menu.Item1, StyleA1.Menu.Item2, StyleA1.Menu.Item3);
-        _miFontPlus99.Click += (_, _) => StepFont99(+1);
-        _miFontMinus99.Click += (_, _) => StepFont99(-1);
-        _menu.Items.AddRange(new ToolStripItem[] { _miFontPlus99, _miFontMinus99, _lblFont99 });
+        _miFontPlus.ToolTipText = "A+: larger font in the main window (control panel, menu bar, text in the waterfall); saved";
+        _miFontMinus.ToolTipText = "A−: smaller font in the main window; saved";
+        _lblFont.ToolTipText = "Font size of the main window (" + 80 + " … " + 150 + " %)";
+        _lblFont.ForeColor = Color.FromArgb(StyleA1.Menu.Item1, StyleA1.Menu.Item2, StyleA1.Menu.Item3);
+        _miFontPlus.Click += (_, _) => StepFont(+1);
+        _miFontMinus.Click += (_, _) => StepFont(-1);
+        _menu.Items.AddRange(new ToolStripItem[] { _miFontPlus, _miFontMinus, _lblFont });
         _menu.ShowItemToolTips = true;
-        SetStripTipDelay99(_menu);
-        // The base font must be set before ApplyFontScale99 captures it as the unscaled reference.
+        SetStripTipDelay(_menu);
+        // The base font must be set before ApplyFontScale captures it as the unscaled reference.
         _menu.Font = new Font("Segoe UI", 9.75f);
-        _menuBaseFont99 = _menu.Font;
-        ApplyFontScale99(relayout: false);
+        _menuBaseFont = _menu.Font;
+        ApplyFontScale(relayout: false);
     }
 
     // S-LY2.3.4: 2 s tooltip delay for a ToolStrip, via its non-public ToolTip property; otherwise the
     // Windows delay stays.
-    internal static bool SetStripTipDelay99(ToolStrip strip)
+    internal static bool SetStripTipDelay(ToolStrip strip)
     {
         try
         {
@@ -346,39 +346,39 @@ public sealed partial class MainForm
         catch (Exception ex) { ZbLog.Ignored("MainForm.SetStripTipDelay99", ex); }
         return false;
     }
-    private void StepFont99(int dir)
+    private void StepFont(int dir)
     {
         // The stored value is clamped first, so an out-of-range saved percent is pulled into
         // 80…150 before stepping. next equals cur only at an end of the range.
-        int cur = ControlPanel0995.ClampFontPct(_settings.UiFontPercent);
-        int next = ControlPanel0995.StepFontPct(cur, dir);
+        int cur = ControlPanel.ClampFontPct(_settings.UiFontPercent);
+        int next = ControlPanel.StepFontPct(cur, dir);
         if (next == cur) { SetStatus($"Font: {cur} % ({(dir > 0 ? "largest" : "smallest")} step)", 4d); return; }
         _settings.UiFontPercent = next;
         _settings.Save();
-        ApplyFontScale99(relayout: true);
+        ApplyFontScale(relayout: true);
         SetStatus($"Font: {next} %", 4d);
     }
-    private void ApplyFontScale99(bool relayout)
+    private void ApplyFontScale(bool relayout)
     {
-        float s = (float)FontScale99;
-        var baseFont = _menuBaseFont99 ?? _menu.Font;
-        var old = _menuFont99;
+        float s = (float)FontScale;
+        var baseFont = _menuBaseFont ?? _menu.Font;
+        var old = _menuFont;
         // The size is always computed from the unscaled base font, so repeated steps don't
         // compound. For example, 9.75 pt at 120 % gives 11.7 pt. The menu gets the new font before
         // the old one is disposed, so it never holds a disposed font.
-        _menuFont99 = new Font(baseFont.FontFamily, baseFont.SizeInPoints * s, baseFont.Style);
-        _menu.Font = _menuFont99;
+        _menuFont = new Font(baseFont.FontFamily, baseFont.SizeInPoints * s, baseFont.Style);
+        _menu.Font = _menuFont;
         old?.Dispose();
         _view.SetTextScale(s);// text in the waterfall
         // Same limits, 80 and 150, as in the A−/A+ tooltip; change them together.
-        _miFontMinus99.Enabled = ControlPanel0995.ClampFontPct(_settings.UiFontPercent) > 80;
-        _miFontPlus99.Enabled = ControlPanel0995.ClampFontPct(_settings.UiFontPercent) < 150;
+        _miFontMinus.Enabled = ControlPanel.ClampFontPct(_settings.UiFontPercent) > 80;
+        _miFontPlus.Enabled = ControlPanel.ClampFontPct(_settings.UiFontPercent) < 150;
         // Without a window handle there is nothing to lay out yet. The build path passes false.
         if (relayout && IsHandleCreated) ApplyBarLayout();
     }
 
     // S-LY2.3.5: recording limit directly in the Recording menu.
-    private ToolStripMenuItem RecLimitMenu99()
+    private ToolStripMenuItem RecLimitMenu()
     {
         var m = new ToolStripMenuItem("End I/Q recording automatically");
         foreach (int c in RecordLimit.Choices)
@@ -397,7 +397,7 @@ public sealed partial class MainForm
     }
 
     // S-LY2.3.6/.7: the recording ends when N1MM+ mode is switched on – the file is closed.
-    private void StopRecForN1mm99()
+    private void StopRecForN1mm()
     {
         // Without an active recording there is nothing to stop, and the hook is not called.
         if (_host.Recording == null) return;
@@ -409,37 +409,37 @@ public sealed partial class MainForm
 
 
     // S-LY2.3.8: warning in the status bar, bright. Called constantly – only ever write on a change.
-    private static void SetWarn99(ToolStripStatusLabel l, string text)
+    private static void SetWarn(ToolStripStatusLabel l, string text)
     {
         // Called constantly, so each property is written only on a change. Empty text restores
         // Color.Empty behind the normal status colour.
         if (l.Text != text) l.Text = text;
-        var bg = text.Length > 0 ? Color.FromArgb(ControlPanel0995.WarnBack.Item1, ControlPanel0995.WarnBack.Item2, ControlPanel0995.WarnBack.Item3) : Color.Empty;
+        var bg = text.Length > 0 ? Color.FromArgb(ControlPanel.WarnBack.Item1, ControlPanel.WarnBack.Item2, ControlPanel.WarnBack.Item3) : Color.Empty;
         // S-LY2.3.13: own foreground colour for the warning.
-        var fg = text.Length > 0 ? Color.FromArgb(ControlPanel0995.WarnFore.Item1, ControlPanel0995.WarnFore.Item2, ControlPanel0995.WarnFore.Item3) : StatusTextA1;
+        var fg = text.Length > 0 ? Color.FromArgb(ControlPanel.WarnFore.Item1, ControlPanel.WarnFore.Item2, ControlPanel.WarnFore.Item3) : StatusTextColor;
         if (l.BackColor != bg) l.BackColor = bg;
         if (l.ForeColor != fg) l.ForeColor = fg;
     }
-    private static Color WarnText99 => Color.FromArgb(ControlPanel0995.WarnText.Item1, ControlPanel0995.WarnText.Item2, ControlPanel0995.WarnText.Item3);
-    private static Color WarnTextMild99 => Color.FromArgb(ControlPanel0995.WarnTextMild.Item1, ControlPanel0995.WarnTextMild.Item2, ControlPanel0995.WarnTextMild.Item3);
-    internal ToolStripItem TestFontMinus => _miFontMinus99;
-    internal ToolStripItem TestFontPlus => _miFontPlus99;
-    internal void TestStepFont(int dir) => StepFont99(dir);
+    private static Color WarnTextColor => Color.FromArgb(ControlPanel.WarnText.Item1, ControlPanel.WarnText.Item2, ControlPanel.WarnText.Item3);
+    private static Color WarnTextMildColor => Color.FromArgb(ControlPanel.WarnTextMild.Item1, ControlPanel.WarnTextMild.Item2, ControlPanel.WarnTextMild.Item3);
+    internal ToolStripItem TestFontMinus => _miFontMinus;
+    internal ToolStripItem TestFontPlus => _miFontPlus;
+    internal void TestStepFont(int dir) => StepFont(dir);
     internal int TestFontPercent => _settings.UiFontPercent;
     internal ToolTip TestMainTip => _tip;
-    internal ToolStripMenuItem TestRecLimitMenu() => RecLimitMenu99();
-    internal void TestStopRecForN1mm() => StopRecForN1mm99();
+    internal ToolStripMenuItem TestRecLimitMenu() => RecLimitMenu();
+    internal void TestStopRecForN1mm() => StopRecForN1mm();
     internal ToolStripStatusLabel TestClipLabel => _stClip;
-    internal void RenderPanel0999(bool running, bool rec)
+    internal void RenderPanelDemoRec(bool running, bool rec)
     {
-        RenderPanel0998(running);
+        RenderPanelDemoRun(running);
         _chkRec.Checked = rec;
-        SyncTiles95();
+        SyncTiles();
     }
 
     // S-LY2.3.12: report demo – given reports drawn around the callsigns.
-    internal GivenReports TestGiven99 => _given99;
-    internal void RenderReportDemo99()
+    internal GivenReports TestGiven => _given;
+    internal void RenderReportDemo()
     {
         static ChannelSnapshot Sn(int id, double hz, string t) => new ChannelSnapshot(
             id, hz, 22d, 15d, false, t, t.Length, 0.9, true, "", 0d, "CW",
@@ -462,11 +462,10 @@ public sealed partial class MainForm
         _callList.Update(_store.Rows, DateTime.UtcNow, now);
         _view.CenterOn(0); _view.RowsChanged();
     }
-    internal int TestGivenDrawn99 => _view.TestGivenDrawn;
+    internal int TestViewGivenDrawn => _view.TestGivenDrawn;
 
     // A1: palette colours from StyleA1.
-    private static Color CA1((int, int, int) c) => Color.FromArgb(c.Item1, c.Item2, c.Item3);
-    internal static Color StatusTextA1 => CA1(StyleA1.StatusText);
-    internal static Color StatusOkA1 => CA1(StyleA1.StatusOk);
-    internal static Color StatusBadA1 => CA1(StyleA1.StatusBad);
+    internal static Color StatusTextColor => C(StyleA1.StatusText);
+    internal static Color StatusOkColor => C(StyleA1.StatusOk);
+    internal static Color StatusBadColor => C(StyleA1.StatusBad);
 }

@@ -305,9 +305,9 @@ public sealed partial class MainForm : Form
         _mapQrz = CallLookupFactory.Create("QRZ.com", qrzUser, qrzPass) as QrzLookup;
     }
 
-    private void BuildPropMenu08()
+    private void SetupPropagation()
     {
-        BuildGlobe09();
+        BuildGlobe();
         _propSpotTimer.Tick += (_, _) => PushPropSpots();
         _propBandTimer.Tick += (_, _) => PushPropBand();
         _cbBand.SelectedIndexChanged += (_, _) =>
@@ -356,7 +356,7 @@ public sealed partial class MainForm : Form
             RbnHistory.Url = _settings.RbnHistoryUrl;
             _propForm = new PropForm(PropConfig(), PropLocator());
             _propForm.FitToOwner(this);
-            _propForm.MiniSlot = MiniSlotA12;
+            _propForm.MiniSlot = PropMiniSlot;
             _propForm.ShowBand(band);
             _propForm.LegendOpen = _settings.MapLegendOpen;
             _propForm.LegendChanged += open =>
@@ -548,7 +548,7 @@ public sealed partial class MainForm : Form
     }
 
     /// <summary>The globe button toggles the propagation map.</summary>
-    private void BuildGlobe09()
+    private void BuildGlobe()
     {
         _btnGlobe.Click += (_, _) => TogglePropForecast(_cbBand.SelectedItem as string);
         _tip.SetToolTip(_btnGlobe, "Map: propagation forecast (ITU-R P.533) and ZB spots for this band (160 m … 10 m)");

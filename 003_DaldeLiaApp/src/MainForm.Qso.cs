@@ -536,7 +536,7 @@ public sealed partial class MainForm : Form
             };
             f.SizeChanged += (_, _) => { if (!_placingQso && f.Visible && !f.Docked) StoreQsoFrame(f); };
             f.IsLotw = c => _lotw?.IsLotw(c) ?? false;
-            HookQsoV097(f);
+            HookQsoForm(f);
             f.FormClosing += (_, ev) =>
             {
                 // The discard prompt is only for a user close, not while the main window closes or

@@ -63,7 +63,7 @@ public sealed partial class MainForm : Form
         FormClosed += (_, _) => _throttleDiag?.Dispose();
     }
 
-    private void BuildBar0732()
+    private void BuildTopRows()
     {
         // Rec. and AGC in one panel -- it moves as a whole.
         _recAgcPair = Pair(null,
@@ -114,8 +114,8 @@ public sealed partial class MainForm : Form
         _topBox.Controls.Add(_menu);
         _topBox.Controls.Add(_ctlPanel);
         _topBox.Controls.Add(_sliders);
-        BuildPanel0995();
-        _topBox.Controls.Add(_panel95);
+        BuildControlPanel();
+        _topBox.Controls.Add(_panel);
         // Both Layout and Resize re-run the layout, and the guard in LayoutTop absorbs the
         // overlap.
         _topBox.Layout += (_, _) => LayoutTop();
@@ -166,7 +166,7 @@ public sealed partial class MainForm : Form
         // Auto = maximum). The stored setting is migrated first.
         AppSettings.MigrateDecoders(_settings);
         // MaxDecoders is read only after migration, so the position comes from the migrated value.
-        _tbDec.Value = _decPosA12 = DecoderScale.PosOf(_settings.MaxDecoders);
+        _tbDec.Value = _decPos = DecoderScale.PosOf(_settings.MaxDecoders);
         ApplyDecSlider(false);
         _tbDec.ValueChanged += (_, _) => ApplyDecSlider(true);
         _tbDec.MouseWheel += (_, e) =>
@@ -196,11 +196,11 @@ public sealed partial class MainForm : Form
             int menuH = Math.Max(_menu.GetPreferredSize(Size.Empty).Height, this.LogicalToDeviceUnits(24));
             int lineH = _row1.Height + _row2.Height;
             _menu.SetBounds(0, 0, Math.Max(50, w), menuH);
-            _ctlPanel.Visible = _panel95.Visible = expanded;
+            _ctlPanel.Visible = _panel.Visible = expanded;
             // The panel keeps at least BarMinWidthOld width whatever the bar width.
             _ctlPanel.SetBounds(-30000, menuH, Math.Max(Math.Max(50, w), BarMinWidthOld), lineH);
-            int panelH = _geo95?.Height ?? 0;
-            if (expanded) _panel95.SetBounds(0, menuH, Math.Max(50, w), panelH);
+            int panelH = _geo?.Height ?? 0;
+            if (expanded) _panel.SetBounds(0, menuH, Math.Max(50, w), panelH);
             int want = menuH + (expanded ? panelH : 0);
             // Height is written only when it differs, so a layout pass that changes nothing raises
             // no further Resize.
@@ -214,11 +214,11 @@ public sealed partial class MainForm : Form
 
     private void ApplyDecSlider(bool save)
     {
-        int snap = DecoderScale.Snap(_tbDec.Value, _decPosA12);
+        int snap = DecoderScale.Snap(_tbDec.Value, _decPos);
         // Writing the snapped Value raises ValueChanged again, and the handler applies the snapped
         // position. Returning here avoids applying and saving twice.
-        if (snap != _tbDec.Value) { _decPosA12 = snap; _tbDec.Value = snap; return; }
-        _decPosA12 = snap;
+        if (snap != _tbDec.Value) { _decPos = snap; _tbDec.Value = snap; return; }
+        _decPos = snap;
         int n = DecoderScale.ValueAt(snap);
         bool auto = DecoderScale.IsAuto(n);
         // Auto is passed to the engine as 400, the top of the scale.

@@ -56,7 +56,7 @@ namespace DaldeLia.App
             _stLoad.Text = $"Decoder {d.Load * 100:F0} %{open}{sieve}" + (manual ? " · throttle off (Dec. manual)" : d.GovernorLevel > 0 ? $" · throttled (level {d.GovernorLevel})" : "")
                          + $" · channels +{d.CreatedPerMin:F0}/−{d.RemovedPerMin:F0} per min" + noCw;
             // Level 3 or higher gets the strong warning colour; levels 1–2 get the mild one.
-            _stLoad.ForeColor = d.GovernorLevel >= 3 ? WarnText99 : d.GovernorLevel > 0 ? WarnTextMild99 : StatusTextA1;
+            _stLoad.ForeColor = d.GovernorLevel >= 3 ? WarnTextColor : d.GovernorLevel > 0 ? WarnTextMildColor : StatusTextColor;
             // Classic fallback replaces text and colours. BackColor is cleared only if this method
             // set it to DarkRed.
             if (w.Engine.Governor.ClassicFallback)
@@ -67,7 +67,7 @@ namespace DaldeLia.App
             }
             else if (_stLoad.BackColor == Color.DarkRed) _stLoad.BackColor = Color.Empty;
             ShowDecoderButton();
-            UpdateLive95();
+            UpdateLive();
 
             // Uses local time. This fires at most once per 60 s, and only when this method is
             // called.
@@ -172,7 +172,7 @@ namespace DaldeLia.App
 
         private void SetupMeter()
         {
-            _view.Controls.Add(BuildMeterBlockA2());
+            _view.Controls.Add(BuildMeterBlock());
             _view.Resize += (_, _) => PlaceMeter();
             _view.WaterfallWidthChanged += _ => PlaceMeter();
             _view.LayoutWidthChanged += PlaceMeter;
@@ -343,7 +343,7 @@ namespace DaldeLia.App
             int pw = _view.WaterfallPixelWidth;
             // Hidden when the waterfall is narrower than 120 px.
             bool show = _settings.MeterShow && pw >= 120;
-            PlaceMeterBlockA2(show);
+            PlaceMeterBlock(show);
             if (_meter.Visible != show)
             {
                 _meter.Visible = show;

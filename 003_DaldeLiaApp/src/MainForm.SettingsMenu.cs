@@ -168,7 +168,7 @@ public sealed partial class MainForm : Form
         var miCouple = new ToolStripMenuItem("Follow the transceiver") { CheckOnClick = true, Checked = _settings.TrxFollowBand,
             ToolTipText = "Band chosen here → TRX via CAT to the VFO frequency last used there (otherwise the CW segment). Off: the TRX is never changed. The skimmer always follows a band change on the TRX.\nOn: if the TRX goes into the CW segment outside the received range, the SDR center follows (v0.5.6)." };
         // Each toggle saves settings.json at once.
-        miCouple.CheckedChanged += (_, _) => { _settings.TrxFollowBand = miCouple.Checked; _settings.Save(); SyncTiles95(); };
+        miCouple.CheckedChanged += (_, _) => { _settings.TrxFollowBand = miCouple.Checked; _settings.Save(); SyncTiles(); };
         var miMode = new ToolStripMenuItem("Read mode via CAT") { CheckOnClick = true, Checked = _settings.RigReadMode,
             ToolTipText = "CW/CWR: pitch offset, USB/LSB: passband as a bar, AM/FM: no offset" };
         miMode.CheckedChanged += (_, _) => { _settings.RigReadMode = miMode.Checked; _settings.Save(); UpdateModeButton(); if (!miMode.Checked) MonitorFrequency(); };

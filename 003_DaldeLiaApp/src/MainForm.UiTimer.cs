@@ -277,8 +277,8 @@ public sealed partial class MainForm : Form
         N1mmSpectrumEnsure();
         if (_wf == null) MeterTick();
         UpdateKhzVisible();
-        if (_tick % 2 == 0) SyncTiles95();
-        if (_tick % 20 == 0) UpdateLive95();
+        if (_tick % 2 == 0) SyncTiles();
+        if (_tick % 20 == 0) UpdateLive();
         if (_tick % 5 == 0) SyncRxControls();
         // Compared with the last shown value, so each save problem is reported once. A cleared
         // problem just resets the memory.
@@ -289,7 +289,7 @@ public sealed partial class MainForm : Form
                 SetStatus(msg, 30, trx: false);
         }
         FitStatus(false);
-        UpdateAb0981();
+        UpdateAbToggle();
         BlinkWait();
         DrainEvents();
         DrainSpots();
@@ -311,7 +311,7 @@ public sealed partial class MainForm : Form
             if (rig.Civ3 && rig.Connected && rig.TagLed == true)
                 txt += " | TAG";
             _stTrx.Text = txt;
-            _stTrx.ForeColor = ok ? StatusOkA1 : StatusBadA1;
+            _stTrx.ForeColor = ok ? StatusOkColor : StatusBadColor;
             if (rig.SplitStatus != _lastSplitStatus)
             {
                 _lastSplitStatus = rig.SplitStatus;
@@ -451,7 +451,7 @@ public sealed partial class MainForm : Form
                 // Stopwatch ticks converted to milliseconds.
                 _view.PaintStats.AddStore((System.Diagnostics.Stopwatch.GetTimestamp() - t0store) * 1000.0 / System.Diagnostics.Stopwatch.Frequency);
                 _view.RowsTick();
-                SyncUnlikelyA7();
+                SyncUnlikelyPath();
                 if (_tick % 20 == 0)
                 {
                     _callList.Update(_store.Rows, DateTime.UtcNow, now);
@@ -475,7 +475,7 @@ public sealed partial class MainForm : Form
                 _clipShown = Math.Max(clip, _clipShown);
             }
             if (DateTime.Now < _clipUntil)
-                SetWarn99(_stClip, !_sdrMode
+                SetWarn(_stClip, !_sdrMode
                     ? $"⚠ OVERLOAD ({100 * _clipShown:F1} % clipped) – reduce the AF level at the radio/SCU-17"
                     : (_host.Source is Rsp1Source
                         ? "⚠ RSP OVERLOAD – raise the LNA state or IF reduction"
@@ -484,11 +484,11 @@ public sealed partial class MainForm : Form
                             : "⚠ SDR-IQ OVERLOAD – raise RF attenuation"));
             else
             {
-                SetWarn99(_stClip, "");
+                SetWarn(_stClip, "");
                 _clipShown = 0;
             }
             // Peaks above -3 dBFS warn.
-            SetWarn99(_stLevel, w.PeakDbfs > -3f ? $"⚠ Overload ({w.PeakDbfs:F0} dBFS)" : "");
+            SetWarn(_stLevel, w.PeakDbfs > -3f ? $"⚠ Overload ({w.PeakDbfs:F0} dBFS)" : "");
             BlankerFlash(w);
 
             int signals = _host.CwPublished.Count(c => c.Visible);

@@ -66,7 +66,7 @@ public sealed partial class MainForm : Form
     // ---------- v0.6.3: SDR split + fixed listen bandwidth ----------
 
     /// <summary>Wires the split checkbox and the TX wheel/drag events of the spectrum view.</summary>
-    private void SetupSplit063()
+    private void SetupSplit()
     {
         _splitBw.NormalHz   = _settings.MonitorBwHz;
         _splitBw.SplitHz    = CwToneDsp.Snap(_settings.SplitRxBwHz);
@@ -157,7 +157,7 @@ public sealed partial class MainForm : Form
         var fTx = fRx + shift;
         rc.RequestTxTune(fTx);
         var sign = _settings.DxUpKHz >= 0 ? "+" : "−";
-        SetStatus($"Split on: RX {RigController.FormatKHz(fRx)} · TX {RigController.FormatKHz(fTx)} kHz ({sign}{Math.Abs(_settings.DxUpKHz).ToString("0.0#", De)} kHz) – click/wheel/drag = TX, Shift+click = RX", 8, true);
+        SetStatus($"Split on: RX {RigController.FormatKHz(fRx)} · TX {RigController.FormatKHz(fTx)} kHz ({sign}{Math.Abs(_settings.DxUpKHz).ToString("0.0#", EnUs)} kHz) – click/wheel/drag = TX, Shift+click = RX", 8, true);
         return true;
     }
 
@@ -226,7 +226,7 @@ public sealed partial class MainForm : Form
     // ---------- v0.6.3: Windows 11 window handling ----------
 
     /// <summary>Keeps the main window inside the screens: at startup and whenever the display settings change.</summary>
-    private void SetupWindows063()
+    private void SetupScreenFit()
     {
         WindowPlaces.Settings = _settings;
         SystemEvents.DisplaySettingsChanged += OnDisplayChanged;
@@ -344,7 +344,7 @@ public sealed partial class MainForm : Form
         finally { _row2Layout = false; }
     }
 
-    private void SetupWindows064()
+    private void SetupBoundsMemory()
     {
         // Remember the position whenever the window is moved in normal state,
         // so a move followed by closing the main window still lands on disk.
@@ -533,7 +533,7 @@ public sealed partial class MainForm : Form
     /// Arms "Calls only": the View menu entry, and leaving the mode when the main window is brought back
     /// out of the taskbar or resized.
     /// </summary>
-    private void SetupOnlyCalls073()
+    private void SetupOnlyCalls()
     {
         _miOnlyCalls.Click += (_, _) => SetOnlyCalls(!_onlyCalls);
         SizeChanged += (_, _) =>

@@ -27,7 +27,7 @@ public sealed partial class MainForm : Form
     internal int MenuHeight => _menu.Height;
     // Hoehe des Steuerblocks; 0 bei ausgeschaltetem Steuerblock.
     internal int ControlBlockHeight => _miBar.Checked
-        ? _panel95.Height
+        ? _panel.Height
         : 0;
 
     /// <summary>
@@ -243,14 +243,14 @@ public sealed partial class MainForm : Form
     // ------------------------------------------------------------------
     // Bedienfeld
     // ------------------------------------------------------------------
-    private ControlPanel0995.Geometry _geo95;
-    private Font? _capFont95;
-    private Font? _subFont95;
-    private Font? _sliderHeadFont95;
-    private Font? _sliderValFont95;
-    private Font? _capSubFont95;
-    private static string? _semiA1;
-    private bool _panelBuilt95;
+    private ControlPanel.Geometry _geo;
+    private Font? _capFont;
+    private Font? _subFont;
+    private Font? _sliderHeadFont;
+    private Font? _sliderValFont;
+    private Font? _capSubFont;
+    private static string? _semi;
+    private bool _panelBuilt;
 
     private void StartStyle(bool running)
     {
@@ -471,21 +471,21 @@ public sealed partial class MainForm : Form
     internal double TestPanelScale = 1.0;
 
 
-    internal string[]? TestOnA1;
-    internal bool? TestRecordingA1;
+    internal string[]? TestOnKeys;
+    internal bool? TestRecording;
     internal Action<Control, string>? TestForwardHook;
     internal long? TestRecTickMs;
-    internal long? TestSplitTickMsA6;
+    internal long? TestSplitTickMs;
 
-    private ContextMenuStrip? _testMenu95;
-    private Font? _menuFont99;
-    private Font? _menuBaseFont99;
-    private ContextMenuStrip? _soundMenuA13;
-    private ToolStripDropDown? _centerInputA15;
-    private ContextMenuStrip? _centerMenuA15;
-    internal TextBox? TestCenterBoxA15;
-    internal string? TestLastStatusA15;
+    private ContextMenuStrip? _testMenu;
+    private Font? _menuFont;
+    private Font? _menuBaseFont;
+    private ContextMenuStrip? _soundMenu;
+    private ToolStripDropDown? _centerInput;
+    private ContextMenuStrip? _centerMenu;
+    internal TextBox? TestCenterBox;
+    internal string? TestLastStatus;
     private List<(Form Form, Rectangle Bounds)>? _expandSnap;
     private bool _expandBusy;
-    private MeterBlockA2? _block;
+    private MeterBlock? _block;
 }

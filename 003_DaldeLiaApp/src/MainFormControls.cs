@@ -143,16 +143,16 @@ public static class MeterDrag
 }
 
 /// <summary>Case holding the instrument and the four studio faders, with a grab bar to move it.</summary>
-public sealed class MeterBlockA2 : Control
+public sealed class MeterBlock : Control
 {
     private readonly SignalMeter _meter;
-    private StudioFaderA2[] _faders = Array.Empty<StudioFaderA2>();
+    private StudioFader[] _faders = Array.Empty<StudioFader>();
     private Font? _gripFont;
     private int _grip = StyleA2.GripH;
     private Point _dragFrom;
     private bool _dragging;
 
-    public MeterBlockA2(SignalMeter meter)
+    public MeterBlock(SignalMeter meter)
     {
         _meter = meter;
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.OptimizedDoubleBuffer, true);
@@ -164,7 +164,7 @@ public sealed class MeterBlockA2 : Control
     public event Action? PositionChanged;
     public event Action? PositionReset;
 
-    public void SetFaders(StudioFaderA2[] faders)
+    public void SetFaders(StudioFader[] faders)
     {
         _faders = faders;
         foreach (var f in faders) if (f != null && f.Parent != this) Controls.Add(f);
@@ -234,12 +234,12 @@ public sealed class MeterBlockA2 : Control
 }
 
 /// <summary>Studio fader drawn over a hidden TrackBar: the TrackBar keeps value, range and events.</summary>
-public sealed class StudioFaderA2 : Control
+public sealed class StudioFader : Control
 {
     private readonly TrackBar _tb;
     private bool _dragging;
 
-    public StudioFaderA2(TrackBar tb)
+    public StudioFader(TrackBar tb)
     {
         _tb = tb;
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint | ControlStyles.OptimizedDoubleBuffer
@@ -249,7 +249,7 @@ public sealed class StudioFaderA2 : Control
 
     /// <summary>Head caption, unit and value text.</summary>
     public Func<(string Caption, string Unit, string Value)>? Caption { get; set; }
-    public Func<IReadOnlyList<FaderScaleA2.Tick>>? Ticks { get; set; }
+    public Func<IReadOnlyList<FaderScale.Tick>>? Ticks { get; set; }
     public Action<MouseEventArgs>? ForwardWheel { get; set; }
     public Action<MouseEventArgs>? ForwardMouseUp { get; set; }
 
@@ -273,13 +273,13 @@ public sealed class StudioFaderA2 : Control
             using var minor = new Pen(C(StyleA2.TickMinor));
             foreach (var t in ticks)
             {
-                int y = (int)Math.Round(t0 + (t1 - t0) * FaderScaleA2.Pos(t.Value, _tb.Minimum, _tb.Maximum));
+                int y = (int)Math.Round(t0 + (t1 - t0) * FaderScale.Pos(t.Value, _tb.Minimum, _tb.Maximum));
                 g.DrawLine(t.Major ? major : minor, cx + 6, y, cx + (t.Major ? 12 : 9), y);
                 if (t.Label != null)
                     TextRenderer.DrawText(g, t.Label, font, new Point(cx + 13, y - 6), C(StyleA2.ScaleText));
             }
         }
-        int cy = (int)Math.Round(t0 + (t1 - t0) * FaderScaleA2.Pos(_tb.Value, _tb.Minimum, _tb.Maximum));
+        int cy = (int)Math.Round(t0 + (t1 - t0) * FaderScale.Pos(_tb.Value, _tb.Minimum, _tb.Maximum));
         var capRect = new Rectangle(cx - StyleA2.CapW / 2, cy - StyleA2.CapH / 2, StyleA2.CapW, StyleA2.CapH);
         using (var capB = new SolidBrush(C(StyleA2.Cap))) g.FillRectangle(capB, capRect);
         using (var edge = new Pen(C(StyleA2.CapEdge))) g.DrawRectangle(edge, capRect);
@@ -289,7 +289,7 @@ public sealed class StudioFaderA2 : Control
     private void SetFrom(int y)
     {
         var (t0, t1) = Track;
-        int v = FaderScaleA2.ValueAt(y, t0, t1, _tb.Minimum, _tb.Maximum);
+        int v = FaderScale.ValueAt(y, t0, t1, _tb.Minimum, _tb.Maximum);
         v = Math.Max(_tb.Minimum, Math.Min(_tb.Maximum, v));
         if (_tb.Value != v) _tb.Value = v;
     }
@@ -369,9 +369,9 @@ public sealed class ClickThroughMenuStrip : MenuStrip
 }
 
 /// <summary>Tab control with dark owner-drawn tabs in the StyleA1 colours.</summary>
-public sealed class DarkTabsA1 : TabControl
+public sealed class DarkTabs : TabControl
 {
-    public DarkTabsA1()
+    public DarkTabs()
     {
         DrawMode = TabDrawMode.OwnerDrawFixed;
     }
@@ -428,9 +428,9 @@ public sealed class DarkMenuRenderer : ToolStripProfessionalRenderer
 }
 
 /// <summary>Status bar in the StyleA1 colours without the 3D grip and borders.</summary>
-public sealed class StatusRendererA1 : ToolStripProfessionalRenderer
+public sealed class StatusRenderer : ToolStripProfessionalRenderer
 {
-    public StatusRendererA1() { RoundedEdges = false; }
+    public StatusRenderer() { RoundedEdges = false; }
 
     protected override void OnRenderToolStripBackground(ToolStripRenderEventArgs e)
     {

@@ -9,7 +9,7 @@ namespace DaldeLia.App;
 /// </summary>
 public sealed class PanelTile : Control
 {
-    public PanelTile(string key, ControlPanel0995.Group group = ControlPanel0995.Group.Display)
+    public PanelTile(string key, ControlPanel.Group group = ControlPanel.Group.Display)
     {
         Key = key;
         Group = group;
@@ -21,7 +21,7 @@ public sealed class PanelTile : Control
     }
 
     public string Key { get; }
-    public ControlPanel0995.Group Group { get; }
+    public ControlPanel.Group Group { get; }
 
     public event Action? LeftClick;
     public event Action? RightClick;
@@ -54,7 +54,7 @@ public sealed class PanelTile : Control
     /// <summary>Accent colour of the bottom stripe and the fill tint; null = none.</summary>
     public (int, int, int)? Accent { get; set; }
     /// <summary>Smallest caption size (pt) a long caption may shrink to.</summary>
-    public float MinPt { get; set; } = ControlPanel0995.MinFitPt;
+    public float MinPt { get; set; } = ControlPanel.MinFitPt;
     /// <summary>Caption font used when a lower line is shown.</summary>
     public Font? CapSubFont { get; set; }
 
@@ -118,8 +118,8 @@ public sealed class PanelTile : Control
         int right = Width;
         if (_hasMenu)
         {
-            var (cx, cy, cw, ch) = ControlPanel0995.ChevronRect(Width, Height, _scale);
-            using var cb = new SolidBrush(C(_available ? ControlPanel0995.Chevron : StyleA2.TextNa));
+            var (cx, cy, cw, ch) = ControlPanel.ChevronRect(Width, Height, _scale);
+            using var cb = new SolidBrush(C(_available ? ControlPanel.Chevron : StyleA2.TextNa));
             g.FillPolygon(cb, new[] { new Point(cx, cy), new Point(cx + cw, cy), new Point(cx + cw / 2, cy + ch) });
             right = cx - S(2);
         }
@@ -177,7 +177,7 @@ public sealed class PanelTile : Control
         if (!ClientRectangle.Contains(e.Location)) return;
         if (e.Button == MouseButtons.Left)
         {
-            if (_hasMenu && ControlPanel0995.HitsChevron(Width, Height, _scale, e.X, e.Y))
+            if (_hasMenu && ControlPanel.HitsChevron(Width, Height, _scale, e.X, e.Y))
             {
                 if (ChevronClick != null) ChevronClick();
                 else RightClick?.Invoke();

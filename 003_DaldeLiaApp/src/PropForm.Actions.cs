@@ -166,16 +166,16 @@ sealed partial class PropForm
 
     public Func<Rectangle>? MiniSlot { get; set; }
 
-    void OnLeftA12(string key, Func<string?> act)
+    void OnTileLeft(string key, Func<string?> act)
     {
-        _leftA12[key] = act;
-        _pt[key].LeftClick += () => TileLeftA12(key);
+        _leftActions[key] = act;
+        _pt[key].LeftClick += () => RunTileAction(key);
     }
 
-    void TileLeftA12(string key)
+    void RunTileAction(string key)
     {
-        if (!_leftA12.TryGetValue(key, out Func<string?>? act) || IsDisposed) return;
-        _flashA12[key] = DateTime.UtcNow.AddMilliseconds(350);
+        if (!_leftActions.TryGetValue(key, out Func<string?>? act) || IsDisposed) return;
+        _flashUntil[key] = DateTime.UtcNow.AddMilliseconds(350);
         string? result = null;
         // A throwing action becomes a visible note instead of escaping the click handler.
         try
@@ -189,7 +189,7 @@ sealed partial class PropForm
         }
         // The action may have closed the form.
         if (IsDisposed) return;
-        if (result != null) NoteA12(result);
+        if (result != null) ShowNote(result);
         SyncPropTiles();
         // Update paints synchronously so the 350 ms flash is visible before the tick removes it.
         if (_pt.TryGetValue(key, out PanelTile? tile) && tile.Visible) tile.Update();
@@ -198,83 +198,83 @@ sealed partial class PropForm
             _map.Invalidate();
             _map.Update();
         }
-        StartTickA12();
+        StartUiTick();
     }
 
-    void NoteA12(string text)
+    void ShowNote(string text)
     {
-        _noteA12 = text;
-        _noteUntilA12 = DateTime.UtcNow.AddMilliseconds(5000);
+        _note = text;
+        _noteUntil = DateTime.UtcNow.AddMilliseconds(5000);
         NoteCount++;
         _status.Invalidate();
-        StartTickA12();
+        StartUiTick();
     }
 
-    string[] StatusViewA12()
+    string[] StatusLinesView()
     {
         // Without a note the shared array is returned. With one, a clone is returned so
         // _statusLines keeps its first line.
-        if (_noteA12 == null) return _statusLines;
+        if (_note == null) return _statusLines;
         string[] lines = (string[])_statusLines.Clone();
-        if (lines.Length == 0) return new[] { _noteA12 };
-        lines[0] = _noteA12;
+        if (lines.Length == 0) return new[] { _note };
+        lines[0] = _note;
         return lines;
     }
 
-    void StartTickA12()
+    void StartUiTick()
     {
-        if (!_tickA12.Enabled && !IsDisposed) _tickA12.Start();
+        if (!_uiTick.Enabled && !IsDisposed) _uiTick.Start();
     }
 
-    void TickA12()
+    void UiTick()
     {
         if (IsDisposed)
         {
-            _tickA12.Stop();
+            _uiTick.Stop();
             return;
         }
         DateTime now = DateTime.UtcNow;
         bool busy = false;
-        if (_flashA12.Count > 0)
+        if (_flashUntil.Count > 0)
         {
             // The keys are copied first because the dictionary is changed inside the loop.
-            foreach (string key in _flashA12.Where(p => p.Value <= now).Select(p => p.Key).ToList())
-                _flashA12.Remove(key);
+            foreach (string key in _flashUntil.Where(p => p.Value <= now).Select(p => p.Key).ToList())
+                _flashUntil.Remove(key);
             SyncPropTiles();
-            busy |= _flashA12.Count > 0;
+            busy |= _flashUntil.Count > 0;
         }
-        if (_noteA12 != null)
+        if (_note != null)
         {
-            if (now >= _noteUntilA12)
+            if (now >= _noteUntil)
             {
-                _noteA12 = null;
+                _note = null;
                 _status.Invalidate();
             }
             else
                 busy = true;
         }
-        if (_refreshBusyA12)
+        if (_refreshBusy)
         {
-            double secs = (now - _refreshAtA12).TotalSeconds;
+            double secs = (now - _refreshAt).TotalSeconds;
             // && binds tighter than ||, so this ends the refresh silently if no activity has been
             // reported within 20 s, or after 600 s in any case.
-            if (!_refreshSawA12 && secs > 20 || secs > 600) EndRefreshA12(null);
+            if (!_refreshSaw && secs > 20 || secs > 600) EndRefresh(null);
         }
-        if (MapBusy || _refreshBusyA12)
+        if (MapBusy || _refreshBusy)
         {
             busy = true;
-            _phaseA12++;
+            _busyPhase++;
             // While busy, only the progress box is repainted each tick.
-            if (_map.Visible) _map.Invalidate(BusyRectA12());
+            if (_map.Visible) _map.Invalidate(BusyRect());
         }
-        else if (_busyPaintedA12)
+        else if (_busyPainted)
         {
-            _busyPaintedA12 = false;
+            _busyPainted = false;
             _map.Invalidate();
         }
-        TickNoRbnHintA163(now, ref busy);
-        // The timer stops when nothing is pending; StartTickA12 restarts it.
-        if (!busy) _tickA12.Stop();
+        TickNoRbnHint(now, ref busy);
+        // The timer stops when nothing is pending; StartUiTick restarts it.
+        if (!busy) _uiTick.Stop();
     }
 
     internal bool MapBusy
@@ -293,50 +293,50 @@ sealed partial class PropForm
         }
     }
 
-    internal bool RefreshBusy => _refreshBusyA12;
+    internal bool RefreshBusy => _refreshBusy;
 
-    string ReloadA12()
+    string ReloadForecast()
     {
-        if (_refreshBusyA12) return "UPDATE: the update is already running.";
+        if (_refreshBusy) return "UPDATE: the update is already running.";
         // A null status does not block the reload.
         if (_st is { HasQth: false })
             return "UPDATE not possible: no valid home grid (Settings → Display → Home grid).";
         // The busy flags are set only after the call returns, so a throw leaves them unset.
         _ctl.RefreshFromInternet();
-        _refreshBusyA12 = true;
-        _refreshSawA12 = false;
-        _refreshAtA12 = DateTime.UtcNow;
+        _refreshBusy = true;
+        _refreshSaw = false;
+        _refreshAt = DateTime.UtcNow;
         return "UPDATE: reloading prediction data …";
     }
 
-    void EndRefreshA12(string? note)
+    void EndRefresh(string? note)
     {
-        if (!_refreshBusyA12) return;
-        _refreshBusyA12 = false;
-        if (note != null) NoteA12(note);
+        if (!_refreshBusy) return;
+        _refreshBusy = false;
+        if (note != null) ShowNote(note);
         if (!IsDisposed) _map.Invalidate();
     }
 
     /// <summary>
     /// Refresh state: it ends only after some activity was reported and has then cleared. The
-    /// timeout in TickA12 covers the case where no activity is ever reported.
+    /// timeout in UiTick covers the case where no activity is ever reported.
     /// </summary>
-    void StatusA12(PropStatus st)
+    void TrackRefresh(PropStatus st)
     {
-        if (st.Activity.Length > 0 || MapBusy) StartTickA12();
-        if (!_refreshBusyA12) return;
+        if (st.Activity.Length > 0 || MapBusy) StartUiTick();
+        if (!_refreshBusy) return;
         if (!st.HasQth)
         {
-            EndRefreshA12("UPDATE aborted: no valid home grid.");
+            EndRefresh("UPDATE aborted: no valid home grid.");
             return;
         }
         if (st.Activity.Length > 0)
         {
-            _refreshSawA12 = true;
+            _refreshSaw = true;
             return;
         }
-        if (_refreshSawA12)
-            EndRefreshA12(st.Error != null ? "UPDATE: " + st.Error : "UPDATE: forecast is up to date.");
+        if (_refreshSaw)
+            EndRefresh(st.Error != null ? "UPDATE: " + st.Error : "UPDATE: forecast is up to date.");
     }
 
     internal static double ActivityFraction(string? activity)
@@ -351,7 +351,7 @@ sealed partial class PropForm
         return Math.Clamp((double)a / n, 0, 1);
     }
 
-    internal Rectangle BusyRectA12()
+    internal Rectangle BusyRect()
     {
         // Width is kept between S(60) and S(230), and at most 16 px less than the map.
         int w = Math.Min(S(230), Math.Max(S(60), _map.ClientSize.Width - S(16)));
@@ -359,30 +359,30 @@ sealed partial class PropForm
         return new Rectangle(_map.ClientSize.Width - w - S(8), S(8), w, h);
     }
 
-    internal string BusyTextA12 => _refreshBusyA12 ? "Updating forecast …" : "Drawing map …";
+    internal string BusyText => _refreshBusy ? "Updating forecast …" : "Drawing map …";
 
-    internal Rectangle LastBusyBarA12 { get; private set; }
+    internal Rectangle LastBusyBar { get; private set; }
 
-    void PaintBusyA12(Graphics g)
+    void PaintBusy(Graphics g)
     {
-        // No bar in mini mode or when idle. LastBusyBarA12 is cleared so it never reports a stale
+        // No bar in mini mode or when idle. LastBusyBar is cleared so it never reports a stale
         // rectangle.
-        if (_mini || !MapBusy && !_refreshBusyA12)
+        if (_mini || !MapBusy && !_refreshBusy)
         {
-            LastBusyBarA12 = Rectangle.Empty;
+            LastBusyBar = Rectangle.Empty;
             return;
         }
-        _busyPaintedA12 = true;
-        Rectangle rc = BusyRectA12();
+        _busyPainted = true;
+        Rectangle rc = BusyRect();
         using (SolidBrush back = new SolidBrush(Color.FromArgb(235, StudioBar.Bar)))
             g.FillRectangle(back, rc);
         using (Pen frame = new Pen(StudioBar.Sub))
             g.DrawRectangle(frame, rc);
-        TextRenderer.DrawText(g, BusyTextA12, Font,
+        TextRenderer.DrawText(g, BusyText, Font,
             new Rectangle(rc.X + S(6), rc.Y + S(3), rc.Width - S(12), Font.Height), StudioBar.Foot,
             TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine);
         Rectangle bar = new Rectangle(rc.X + S(6), rc.Bottom - S(9), rc.Width - S(12), S(5));
-        LastBusyBarA12 = bar;
+        LastBusyBar = bar;
         using (SolidBrush track = new SolidBrush(Color.FromArgb(48, 72, 76)))
             g.FillRectangle(track, bar);
         double frac = ActivityFraction(_st?.Activity);
@@ -397,15 +397,15 @@ sealed partial class PropForm
             // Intersect clips the parts outside the bar.
             int runW = Math.Max(S(12), bar.Width / 4);
             int span = bar.Width + runW;
-            int left = bar.X - runW + _phaseA12 * S(6) % span;
+            int left = bar.X - runW + _busyPhase * S(6) % span;
             Rectangle run = Rectangle.Intersect(bar, new Rectangle(left, bar.Y, runW, bar.Height));
             if (run.Width > 0) g.FillRectangle(fill, run);
         }
         // Keeps the tick alive while the bar is drawn so the animation continues.
-        StartTickA12();
+        StartUiTick();
     }
 
-    string? SetPathA12(bool lp)
+    string? SelectPath(bool lp)
     {
         if (lp ? _lp.Checked : _sp.Checked)
             return lp ? "LP: long path is already selected." : "SP: short path is already selected.";
@@ -414,7 +414,7 @@ sealed partial class PropForm
         return null;
     }
 
-    string? AziA12()
+    string? ShowAzimuthal()
     {
         if (_azi) return "AZIMUTHAL: the azimuthal map is already shown – WORLD switches back to the world map.";
         _azi = true;
@@ -425,7 +425,7 @@ sealed partial class PropForm
         return null;
     }
 
-    string? AutoA12()
+    string? ToggleAuto()
     {
         if (_auto)
         {
@@ -438,7 +438,7 @@ sealed partial class PropForm
         return null;
     }
 
-    string? WorldA12()
+    string? ShowWorld()
     {
         CloseHours();
         ClearTarget();
@@ -455,25 +455,25 @@ sealed partial class PropForm
         return already ? "WORLD: the whole world map is already shown." : null;
     }
 
-    string ClearA12()
+    string ClearSpotsTile()
     {
         if (!_viewRbn.Checked && !LookupShown) return "SPOTS CLEAR works only in the RBN view (select RBN first).";
         ClearRbnSpots();
         return "RBN spots cleared.";
     }
 
-    string? StepA12(NumericUpDown n, decimal d, Action step, string what, string unit)
+    string? StepWithNote(NumericUpDown n, decimal d, Action step, string what, string unit)
     {
         decimal before = n.Value;
         step();
         // An unchanged value means the step hit a limit; the sign of d picks which limit.
         if (n.Value != before) return null;
         return d > 0
-            ? $"{what}: maximum {n.Maximum.ToString("0.#", EnA12)} {unit} reached."
-            : $"{what}: minimum {n.Minimum.ToString("0.#", EnA12)} {unit} reached.";
+            ? $"{what}: maximum {n.Maximum.ToString("0.#", EnUs)} {unit} reached."
+            : $"{what}: minimum {n.Minimum.ToString("0.#", EnUs)} {unit} reached.";
     }
 
-    internal Rectangle MiniRectA12()
+    internal Rectangle MiniRect()
     {
         // A slot from MiniSlot wins only if it has a positive size.
         if (MiniSlot?.Invoke() is { Width: > 0, Height: > 0 } slot) return slot;
@@ -499,20 +499,20 @@ sealed partial class PropForm
         // Normal state first so the saved bounds are the restorable ones.
         if (WindowState != FormWindowState.Normal) WindowState = FormWindowState.Normal;
         _savedBounds = Bounds;
-        _savedBorderA12 = FormBorderStyle;
-        _savedMinA12 = MinimumSize;
+        _miniSavedBorder = FormBorderStyle;
+        _miniSavedMin = MinimumSize;
         // Remembered so the hours window is reopened on restore.
         _hoursKept = _hoursForm is { IsDisposed: false };
         _mini = true;
         // Flash and note are dropped because the toolbar and status are hidden.
-        _flashA12.Clear();
-        _noteA12 = null;
+        _flashUntil.Clear();
+        _note = null;
         _bar.Visible = _titleStrip.Visible = _status.Visible = false;
         // Cleared before Bounds is set, so the small size is not clamped.
         MinimumSize = Size.Empty;
         FormBorderStyle = FormBorderStyle.None;
         Padding = Padding.Empty;
-        Bounds = MiniRectA12();
+        Bounds = MiniRect();
         _map.Visible = true;
         _map.Dock = DockStyle.Fill;
         _map.Hover = null;
@@ -525,8 +525,8 @@ sealed partial class PropForm
     {
         if (!_mini) return;
         _mini = false;
-        FormBorderStyle = _savedBorderA12;
-        MinimumSize = _savedMinA12;
+        FormBorderStyle = _miniSavedBorder;
+        MinimumSize = _miniSavedMin;
         _bar.Visible = _titleStrip.Visible = _status.Visible = true;
         // With saving false, the current bounds are kept.
         if (saving && !_savedBounds.IsEmpty) Bounds = _savedBounds;
@@ -539,7 +539,7 @@ sealed partial class PropForm
         _hoursKept = false;
     }
 
-    bool MiniMouseA12(MouseEventArgs e, bool up)
+    bool MiniMouse(MouseEventArgs e, bool up)
     {
         if (!_mini) return false;
         // Mouse-down is swallowed in mini mode; the action happens on release.
@@ -551,15 +551,15 @@ sealed partial class PropForm
 
     internal int NoteCount { get; private set; }
 
-    internal string? TestNoteA12 => _noteA12;
+    internal string? TestNote => _note;
 
-    internal bool TestFlashA12(string key) => _flashA12.ContainsKey(key);
+    internal bool TestFlash(string key) => _flashUntil.ContainsKey(key);
 
-    internal void TestTileLeftA12(string key) => TileLeftA12(key);
+    internal void TestTileLeft(string key) => RunTileAction(key);
 
-    internal IReadOnlyCollection<string> TestLeftKeysA12 => _leftA12.Keys;
+    internal IReadOnlyCollection<string> TestLeftKeys => _leftActions.Keys;
 
-    internal void TestMiniMouseA12(MouseButtons b)
+    internal void TestMiniMouse(MouseButtons b)
     {
         MouseEventArgs e = new MouseEventArgs(b, 1, 5, 5, 0);
         MapMouseDown(_map, e);
@@ -572,22 +572,22 @@ sealed partial class PropForm
 
     internal Size TestMapClient => _map.ClientSize;
 
-    internal Control TestMapA12 => _map;
+    internal Control TestMap => _map;
 
-    internal void TestStatusA12(PropStatus st)
+    internal void TestRefreshStatus(PropStatus st)
     {
         _st = st;
-        StatusA12(st);
+        TrackRefresh(st);
         ShowStatus();
     }
 
-    internal void TestTickA12() => TickA12();
+    internal void TestTick() => UiTick();
 
-    internal string[] TestStatusViewA12 => StatusViewA12();
+    internal string[] TestStatusView => StatusLinesView();
 
-    internal void TestSetDestA12(int idx) => _dest.SelectedIndex = idx;
+    internal void TestSetDest(int idx) => _dest.SelectedIndex = idx;
 
-    internal double TestZoomA12 => _z;
+    internal double TestZoomFactor => _z;
 
     internal bool PowerSliderOpen => _pwrDrop is { Visible: true };
 
@@ -694,8 +694,8 @@ sealed partial class PropForm
         _noRbnHint = NoRbnDataHintText;
         _noRbnUntil = DateTime.UtcNow.AddMilliseconds(5000);
         if (_map.Visible) _map.Invalidate();
-        // Expiry of the hint is handled in TickA12 through TickNoRbnHintA163.
-        if (!_tickA12.Enabled) _tickA12.Start();
+        // Expiry of the hint is handled in UiTick through TickNoRbnHint.
+        if (!_uiTick.Enabled) _uiTick.Start();
     }
 
     void ClearNoRbnHint()

@@ -414,7 +414,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
             TextRenderer.DrawText(g, note, Font, new Rectangle(box.X + S(8), box.Y + S(4), sz.Width, sz.Height), TextColor, TextFormatFlags.WordBreak | TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPadding);
         }
 
-        PaintBusyA12(g); PaintNoRbnHintA163(g);
+        PaintBusy(g); PaintNoRbnHint(g);
         if (_seen.Rtty != _titleRtty)  // the title is redrawn only when the RTTY state changes, not with every map frame
         {
             _titleRtty = _seen.Rtty;
@@ -434,7 +434,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
             string cI = CountryOf(hs.Skimmer);
             string via = $"{hs.Skimmer} hears {hs.Spotted}  {hs.SnrDb} dB  {hs.Speed} {hs.Unit}";
             string plus = cI.Length > 0 ? "\n" + cI : "";
-            string text = via + plus + $"\n{hs.KHz.ToString("#,0.0", De)} kHz ({PropZb.BandName(hs.Band)}) · {km.ToString("#,0", De)} km · bearing {bear.ToString("0", De)}°\nlast {hs.Utc:HH:mm} UTC ({(int)age.TotalMinutes} min ago)";
+            string text = via + plus + $"\n{hs.KHz.ToString("#,0.0", EnUs)} kHz ({PropZb.BandName(hs.Band)}) · {km.ToString("#,0", EnUs)} km · bearing {bear.ToString("0", EnUs)}°\nlast {hs.Utc:HH:mm} UTC ({(int)age.TotalMinutes} min ago)";
             Tip(g, hp, text);
         }
         else if (_map.Hover is Point ROFhp && img != null && !_dragging && SpotAt(in view, ROFhp) is PropSpot spot)
@@ -451,8 +451,8 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
             double snr = _ctl.ValueAt(_band.SelectedIndex, _lp.Checked, false, lat, lon);
             double s = _ctl.ValueAt(_band.SelectedIndex, _lp.Checked, true, lat, lon);
             double kmP = Cty.DistanceKm(_ctl.Lat, _ctl.Lon, lat, lon);
-            string text = $"{Math.Abs(lat).ToString("0.0", De)}° {(lat >= 0 ? "N" : "S")}  {Math.Abs(lon).ToString("0.0", De)}° {(lon >= 0 ? "O" : "W")}  {kmP.ToString("#,0", De)} km" +
-                          (double.IsNaN(snr) ? "" : "\nBCR " + snr.ToString("0", De) + " %" + (double.IsNaN(s) ? "" : "  SNR " + s.ToString("0", De) + " dB"));
+            string text = $"{Math.Abs(lat).ToString("0.0", EnUs)}° {(lat >= 0 ? "N" : "S")}  {Math.Abs(lon).ToString("0.0", EnUs)}° {(lon >= 0 ? "O" : "W")}  {kmP.ToString("#,0", EnUs)} km" +
+                          (double.IsNaN(snr) ? "" : "\nBCR " + snr.ToString("0", EnUs) + " %" + (double.IsNaN(s) ? "" : "  SNR " + s.ToString("0", EnUs) + " dB"));
             Tip(g, hh, text);
         }
     }
@@ -461,8 +461,8 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
     {
         PropMap.Target(_ctl.Lat, _ctl.Lon, hs.Lat, hs.Lon, out var bear, out _, out var km, out _);
         string country = CountryOf(hs.Call);
-        return $"{hs.Call}  {(hs.Hz / 1000d).ToString("#,0.0", De)} kHz{(hs.Cq ? "  CQ" : "")}" + (country.Length > 0 ? "\n" + country : "") +
-               $"\n{km.ToString("#,0", De)} km · bearing {bear.ToString("0", De)}°" +
+        return $"{hs.Call}  {(hs.Hz / 1000d).ToString("#,0.0", EnUs)} kHz{(hs.Cq ? "  CQ" : "")}" + (country.Length > 0 ? "\n" + country : "") +
+               $"\n{km.ToString("#,0", EnUs)} km · bearing {bear.ToString("0", EnUs)}°" +
                $"\nlast heard {hs.LastUtc:HH:mm} UTC ({(int)Math.Max(0, age.TotalMinutes)} min ago)";
     }
 

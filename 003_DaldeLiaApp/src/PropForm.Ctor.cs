@@ -28,8 +28,8 @@ internal sealed partial class PropForm
         _follow = new PropBandFollow();
         _tip = new ToolTip();
         _mapTip = new ToolTip();
-        _leftA12 = new Dictionary<string, Func<string?>>();
-        _flashA12 = new Dictionary<string, DateTime>();
+        _leftActions = new Dictionary<string, Func<string?>>();
+        _flashUntil = new Dictionary<string, DateTime>();
         _pt = new Dictionary<string, PanelTile>();
         _menus = new StudioBar.MenuToggle();
         _statusLines = new[] { "preparing …", "" };
@@ -95,7 +95,7 @@ internal sealed partial class PropForm
         _viewDelay = new System.Windows.Forms.Timer { Interval = 250 };
         _ageTimer = new System.Windows.Forms.Timer { Interval = 30000 };
         _callRbnTimer = new System.Windows.Forms.Timer { Interval = 30000 };
-        _tickA12 = new System.Windows.Forms.Timer { Interval = 100 };
+        _uiTick = new System.Windows.Forms.Timer { Interval = 100 };
 
         _band.SelectedIndexChanged += OnBandChanged;
         _sp.CheckedChanged += OnShortPathChanged;

@@ -95,7 +95,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         (string Cs, List<RbnSpot> Spots, string Snr, bool Timed)? CallRbn
     );
 
-    private void OnStatus(PropStatus st) { Ui(() => { _st = st; ShowStatus(); StatusA12(st); }); }
+    private void OnStatus(PropStatus st) { Ui(() => { _st = st; ShowStatus(); TrackRefresh(st); }); }
 
     private void OnImage(PropMapImage img) { Ui(() => SetImage(img)); }   // Bild auf dem UI-Thread übernehmen
 

@@ -195,9 +195,9 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         // The second argument selects the long path, matching the SP and LP lines below.
         double scs = _ctl.ValueAt(b, false, false, t.Lat, t.Lon), lcs = _ctl.ValueAt(b, true, false, t.Lat, t.Lon);
         string head = t.Name.Length > 0 ? t.Name + "\n" : "";
-        string h1 = $"Target {Math.Abs(t.Lat).ToString("0.0", De)}° {(t.Lat >= 0 ? "N" : "S")} {Math.Abs(t.Lon).ToString("0.0", De)}° {(t.Lon >= 0 ? "O" : "W")} · {PropZb.BandName(b)}";
-        string h2 = $"\nSP {sp.ToString("0", De)}° · {sk.ToString("#,0", De)} km · BCR {Pct(scs)}";
-        string h3 = $"\nLP {lp.ToString("0", De)}° · {lk.ToString("#,0", De)} km · BCR {Pct(lcs)}";
+        string h1 = $"Target {Math.Abs(t.Lat).ToString("0.0", EnUs)}° {(t.Lat >= 0 ? "N" : "S")} {Math.Abs(t.Lon).ToString("0.0", EnUs)}° {(t.Lon >= 0 ? "O" : "W")} · {PropZb.BandName(b)}";
+        string h2 = $"\nSP {sp.ToString("0", EnUs)}° · {sk.ToString("#,0", EnUs)} km · BCR {Pct(scs)}";
+        string h3 = $"\nLP {lp.ToString("0", EnUs)}° · {lk.ToString("#,0", EnUs)} km · BCR {Pct(lcs)}";
         string txt = head + h1 + h2 + h3;
         var sz = TextRenderer.MeasureText(txt, Font, Size.Empty, TextFormatFlags.NoPrefix);
         int pad = S(6);
@@ -210,7 +210,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         TextRenderer.DrawText(g, txt, Font, new Rectangle(r.X, r.Y, r.Width + 1, r.Height), TextColor, TextFormatFlags.NoPrefix);
     }
 
-    private static string Pct(double v) => double.IsNaN(v) ? "–" : v.ToString("0", De) + " %";
+    private static string Pct(double v) => double.IsNaN(v) ? "–" : v.ToString("0", EnUs) + " %";
 
     /// <summary>
     /// Reads a flat x,y array in pairs. An odd last value is dropped: [1,2,3,4,5] gives
@@ -231,10 +231,10 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
             line1 = "No valid grid – please enter “Home grid (DX only)” under Settings → Display.";
         else
         {
-            string when = st.Time is { } t ? $"Forecast {t.Hour % 24:00}:00 UTC" + (double.IsNaN(t.Ssn) ? "" : ", SSN " + Math.Round(t.Ssn).ToString("0", De)) + $" · next switch {PropForecaster.NextSwitchUtc(now):HH:mm} UTC" : "no forecast yet";
+            string when = st.Time is { } t ? $"Forecast {t.Hour % 24:00}:00 UTC" + (double.IsNaN(t.Ssn) ? "" : ", SSN " + Math.Round(t.Ssn).ToString("0", EnUs)) + $" · next switch {PropForecaster.NextSwitchUtc(now):HH:mm} UTC" : "no forecast yet";
             string stamp = st.ComputedUtc is { } c ? $" · computed {c:HH:mm} UTC" + (st.FromCache ? " (cache)" : "") : "";
             string act = st.Activity.Length > 0 ? " · " + st.Activity : "";
-            line1 = $"{when}{stamp}{act} · QTH {st.Qth} · {PropPowerScale.Format((double)_pwr.Value)}, {_gain.Value.ToString("0.#", De)} dBi, {PropZb.NoiseText[Math.Max(0, _noise.SelectedIndex)]}";
+            line1 = $"{when}{stamp}{act} · QTH {st.Qth} · {PropPowerScale.Format((double)_pwr.Value)}, {_gain.Value.ToString("0.#", EnUs)} dBi, {PropZb.NoiseText[Math.Max(0, _noise.SelectedIndex)]}";
         }
         string line2 = PropZb.SsnText(st.Ssn, now, out bool warn);
         if (st.Error is { } err) { line2 = err + " · " + line2; warn = true; }
@@ -292,10 +292,10 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         var g = e.Graphics;
         StudioBar.Fill(g, _status.ClientRectangle);
         int y = S(3), lh = Font.Height;
-        var lines = StatusViewA12();
+        var lines = StatusLinesView();
         for (int i = 0; i < lines.Length; i++)
         {
-            var col = (i == 1 && _statusWarn) || (i == 0 && _noteA12 != null) ? StudioBar.Warn : StudioBar.Foot;
+            var col = (i == 1 && _statusWarn) || (i == 0 && _note != null) ? StudioBar.Warn : StudioBar.Foot;
             // Single line with an ellipsis, so long text is cut at the right instead of running
             // into the next line.
             TextRenderer.DrawText(g, lines[i], Font, new Rectangle(S(6), y, _status.ClientSize.Width - S(12), lh), col, TextFormatFlags.Left | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);

@@ -16,7 +16,7 @@ namespace DaldeLia.App;
 /// the main window's PROP tile; loads the prediction data on first open.</summary>
 internal sealed partial class PropForm : Form, IMapStation, ILookupMap
 {
-    private static readonly CultureInfo De = CultureInfo.GetCultureInfo("en-US");
+    private static readonly CultureInfo EnUs = CultureInfo.GetCultureInfo("en-US");
 
     // (name, lat, lon) for the destination menu — the seven continents of the shared list, no artificial country spots.
     internal static readonly (string Name, double Lat, double Lon)[] Destinations =
@@ -31,18 +31,13 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
     private static readonly SolidBrush BoxBrush = new(Color.White);
     private static readonly SolidBrush SpotBrush = new(Color.FromArgb(0x10, 0x50, 0xC8));    // non-CQ RBN = blue
     private static readonly SolidBrush SpotCqBrush = new(Color.FromArgb(0xF0, 0x80, 0x10)); // CQ RBN = orange
-    /// <summary>
-    /// Fixed culture so the gain always shows a decimal point, e.g. "2.5 dBi", whatever the user's
-    /// culture.
-    /// </summary>
-    private static readonly CultureInfo EnA12 = CultureInfo.GetCultureInfo("en-US");
     private static readonly Regex Frac =
         new(@"(\d+)\s*/\s*(\d+)", RegexOptions.CultureInvariant);
     private static readonly Color FlashFill = Color.FromArgb(0x4E, 0x7C, 0x84);
     internal static readonly HashSet<int> PropBarGroups = new() { 0, 2, 5, 6 };
 
     // A16.3: the "no RBN from here" feedback fades out on its own instead of staying until the next action.
-    private void TickNoRbnHintA163(DateTime now, ref bool active)
+    private void TickNoRbnHint(DateTime now, ref bool active)
     {
         if (_noRbnHint == null) return;
         if (now >= _noRbnUntil)
@@ -55,7 +50,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         active = true;
     }
 
-    private void PaintNoRbnHintA163(Graphics g)
+    private void PaintNoRbnHint(Graphics g)
     {
         if (string.IsNullOrEmpty(_noRbnHint)) return;
         using var f = new Font(Font.FontFamily, 11f, FontStyle.Bold);
@@ -77,7 +72,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         int need = NeededOuterWidth();
         MinimumSize = new Size(need, Math.Max(S(MinH), MinimumSize.Height));
         var work = Screen.FromControl(owner).WorkingArea;
-        var box = LayoutPreset0998.ScaleBox(LayoutPreset0998.PropagationBox, new GeoRect(work.X, work.Y, work.Width, work.Height));
+        var box = LayoutPreset.ScaleBox(LayoutPreset.PropagationBox, new GeoRect(work.X, work.Y, work.Width, work.Height));
         StartPosition = FormStartPosition.Manual;
         // The preset box is scaled to the owner screen's working area and widened to the bar width
         // and the minimum height before WindowPlaces.Fit; the widened box moves left as far as it
@@ -97,11 +92,11 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         return SizeFromClientSize(new Size(barWidth, Math.Max(100, ClientSize.Height))).Width;
     }
 
-    internal IReadOnlyDictionary<string, PanelTile> TestTilesA5 => _pt;
-    internal bool TestGraylineA5 { get => _grayline; set { _grayline = value; _ctl.SetGrayline(value); SyncPropTiles(); _map.Invalidate(); } }
-    internal bool TestMiniA5 => _mini;
-    internal void TestMinimizeA5() => MinimizeToMeter();
-    internal void TestRestoreA5() => RestoreFromMini(true);
+    internal IReadOnlyDictionary<string, PanelTile> TestTiles => _pt;
+    internal bool TestGrayline { get => _grayline; set { _grayline = value; _ctl.SetGrayline(value); SyncPropTiles(); _map.Invalidate(); } }
+    internal bool TestMini => _mini;
+    internal void TestMinimize() => MinimizeToMeter();
+    internal void TestRestore() => RestoreFromMini(true);
 
     // ------------------------------------------------------- STUDIO-BAR (Prop-WO01) ---------------------------------------
     private void BuildStudioBar()
@@ -130,47 +125,47 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         MakeTile("MINI", "Shrinks the map to the size of the analog meter, bottom left in the main window (map only).\nLeft-click on the small map: full size again. Right-click: close the map (open it again with MAP).");
         MakeTile("QUIT", "Closes the map completely.");
         // Left-click actions return a note text, or null for none.
-        OnLeftA12("BAND", () => { ShowBandMenu(); return null; });
+        OnTileLeft("BAND", () => { ShowBandMenu(); return null; });
         _pt["BAND"].RightClick += () => ShowBandMenu();
         // Wheel up (positive delta) moves to the previous list entry. For power and gain, wheel up
         // raises the value instead.
         _pt["BAND"].Wheel += d => StepBand(d > 0 ? -1 : 1);
-        OnLeftA12("SP", () => SetPathA12(false));
-        OnLeftA12("LP", () => SetPathA12(true));
-        OnLeftA12("AZI", AziA12);
-        OnLeftA12("WORLD", WorldA12);
-        OnLeftA12("AUTO", AutoA12);
-        OnLeftA12("TARGET", () => { ShowDestMenu(); return null; });
+        OnTileLeft("SP", () => SelectPath(false));
+        OnTileLeft("LP", () => SelectPath(true));
+        OnTileLeft("AZI", ShowAzimuthal);
+        OnTileLeft("WORLD", ShowWorld);
+        OnTileLeft("AUTO", ToggleAuto);
+        OnTileLeft("TARGET", () => { ShowDestMenu(); return null; });
         _pt["TARGET"].RightClick += () => ShowDestMenu();
-        OnLeftA12("PWR", () => { OpenPowerSlider(); return null; });
+        OnTileLeft("PWR", () => { OpenPowerSlider(); return null; });
         _pt["PWR"].RightClick += () => StepPowerLog(1);
         _pt["PWR"].Wheel += d => StepPowerLog(d > 0 ? 1 : -1);
-        OnLeftA12("GAIN", () => StepA12(_gain, +new decimal(0.5), () => StepGain(+new decimal(0.5)), "Gain", "dBi"));
-        _pt["GAIN"].RightClick += () => { string? nA = StepA12(_gain, -new decimal(0.5), () => StepGain(-new decimal(0.5)), "Gain", "dBi"); if (nA != null) NoteA12(nA); };
+        OnTileLeft("GAIN", () => StepWithNote(_gain, +new decimal(0.5), () => StepGain(+new decimal(0.5)), "Gain", "dBi"));
+        _pt["GAIN"].RightClick += () => { string? nA = StepWithNote(_gain, -new decimal(0.5), () => StepGain(-new decimal(0.5)), "Gain", "dBi"); if (nA != null) ShowNote(nA); };
         _pt["GAIN"].Wheel += d => StepGain(d > 0 ? +new decimal(0.5) : -new decimal(0.5));
-        OnLeftA12("NOISE", () => { ShowNoiseMenu(); return null; });
+        OnTileLeft("NOISE", () => { ShowNoiseMenu(); return null; });
         _pt["NOISE"].RightClick += () => ShowNoiseMenu();
         // The tile only turns the view on. When the view is already on, it returns a note instead
         // of switching it off.
-        OnLeftA12("ZB", () => { if (_viewZb.Checked) return "ZB: the ZB view is already on."; _viewZb.Checked = true; return null; });
-        OnLeftA12("RBN", () => { if (_viewRbn.Checked) return "RBN: the RBN view is already on."; _viewRbn.Checked = true; return null; });
-        OnLeftA12("CLEAR", ClearA12);
-        OnLeftA12("GRAY", () => { _grayline = !_grayline; _ctl.SetGrayline(_grayline); _map.Invalidate(); _titleStrip.Invalidate(); return null; });
-        OnLeftA12("HELP", () => { HelpForm.ShowHelp(this, "Propagation forecast"); return null; });
-        OnLeftA12("RELOAD", ReloadA12);
-        OnLeftA12("MINI", () => { MinimizeToMeter(); return null; });
-        OnLeftA12("QUIT", () => { Close(); return null; });
-        _tickA12.Tick += (_, _) => TickA12();
-        // The timer is stopped on close so TickA12 does not run on a closed form.
-        FormClosed += (_, _) => _tickA12.Stop();
+        OnTileLeft("ZB", () => { if (_viewZb.Checked) return "ZB: the ZB view is already on."; _viewZb.Checked = true; return null; });
+        OnTileLeft("RBN", () => { if (_viewRbn.Checked) return "RBN: the RBN view is already on."; _viewRbn.Checked = true; return null; });
+        OnTileLeft("CLEAR", ClearSpotsTile);
+        OnTileLeft("GRAY", () => { _grayline = !_grayline; _ctl.SetGrayline(_grayline); _map.Invalidate(); _titleStrip.Invalidate(); return null; });
+        OnTileLeft("HELP", () => { HelpForm.ShowHelp(this, "Propagation forecast"); return null; });
+        OnTileLeft("RELOAD", ReloadForecast);
+        OnTileLeft("MINI", () => { MinimizeToMeter(); return null; });
+        OnTileLeft("QUIT", () => { Close(); return null; });
+        _uiTick.Tick += (_, _) => UiTick();
+        // The timer is stopped on close so UiTick does not run on a closed form.
+        FormClosed += (_, _) => _uiTick.Stop();
         StudioBar.ApplyFonts(this, _pt.Values);
         LayoutPropBar();
         SyncPropTiles();
         KeyPreview = true;   // A6: Esc is a global close shortcut even when the map panel has no focus
-        KeyDown += PropEscA6;
+        KeyDown += PropEsc;
     }
 
-    private void PropEscA6(object? sender, KeyEventArgs e)
+    private void PropEsc(object? sender, KeyEventArgs e)
     {
         if (e.KeyCode != Keys.Escape) return;
         // dropdown menus consume their own Esc (focused items); never close the window from here
@@ -186,7 +181,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         Close();
     }
 
-    internal void TestEscKeyA6() => PropEscA6(this, new KeyEventArgs(Keys.Escape));   // backup (B-I4 pattern)
+    internal void TestEscKey() => PropEsc(this, new KeyEventArgs(Keys.Escape));   // backup (B-I4 pattern)
 
     private void LayoutPropBar()
     {
@@ -222,7 +217,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
             ? PropContinents.All[_dest.SelectedIndex - 1].Code : "TARGET";
         SetTile(_pt["TARGET"], dest, _dest.SelectedIndex > 0 ? "" : "SELECT", false);
         SetTile(_pt["PWR"], PropPowerScale.Format((double)_pwr.Value), "TX PWR", false);
-        SetTile(_pt["GAIN"], _gain.Value.ToString("0.0", EnA12) + " dBi", "GAIN", false);
+        SetTile(_pt["GAIN"], _gain.Value.ToString("0.0", EnUs) + " dBi", "GAIN", false);
         string noise = _noise.SelectedIndex >= 0 && _noise.SelectedIndex < PropZb.NoiseCaption.Length
             ? PropZb.NoiseCaption[_noise.SelectedIndex] : "NOISE";
         SetTile(_pt["NOISE"], noise, "NOISE", false);
@@ -240,7 +235,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
     private void SetTile(PanelTile t, string cap, string sub, bool on, bool lamp = false, bool avail = true)
     {
         t.ShowLamp = lamp;
-        t.Set(cap, sub, on, false, avail, false, _flashA12.ContainsKey(t.Key) ? FlashFill : null, null);
+        t.Set(cap, sub, on, false, avail, false, _flashUntil.ContainsKey(t.Key) ? FlashFill : null, null);
     }
 
     private void StepBand(int d)
@@ -386,12 +381,12 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         TextRenderer.DrawText(g, _reloadPct.ToString(CultureInfo.InvariantCulture) + " %", Font, area,
             Color.FromArgb(230, 230, 224), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis);
     }
-    internal bool TestReloadVisibleA7 => _pct.Visible;
-    internal int TestReloadPctA7 => _reloadPct;
-    internal void TestBeginReloadA7() => BeginReload();
-    internal void TestStatusA7(PropStatus st) => UpdateReloadPct(st);
+    internal bool TestReloadVisible => _pct.Visible;
+    internal int TestReloadPct => _reloadPct;
+    internal void TestBeginReload() => BeginReload();
+    internal void TestReloadStatus(PropStatus st) => UpdateReloadPct(st);
 
-    internal Size TestMiniClientA7 => _mini ? ClientSize : Size.Empty;
+    internal Size TestMiniClient => _mini ? ClientSize : Size.Empty;
 
     private void OnForecastChanged()
     {

@@ -78,20 +78,20 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
     private string[]? _statusLines;
     private bool _statusWarn;
     private bool _titleRtty;
-    private readonly Dictionary<string, Func<string?>> _leftA12;
-    private readonly Dictionary<string, DateTime> _flashA12;
-    private readonly System.Windows.Forms.Timer _tickA12;
-    private string? _noteA12;
-    private DateTime _noteUntilA12;
-    private bool _refreshBusyA12;
-    private bool _refreshSawA12;
-    private DateTime _refreshAtA12;
-    private int _phaseA12;
-    private FormBorderStyle _savedBorderA12;
-    private Size _savedMinA12;
+    private readonly Dictionary<string, Func<string?>> _leftActions;
+    private readonly Dictionary<string, DateTime> _flashUntil;
+    private readonly System.Windows.Forms.Timer _uiTick;
+    private string? _note;
+    private DateTime _noteUntil;
+    private bool _refreshBusy;
+    private bool _refreshSaw;
+    private DateTime _refreshAt;
+    private int _busyPhase;
+    private FormBorderStyle _miniSavedBorder;
+    private Size _miniSavedMin;
     internal const int FlashMs = 350;
     internal const int NoteMs = 5000;
-    private bool _busyPaintedA12;
+    private bool _busyPainted;
     private const string NoRbnDataHintText = "NO RBN DATA AVAILABLE";
     internal const string PowerWheelHint = "Mouse wheel (recommended) or drag to set power";
     internal const string PowerRecalcHint = "Note: changing power recalculates the propagation forecast (about 20 s)";
@@ -211,7 +211,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
             _map.ClientSize.Width, _map.ClientSize.Height, _z, _mx, _my);
         _map.Invalidate();
         // The busy ticker starts only when the map is still being computed.
-        if (MapBusy) StartTickA12();
+        if (MapBusy) StartUiTick();
     }
 
     /// <summary>Where the cone is drawn right now: the own cache zoomed around the pan.</summary>
@@ -244,8 +244,8 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
     public event Action<bool>? AutoZoomChanged;
     internal int TestAutoFits { get; private set; }
 
-    internal void TestClickAuto() => AutoA12();
-    internal void TestClickWorld() => WorldA12();
+    internal void TestClickAuto() => ToggleAuto();
+    internal void TestClickWorld() => ShowWorld();
 
     internal bool TestAutoChecked => _autoBtn.Checked;
     internal void TestAutoTick() => AutoFit(force: false);
@@ -357,7 +357,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
 
     private void MapMouseDown(object? sender, MouseEventArgs e)
     {
-        if (MiniMouseA12(e, false)) return;
+        if (MiniMouse(e, false)) return;
         // Map interaction takes keyboard focus, unless a numeric field or list is active.
         if (!_map.Focused && base.ActiveControl is not (NumericUpDown or ComboBox))
             _map.Focus();
@@ -469,7 +469,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         // A target from a free click has an empty name, so no name line is shown.
         string disp = nm.Length > 0 ? $"{nm}\n" : "";
         return $"{disp}Locator {PropPlaceholder.Locator6(la, lo)}" +
-               $"\n{(lp ? "LP" : "SP")} bearing {(lp ? lb : sb).ToString("0", De)}° · {(lp ? lk : sk).ToString("#,0", De)} km";
+               $"\n{(lp ? "LP" : "SP")} bearing {(lp ? lb : sb).ToString("0", EnUs)}° · {(lp ? lk : sk).ToString("#,0", EnUs)} km";
     }
 
     private void MapMouseMove(object? sender, MouseEventArgs e)
@@ -529,7 +529,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
 
     private void MapMouseUp(object? sender, MouseEventArgs e)
     {
-        if (MiniMouseA12(e, true)) return;
+        if (MiniMouse(e, true)) return;
         if (e.Button != MouseButtons.Left || !_down) return;
         _down = false;
         // The end of a drag is never treated as a click.

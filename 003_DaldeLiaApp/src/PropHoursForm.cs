@@ -127,11 +127,11 @@ internal sealed class PropHoursForm : Form
             : st.Error is not null ? "Error: " + st.Error
             : st.Done < 24 ? $"{st.Done}/24 hours computed" + (st.Running ? " – computing (low priority) …" : " …")
             : "all 24 hours computed";
-        _status.Text = $"{(_lp ? "Long path (LP)" : "Short path (SP)")} · {power.ToString("0", De)} W, {gain.ToString("0.#", De)} dBi, {noise} · {line}";
+        _status.Text = $"{(_lp ? "Long path (LP)" : "Short path (SP)")} · {power.ToString("0", EnUs)} W, {gain.ToString("0.#", EnUs)} dBi, {noise} · {line}";
         _status.ForeColor = st?.Error is null ? SystemColors.ControlText : Color.FromArgb(176, 0, 0);
     }
 
-    private static readonly CultureInfo De = CultureInfo.GetCultureInfo("en-US");
+    private static readonly CultureInfo EnUs = CultureInfo.GetCultureInfo("en-US");
 
     internal static readonly Color MarkColor = Color.FromArgb(176, 0, 176);
 
@@ -163,7 +163,7 @@ internal sealed class PropHoursForm : Form
         }
 
         var header = (tName.Length > 0 ? tName + " – " : "")
-            + $"Target {Math.Abs(tLat).ToString("0.0", De)}° {(tLat >= 0 ? "N" : "S")} {Math.Abs(tLon).ToString("0.0", De)}° {(tLon >= 0 ? "E" : "W")}"
+            + $"Target {Math.Abs(tLat).ToString("0.0", EnUs)}° {(tLat >= 0 ? "N" : "S")} {Math.Abs(tLon).ToString("0.0", EnUs)}° {(tLon >= 0 ? "E" : "W")}"
             + $" · Reliability (BCR, %) {(_lp ? "LP" : "SP")} · hour UTC";
         int rowH = Font.Height;
         int top = this.LogicalToDeviceUnits(4);
@@ -209,7 +209,7 @@ internal sealed class PropHoursForm : Form
 
         for (int hour = 0; hour < 24; ++hour)
         {
-            TextRenderer.DrawText(g, hour.ToString("00", De), hour == curHour ? _bold : Font,
+            TextRenderer.DrawText(g, hour.ToString("00", EnUs), hour == curHour ? _bold : Font,
                 new Rectangle((int)(labelW + hour * cw), top2 - rowH - this.LogicalToDeviceUnits(2), (int)cw + 1, rowH),
                 hour == curHour ? mark : fore, TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix);
         }
@@ -244,7 +244,7 @@ internal sealed class PropHoursForm : Form
                 // NaN cells stay blank, and the row's best hour is drawn bold.
                 if (!double.IsNaN(v))
                 {
-                    TextRenderer.DrawText(g, v.ToString("0", De), hour == best[r] ? _bold : Font, rect, fore,
+                    TextRenderer.DrawText(g, v.ToString("0", EnUs), hour == best[r] ? _bold : Font, rect, fore,
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
                 }
             }

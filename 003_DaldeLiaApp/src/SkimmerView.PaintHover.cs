@@ -235,13 +235,13 @@ public sealed partial class SkimmerView : Control
             {
                 if (k == key)
                 {
-                    DrawLeaderA12(g, yA, mid, col);
+                    DrawTrxLeader(g, yA, mid, col);
                     return;
                 }
             }
         }
 
-        /// <summary>A12 leader: one dashed line from the labels to the signal's own Hz,
+        /// <summary>TRX leader: one dashed line from the labels to the signal's own Hz,
         /// stopping where the down-bearing arrows begin, tipped by an arrowhead.</summary>
         internal float LeaderStopX(float yS)
         {
@@ -255,9 +255,9 @@ public sealed partial class SkimmerView : Control
             return AxisX + _trxBlock.Right + 1f;
         }
 
-        /// <summary>The A12 leader: an elbow to the marker column when the label sits off the
+        /// <summary>The TRX leader: an elbow to the marker column when the label sits off the
         /// signal's level, then a level line to the stop, tipped by an arrowhead.</summary>
-        private void DrawLeaderA12(Graphics g, float yS, float mid, Color col)
+        private void DrawTrxLeader(Graphics g, float yS, float mid, Color col)
         {
             var pen = Blend(col, Color.FromArgb(14, Gap, 14), 0.25f);
             float x0 = CallLeft - 1;                   // the label's right edge
@@ -286,10 +286,10 @@ public sealed partial class SkimmerView : Control
             g.SmoothingMode = sm;
         }
 
-        /// <summary>Test seam: an already-scrolled waterfall frame without and with the A12
+        /// <summary>Test seam: an already-scrolled waterfall frame without and with the TRX
         /// leader, plus the down-bearing block's own rectangle, where the leader stops and
         /// the row it is drawn at.</summary>
-        internal (Bitmap Pre, Bitmap A12, Rectangle Block, float PreStop, float A12Stop) TestTrxLeaderA12(
+        internal (Bitmap Pre, Bitmap Leader, Rectangle Block, float PreStop, float LeaderStop) TestTrxLeader(
             double trxHz, string label, float dy)
         {
             TrxLineHz = trxHz;
@@ -308,20 +308,20 @@ public sealed partial class SkimmerView : Control
                 g.DrawImage(_scaleLayer, AxisX, 0);
             }
 
-            // The A12 image is cloned from the same base, so the two images differ only by the
+            // The leader image is cloned from the same base, so the two images differ only by the
             // leader.
-            var a12 = (Bitmap)wf.Clone();
-            using (var g = Graphics.FromImage(a12))
+            var withLeader = (Bitmap)wf.Clone();
+            using (var g = Graphics.FromImage(withLeader))
             {
                 // Passing mid equal to yS draws the level, elbow-free leader.
-                DrawLeaderA12(g, yS, yS, Color.FromArgb(120, MaxScaleWidth, 120));
+                DrawTrxLeader(g, yS, yS, Color.FromArgb(120, MaxScaleWidth, 120));
             }
 
             // _trxBlock is in scale-layer coordinates, and that layer is drawn at AxisX, hence the
             // offset.
             var blk = Rectangle.Ceiling(new RectangleF(_trxBlock.X + AxisX, _trxBlock.Y,
                 _trxBlock.Width, _trxBlock.Height));
-            return (wf, a12, blk, LeaderStopX(yS), yS);
+            return (wf, withLeader, blk, LeaderStopX(yS), yS);
         }
 
         /// <summary>Test seams: columns the leader rules are measured against.</summary>

@@ -405,8 +405,8 @@ public sealed partial class SkimmerView : Control {
     public static readonly Color SureColor = Rgb(StyleA1.CallSure);
     public static readonly Color NormalCallColor = Rgb(StyleA1.CallNormal);
     public static readonly Color UncertainCallColor = Rgb(StyleA1.CallUncertain);
-    internal static readonly Color CqColorA1 = Rgb(StyleA1.Gold);
-    internal static readonly Color WfTextA1 = Rgb(StyleA1.WfText);
+    internal static readonly Color CqColor = Rgb(StyleA1.Gold);
+    internal static readonly Color WfTextColor = Rgb(StyleA1.WfText);
     public static readonly Color KnownColor = Color.FromArgb(110, 220, 40);
     public static readonly Color DecodedColor = Color.FromArgb(90, 170, 255);
     internal static readonly Color RstColor = Color.FromArgb(255, 60, 255);

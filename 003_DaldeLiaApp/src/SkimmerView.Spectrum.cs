@@ -163,7 +163,7 @@ public sealed partial class SkimmerView : Control
     List<(int Y, int X)> _greyBuf = [];
     readonly List<float> _takenBuf = [];
     readonly Font _ryFont = new("Consolas", 8, FontStyle.Bold);
-    readonly Font _repFont99 = new("Consolas", 9, FontStyle.Regular);
+    readonly Font _reportFont = new("Consolas", 9, FontStyle.Regular);
     IReadOnlyList<RttyChannelSnapshot> _rttySnaps = System.Array.Empty<RttyChannelSnapshot>();
     List<(RectangleF R, RttyChannelSnapshot Snap, string Slot)> _rttyTextHit = [];
     List<(RectangleF R, CallEntry E)> _rttyHit = [];

@@ -54,7 +54,7 @@ public sealed partial class SkimmerView
             float cw = Math.Max(1f, _charWidth);
             if (e.Cq)
             {
-                ops.DrawText(e.CqWord, _callFont, new Point(cx, (int)top), CqColorA1, rowBg,
+                ops.DrawText(e.CqWord, _callFont, new Point(cx, (int)top), CqColor, rowBg,
                     TextFormatFlags.Left | TextFormatFlags.NoPadding);
                 cx += (int)Math.Round((e.CqWord.Length + 1) * cw);
             }

@@ -94,7 +94,7 @@ public sealed partial class SkimmerView
         // For example, textW 410 and cw 8 give (410 - 10) / 8 = 50 characters, and the result is
         // never below 4.
         int maxChars = Math.Max(4, (int)((textW - 10) / cw));
-        Color bgDim = CqColorA1;
+        Color bgDim = CqColor;
         foreach (LabelPlacement lp in placed)
         {
             int ci = prep.IndexOf[lp.Key];
@@ -232,10 +232,10 @@ public sealed partial class SkimmerView
                 if (given is not null)
                 {
                     int gx = callRight + (int)Math.Round(cw * 0.6);
-                    ops.DrawText(given, _repFont99, new Point(gx, (int)py + 1),
+                    ops.DrawText(given, _reportFont, new Point(gx, (int)py + 1),
                         dim ? Blend(GivenReportColor, laneMask, 0.3f) : GivenReportColor,
                         laneMask, TextFormatFlags.Left | TextFormatFlags.NoPadding);
-                    callRight = gx + TextRenderer.MeasureText(given, _repFont99, System.Drawing.Size.Empty,
+                    callRight = gx + TextRenderer.MeasureText(given, _reportFont, System.Drawing.Size.Empty,
                         TextFormatFlags.Left | TextFormatFlags.NoPadding).Width;
                     TestGivenDrawn++;
                 }
@@ -292,7 +292,7 @@ public sealed partial class SkimmerView
             int x = textX0;
             int x1 = x + (int)Math.Round(shown.Length * cw);
             Color tcol = dim ? Color.FromArgb(140, 137, 130) : row.KeyDown
-                ? Color.FromArgb(255, 255, 140) : (row.Cq || row.CqHeld) ? CqColorA1 : WfTextA1;
+                ? Color.FromArgb(255, 255, 140) : (row.Cq || row.CqHeld) ? CqColor : WfTextColor;
             // When the window holds no committed or pending character, nothing is drawn, but the
             // hit areas are still added.
             if (gE > 0) DrawRowText(ops, row.Key, shown, gA, gE, gRanges, x, (int)py,

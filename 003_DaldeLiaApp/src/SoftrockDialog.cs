@@ -13,7 +13,7 @@ namespace DaldeLia.App;
 internal sealed class SoftrockDialog : Form
 {
     /// <summary>Culture for all the dialog's textual output.</summary>
-    private static readonly CultureInfo De = CultureInfo.GetCultureInfo("en-US");
+    private static readonly CultureInfo EnUs = CultureInfo.GetCultureInfo("en-US");
     private readonly ComboBox _dev, _rate;
     private readonly NumericUpDown _lo;
     private readonly Label _range;
@@ -210,7 +210,7 @@ internal sealed class SoftrockDialog : Form
             if (!list.Contains(48000)) list.Insert(0, 48000);
             // Items are shown as "48,000". SelectedRate strips the commas to parse them back, so
             // these two formats must change together.
-            foreach (var r in list) _rate.Items.Add(r.ToString("#,##0", De));
+            foreach (var r in list) _rate.Items.Add(r.ToString("#,##0", EnUs));
             var idx = list.IndexOf(v.SampleRate);
             _rate.SelectedIndex = idx >= 0 ? idx : 0;
             _swap.Checked = v.SwapIq;
@@ -238,15 +238,15 @@ internal sealed class SoftrockDialog : Form
         // Half the receive span in kHz. For example, 0.45 × 48000 / 1000 = 21.6, so an LO of 7024
         // shows "Receive 7,002.4 … 7,045.6 kHz".
         var lo = (double)_lo.Value; var half = 0.45 * SelectedRate / 1000;
-        _range.Text = $"Receive {(lo - half).ToString("#,##0.0", De)} … {(lo + half).ToString("#,##0.0", De)} kHz";
+        _range.Text = $"Receive {(lo - half).ToString("#,##0.0", EnUs)} … {(lo + half).ToString("#,##0.0", EnUs)} kHz";
     }
 
     private void UpdateTexts()
     {
         // Sliders are in hundredths: -150 shows "−1.50 dB". Format sections are
         // positive;negative;zero, and the negative one uses the Unicode minus sign.
-        _gainText.Text = (_gain.Value / 100.0).ToString("+0.00;−0.00;0.00", De) + " dB";
-        _phaseText.Text = (_phase.Value / 100.0).ToString("+0.00;−0.00;0.00", De) + "°";
+        _gainText.Text = (_gain.Value / 100.0).ToString("+0.00;−0.00;0.00", EnUs) + " dB";
+        _phaseText.Text = (_phase.Value / 100.0).ToString("+0.00;−0.00;0.00", EnUs) + "°";
     }
 
     /// <summary>Current device state, normalized.</summary>
@@ -287,7 +287,7 @@ internal sealed class SoftrockDialog : Form
             _check.ForeColor = SystemColors.ControlText;
             return;
         }
-        var stats = $"Correlation {c.Correlation.ToString("0.00", De)}, Q/I {c.PowerRatioDb.ToString("+0.0;−0.0;0.0", De)} dB, Level {c.LevelDbfs.ToString("0", De)} dBFS";
+        var stats = $"Correlation {c.Correlation.ToString("0.00", EnUs)}, Q/I {c.PowerRatioDb.ToString("+0.0;−0.0;0.0", EnUs)} dB, Level {c.LevelDbfs.ToString("0", EnUs)} dBFS";
         if (c.Warning is { } w)
         {
             _check.Text = w + " (" + stats + ")";

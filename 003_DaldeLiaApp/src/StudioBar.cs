@@ -84,9 +84,9 @@ public static class StudioBar
     public static void ApplyFonts(Control owner, IEnumerable<PanelTile> tiles)
     {
         double s = owner.LogicalToDeviceUnits(96) / 96.0;
-        var cap = new Font("Segoe UI Semibold", ControlPanel0995.CaptionPt * 0.9f);
+        var cap = new Font("Segoe UI Semibold", ControlPanel.CaptionPt * 0.9f);
         var capSub = new Font("Segoe UI Semibold", 8.25f);
-        var sub = new Font("Segoe UI", ControlPanel0995.SubPt);
+        var sub = new Font("Segoe UI", ControlPanel.SubPt);
         foreach (var t in tiles)
         {
             t.CapSubFont = capSub;

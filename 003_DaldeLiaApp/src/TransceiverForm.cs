@@ -16,7 +16,7 @@ internal sealed class TransceiverForm : Form
 
     /// <summary>
     /// The direct Paragon entry is always last, so hiding it removes only index 3. With the feature
-    /// off, index 3 cannot be selected, and Load2 moves a stored Paragon backend to rigctld.
+    /// off, index 3 cannot be selected, and LoadValues moves a stored Paragon backend to rigctld.
     /// </summary>
     internal static string[] ShownModes =>
         Features.ParagonDirect ? Modes : Modes[..^1];
@@ -43,7 +43,7 @@ internal sealed class TransceiverForm : Form
     private string _parPort = "";
     private int _shownMode = -1;
     /// <summary>
-    /// Mode indices are hard-coded as 0 none, 1 rigctld, 2 DXLab, 3 Paragon in Load2, Store,
+    /// Mode indices are hard-coded as 0 none, 1 rigctld, 2 DXLab, 3 Paragon in LoadValues, Store,
     /// UpdateEnabled and TestAsync. Reordering Modes means changing all of them.
     /// </summary>
     private bool Paragon => _cbMode.SelectedIndex == 3;
@@ -172,7 +172,7 @@ internal sealed class TransceiverForm : Form
         _tip.SetToolTip(_btnPreset, "Enter the device presets (e.g. FT-1000MP: 4800 Bd 8N2).");
         // Values are loaded before the handlers below are attached. Setting the mode and list here
         // therefore does not run SwapPort or apply presets over the stored values.
-        Load2();
+        LoadValues();
 
         _cbMode.SelectedIndexChanged += (_, _) => { SwapPort(); FillList(); UpdateEnabled(); };
         _search.TextChanged += (_, _) => FillList();
@@ -213,7 +213,7 @@ internal sealed class TransceiverForm : Form
         });
     }
 
-    private void Load2()
+    private void LoadValues()
     {
         var lostParagon = _m.Backend == "Paragon" && !Features.ParagonDirect;
         // A stored Paragon backend maps to index 3 only when the feature is on, and to rigctld

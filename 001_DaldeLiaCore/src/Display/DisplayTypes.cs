@@ -8,7 +8,7 @@ public enum CallShade
     Hidden = 3,
 }
 
-public static class RtlStartA1
+public static class RtlStart
 {
     /// <summary>
     /// Given in kHz: 144050 kHz is 144.05 MHz, inside the 2 m band.

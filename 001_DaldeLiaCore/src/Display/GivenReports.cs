@@ -27,8 +27,8 @@ public sealed class GivenReports
         if (w.Length == 0) return;
         // A report is stored only when the word just before it at the same rowKey is exactly
         // "RST", compared after trim and upper-casing.
-        if (_prev.TryGetValue(rowKey, out var prev) && prev == "RST" && TextRules0999.IsReport(w))
-        { _rep[rowKey] = (TextRules0999.NormalizeReport(w), sec); Version++; }
+        if (_prev.TryGetValue(rowKey, out var prev) && prev == "RST" && TextRules.IsReport(w))
+        { _rep[rowKey] = (TextRules.NormalizeReport(w), sec); Version++; }
         // Every non-empty word becomes the new previous word, including the report itself.
         _prev[rowKey] = w;
     }

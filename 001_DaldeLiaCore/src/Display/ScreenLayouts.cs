@@ -47,8 +47,8 @@ public static class ScreenLayouts
     public static (GeoRect list, GeoRect main) DefaultFrames(IReadOnlyList<ScreenInfo> screens)
     {
         var work = PrimaryOf(screens).Work;
-        return (LayoutPreset0998.ScaleGeo(LayoutPreset0998.ListFrame, work),
-                LayoutPreset0998.ScaleGeo(LayoutPreset0998.MainFrame, work));
+        return (LayoutPreset.ScaleGeo(LayoutPreset.ListFrame, work),
+                LayoutPreset.ScaleGeo(LayoutPreset.MainFrame, work));
     }
 
     /// <summary>
@@ -59,7 +59,7 @@ public static class ScreenLayouts
     {
         s.OnlyCallsMain = null;
         var work = PrimaryOf(screens).Work;
-        LayoutPreset0998.ApplyTo(s, work, dpi);
+        LayoutPreset.ApplyTo(s, work, dpi);
     }
 
     /// <summary>The remembered positions of one screen configuration.</summary>
@@ -129,7 +129,7 @@ public static class ScreenLayouts
     /// </summary>
     public static string Select(AppSettings s, IReadOnlyList<ScreenInfo> screens, int dpi)
     {
-        LayoutPreset0998.MigrateOnce(s);
+        LayoutPreset.MigrateOnce(s);
         var key = Key(screens, dpi);
         var factory = IsFactoryScreen(screens);
         string how;
@@ -186,7 +186,7 @@ public static class ScreenLayouts
     /// </summary>
     public static bool Switch(AppSettings s, IReadOnlyList<ScreenInfo> screens, int dpi, out string how)
     {
-        LayoutPreset0998.MigrateOnce(s);
+        LayoutPreset.MigrateOnce(s);
         var key = Key(screens, dpi);
         // Same configuration as now: nothing is loaded.
         if (key == s.LayoutKey) { how = "unchanged"; return false; }

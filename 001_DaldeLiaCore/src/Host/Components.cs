@@ -200,11 +200,11 @@ public static class DecoderScale {
     }
 
     /// <summary>Profilwert → Wert auf der Skala.</summary>
-    public static int Migrate(int stored, bool? scaleA12) {
+    public static int Migrate(int stored, bool? scaleMigrated) {
         // Without the scale flag (null or false), a stored value of 400 or more becomes Auto,
         // including 400 itself. With the flag, only values above 400 do. Lower values go to the
         // nearest notch either way.
-        if (scaleA12 != true) return stored < Max ? ValueAt(PosOf(stored)) : AutoValue;
+        if (scaleMigrated != true) return stored < Max ? ValueAt(PosOf(stored)) : AutoValue;
         return IsAuto(stored) ? AutoValue : ValueAt(PosOf(stored));
     }
 

@@ -72,7 +72,7 @@ public static class SettingsCompat
     };
 
     private static readonly (string Internal, string Stored)[]
-        PlaceKeysA9 =
+        WindowPlaceKeys =
     {
         ("Hilfe", "Help"), ("Diagnose", "Diagnostics"),
         ("Ausbreitung", "Propagation"),
@@ -147,7 +147,7 @@ public static class SettingsCompat
         {
             foreach (var wp in new[] { "WindowPlaces", "WindowFrames" })
                 if (o[wp] is JsonObject m)
-                    foreach (var (internalKey, storedKey) in PlaceKeysA9)
+                    foreach (var (internalKey, storedKey) in WindowPlaceKeys)
                     {
                         var val = m[storedKey];
                         // When both keys exist, neither entry is touched, so both remain in the

@@ -3,7 +3,7 @@ namespace DaldeLia.App;
 /// <summary>
 /// Fixed centre frequency and band for the RTL start.
 /// </summary>
-internal static class RtlStartA1Values
+internal static class RtlStartValues
 {
     /// <summary>
     /// In kHz: 144050 kHz is 144.05 MHz, inside the band below.

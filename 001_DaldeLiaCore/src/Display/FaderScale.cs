@@ -8,7 +8,7 @@ namespace DaldeLia.Core.Display;
 /// DEC and the Zf gain scales, plus the conversion between value and
 /// screen position.
 /// </summary>
-public static class FaderScaleA2
+public static class FaderScale
 {
     /// <summary>One marking: value, major marking, and label (major marking only).</summary>
     public sealed record Tick(int Value, bool Major, string? Label, bool Mid = false);
@@ -73,7 +73,7 @@ public static class FaderScaleA2
     /// minor marking at every grid position, labeled major marking at the
     /// labeled values, MAX at <see cref="DecoderScale.MaxPos"/>.
     /// </summary>
-    public static IReadOnlyList<Tick> DecA12()
+    public static IReadOnlyList<Tick> DecoderScaleTicks()
     {
         var list = new List<Tick>();
         var g = DecoderScale.Values;

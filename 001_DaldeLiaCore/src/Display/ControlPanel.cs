@@ -26,7 +26,7 @@ namespace DaldeLia.Core.Display;
 /// Data + logic only, no WinForms: geometry, font scale, tile model, contrast numbers and the
 /// text lines are pure functions.
 /// </summary>
-public static class ControlPanel0995
+public static class ControlPanel
 {
     /// <summary>2 rows × 11 columns on the right side of the control bar.</summary>
     public const int Columns = 11;

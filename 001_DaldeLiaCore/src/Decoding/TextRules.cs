@@ -5,7 +5,7 @@ namespace DaldeLia.Core.Decoding;
 /// затем 1–9/N), разбиение слитых токенов с учётом RST, склейка одиночных букв
 /// перед словом на …RST и нормализация RST 5NN → 599.
 /// </summary>
-public static class TextRules0999
+public static class TextRules
 {
     private static readonly char[] Vowels = { 'A', 'E', 'I', 'O', 'U' };
 

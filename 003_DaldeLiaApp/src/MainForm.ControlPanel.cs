@@ -4,10 +4,10 @@ namespace DaldeLia.App;
 
 public sealed partial class MainForm
 {
-    private void BuildPanel0995()
+    private void BuildControlPanel()
     {
-        _panelBuilt95 = true;
-        _panel95.BackColor = C(ControlPanel0995.Back);
+        _panelBuilt = true;
+        _panel.BackColor = C(ControlPanel.Back);
         _tip.InitialDelay = 2000;
         _tip.ReshowDelay = 2000;
         _tip.AutoPopDelay = 15000;
@@ -16,13 +16,13 @@ public sealed partial class MainForm
         // The Settings column keeps the four trackbars unchanged in class terms
         // (KDoc §3.4): Tone/IF/SNR numeric captions go, a fixed two-word caption
         // comes back per column, value unchanged. The labels are just reparented.
-        _ctlPanel.Controls.Add(_carry95);
-        _carry95.Location = new Point(0, 0);
+        _ctlPanel.Controls.Add(_carry);
+        _carry.Location = new Point(0, 0);
         foreach (var (lbl, i) in new[] {
                      (_lblVol, 0), (_lblRx, 1), (_lblSnr, 2), (_lblDec, 3) })
         {
             _sliders.Controls.Remove(lbl);
-            _carry95.Controls.Add(lbl);
+            _carry.Controls.Add(lbl);
             _sHead[i] = new Label { AutoSize = false, TextAlign = ContentAlignment.MiddleCenter,
                                     Margin = Padding.Empty,
                                     ForeColor = C(StyleA1.SliderHead), BackColor = Color.Transparent };
@@ -58,24 +58,24 @@ public sealed partial class MainForm
             using var pen = new Pen(C(StyleA1.Edge));
             // The −1 keeps the right and bottom edges inside the client area.
             e.Graphics.DrawRectangle(pen, 0, 0, _sliders.Width - 1, _sliders.Height - 1);
-            var g95 = _geo95;
+            var geo = _geo;
             // Before the first measurement there is no column width, so only the border is drawn.
-            if (g95 is null) return;
+            if (geo is null) return;
             using var sep = new Pen(C(StyleA1.SliderSep));
             // The insets scale with the panel: at 1.5 the left offset is 3 px and the vertical
             // inset is 9 px.
-            int l = (int)Math.Round(2 * PanelScale95), m = (int)Math.Round(6 * PanelScale95);
+            int l = (int)Math.Round(2 * PanelScale), m = (int)Math.Round(6 * PanelScale);
             // Three separators divide the four columns, at 1, 2 and 3 column widths from the left
             // inset.
             for (int i = 1; i < 4; i++)
-                e.Graphics.DrawLine(sep, l + i * g95.SliderColW, m,
-                                    l + i * g95.SliderColW, _sliders.Height - 1 - m);
+                e.Graphics.DrawLine(sep, l + i * geo.SliderColW, m,
+                                    l + i * geo.SliderColW, _sliders.Height - 1 - m);
         };
         _topBox.Controls.Remove(_sliders);
         _ctlPanel.Controls.Add(_sliders);
 
         // --- tiles + hidden backing stores -------------------------------------
-        foreach (var spec in ControlPanel0995.Tiles)
+        foreach (var spec in ControlPanel.Tiles)
         {
             var t = new PanelTile(spec.Key, spec.Group)
             {
@@ -84,14 +84,14 @@ public sealed partial class MainForm
                 Prominent = spec.Key == "STOP",
             };
             _tiles[spec.Key] = t;
-            _panel95.Controls.Add(t);
-            t.LeftClick += () => TileLeft95(t);
-            t.RightClick += () => TileRight95(t);
-            t.Wheel += d => TileWheel95(t, d);
-            t.MouseEnter += (_, _) => TileTip95(t);
+            _panel.Controls.Add(t);
+            t.LeftClick += () => TileLeft(t);
+            t.RightClick += () => TileRight(t);
+            t.Wheel += d => TileWheel(t, d);
+            t.MouseEnter += (_, _) => TileTip(t);
         }
 
-        SetupSpkrTileA13();
+        SetupSpkrTile();
 
         // Each backing store syncs the tile on its state events. No
         // appearance-only handler may repaint a scope, table or spectrum
@@ -107,18 +107,18 @@ public sealed partial class MainForm
                      ("CONLY", _chkOnlyCalls) })
         {
             _tileTarget[key] = c;
-            c.TextChanged += (_, _) => SyncTiles95();
-            c.EnabledChanged += (_, _) => SyncTiles95();
-            c.VisibleChanged += (_, _) => SyncTiles95();
-            c.BackColorChanged += (_, _) => SyncTiles95();
-            if (c is CheckBox cb) cb.CheckedChanged += (_, _) => SyncTiles95();
-            if (c is ComboBox cmb) cmb.SelectedIndexChanged += (_, _) => SyncTiles95();
+            c.TextChanged += (_, _) => SyncTiles();
+            c.EnabledChanged += (_, _) => SyncTiles();
+            c.VisibleChanged += (_, _) => SyncTiles();
+            c.BackColorChanged += (_, _) => SyncTiles();
+            if (c is CheckBox cb) cb.CheckedChanged += (_, _) => SyncTiles();
+            if (c is ComboBox cmb) cmb.SelectedIndexChanged += (_, _) => SyncTiles();
             // Only the kHz box keeps a tab stop; every other backing store is taken out of the tab
             // order.
             c.TabStop = c == _numCenter;  // KDoc A15/A16: padding stop, not O
         }
         // F10 is not a tile target, yet it feeds tile state, so it also triggers a resync.
-        _chkF10.CheckedChanged += (_, _) => SyncTiles95();
+        _chkF10.CheckedChanged += (_, _) => SyncTiles();
 
         // --- KHz shell (A15): the numeric box is embedded ON THE KHZ TILE ------
         // One control, one source (A16 keeps the calibrated freq/tick/
@@ -138,34 +138,34 @@ public sealed partial class MainForm
         // Our dark strip IS the whole border (Shove A1): the native thin edge
         // of the embedded box is hidden rather than restyled.
         if (_numCenter.Controls.Count > 0) _numCenter.Controls[0].Visible = false;
-        SetupKhzTileA15();
+        SetupKhzTile();
 
         // --- menu strip: collapsed-mode mirrors; styles; events ----------------
         // A/B and the old GLOBE item retired to privilege controls (Shove A5) and
         // own their PanelTiles; the sdr on/off tile moved out of the strip to the
         // header capsule (Shove A2). BAR is the only toggle item left; the
         // START/STOP item remains because collapse auto-hides the header.
-        _miStart95.Click += (_, _) => Forward95(_btnStart);
-        _miStart95.MouseEnter += (_, _) => _miStart95.ToolTipText = _tip.GetToolTip(_btnStart);
+        _miStart.Click += (_, _) => ForwardTileClick(_btnStart);
+        _miStart.MouseEnter += (_, _) => _miStart.ToolTipText = _tip.GetToolTip(_btnStart);
         _menu.Renderer = new DarkMenuRenderer();
-        _menu.BackColor = C(ControlPanel0995.MenuBack);
-        _panel95.Paint += (_, e) =>
+        _menu.BackColor = C(ControlPanel.MenuBack);
+        _panel.Paint += (_, e) =>
         {
             using var pen = new Pen(C(StyleA2.MenuLine));
-            e.Graphics.DrawLine(pen, 0, 0, _panel95.Width, 0);
+            e.Graphics.DrawLine(pen, 0, 0, _panel.Width, 0);
         };
-        _miLive.ForeColor = C(ControlPanel0995.Live);
+        _miLive.ForeColor = C(ControlPanel.Live);
 
-        _panel95.Resize += (_, _) => LayoutPanel95();
+        _panel.Resize += (_, _) => LayoutControlPanel();
         FormClosed += (_, _) =>
         {
             // These fonts are created here and owned by the form, so they are released when it
             // closes.
-            _capFont95?.Dispose();
-            _subFont95?.Dispose();
-            _capSubFont95?.Dispose();
-            _sliderHeadFont95?.Dispose();
-            _sliderValFont95?.Dispose();
+            _capFont?.Dispose();
+            _subFont?.Dispose();
+            _capSubFont?.Dispose();
+            _sliderHeadFont?.Dispose();
+            _sliderValFont?.Dispose();
         };
     }
 
@@ -177,12 +177,12 @@ public sealed partial class MainForm
         var lbl = i switch { 0 => _lblVol, 1 => _lblRx, 2 => _lblSnr, _ => _lblDec };
         string text = lbl.Text;
         string noun = i switch { 0 => "Tone", 1 => "IF", 2 => "SNR", _ => "Dec." };
-        var (head, val) = ControlPanel0995.SplitCaption(text, noun);
+        var (head, val) = ControlPanel.SplitCaption(text, noun);
         // Texts are written only on change, which avoids extra TextChanged events and repaints.
         if (_sHead[i].Text != head) _sHead[i].Text = head;
         if (_sVal[i].Text != val) _sVal[i].Text = val;
-        FitSliderLabel(_sHead[i], _sliderHeadFont95);
-        FitSliderLabel(_sVal[i], _sliderValFont95);
+        FitSliderLabel(_sHead[i], _sliderHeadFont);
+        FitSliderLabel(_sVal[i], _sliderValFont);
     }
 
     /// <summary>A3 caption-fit: shrink the column's reference font (7.5–9pt,
@@ -203,15 +203,15 @@ public sealed partial class MainForm
         // is cached, so only shrunk results ever enter _sliderFit.
         if (TextRenderer.MeasureText(text, bf).Width <= avail) return bf;
         // The key holds no size or family, so the cache is only valid for the current slider
-        // fonts; MeasurePanel95 clears it when it rebuilds them.
+        // fonts; MeasureControlPanel clears it when it rebuilds them.
         var key = (text, bf.Style, avail);
         if (_sliderFit.TryGetValue(key, out var hit)) return hit;
         float basePt = bf.SizeInPoints;
         Font f = bf;
-        // The floor is 70% of the base size, raised to _minFitPt95, and never above the base. With
+        // The floor is 70% of the base size, raised to _minFitPt, and never above the base. With
         // a 9pt base and a 7.5pt floor: max(6.3, 7.5) = 7.5, so the steps are 8.75, 8.5 … 7.5. If
         // the base is already below the floor, the loop does not run and the base comes back.
-        float minPt = Math.Min(basePt, Math.Max(basePt * 0.7f, _minFitPt95));
+        float minPt = Math.Min(basePt, Math.Max(basePt * 0.7f, _minFitPt));
         // The 0.01 slack lets the floor itself be tried despite float drift from repeated 0.25
         // steps. If no size fits, the smallest one tried is kept: the text may overflow but is
         // never ellipsized.
@@ -226,97 +226,97 @@ public sealed partial class MainForm
 
     /// <summary>display_scale_for "panel" (F7/F8): the test override when set,
     /// else the device DPI over 96. 9pt@96 = 12 px.</summary>
-    private double PanelScale95 => TestPanelScale > 0
+    private double PanelScale => TestPanelScale > 0
         ? TestPanelScale : (this.DeviceDpi / 96.0);
 
-    private void MeasurePanel95()
+    private void MeasureControlPanel()
     {
-        double S = PanelScale95;
+        double S = PanelScale;
         // The form font already follows the real DPI. Under a test scale it is corrected by test
         // over real. Test 2.0 at 96 dpi gives hpf 2.0; at 144 dpi (1.5) it gives about 1.33.
         double hpf = TestPanelScale > 0 ? (TestPanelScale / (this.DeviceDpi / 96.0)) : 1.0;
-        hpf = hpf * FontScale99;      // A6-vi: worksheet content-extent factor
+        hpf = hpf * FontScale;      // A6-vi: worksheet content-extent factor
         float basePt = Font.SizeInPoints;
         // Sizes are written for a 9pt design. With a 12pt form font and hpf 1, mk(fam, 10) yields
         // 13.33pt.
         Font mk(string fam, float pt) =>
             new Font(fam, (float)(basePt * pt / 9f * hpf), FontStyle.Regular);
-        // MeasurePanel95 can run again, for example after a DPI change, so the previous fonts are
+        // MeasureControlPanel can run again, for example after a DPI change, so the previous fonts are
         // released before being replaced.
-        _capFont95?.Dispose(); _subFont95?.Dispose(); _capSubFont95?.Dispose();
-        _sliderHeadFont95?.Dispose(); _sliderValFont95?.Dispose();
-        string fam = SemiboldFamilyA1;
-        _capFont95 = mk(fam, 10);        // key caption — mixed case now
-        _capSubFont95 = mk(fam, 8.25f);  // tile BOTTOM face
-        _subFont95 = mk(fam, 7.5f);      // tile TOP face
-        _sliderHeadFont95 = mk("Segoe UI", 9);  // slider column caption (entity)
-        _sliderValFont95 = mk(fam, 9);          // slider column value zone (worksheet)
+        _capFont?.Dispose(); _subFont?.Dispose(); _capSubFont?.Dispose();
+        _sliderHeadFont?.Dispose(); _sliderValFont?.Dispose();
+        string fam = SemiboldFamily;
+        _capFont = mk(fam, 10);        // key caption — mixed case now
+        _capSubFont = mk(fam, 8.25f);  // tile BOTTOM face
+        _subFont = mk(fam, 7.5f);      // tile TOP face
+        _sliderHeadFont = mk("Segoe UI", 9);  // slider column caption (entity)
+        _sliderValFont = mk(fam, 9);          // slider column value zone (worksheet)
         // The fit floor uses the same 9pt-relative scaling as the fonts, so 7.5 here tracks the
         // slider fonts at every scale.
-        _minFitPt95 = (float)(basePt * 7.5f / 9f * hpf);  // ControlPanel0995.SliderFitMinPt
+        _minFitPt = (float)(basePt * 7.5f / 9f * hpf);  // ControlPanel.SliderFitMinPt
         int maxCap = 0;
         // The geometry measures BASE captions: render state may only drop a
         // suffix BELOW the labeled floor (a longer base fact could be truncated
         // only at that floor); the render then arranges downward from the base.
-        foreach (var b in ControlPanel0995.BaseCaptions)
-            maxCap = Math.Max(maxCap, TextRenderer.MeasureText(b, _capFont95).Width);
-        foreach (var b in ControlPanel0995.BaseSubs)
-            maxCap = Math.Max(maxCap, TextRenderer.MeasureText(b, _subFont95).Width);
+        foreach (var b in ControlPanel.BaseCaptions)
+            maxCap = Math.Max(maxCap, TextRenderer.MeasureText(b, _capFont).Width);
+        foreach (var b in ControlPanel.BaseSubs)
+            maxCap = Math.Max(maxCap, TextRenderer.MeasureText(b, _subFont).Width);
         foreach (var b in new[] { "VITERBI", "14.025,0" })
-            maxCap = Math.Max(maxCap, TextRenderer.MeasureText(b, _capSubFont95).Width);
-        var subSz   = TextRenderer.MeasureText("Ag", _subFont95).Height;
+            maxCap = Math.Max(maxCap, TextRenderer.MeasureText(b, _capSubFont).Width);
+        var subSz   = TextRenderer.MeasureText("Ag", _subFont).Height;
         // Line-pitch measures (OPINION-19 layout law): the row height comes
         // from the TEXT it holds — the same renderer call the labels draw
         // with — never from text-free DPI padding.
-        int faceH = TextRenderer.MeasureText("Ag", _capFont95, new Size(int.MaxValue, int.MaxValue),
+        int faceH = TextRenderer.MeasureText("Ag", _capFont, new Size(int.MaxValue, int.MaxValue),
                                     TextFormatFlags.NoPadding).Height;
         // The small row stacks the bottom-face line on the top-face line, so its height is the sum
         // of both unpadded heights.
-        int smH = TextRenderer.MeasureText("Ag", _capSubFont95, new Size(int.MaxValue, int.MaxValue),
+        int smH = TextRenderer.MeasureText("Ag", _capSubFont, new Size(int.MaxValue, int.MaxValue),
                                  TextFormatFlags.NoPadding).Height
-                  + TextRenderer.MeasureText("Ag", _subFont95, new Size(int.MaxValue, int.MaxValue),
+                  + TextRenderer.MeasureText("Ag", _subFont, new Size(int.MaxValue, int.MaxValue),
                                  TextFormatFlags.NoPadding).Height;   // bold rides above
         int maxSliderCap = 0;
-        foreach (var b in ControlPanel0995.SliderBaseTexts)
+        foreach (var b in ControlPanel.SliderBaseTexts)
             maxSliderCap = Math.Max(maxSliderCap,
-                TextRenderer.MeasureText(b, _sliderValFont95).Width);
+                TextRenderer.MeasureText(b, _sliderValFont).Width);
 
-        _geo95 = ControlPanel0995.Compute(S, maxCap, faceH, subSz, maxSliderCap,
+        _geo = ControlPanel.Compute(S, maxCap, faceH, subSz, maxSliderCap,
                                           sliderCount: 4, twoLineH: smH);
         foreach (var t in _tiles.Values)   // every fit-tested tile shares the floor
         {
-            t.MinPt = _minFitPt95;
-            t.CapSubFont = _capSubFont95;
-            t.SetFonts(_capFont95, _subFont95, S);
+            t.MinPt = _minFitPt;
+            t.CapSubFont = _capSubFont;
+            t.SetFonts(_capFont, _subFont, S);
         }
         // Column captions stay label-styled (tips); their grid is independent
         // of the tile-caption grid (A3, KDoc §3.4).
         for (int i = 0; i < 4; i++)
         {
-            _sHead[i].Font = _sliderHeadFont95;
-            _sVal[i].Font = _sliderValFont95;
+            _sHead[i].Font = _sliderHeadFont;
+            _sVal[i].Font = _sliderValFont;
         }
         // The fonts were just rebuilt, so cached fits computed against the previous base sizes are
         // stale.
         _sliderFit.Clear();
-        _numCenter.Font = _capSubFont95;
-        LayoutPanel95();
+        _numCenter.Font = _capSubFont;
+        LayoutControlPanel();
     }
 
-    private void LayoutPanel95()
+    private void LayoutControlPanel()
     {
-        var g = _geo95;
+        var g = _geo;
         if (g is null) return;
-        foreach (var spec in ControlPanel0995.Tiles)
+        foreach (var spec in ControlPanel.Tiles)
         {
             var (tx, ty, tw, th) = g.TileRect(spec);
             _tiles[spec.Key].SetBounds(tx, ty, tw, th);
         }
         // KHz tile: centered, bottom-anchored, clamped to the tile (KDoc §2.3).
         var noBounds = new Size(int.MaxValue, int.MaxValue);
-        int lh = TextRenderer.MeasureText("Ag", _capSubFont95, noBounds,
+        int lh = TextRenderer.MeasureText("Ag", _capSubFont, noBounds,
                                             TextFormatFlags.NoPadding).Height;
-        int lowH = TextRenderer.MeasureText("Ag", _subFont95, noBounds,
+        int lowH = TextRenderer.MeasureText("Ag", _subFont, noBounds,
                                             TextFormatFlags.NoPadding).Height;
         // Existence law (OPINION-34): the box grows DOWNWARD into the row's
         // honest floor below the bold bar, never into the face-over-bar gap.
@@ -325,9 +325,9 @@ public sealed partial class MainForm
         // The line pair is centred, then moved up 1 and kept at least 1 from the top. For example,
         // (40 − 15 − 12) / 2 − 1 = 5.
         int boxY = Math.Max(1, (g.TileH - lh - lowH) / 2 - 1);  // Π8: clear floor = the small strip height (OPINION-27)
-        int btnW = (int)Math.Round(16 * PanelScale95);     // the box's own ▲▼ strip
-        int rightPad = (int)Math.Round(3 * PanelScale95);  // point near — not ON — glass
-        int triLead = (int)Math.Round(3 * PanelScale95);
+        int btnW = (int)Math.Round(16 * PanelScale);     // the box's own ▲▼ strip
+        int rightPad = (int)Math.Round(3 * PanelScale);  // point near — not ON — glass
+        int triLead = (int)Math.Round(3 * PanelScale);
         // The width has a floor of 20 px, so a very narrow tile still leaves a usable field even
         // if it overhangs.
         int boxW = Math.Max(20, g.TileW - btnW - rightPad);
@@ -340,37 +340,37 @@ public sealed partial class MainForm
         // Slider zone: tracks + captions inside the slider rect.
         var (sx, sy, sw, sh) = g.SliderRect;
         _sliders.SetBounds(sx, sy, sw, sh);
-        int cH = TextRenderer.MeasureText("Ag", _sliderHeadFont95).Height;   // box-safe, 9pt
-        int vCapH = TextRenderer.MeasureText("Ag", _sliderValFont95).Height;
+        int cH = TextRenderer.MeasureText("Ag", _sliderHeadFont).Height;   // box-safe, 9pt
+        int vCapH = TextRenderer.MeasureText("Ag", _sliderValFont).Height;
         // The track is 26 px at scale 1 with a floor of 22, so at 0.75 it stays 22 rather than 20.
-        int trackW = Math.Max(22, (int)Math.Round(26 * PanelScale95));
-        int ox = (int)Math.Round(2 * PanelScale95);
+        int trackW = Math.Max(22, (int)Math.Round(26 * PanelScale));
+        int ox = (int)Math.Round(2 * PanelScale);
         var barblock = new[] { _tbVol, _tbRx, _tbSnr, _tbDec };
         for (int i = 0; i < 4; i++)
         {
-            int top = (int)Math.Round(3 * PanelScale95);
+            int top = (int)Math.Round(3 * PanelScale);
             _sHead[i].SetBounds(ox, top, g.SliderColW, cH);
             barblock[i].SetBounds(ox + (g.SliderColW - trackW) / 2, top + cH,
                                            trackW, Math.Max(20, sh - cH - vCapH - 2 * top));
             _sVal[i].SetBounds(ox, sh - vCapH - top, g.SliderColW, vCapH);
-            FitSliderLabel(_sHead[i], _sliderHeadFont95);
-            FitSliderLabel(_sVal[i], _sliderValFont95);
+            FitSliderLabel(_sHead[i], _sliderHeadFont);
+            FitSliderLabel(_sVal[i], _sliderValFont);
             ox += g.SliderColW;
         }
-        // Changing Height raises Resize, which calls LayoutPanel95 again. The second pass finds
+        // Changing Height raises Resize, which calls LayoutControlPanel again. The second pass finds
         // the heights equal and stops.
-        if (_panel95.Height != g.Height) _panel95.Height = g.Height;  // Resize → relayout
+        if (_panel.Height != g.Height) _panel.Height = g.Height;  // Resize → relayout
     }
 
     /// <summary>Mirrors the working controls onto the strips: captions from the
     /// control sources, states from Enabled/Checked. Subscribes to events only — no
     /// appearance-only handler may repaint a scope, table or spectrum
     /// (PERF-VERIFY-A10). Debug harness seeds (Test*A1) wire in here.</summary>
-    private void SyncTiles95()
+    private void SyncTiles()
     {
         // Source-control events can fire before the tiles exist or after disposal, so those calls
         // are ignored.
-        if (!_panelBuilt95 || IsDisposed) return;
+        if (!_panelBuilt || IsDisposed) return;
         // fill and text are one-shot overrides. The next Tile call applies them and then resets
         // them, so only the tile called right after they are set (SPLIT or DEC) gets them.
         Color? fill = null, text = null;
@@ -383,7 +383,7 @@ public sealed partial class MainForm
             fill = null; text = null; }
 
         bool sdr = SdrSelected;   // config only — Features.SdrEnabled deliberately not consulted (PERF-VERIFY-A14)
-        Tile("SRC", ControlPanel0995.SourceCaption(_cbSource.Text), "",
+        Tile("SRC", ControlPanel.SourceCaption(_cbSource.Text), "",
              false, _cbSource.Enabled);
         // SDR families share one tile (A15): Connect selects, BAR owns power.
         // PROP is live over SDR too — each station's own times recompute for
@@ -407,13 +407,13 @@ public sealed partial class MainForm
         {
             var rt = _tiles["REC"];
             var r = DaldeLia.Core.Display.StyleA1.RecLamp(
-                TestRecordingA1 ?? _chkRec.Checked,
+                TestRecording ?? _chkRec.Checked,
                 TestRecTickMs ?? Environment.TickCount64);
             // A null lamp colour clears the REC lamp.
             rt.RecLamp = r is { } rc ? C(rc) : null;
         }
-        Tile("REC", "REC", "", TestRecordingA1 ?? _chkRec.Checked,
-             sdr && (TestRecordingA1 == true || _chkRec.Enabled));
+        Tile("REC", "REC", "", TestRecording ?? _chkRec.Checked,
+             sdr && (TestRecording == true || _chkRec.Enabled));
         {
             // The run state comes from the button text. Any text other than "Stop" or "Wait"
             // counts as the idle state.
@@ -422,16 +422,16 @@ public sealed partial class MainForm
             Tile("STOP", StyleA2.RunCaption(stop, wait), "",
                  false, _btnStart.Enabled);
             var sc = StyleA2.RunCaption(stop, wait);
-            if (_miStart95.Text != sc) _miStart95.Text = sc;  // the one tile/item label map
+            if (_miStart.Text != sc) _miStart.Text = sc;  // the one tile/item label map
             // The retired capsule START (Shove A5): own only while BAR is off —
             // BAR on it was a second mouse path onto the tile's event.
             bool sOwn = !_miBar.Checked;
             // The menu item is offered only while BAR is unchecked, so the same action never has
             // two mouse paths.
-            if (_miStart95.Available != sOwn) _miStart95.Available = sOwn;
-            if (_miStart95.Enabled != _btnStart.Enabled)
-                _miStart95.Enabled = _btnStart.Enabled;
-            _miStart95.Checked = stop;
+            if (_miStart.Available != sOwn) _miStart.Available = sOwn;
+            if (_miStart.Enabled != _btnStart.Enabled)
+                _miStart.Enabled = _btnStart.Enabled;
+            _miStart.Checked = stop;
         }
         Tile("N1MM", "N1MM+", "", _chkN1mm.Checked, true,
              dim: !_chkN1mm.Checked && _n1mmProblems.Count > 0);
@@ -443,7 +443,7 @@ public sealed partial class MainForm
         bool armedWait = Features.SplitDx && _upSel is { } && _dxSplit is null
                          && !_chkSplit.Checked;
         bool pulseOn = armedWait
-            && ((TestSplitTickMsA6 ?? Environment.TickCount64) / 400) % 2 == 0;
+            && ((TestSplitTickMs ?? Environment.TickCount64) / 400) % 2 == 0;
         if (armedWait)
         {
             fill = pulseOn ? Color.FromArgb(0x00, 0xC8, 0xE6) : Color.FromArgb(0x18, 0x28, 0x2C);
@@ -459,7 +459,7 @@ public sealed partial class MainForm
         // above, so the DEC tile follows it.
         if (_chkDecoder.BackColor == DecoderFallbackBack)
         {
-            fill = C(ControlPanel0995.FallbackFill);
+            fill = C(ControlPanel.FallbackFill);
             text = C(StyleA2.Text);
         }
         Tile("DEC", _chkDecoder.Text.ToUpperInvariant(), "DECODER",
@@ -471,8 +471,8 @@ public sealed partial class MainForm
         Tile("CONLY", "CALLS ONLY", "", _chkOnlyCalls.Checked, _chkOnlyCalls.Enabled);
 
         // Debug-only seed: independent ON keys for fixture-sheet renders (Π3 row 2).
-        if (TestOnA1 is not null)
-            foreach (string k in TestOnA1)
+        if (TestOnKeys is not null)
+            foreach (string k in TestOnKeys)
             {
                 var t = _tiles[k];
                 // Only tiles that actually change are forced on and repainted.

@@ -3,7 +3,7 @@ namespace DaldeLia.Core.Display;
 /// <summary>
 /// Windows sound programs started from ours: the sound settings and the Sound control panel.
 /// </summary>
-public static class SoundMenuA13
+public static class SoundMenu
 {
     /// <summary>Tests intercept the started program instead of opening it, exactly once per call.</summary>
     public static Action<System.Diagnostics.ProcessStartInfo>? TestLauncher;

@@ -7,7 +7,7 @@ namespace DaldeLia.Core.Display;
 /// main window docked to its right, the propagation window in the rest. On other screens the
 /// frames are scaled to the work area.
 /// </summary>
-public static class LayoutPreset0998
+public static class LayoutPreset
 {
     const int RefW = 1920, RefH = 1032;
 
