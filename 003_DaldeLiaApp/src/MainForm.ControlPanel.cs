@@ -12,9 +12,9 @@ public sealed partial class MainForm
         _tip.ReshowDelay = 2000;
         _tip.AutoPopDelay = 15000;
 
-        // --- Sliders zone (z3) inside the fenced TopBox (Shove A3) -------------
-        // The Settings column keeps the four trackbars unchanged in class terms
-        // (KDoc §3.4): Tone/IF/SNR numeric captions go, a fixed two-word caption
+        // --- Sliders zone (z3) inside the fenced TopBox -------------
+        // The Settings column keeps the four trackbars unchanged in class terms:
+        // Tone/IF/SNR numeric captions go, a fixed two-word caption
         // comes back per column, value unchanged. The labels are just reparented.
         _ctlPanel.Controls.Add(_carry);
         _carry.Location = new Point(0, 0);
@@ -94,8 +94,7 @@ public sealed partial class MainForm
         SetupSpkrTile();
 
         // Each backing store syncs the tile on its state events. No
-        // appearance-only handler may repaint a scope, table or spectrum
-        // (PERF-VERIFY-A13).
+        // appearance-only handler may repaint a scope, table or spectrum.
         foreach (var (key, c) in new (string Key, Control C)[] {
                      ("SRC", _cbSource), ("BAND", _cbBand), ("PROP", _btnGlobe),
                      ("KHZ", _numCenter), ("AGC", _chkAgc), ("NB", _chkBlanker),
@@ -115,13 +114,13 @@ public sealed partial class MainForm
             if (c is ComboBox cmb) cmb.SelectedIndexChanged += (_, _) => SyncTiles();
             // Only the kHz box keeps a tab stop; every other backing store is taken out of the tab
             // order.
-            c.TabStop = c == _numCenter;  // KDoc A15/A16: padding stop, not O
+            c.TabStop = c == _numCenter;  // padding stop, not O
         }
         // F10 is not a tile target, yet it feeds tile state, so it also triggers a resync.
         _chkF10.CheckedChanged += (_, _) => SyncTiles();
 
-        // --- KHz shell (A15): the numeric box is embedded ON THE KHZ TILE ------
-        // One control, one source (A16 keeps the calibrated freq/tick/
+        // --- KHz shell: the numeric box is embedded ON THE KHZ TILE ------
+        // One control, one source (keeps the calibrated freq/tick/
         // suppression logic untouched). The box keeps its caption styling and
         // its entire box-internal text; the tile provides the shell.
         var ktile = _tiles["KHZ"];
@@ -135,15 +134,15 @@ public sealed partial class MainForm
         _numCenter.BorderStyle = BorderStyle.None;
         _numCenter.TextAlign = HorizontalAlignment.Center;
         _numCenter.Margin = Padding.Empty;
-        // Our dark strip IS the whole border (Shove A1): the native thin edge
+        // Our dark strip IS the whole border: the native thin edge
         // of the embedded box is hidden rather than restyled.
         if (_numCenter.Controls.Count > 0) _numCenter.Controls[0].Visible = false;
         SetupKhzTile();
 
         // --- menu strip: collapsed-mode mirrors; styles; events ----------------
-        // A/B and the old GLOBE item retired to privilege controls (Shove A5) and
+        // A/B and the old GLOBE item retired to privilege controls and
         // own their PanelTiles; the sdr on/off tile moved out of the strip to the
-        // header capsule (Shove A2). BAR is the only toggle item left; the
+        // header capsule. BAR is the only toggle item left; the
         // START/STOP item remains because collapse auto-hides the header.
         _miStart.Click += (_, _) => ForwardTileClick(_btnStart);
         _miStart.MouseEnter += (_, _) => _miStart.ToolTipText = _tip.GetToolTip(_btnStart);
@@ -170,7 +169,7 @@ public sealed partial class MainForm
     }
 
     /// <summary>Writes the caption arranger's result into a slider column pair:
-    /// Head = the knob name, Value = knob meaning ∥ value text (Shove A3),
+    /// Head = the knob name, Value = knob meaning ∥ value text,
     /// both size-fitted into their zone.</summary>
     private void SyncSliderCaption(int i)
     {
@@ -185,7 +184,7 @@ public sealed partial class MainForm
         FitSliderLabel(_sVal[i], _sliderValFont);
     }
 
-    /// <summary>A3 caption-fit: shrink the column's reference font (7.5–9pt,
+    /// <summary>Caption fit: shrink the column's reference font (7.5–9pt,
     /// family-idempotent) until the string fits its zone — never ellipsis, the
     /// cached settled size (F6 kind). Keeps the label's style → one grid.</summary>
     private void FitSliderLabel(Label l, Font? bf)
@@ -235,7 +234,7 @@ public sealed partial class MainForm
         // The form font already follows the real DPI. Under a test scale it is corrected by test
         // over real. Test 2.0 at 96 dpi gives hpf 2.0; at 144 dpi (1.5) it gives about 1.33.
         double hpf = TestPanelScale > 0 ? (TestPanelScale / (this.DeviceDpi / 96.0)) : 1.0;
-        hpf = hpf * FontScale;      // A6-vi: worksheet content-extent factor
+        hpf = hpf * FontScale;      // worksheet content-extent factor
         float basePt = Font.SizeInPoints;
         // Sizes are written for a 9pt design. With a 12pt form font and hpf 1, mk(fam, 10) yields
         // 13.33pt.
@@ -290,7 +289,7 @@ public sealed partial class MainForm
             t.SetFonts(_capFont, _subFont, S);
         }
         // Column captions stay label-styled (tips); their grid is independent
-        // of the tile-caption grid (A3, KDoc §3.4).
+        // of the tile-caption grid.
         for (int i = 0; i < 4; i++)
         {
             _sHead[i].Font = _sliderHeadFont;
@@ -312,7 +311,7 @@ public sealed partial class MainForm
             var (tx, ty, tw, th) = g.TileRect(spec);
             _tiles[spec.Key].SetBounds(tx, ty, tw, th);
         }
-        // KHz tile: centered, bottom-anchored, clamped to the tile (KDoc §2.3).
+        // KHz tile: centered, bottom-anchored, clamped to the tile.
         var noBounds = new Size(int.MaxValue, int.MaxValue);
         int lh = TextRenderer.MeasureText("Ag", _capSubFont, noBounds,
                                             TextFormatFlags.NoPadding).Height;
@@ -364,8 +363,8 @@ public sealed partial class MainForm
 
     /// <summary>Mirrors the working controls onto the strips: captions from the
     /// control sources, states from Enabled/Checked. Subscribes to events only — no
-    /// appearance-only handler may repaint a scope, table or spectrum
-    /// (PERF-VERIFY-A10). Debug harness seeds (Test*A1) wire in here.</summary>
+    /// appearance-only handler may repaint a scope, table or spectrum.
+    /// Debug harness seeds (TestOnKeys, TestRecording) wire in here.</summary>
     private void SyncTiles()
     {
         // Source-control events can fire before the tiles exist or after disposal, so those calls
@@ -382,10 +381,10 @@ public sealed partial class MainForm
             t.Fill = fill; t.TextOverride = text;
             fill = null; text = null; }
 
-        bool sdr = SdrSelected;   // config only — Features.SdrEnabled deliberately not consulted (PERF-VERIFY-A14)
+        bool sdr = SdrSelected;   // config only — Features.SdrEnabled deliberately not consulted
         Tile("SRC", ControlPanel.SourceCaption(_cbSource.Text), "",
              false, _cbSource.Enabled);
-        // SDR families share one tile (A15): Connect selects, BAR owns power.
+        // SDR families share one tile: Connect selects, BAR owns power.
         // PROP is live over SDR too — each station's own times recompute for
         // the live hour.
         Tile("BAND", _cbBand.Text, "", false, sdr && _cbBand.Enabled);
@@ -393,7 +392,7 @@ public sealed partial class MainForm
              sdr && _btnGlobe.Enabled);
         // Without SDR the caption is "–" and the embedded box is hidden a few lines below.
         Tile("KHZ", sdr ? "" : "–", "kHz", false, sdr);
-        // KHz shell (A15): the box sits ON the tile, dim caption palette;
+        // KHz shell: the box sits ON the tile, dim caption palette;
         // hidden without SDR (the tile then shows "–").
         if (_khzHost.Visible != sdr) _khzHost.Visible = sdr;
         _numCenter.BackColor = C(StyleA2.Fill("KHZ", false));
@@ -423,7 +422,7 @@ public sealed partial class MainForm
                  false, _btnStart.Enabled);
             var sc = StyleA2.RunCaption(stop, wait);
             if (_miStart.Text != sc) _miStart.Text = sc;  // the one tile/item label map
-            // The retired capsule START (Shove A5): own only while BAR is off —
+            // The retired capsule START: own only while BAR is off —
             // BAR on it was a second mouse path onto the tile's event.
             bool sOwn = !_miBar.Checked;
             // The menu item is offered only while BAR is unchecked, so the same action never has
@@ -438,7 +437,7 @@ public sealed partial class MainForm
         Tile("TX", "TX/DETECT", "", _chkTx.Checked, _chkTx.Enabled);
         Tile("VFO", _chkAB.Text.ToUpperInvariant(), "",
              false, Features.SplitDx && OwnVisible(_chkAB) && _chkAB.Enabled);
-        // Armed-waiting pulses the SPLIT tile cyan (Shove A6). Suppressed by
+        // Armed-waiting pulses the SPLIT tile cyan. Suppressed by
         // the existing control-set rule.
         bool armedWait = Features.SplitDx && _upSel is { } && _dxSplit is null
                          && !_chkSplit.Checked;
@@ -451,7 +450,7 @@ public sealed partial class MainForm
         }
         Tile("SPLIT", "SPLIT", "", armedWait || _chkSplit.Checked,
              Features.SplitDx && OwnVisible(_chkSplit) && _chkSplit.Enabled);
-        // Persistent worked-but-out-of-range display (Shove A6 §A.3.3):
+        // Persistent worked-but-out-of-range display:
         // violet owns the DX'd cell, blue owns DEC's fallback degrade.
         Tile("DX", "DX", "", _chkDx.Checked,
              Features.SplitDx && OwnVisible(_chkDx) && _chkDx.Enabled);

@@ -464,7 +464,7 @@ public sealed partial class MainForm
     }
     internal int TestViewGivenDrawn => _view.TestGivenDrawn;
 
-    // A1: palette colours from StyleA1.
+    // Palette colours from StyleA1.
     internal static Color StatusTextColor => C(StyleA1.StatusText);
     internal static Color StatusOkColor => C(StyleA1.StatusOk);
     internal static Color StatusBadColor => C(StyleA1.StatusBad);

@@ -36,7 +36,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
     private static readonly Color FlashFill = Color.FromArgb(0x4E, 0x7C, 0x84);
     internal static readonly HashSet<int> PropBarGroups = new() { 0, 2, 5, 6 };
 
-    // A16.3: the "no RBN from here" feedback fades out on its own instead of staying until the next action.
+    // The "no RBN from here" feedback fades out on its own instead of staying until the next action.
     private void TickNoRbnHint(DateTime now, ref bool active)
     {
         if (_noRbnHint == null) return;
@@ -161,7 +161,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         StudioBar.ApplyFonts(this, _pt.Values);
         LayoutPropBar();
         SyncPropTiles();
-        KeyPreview = true;   // A6: Esc is a global close shortcut even when the map panel has no focus
+        KeyPreview = true;   // Esc is a global close shortcut even when the map panel has no focus
         KeyDown += PropEsc;
     }
 
@@ -313,7 +313,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         _menus.Show(_pt["NOISE"], m, new Point(0, _pt["NOISE"].Height));
     }
 
-    // A16: reload with percentage — the wait flag arms before the start (immediate visible feedback) and stays until
+    // Reload with percentage — the wait flag arms before the start (immediate visible feedback) and stays until
     // the last subprocess has finished
     private void BeginReload()
     {

@@ -533,7 +533,7 @@ public sealed class SettingsDialog : Form
         // A blank folder keeps the previous folder instead of clearing it.
         if (!string.IsNullOrWhiteSpace(v.RecordFolder)) s.RecordFolder = v.RecordFolder.Trim();
         s.RecordFloat32 = v.RecordFloat32;
-        // v0.9.9.24 (issue 17): remember that the user chose it explicitly.
+        // v0.9.9.24: remember that the user chose it explicitly.
         if (v.ShowRenderStats != (s.RenderStatsChosen && s.ShowRenderStats)) { s.ShowRenderStats = v.ShowRenderStats; s.RenderStatsChosen = true; }
         // v0.9.9.27 (user feedback): home locator – only a valid 4/6-character grid is taken over; distance in the call list is measured to this.
         var loc = (v.MyLocator ?? "").Trim().ToUpperInvariant(); if (DaldeLia.Core.Spots.Cty.LocatorToLatLon(loc) != null) s.MyLocator = loc;
@@ -548,7 +548,7 @@ public sealed class SettingsDialog : Form
         s.IqOutEnabled = v.IqOutEnabled;
         // Null becomes empty.
         s.IqOutDevice = v.IqOutDevice ?? "";
-        // v0.9.9.18 (issue 4, user feedback): offset UP/DOWN up to ±20 kHz (negative = DOWN).
+        // v0.9.9.18 (user feedback): offset UP/DOWN up to ±20 kHz (negative = DOWN).
         s.DxUpKHz = double.IsFinite(v.DxUpKHz) ? Math.Clamp(Math.Round(v.DxUpKHz, 2), -20.0, 20.0) : 2.0;
         s.DxRstShow = v.DxRstShow;
         s.SpeechEnabled = v.SpeechEnabled;
@@ -567,7 +567,7 @@ public sealed class SettingsDialog : Form
     {
         "RigctldHost", "RigctldPort", "RigctldAutoStart", "RigctldPath", "RigctldBaud",
         "RigctldStopBits", "RigctldHandshake", "RigctldTimeout", "RigctldRetry", "RigctldPostWriteDelay",
-        // v0.6.1 (issue 5): poll mode
+        // v0.6.1: poll mode
         "FreqOnly", "ModePoll",
     };
 

@@ -1,7 +1,7 @@
 namespace DaldeLia.Core.Decoding;
 
 /// <summary>
-/// GR-7.9.20d+f: правила текста ленты: сырой 3-символьный рапорт (первая цифра 1–5,
+/// Правила текста ленты: сырой 3-символьный рапорт (первая цифра 1–5,
 /// затем 1–9/N), разбиение слитых токенов с учётом RST, склейка одиночных букв
 /// перед словом на …RST и нормализация RST 5NN → 599.
 /// </summary>
@@ -59,7 +59,7 @@ public static class TextRules
 
     public readonly record struct Item(string Word, int Token, int First, int Last);   // Token = номер токена исходного текста
 
-    // GR-7.9.20d/f: склейка до 3 одиночных букв перед словом на …RST (если следом не рапорт);
+    // Склейка до 3 одиночных букв перед словом на …RST (если следом не рапорт);
     // RST 12N → RST 129
     public static List<Item> Words(
         IReadOnlyList<(string Word, int Token)> src)

@@ -52,7 +52,7 @@ public static class ControlPanel
     public static string RecBlinkCaption(bool recording, long tickMs)
         => !recording || (tickMs / 500) % 2 == 0 ? "REC" : "";
 
-    /// <summary>Control window font scale (issue 1660): choose 80–150 %, default 100, clamp outside the range.</summary>
+    /// <summary>Control window font scale: choose 80–150 %, default 100, clamp outside the range.</summary>
     public const int FontPctMin     = 80;
     /// <summary>
     /// StepFontPct example: 145 clamps, then plus 10 gives 155, which clamps to 150. A stored 0
@@ -76,7 +76,7 @@ public static class ControlPanel
     public const float SliderPt  = 9f;
     public const float MinFitPt  = 7.5f;
 
-    /// <summary>Reserve for the menu chevron at the right edge: 7 px narrow, 16 px slot (issue 1660).</summary>
+    /// <summary>Reserve for the menu chevron at the right edge: 7 px narrow, 16 px slot.</summary>
     public const int ChevronSize = 7;
     /// <summary>
     /// ChevronRect repeats 7 and 6 as literals, so changing these constants alone does not move the
@@ -200,7 +200,7 @@ public static class ControlPanel
 
     // --- colors (design A.1: fixed control dimensions) ---
 
-    /// <summary>Bar color of the control window (issue 1631): the control bar anthracite.</summary>
+    /// <summary>Bar color of the control window: the control bar anthracite.</summary>
     public static readonly (int R, int G, int B) Back     = StyleA2.Bar;
     public static readonly (int R, int G, int B) MenuBack = StyleA2.Bar;
     public static readonly (int R, int G, int B) Border   = StyleA2.Edge;

@@ -1,6 +1,6 @@
 namespace DaldeLia.Core.Display;
 
-/// <summary>GR-7.8.26: центрирование вида на DX:
+/// <summary>Центрирование вида на DX:
 /// upKHz ≥ 0 → центр = DX+spanHz/2−margin (DX у нижнего края с отступом margin);
 /// upKHz &lt; 0 → центр = DX−spanHz/2+margin (DX у верхнего края);
 /// margin=min(marginHz,span/2): на узком спане DX на середине, а не за краем.</summary>

@@ -2,7 +2,7 @@ using System.Runtime;
 
 namespace DaldeLia.Core.Display;
 
-/// <summary>V7.9.14: опрашивает GC.GetGCMemoryInfo().PauseDurations (новые записи по
+/// <summary>Опрашивает GC.GetGCMemoryInfo().PauseDurations (новые записи по
 /// Index) и отдаёт макс. паузу интервала. Семплить в конце интервала телеметрии.</summary>
 public sealed class GcPauseSampler
 {

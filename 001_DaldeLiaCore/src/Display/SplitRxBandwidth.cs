@@ -1,6 +1,6 @@
 namespace DaldeLia.Core.Display;
 
-/// <summary>GR-7.9.17d: ширина RX-полосы раздельно для split и обычного приёма:
+/// <summary>Ширина RX-полосы раздельно для split и обычного приёма:
 /// в split действует SplitHz, иначе NormalHz; Set пишет в текущий слот.</summary>
 public sealed class SplitRxBandwidth
 {

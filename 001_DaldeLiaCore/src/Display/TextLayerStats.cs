@@ -1,6 +1,6 @@
 namespace DaldeLia.Core.Display;
 
-/// <summary>GR-7.9.18: телеметрия слоя текста за интервал:
+/// <summary>Телеметрия слоя текста за интервал:
 /// время записи Render (n/avg/max с разбивкой), воркер, синхронный путь, задержка,
 /// отброшенные и обращения к кэшу. Потокобезопасно. TakeFormatted снимает и обнуляет.</summary>
 public sealed class TextLayerStats
@@ -25,7 +25,7 @@ public sealed class TextLayerStats
     /// <summary>Отброшенная запись.</summary>
     public void AddDiscarded() { lock (_lock) _dN++; }
 
-    /// <summary>GR-7.9.18b: число обращений к кэшу сегментации Render за итерацию.</summary>
+    /// <summary>Число обращений к кэшу сегментации Render за итерацию.</summary>
     public void AddCache(int hits, int misses) { lock (_lock) { _rcHit += hits; _rcMiss += misses; } }
 
     /// <summary>Снять строку для лога и обнулить. txp=Render (n/avg/max),

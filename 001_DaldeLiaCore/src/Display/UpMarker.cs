@@ -1,7 +1,7 @@
 namespace DaldeLia.Core.Display;
 
 /// <summary>
-/// GR-7.8.26: метка UP: разбор "UP"/"UP N" со слова ленты (N 1–20, без N — 1),
+/// Метка UP: разбор "UP"/"UP N" со слова ленты (N 1–20, без N — 1),
 /// отстройка N кГц и правило показа WPM.
 /// </summary>
 public static class UpMarker

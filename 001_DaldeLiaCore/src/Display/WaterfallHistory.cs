@@ -3,7 +3,7 @@ using System.Numerics;
 namespace DaldeLia.Core.Display;
 
 /// <summary>
-/// GR-7.9.13: буфер истории водопада. Колонки — байты в пиксельной (dB) шкале
+/// Буфер истории водопада. Колонки — байты в пиксельной (dB) шкале
 /// (-2 дБ ↔ 0, +62 дБ ↔ 255), хранятся в кольце. Раскраска — на выводе через LUT.
 /// </summary>
 public sealed class WaterfallHistory

@@ -1,6 +1,6 @@
 namespace DaldeLia.Core.Display;
 
-/// <summary>GR-7.8.26: зоны колеса мыши: TX, RX+TX, спан, полоса.</summary>
+/// <summary>Зоны колеса мыши: TX, RX+TX, спан, полоса.</summary>
 public enum WheelZone { Tx = 2, Trx = 3, Span = 1, Bandwidth = 0, Waterfall = 4 }
 
 /// <summary>Выбор зоны колеса: полоса ТЧ (Bandwidth), водопад (Waterfall),

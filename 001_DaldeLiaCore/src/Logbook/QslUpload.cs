@@ -10,7 +10,7 @@ using DaldeLia.Core.Rig;
 namespace DaldeLia.Core.Logbook;
 
 /// <summary>
-/// Digital QSL upload (manual step 54): LoTW via the TrustedQSL CLI, Club Log
+/// Digital QSL upload: LoTW via the TrustedQSL CLI, Club Log
 /// realtime, eQSL.cc, QRZ.com, HamQTH. HttpClient is passed in; errors are
 /// reported as text, the upload must never knock anything over.
 /// </summary>
