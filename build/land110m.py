@@ -2,7 +2,7 @@
 """Writes ne_110m_land.geojson (Natural Earth 1:110m land, public domain) from the TopoJSON land-110m.json
 of the npm package world-atlas (2.0.2):
     npm pack world-atlas@2.0.2 && tar xzf world-atlas-2.0.2.tgz
-    python3 build/land110m.py package/land-110m.json 003_DaldeLiaApp/ne_110m_land.geojson
+    python3 build/land110m.py package/land-110m.json DaldeLia.App/ne_110m_land.geojson
 """
 import json, sys
 

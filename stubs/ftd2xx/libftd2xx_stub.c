@@ -1,6 +1,6 @@
 /* Stand-in for FTDI's D2XX library (ftd2xx.dll / libftd2xx) with one RFSPACE SDR-IQ radio behind it.
  * Neither the proprietary library nor the device is available here; Mono's dllmap
- * (001_DaldeLiaCore/DaldeLia.Core.dll.config) resolves "ftd2xx.dll" to this libftd2xx_stub.so.
+ * (DaldeLia.Core/DaldeLia.Core.dll.config) resolves "ftd2xx.dll" to this libftd2xx_stub.so.
  *
  * Only the D2XX functions SdrIqSource imports, with the D2XX signatures: FT_OpenEx, FT_Close, FT_Read,
  * FT_Write, FT_SetTimeouts, FT_Purge, FT_GetQueueStatus, FT_SetLatencyTimer, FT_SetUSBParameters.

@@ -1,5 +1,5 @@
 /* Stand-in for librtlsdr (rtlsdr.dll) and one RTL-SDR stick (RTL2832U + R820T tuner), for machines
- * without a stick. Mono's dllmap (001_DaldeLiaCore/DaldeLia.Core.dll.config) points rtlsdr.dll here.
+ * without a stick. Mono's dllmap (DaldeLia.Core/DaldeLia.Core.dll.config) points rtlsdr.dll here.
  * It holds the librtlsdr functions NativeRtlDevice calls (and the USB strings) with their C signatures.
  *
  * The "antenna" is an I/Q WAV (stereo, L=I R=Q; 8/16/24/32-bit PCM or 32-bit float, RIFF or RF64):

@@ -4,7 +4,7 @@
  *   WINMM_STUB_IN         capture devices "name=file.wav;name2=file2.wav"; a device takes the rate of its file
  *   WINMM_STUB_OUT        folder of the output devices (none without it)
  *   WINMM_STUB_OUT_NAMES  output device names "name;name2" (default "Speakers")
- * Mono's dllmap (001_DaldeLiaCore/DaldeLia.Core.dll.config, 003_DaldeLiaApp/App.config) resolves "winmm.dll"
+ * Mono's dllmap (DaldeLia.Core/DaldeLia.Core.dll.config, DaldeLia.App/App.config) resolves "winmm.dll"
  * to this libwinmm_stub.so.
  *
  *   waveInOpen         with WAVE_FORMAT_QUERY only: whether the capture device takes a 16-bit PCM format at
