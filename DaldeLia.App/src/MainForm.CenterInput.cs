@@ -253,15 +253,15 @@ public sealed partial class MainForm : Form
         var t = _tiles["KHZ"];
         t.ChevronClick += () => ShowRecentCenters(t);
         // Every part of the center control opens the input.
-        void Doors(Control c)
+        void OpenInputOnClick(Control c)
         {
             c.Cursor = Cursors.Hand;
             c.Click += (_, _) => ShowCenterInput(t);
         }
-        Doors(_numCenter);
+        OpenInputOnClick(_numCenter);
         // NumericUpDown's inner edit box and spin buttons get their own clicks, so each child is
         // wired too.
-        foreach (Control c in _numCenter.Controls) Doors(c);
+        foreach (Control c in _numCenter.Controls) OpenInputOnClick(c);
     }
 
     internal void ShowCenterInput(PanelTile t)

@@ -17,7 +17,7 @@ namespace DaldeLia.Core.Display
         /// </summary>
         public const double MeasuredBiasDb = 0.6;
 
-        public static double BiasDb { get; set; } = 0.6;   // added to every SNR reading
+        public static double BiasDb { get; set; } = MeasuredBiasDb;   // added to every SNR reading
 
         /// <summary>SNR colour-zone bounds (dB).</summary>
         public const double GreenLo = 8, GreenHi = 20;

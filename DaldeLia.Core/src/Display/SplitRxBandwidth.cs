@@ -33,5 +33,5 @@ public sealed class SplitRxBandwidth
     /// until SetSplit switches.
     /// </summary>
     public int NormalHz { get; set; } = 500;
-    public int SplitHz { get; set; } = 200;
+    public int SplitHz { get; set; } = DefaultSplitHz;
 }

@@ -66,10 +66,10 @@ public sealed class ImpulseBlanker
     public bool TxDetection { get; set; }
 
     /// <summary>Input hop peak at or above which we are certainly transmitting.</summary>
-    public double TxFullScale { get; set; } = 0.89;
+    public double TxFullScale { get; set; } = TxFullScaleDefault;
 
     /// <summary>Rise of the wide-band spectral median over the learned idle level (dB) that means TX.</summary>
-    public double TxJumpDb { get; set; } = 20;
+    public double TxJumpDb { get; set; } = TxJumpDbDefault;
 
     /// <summary>Median within 8 dB of the idle reference for this long ends a TX.</summary>
     public double TxReleaseMs { get; set; } = 300;

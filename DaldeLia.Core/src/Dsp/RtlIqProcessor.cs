@@ -100,7 +100,7 @@ public sealed class RtlIqProcessor
     public event Action<float[], int, float, float>? Block;
 
     private readonly float[] _taps;
-    private readonly float[] _out = new float[2048 * 2];
+    private readonly float[] _out = new float[PairsPerBlock * 2];
     private float[] _bi, _bq;   // staging: I and Q after rotation
     private int _n, _phase;     // samples in staging, phase 0..3 for the +fs/4 rotation
     private int _skip;          // next starting position of the filter output (index)

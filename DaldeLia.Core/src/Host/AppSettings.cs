@@ -245,7 +245,7 @@ namespace DaldeLia.Core.Host
         /// <summary>Rate-limit layer 3: a brand-new channel must be this much above the current
         /// noise floor to be allowed to start a decoder. -10 = off.
         /// In dB above the noise floor.</summary>
-        public int MinNewChannelSnrDb { get; set; } = 6;
+        public int MinNewChannelSnrDb { get; set; } = MinNewChannelSnrDefaultDb;
         public int CivTagLength { get; set; } = 6;
 
         public static int ClampMinNewChannelSnr(int db) =>
@@ -737,7 +737,7 @@ namespace DaldeLia.Core.Host
         /// <summary>Monitor tone pitch in Hz, 300 to 1000 in
         /// 50 Hz steps; default 600.
         /// </summary>
-        public int MonitorPitchHz { get; set; } = 600;
+        public int MonitorPitchHz { get; set; } = PitchDefaultHz;
 
         /// <summary>Monitor tone AGC times (Setup of the monitor menu's "Tone AGC").</summary>
         public AgcProfile ToneAgc { get; set; } = new();
