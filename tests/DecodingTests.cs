@@ -226,7 +226,7 @@ public class DecodingTests
         {
             var buf = new byte[32768];
             double w = 2 * Math.PI * (_rfHz - _hw) / _rate, c = 1, s = 0, rc = Math.Cos(w), rs = Math.Sin(w);
-            long n = (long)_env.Length * _rate / 1000, k = 0;
+            long n = _env.Length * _rate / 1000, k = 0;
             var rnd = new Random(3);
             while (k < n && !_cancel.IsSet)
             {

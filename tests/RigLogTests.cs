@@ -151,7 +151,7 @@ public class RigLogTests
             Rigctl(port); // waits until the port answers
             using var look = new QrzLookup("dl9xx", "pass word", new ToLocal(port));
             var r = await look.LookupAsync("dl1abc");
-            Assert.Equal(("Hans Meier", "Berlin", "JO62qm", 230, 14, (string?)null), (r.Name, r.Qth, r.Grid, r.DxccNumber, r.CqZone, r.Error));
+            Assert.Equal(("Hans Meier", "Berlin", "JO62qm", 230, 14, null), (r.Name, r.Qth, r.Grid, r.DxccNumber, r.CqZone, r.Error));
             Assert.Equal(LookupTokens.NotFound, (await look.LookupAsync("K9ZZZ")).Error);
             Assert.Equal(1, look.Logins);
         }

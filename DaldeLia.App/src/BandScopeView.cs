@@ -1151,7 +1151,7 @@ public sealed class BandScopeView : Control
         // The per-pixel alpha of the premultiplied overlay is therefore used as it stands.
         if (_prOvAny && _povDib.W == w && _povDib.H == h)
             // Premultiplied source, overlay alpha per pixel.
-            GdiAlphaBlend(_pback.Dc, 0, 0, w, h, _povDib.Dc, 0, 0, w, h, (uint)(0x01 << 24 | 255 << 16));
+            GdiAlphaBlend(_pback.Dc, 0, 0, w, h, _povDib.Dc, 0, 0, w, h, 0x01 << 24 | 255 << 16);
         // GdiFlush completes this thread's batched GDI calls before the result is copied to the
         // window.
         GdiFlush();

@@ -237,7 +237,7 @@ public sealed partial class MainForm : Form
         // RTL-SDR. A band ending below 28 MHz wants the SDR-IQ, but only when the RTL-SDR is
         // selected. Every other case (−1) keeps the current source.
         int want = b.StartHz >= 50_000_000 ? 2 : b.EndHz < 28_000_000 && RtlSelected ? 1 : -1;
-        if (want < 0 || ((ListControl)_cbSource).SelectedIndex == want)
+        if (want < 0 || _cbSource.SelectedIndex == want)
         {
             return false;
         }
@@ -245,7 +245,7 @@ public sealed partial class MainForm : Form
         // The flag makes RememberSourceBand and SourceBandSwitch, reached through the selection
         // change, return early. finally clears it even if a handler throws.
         _srcSwitch = true;
-        try { ((ListControl)_cbSource).SelectedIndex = want; } finally { _srcSwitch = false; }
+        try { _cbSource.SelectedIndex = want; } finally { _srcSwitch = false; }
         SetStatus($"Band {b.Name}: source {(want == 2 ? "RTL-SDR" : "SDR-IQ")} (automatic)");
         return true;
     }
@@ -320,9 +320,9 @@ public sealed partial class MainForm : Form
         try
         {
             int i = _cbBand.Items.IndexOf(band);
-            if (i >= 0 && ((ListControl)_cbBand).SelectedIndex != i)
+            if (i >= 0 && _cbBand.SelectedIndex != i)
             {
-                ((ListControl)_cbBand).SelectedIndex = i;
+                _cbBand.SelectedIndex = i;
             }
 
             if (!_miBandAuto.Checked)

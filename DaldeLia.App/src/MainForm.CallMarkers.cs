@@ -282,7 +282,7 @@ public sealed partial class MainForm
                 string? src = _propQrz?.SourceOf(c);
                 if (src is null) return null;
                 if (LookupTokens.IsNotFound(src)) return false;
-                return src is "lat/lon" or "grid" or "JJ00XA" || LookupTokens.IsNoLocation(src) ? true : (bool?)null;
+                return src is "lat/lon" or "grid" or "JJ00XA" || LookupTokens.IsNoLocation(src) ? true : null;
             };
         }
         svc.Changed += () => UiLater(ref _qrzRefreshQueued, () =>

@@ -174,7 +174,7 @@ public sealed partial class MainForm : Form {
             var l = _lookup;
             if (l == null) return null;
             var r = await l.LookupAsync(c, ct).ConfigureAwait(false);
-            return r.NetError ? (bool?)null : r.Found;
+            return r.NetError ? null : r.Found;
         };
         // Lookup is reassigned on every rebuild, but the Corrected handler is added only once;
         // without this flag each RebuildLookup would stack another handler and reapply corrections

@@ -259,7 +259,7 @@ public sealed partial class MainForm
         var rig = _rig.Controller;
         // Disconnected, unknown or non-positive frequencies all pass null.
         double? hz = rig is { Connected: true } && rig.FrequencyHz is long f && f > 0
-            ? (double?)f : null;
+            ? f : null;
         // Redraw only when FollowTrx returns true.
         if (_qso.FollowTrx(hz) && _qsoForm is { IsDisposed: false } form)
             form.ShowDraft(null, false);

@@ -78,7 +78,7 @@ public sealed partial class MainForm : Form
     private ToolStripMenuItem BuildSettingsMenu()
     {
         var root = new ToolStripMenuItem("&Settings");
-        ((ToolStripDropDown)root.DropDown).ShowItemToolTips = true;   // v0.4.7: Tooltips auch von Untermenüeinträgen
+        root.DropDown.ShowItemToolTips = true;   // v0.4.7: Tooltips auch von Untermenüeinträgen
 
         var mRx = new ToolStripMenuItem("Receiver");
         var miDevice = ComboMenu("Device", _cbDevice);                          // v0.4.8
@@ -163,7 +163,7 @@ public sealed partial class MainForm : Form
         var mTone = new ToolStripMenuItem("Tone (monitor)");
         var miTonM = BuildToneModeMenu();
         mTone.DropDownItems.AddRange(new ToolStripItem[] { miTonM, BuildPitchMenu(), BuildToneAgcMenu(), BuildSsbMenu() });
-        ((ToolStripDropDown)mTone.DropDown).ShowItemToolTips = true;
+        mTone.DropDown.ShowItemToolTips = true;
         var miSpkr = BuildSpkrSettingsMenu();
         var miCouple = new ToolStripMenuItem("Follow the transceiver") { CheckOnClick = true, Checked = _settings.TrxFollowBand,
             ToolTipText = "Band chosen here → TRX via CAT to the VFO frequency last used there (otherwise the CW segment). Off: the TRX is never changed. The skimmer always follows a band change on the TRX.\nOn: if the TRX goes into the CW segment outside the received range, the SDR center follows (v0.5.6)." };

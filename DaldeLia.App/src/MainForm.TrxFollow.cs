@@ -23,7 +23,7 @@ namespace DaldeLia.App
       Rsp1Source rsp = _host.Source as Rsp1Source;
       // The model comes from the running source, else from the last saved model name, else null.
       Rsp1Model? model = rsp != null ? rsp.Model
-          : Rsp1Models.TryParse(_settings.Rsp1LastModel, out Rsp1Model m) ? m : (Rsp1Model?)null;
+          : Rsp1Models.TryParse(_settings.Rsp1LastModel, out Rsp1Model m) ? m : null;
       double hz = rsp?.CenterFrequencyHz ?? _settings.SdrCenterKHz * 1000.0;
       // Live changes apply only to a running source. A failure is only shown in the status line.
       Action<Rsp1Options> onChange = rsp == null ? null : (o =>

@@ -124,8 +124,8 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
     public void ShowBand(string zbBand)
     {
         int i = PropZb.BandIndex(zbBand);
-        if (i >= 0 && ((ListControl)_band).SelectedIndex != i)
-            ((ListControl)_band).SelectedIndex = i;
+        if (i >= 0 && _band.SelectedIndex != i)
+            _band.SelectedIndex = i;
         // Seed runs even for a band not in the list.
         _follow.Seed(zbBand);
     }
@@ -140,8 +140,8 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         string btn = _follow.Hint;
         int i = _follow.Update(zbBand);
         // An unknown band (index below 0) leaves the list as it is.
-        if (i >= 0 && ((ListControl)_band).SelectedIndex != i)
-            ((ListControl)_band).SelectedIndex = i;
+        if (i >= 0 && _band.SelectedIndex != i)
+            _band.SelectedIndex = i;
         if (btn != _follow.Hint) ShowStatus();
     }
 
@@ -207,7 +207,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         _titleStrip.Invalidate();
         // The title strip is repainted even while loading or before the handle exists.
         if (_loading || !IsHandleCreated) return;
-        _ctl.RequestMap(((ListControl)_band).SelectedIndex, _lp.Checked, _azi,
+        _ctl.RequestMap(_band.SelectedIndex, _lp.Checked, _azi,
             _map.ClientSize.Width, _map.ClientSize.Height, _z, _mx, _my);
         _map.Invalidate();
         // The busy ticker starts only when the map is still being computed.
@@ -287,7 +287,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         else
         {
             var now = DateTime.UtcNow;
-            int band = ((ListControl)_band).SelectedIndex;
+            int band = _band.SelectedIndex;
             foreach (PropSpot sp in _feed.Spots)
                 if (PropSpots.Visible(sp, band, _spotExpiryMin, now)) Add(sp.Lat, sp.Lon);
         }
@@ -566,7 +566,7 @@ internal sealed partial class PropForm : Form, IMapStation, ILookupMap
         if (!IsDisposed) _map.Select();
     }
 
-    internal int TestDestIndex => ((ListControl)_dest).SelectedIndex;
+    internal int TestDestIndex => _dest.SelectedIndex;
     internal PropHoursForm? TestHoursForm => _hoursForm;
     internal void TestOpenHours() => OpenHours();
     internal PropController TestCtl => _ctl;

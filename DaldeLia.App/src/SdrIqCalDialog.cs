@@ -26,7 +26,7 @@ internal sealed class SdrIqCalDialog : Form {
         _told = s.SdrIqInitialClock(_id.Text);
         // Falls back to the nominal clock when no previous value is stored or it fails
         // IsPlausible.
-        _previous = s.SdrIqCalFor(_id.Text)?.PreviousAdcClockHz is { } pv && SdrIqCalibration.IsPlausible(pv) ? (uint)pv : 66666667u;
+        _previous = s.SdrIqCalFor(_id.Text)?.PreviousAdcClockHz is { } pv && SdrIqCalibration.IsPlausible(pv) ? pv : 66666667u;
         // NumericUpDown.Value throws outside Minimum..Maximum, so _told must lie within
         // 66533334..66800000. Reference and measurement both start at 10 MHz, an equal pair that
         // TryCommit treats as untouched.

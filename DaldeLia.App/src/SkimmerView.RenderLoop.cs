@@ -436,7 +436,7 @@ public sealed partial class SkimmerView : Control
             // The passband is clipped to the layer and kept at least 2 px tall so a narrow band
             // stays visible.
             float top = Math.Max(0f, YOf(TrxPassHi));
-            float bottom = Math.Min((float)h, YOf(TrxPassLo));
+            float bottom = Math.Min(h, YOf(TrxPassLo));
             var band = new RectangleF(1f, top, Math.Max(8, ScaleWidth - 7), Math.Max(2f, bottom - top));
             using (var fill = new SolidBrush(Color.FromArgb(PassbandAlpha, 235, 35, 35)))
                 g.FillRectangle(fill, band);
@@ -516,7 +516,7 @@ public sealed partial class SkimmerView : Control
             // above the top.
             int rowY = box.Y - (i + 1) * (lineH + 1) - 2;
             if (rowY < 0) break;
-            g.FillRectangle(CachedBrush(rowBack), (float)(callL - 2), (float)(rowY - 1), (float)(colW + 2), (float)(lineH + 1));
+            g.FillRectangle(CachedBrush(rowBack), callL - 2, rowY - 1, colW + 2, lineH + 1);
             g.DrawText(call + " " + rst, _callFont, new Rectangle(callL + 2, rowY, colW - 4, lineH),
                 Blend(RstColor, rowBack, 1f - ins), rowBack, TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
             top = rowY - 1;

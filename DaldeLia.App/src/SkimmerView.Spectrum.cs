@@ -266,7 +266,7 @@ public sealed partial class SkimmerView : Control
         double hzA = Window.HzOfY(-margin), hzB = Window.HzOfY(height + margin);
         double halfPixelHz = Math.Abs(Window.HzPerPixel) * 0.5;
         int signature = TextLayerSignature.Compute(_store.Rows, now, DimAfterSec, halfPixelHz, Math.Min(hzA, hzB), Math.Max(hzA, hzB));
-        TextGate.Offer(signature, (double)_clock.ElapsedMilliseconds);
+        TextGate.Offer(signature, _clock.ElapsedMilliseconds);
         if (_loop == null && TextGate.Pending) { _textDirty = true; Invalidate(); }
     }
 

@@ -97,7 +97,7 @@ public static class IqWavFile
                 dataOffset = body;
                 // A writer interrupted before finalization leaves a placeholder. RF64/ds64 keeps
                 // those 64-bit files readable instead of truncating them to a fake 4 GB boundary.
-                long declared = riff == "RF64" && size == uint.MaxValue && rf64DataBytes >= 0 ? rf64DataBytes : (long)size;
+                long declared = riff == "RF64" && size == uint.MaxValue && rf64DataBytes >= 0 ? rf64DataBytes : size;
                 // A size of zero or one past EOF means the rest of the file is data. Example: 1000
                 // bytes after the header with size 0 gives 1000.
                 dataBytes = declared == 0 || body + declared > len ? len - body : declared;

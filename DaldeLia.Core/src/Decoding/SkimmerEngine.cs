@@ -1340,7 +1340,7 @@ public sealed class SkimmerEngine
     {
         var remove = new HashSet<IChannelDecoder>();
         // v0.25.7: channels not primed yet may not remove others (#13)
-        var order = (_opt.GhostFix ? _channels.Where(c => !_unprimed.Contains(c)) : (IEnumerable<IChannelDecoder>)_channels)
+        var order = (_opt.GhostFix ? _channels.Where(c => !_unprimed.Contains(c)) : _channels)
             .OrderByDescending(c => c.SignalLevel).ToList();
         bool Ever(IChannelDecoder c) => _stats.TryGetValue(c.Id, out var x) && x.EverVisible;
         for (int i = 0; i < order.Count; i++)

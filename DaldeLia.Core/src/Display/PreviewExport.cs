@@ -42,7 +42,7 @@ public static class PreviewExport
         // reach the layout. Blank rows with no call are dropped.
         var rows = store.Rows.Where(r => { float y = win.YOf(r.FrequencyHz); return r.Shown && y >= -lineH && y <= H + lineH && (r.Line.Trim().Length > 0 || r.Call is not null); }).ToList();
         var placements = rows.Select(r => (r.Key, Y: win.YOf(r.FrequencyHz))).ToList();
-        var layout = labels.Layout(placements, lineH, (float)H);
+        var layout = labels.Layout(placements, lineH, H);
         // Row keys must be unique here, because ToDictionary throws on a duplicate.
         var byKey = rows.ToDictionary(r => r.Key);
 

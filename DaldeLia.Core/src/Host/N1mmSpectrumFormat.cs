@@ -83,7 +83,7 @@ public static class N1mmSpectrumFormat
             // Example: 12.34 dB above floor / 0.05 = 246.8 → 247.
             double raw = Math.Round(Math.Max(0.0, db[i] - floorDb) / scaling); // below floor → 0
             // The clamp is done in double, so a huge value cannot overflow the int cast.
-            o[i] = (int)Math.Min((double)ushort.MaxValue, raw); // above range → 65535
+            o[i] = (int)Math.Min(ushort.MaxValue, raw); // above range → 65535
         }
         return o;
     }

@@ -411,7 +411,7 @@ public sealed class LogDb : IDisposable
             var existing = QslAdif.FromFields(q.Fields, s);
             // 0 is the open state with no ADIF mark; only states that the fields actually state
             // get a row.
-            if ((int)existing != 0)
+            if (existing != 0)
                 Exec("INSERT OR IGNORE INTO upload(qso_id, service, state, utc, msg) VALUES($id, $s, $st, $t, 'taken from ADIF')",
                      ("$id", id), ("$s", QslNames.Key(s)), ("$st", (int)existing), ("$t", Iso(DateTime.UtcNow)));
         }

@@ -721,7 +721,7 @@ namespace DaldeLia.Core.Rig
             ActiveVfo = newVfo; SplitOn = st.Split; TagLed = st.Tag;
             if (vfoChanged) FrequencyHz = Hz(newVfo) ?? FrequencyHz;
             // In split the TX frequency is the cached frequency of the non-selected VFO.
-            TxFrequencyHz = SplitOn ? Hz(Other(newVfo)) : (long?)null;
+            TxFrequencyHz = SplitOn ? Hz(Other(newVfo)) : null;
             if (splitChanged)
             {
                 SplitStatus = "";

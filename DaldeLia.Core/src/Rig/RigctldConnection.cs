@@ -440,14 +440,14 @@ public sealed class RigctldConnection : TcpRigConnection, IRigConnection
         var r = Receive(s => s.StartsWith("RPRT", StringComparison.Ordinal)
             ? s.Contains('\n')
             : s.Split('\n').Length >= 3, 2);
-        return RigctldProtocol.TryParseSplit(r, out var on, out _) ? on : (bool?)null;
+        return RigctldProtocol.TryParseSplit(r, out var on, out _) ? on : null;
     }
 
     /// <summary>Signal strength (rigctld <c>l STRENGTH</c>).</summary>
     public int? GetStrength()
     {
         Send("l STRENGTH\n");
-        return RigctldProtocol.TryParseStrength(Line(), out var v) ? v : (int?)null;
+        return RigctldProtocol.TryParseStrength(Line(), out var v) ? v : null;
     }
 
     /// <summary>Mode of the Rig (rigctld <c>m</c>) — e.g. "CW", "CWR", "USB", "LSB".</summary>

@@ -102,7 +102,7 @@ public sealed class IqFileSource : ISampleSource
                     // must copy what they keep.
                     SamplesAvailable?.Invoke(iq, samples, peak, samples > 0 ? clip / samples : 0);   // pairs = samples/2
                     sent += samples / 2;
-                    PositionSec = (double)sent / SampleRate;
+                    PositionSec = sent / SampleRate;
                     // Lead of the sent pairs over elapsed time, with no sleep when behind: at
                     // 48000 Hz and Speed 1, 2048 pairs are due at 42.7 ms.
                     dueMs += samples / 2 / (SampleRate * Speed) * 1000;

@@ -133,7 +133,7 @@ internal sealed class SdrPlayTransport : IRsp1Transport
         Check(_lock!(), "LockDeviceApi");
         try { Check(_get!(_devs, ref n, MaxDevices), "GetDevices"); }
         finally { _unlock!(); }
-        _count = (int)Math.Min(n, (uint)MaxDevices);
+        _count = (int)Math.Min(n, MaxDevices);
         _list.Clear();
         for (int i = 0; i < _count; i++)
             if (Rsp1Models.IsSupported(_devs[i].HwVer))
