@@ -22,7 +22,7 @@ public static class CivTagProtocol
     public const int HamlibModel = 3013;
 
     /// <summary>A requested TAG length of 7 or more gives 7, everything else 6.</summary>
-    public static int ClampLen(int len) => len >= 7 ? 7 : 6;
+    public static int ClampLen(int len) => len >= MaxLen7 ? MaxLen7 : MaxLen;
     public const int MaxLen7 = 7;
 
     /// <summary>Added to the log when a 7-character TAG is rejected although the TAG is active.</summary>
