@@ -120,7 +120,7 @@ public sealed partial class MainForm
         _chkF10.CheckedChanged += (_, _) => SyncTiles();
 
         // --- KHz shell: the numeric box is embedded ON THE KHZ TILE ------
-        // One control, one source (keeps the calibrated freq/tick/
+        // One control, one source (this keeps the calibrated freq/tick/
         // suppression logic untouched). The box keeps its caption styling and
         // its entire box-internal text; the tile provides the shell.
         var ktile = _tiles["KHZ"];
