@@ -516,7 +516,7 @@ public sealed partial class SkimmerView : Control
             // above the top.
             int rowY = box.Y - (i + 1) * (lineH + 1) - 2;
             if (rowY < 0) break;
-            g.FillRectangle(CachedBrush(rowBack), callL - 2, rowY - 1, colW + 2, lineH + 1);
+            g.FillRectangle(CachedBrush(rowBack), (float)(callL - 2), (float)(rowY - 1), (float)(colW + 2), (float)(lineH + 1));
             g.DrawText(call + " " + rst, _callFont, new Rectangle(callL + 2, rowY, colW - 4, lineH),
                 Blend(RstColor, rowBack, 1f - ins), rowBack, TextFormatFlags.NoPadding | TextFormatFlags.EndEllipsis);
             top = rowY - 1;
